@@ -1,0 +1,7 @@
+// Stand-in for UnityEngine.AI.NavMeshLinkInstance, a type of the Unity engine: only what the mod uses, with plain behaviour.
+namespace UnityEngine.AI
+{
+    public partial struct NavMeshLinkInstance
+    {
+    }
+}
