@@ -1,4 +1,16 @@
-// Stand-in for DropTable, a type of the game: only what the mod uses, with plain behaviour.
+// Stand-in for DropTable, a type of the game: what an object drops, item by item with amounts and weights.
+using System.Collections.Generic;
+using UnityEngine;
+
 public partial class DropTable
 {
+    public struct DropData
+    {
+        public GameObject m_item;
+        public int m_stackMin;
+        public int m_stackMax;
+        public float m_weight;
+    }
+
+    public List<DropData> m_drops = new List<DropData>();
 }

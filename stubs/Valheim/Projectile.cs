@@ -1,4 +1,40 @@
-// Stand-in for Projectile, a type of the game: only what the mod uses, with plain behaviour.
-public partial class Projectile : UnityEngine.MonoBehaviour
+// Stand-in for Projectile, a type of the game: a loosed arrow or bolt carrying a blow.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class Projectile : MonoBehaviour
 {
+    public Character m_owner;
+    public HitData.DamageTypes m_damage;
+    public bool m_noDamageFriendly = true;
+    public Vector3 m_vel;
+    public float m_gravity;
+    public ItemDrop.ItemData m_weapon;
+    public ItemDrop.ItemData m_ammo;
+    public bool m_didHit;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
+        m_owner = owner;
+        m_vel = velocity;
+        m_weapon = item;
+        m_ammo = ammo;
+        if (hitData != null) m_damage = hitData.m_damage;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
+    {
+        if (m_didHit) return;
+        m_didHit = true;
+        Character struck = collider != null ? collider.GetComponentInParent<Character>() : null;
+        if (struck != null && (!m_noDamageFriendly || BaseAI.IsEnemy(m_owner, struck)))
+        {
+            HitData hit = new HitData { m_damage = m_damage, m_point = hitPoint, m_dir = m_vel.normalized };
+            hit.SetAttacker(m_owner);
+            struck.Damage(hit);
+        }
+        Destroy(gameObject);
+    }
 }
