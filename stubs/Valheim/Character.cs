@@ -56,6 +56,7 @@ public partial class Character : MonoBehaviour, Hoverable
     public Action m_onDeath;
     public Action<float, Character> m_onDamaged;
     protected bool m_dead;
+    private bool m_turn;
 
     public static List<Character> GetAllCharacters() => s_characters;
 
@@ -86,7 +87,11 @@ public partial class Character : MonoBehaviour, Hoverable
         ApplyGroundForce(ref vel, vel);
         m_currentVel = vel;
         transform.position += vel * Time.fixedDeltaTime;
-        if (m_lookDir.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(m_lookDir);
+        if (m_turn)
+        {
+            transform.rotation = Quaternion.LookRotation(m_lookDir);
+            m_turn = false;
+        }
     }
 
     public virtual string GetHoverText() => m_name;
@@ -144,7 +149,9 @@ public partial class Character : MonoBehaviour, Hoverable
     public void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
         dir.y = 0f;
-        if (dir.sqrMagnitude > 0.0001f) m_lookDir = dir.normalized;
+        if (dir.sqrMagnitude <= 0.0001f) return;
+        m_lookDir = dir.normalized;
+        m_turn = true;
     }
 
     public Vector3 GetAimDir(Vector3 fromPoint) => m_lookDir;

@@ -7,9 +7,6 @@ public partial class DropTable
     public struct DropData
     {
         public GameObject m_item;
-        public int m_stackMin;
-        public int m_stackMax;
-        public float m_weight;
     }
 
     public List<DropData> m_drops = new List<DropData>();

@@ -46,13 +46,38 @@ public partial class Humanoid : Character
         m_visEquipment = GetComponent<VisEquipment>();
     }
 
+    protected virtual void Start()
+    {
+        if (m_nview == null || !m_nview.IsValid() || m_nview.IsOwner()) GiveDefaultItems();
+    }
+
+    // The spawn loadout: every default item, one of each random kind, one random set, and the chance items.
+    private void GiveDefaultItems()
+    {
+        foreach (GameObject prefab in m_defaultItems) GiveDefaultItem(prefab);
+        if (m_randomWeapon.Length > 0) GiveDefaultItem(m_randomWeapon[Random.Range(0, m_randomWeapon.Length)]);
+        if (m_randomArmor.Length > 0) GiveDefaultItem(m_randomArmor[Random.Range(0, m_randomArmor.Length)]);
+        if (m_randomShield.Length > 0) GiveDefaultItem(m_randomShield[Random.Range(0, m_randomShield.Length)]);
+        if (m_randomSets.Length > 0)
+            foreach (GameObject prefab in m_randomSets[Random.Range(0, m_randomSets.Length)].m_items) GiveDefaultItem(prefab);
+        foreach (RandomItem item in m_randomItems)
+            if (Random.value <= item.m_chance) GiveDefaultItem(item.m_prefab);
+    }
+
+    private void GiveDefaultItem(GameObject prefab)
+    {
+        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (drop == null) return;
+        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        if (m_inventory.AddItem(item)) EquipItem(item, false);
+    }
+
     public Inventory GetInventory() => m_inventory;
 
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
 

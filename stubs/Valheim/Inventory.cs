@@ -29,7 +29,6 @@ public partial class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
     public float GetTotalWeight()
@@ -57,20 +56,17 @@ public partial class Inventory
         return new Vector2i(-1, -1);
     }
 
-    private static bool Matches(ItemDrop.ItemData item, string name, int quality, bool matchWorldLevel, int worldLevel) =>
-        item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality) &&
-        (!matchWorldLevel || worldLevel < 0 || item.m_worldLevel >= worldLevel);
+    private static bool Matches(ItemDrop.ItemData item, string name, int quality) =>
+        item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
         int count = 0;
         foreach (ItemDrop.ItemData item in m_inventory)
-            if (Matches(item, name, quality, false, -1)) count += item.m_stack;
+            if (Matches(item, name, quality)) count += item.m_stack;
         return count;
     }
-
-    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name, -1, matchWorldLevel) > 0;
 
     // Room left on the stacks of that name that are not full.
     public int FindFreeStackSpace(string name, float worldLevel)
@@ -218,7 +214,7 @@ public partial class Inventory
         foreach (ItemDrop.ItemData item in m_inventory.ToArray())
         {
             if (amount <= 0) break;
-            if (!Matches(item, name, itemQuality, false, -1)) continue;
+            if (!Matches(item, name, itemQuality)) continue;
             int take = Mathf.Min(amount, item.m_stack);
             item.m_stack -= take;
             amount -= take;
