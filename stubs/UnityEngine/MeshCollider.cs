@@ -1,0 +1,8 @@
+// Stand-in for UnityEngine.MeshCollider, a type of the Unity engine: a collider shaped by a mesh (no mesh geometry here).
+namespace UnityEngine
+{
+    public partial class MeshCollider : Collider
+    {
+        public bool convex { get; set; }
+    }
+}

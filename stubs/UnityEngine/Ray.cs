@@ -1,0 +1,15 @@
+// Stand-in for UnityEngine.Ray, a type of the Unity engine: an origin and a normalised direction.
+namespace UnityEngine
+{
+    public partial struct Ray
+    {
+        Vector3 m_Origin;
+        Vector3 m_Direction;
+
+        public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
+
+        public Vector3 origin { get => m_Origin; set => m_Origin = value; }
+        public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
+        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
+    }
+}
