@@ -41,8 +41,16 @@ namespace UnityEngine
         void Set(int id, AnimatorControllerParameterType type, object value) => m_Parameters[id] = (type, value);
 
         public void SetBool(int id, bool value) => Set(id, AnimatorControllerParameterType.Bool, value);
+        public bool GetBool(int id) => m_Parameters.TryGetValue(id, out var p) && p.value is true;
         public void SetTrigger(int id) => Set(id, AnimatorControllerParameterType.Trigger, true);
         public void ResetTrigger(int id) => Set(id, AnimatorControllerParameterType.Trigger, false);
+
+        // Back to the default state: every parameter to its default (false).
+        public void Rebind()
+        {
+            foreach (int id in new List<int>(m_Parameters.Keys))
+                m_Parameters[id] = (m_Parameters[id].type, false);
+        }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;

@@ -12,6 +12,10 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
+        // Nothing is simulated, so a move lands at once.
+        public void MovePosition(Vector3 position) => this.position = position;
+        public void MoveRotation(Quaternion rot) => rotation = rot;
+
         public Vector3 GetPointVelocity(Vector3 worldPoint) =>
             linearVelocity + Vector3.Cross(angularVelocity, worldPoint - transform.position);
     }
