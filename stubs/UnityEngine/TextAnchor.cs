@@ -1,7 +1,16 @@
-// Stand-in for UnityEngine.TextAnchor, a type of the Unity engine: only what the mod uses, with plain behaviour.
+// Stand-in for UnityEngine.TextAnchor, a type of the Unity engine: where text or children sit in their box.
 namespace UnityEngine
 {
     public enum TextAnchor
     {
+        UpperLeft = 0,
+        UpperCenter = 1,
+        UpperRight = 2,
+        MiddleLeft = 3,
+        MiddleCenter = 4,
+        MiddleRight = 5,
+        LowerLeft = 6,
+        LowerCenter = 7,
+        LowerRight = 8
     }
 }

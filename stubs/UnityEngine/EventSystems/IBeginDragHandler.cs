@@ -3,5 +3,6 @@ namespace UnityEngine.EventSystems
 {
     public interface IBeginDragHandler : IEventSystemHandler
     {
+        void OnBeginDrag(PointerEventData eventData);
     }
 }

@@ -3,5 +3,6 @@ namespace UnityEngine.EventSystems
 {
     public interface IDragHandler : IEventSystemHandler
     {
+        void OnDrag(PointerEventData eventData);
     }
 }

@@ -3,5 +3,6 @@ namespace UnityEngine.EventSystems
 {
     public interface IEndDragHandler : IEventSystemHandler
     {
+        void OnEndDrag(PointerEventData eventData);
     }
 }

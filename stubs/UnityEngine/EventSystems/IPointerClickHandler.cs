@@ -3,5 +3,6 @@ namespace UnityEngine.EventSystems
 {
     public interface IPointerClickHandler : IEventSystemHandler
     {
+        void OnPointerClick(PointerEventData eventData);
     }
 }

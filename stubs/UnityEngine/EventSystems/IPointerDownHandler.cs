@@ -3,5 +3,6 @@ namespace UnityEngine.EventSystems
 {
     public interface IPointerDownHandler : IEventSystemHandler
     {
+        void OnPointerDown(PointerEventData eventData);
     }
 }

@@ -3,5 +3,6 @@ namespace UnityEngine.EventSystems
 {
     public interface IScrollHandler : IEventSystemHandler
     {
+        void OnScroll(PointerEventData eventData);
     }
 }

@@ -1,7 +1,14 @@
-// Stand-in for UnityEngine.EventSystems.UIBehaviour, a type of the Unity engine: only what the mod uses, with plain behaviour.
+// Stand-in for UnityEngine.EventSystems.UIBehaviour, a type of the Unity engine: the base of UI components, with the life calls they may take.
 namespace UnityEngine.EventSystems
 {
     public partial class UIBehaviour : UnityEngine.MonoBehaviour
     {
+        protected virtual void OnEnable()
+        {
+        }
+
+        protected virtual void OnDisable()
+        {
+        }
     }
 }

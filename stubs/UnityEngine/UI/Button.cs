@@ -1,7 +1,12 @@
-// Stand-in for UnityEngine.UI.Button, a type of the Unity engine: only what the mod uses, with plain behaviour.
+// Stand-in for UnityEngine.UI.Button, a type of the Unity engine: a control whose onClick listeners run when it is clicked or invoked.
 namespace UnityEngine.UI
 {
     public partial class Button : Selectable
     {
+        public class ButtonClickedEvent : UnityEngine.Events.UnityEvent
+        {
+        }
+
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
 }

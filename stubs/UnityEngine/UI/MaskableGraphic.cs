@@ -1,7 +1,8 @@
-// Stand-in for UnityEngine.UI.MaskableGraphic, a type of the Unity engine: only what the mod uses, with plain behaviour.
+// Stand-in for UnityEngine.UI.MaskableGraphic, a type of the Unity engine: a graphic that masks may clip.
 namespace UnityEngine.UI
 {
     public partial class MaskableGraphic : Graphic
     {
+        public bool maskable { get; set; } = true;
     }
 }

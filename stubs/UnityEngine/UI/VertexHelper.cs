@@ -1,7 +1,38 @@
-// Stand-in for UnityEngine.UI.VertexHelper, a type of the Unity engine: only what the mod uses, with plain behaviour.
+// Stand-in for UnityEngine.UI.VertexHelper, a type of the Unity engine: collects the vertices and triangles of a UI mesh.
+using System.Collections.Generic;
+
 namespace UnityEngine.UI
 {
     public partial class VertexHelper
     {
+        private readonly List<Vector3> _positions = new List<Vector3>();
+        private readonly List<Color32> _colors = new List<Color32>();
+        private readonly List<Vector4> _uvs = new List<Vector4>();
+        private readonly List<int> _indices = new List<int>();
+
+        public int currentVertCount => _positions.Count;
+        public int currentIndexCount => _indices.Count;
+
+        public void Clear()
+        {
+            _positions.Clear();
+            _colors.Clear();
+            _uvs.Clear();
+            _indices.Clear();
+        }
+
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
+        {
+            _positions.Add(position);
+            _colors.Add(color);
+            _uvs.Add(uv0);
+        }
+
+        public void AddTriangle(int idx0, int idx1, int idx2)
+        {
+            _indices.Add(idx0);
+            _indices.Add(idx1);
+            _indices.Add(idx2);
+        }
     }
 }
