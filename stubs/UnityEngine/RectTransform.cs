@@ -84,14 +84,24 @@ namespace UnityEngine
             fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
         }
 
+        // The canvas this rect is the root of, when that canvas is drawn over the screen.
+        private Canvas ScreenCanvas
+        {
+            get
+            {
+                Canvas canvas = parent is RectTransform ? null : GetComponent<Canvas>();
+                return canvas != null && canvas.renderMode != RenderMode.WorldSpace ? canvas : null;
+            }
+        }
+
         // A canvas drawn over the screen is as large as the screen; any other rect takes its
         // share of the parent rect between its anchors, plus sizeDelta.
         private Vector2 Size
         {
             get
             {
-                Canvas canvas = parent is RectTransform ? null : GetComponent<Canvas>();
-                if (canvas != null && canvas.renderMode != RenderMode.WorldSpace)
+                Canvas canvas = ScreenCanvas;
+                if (canvas != null)
                     return new Vector2(Screen.width / canvas.scaleFactor, Screen.height / canvas.scaleFactor);
                 Vector2 parentSize = ParentSize;
                 return new Vector2(parentSize.x * (_anchorMax.x - _anchorMin.x) + _sizeDelta.x,
@@ -111,11 +121,13 @@ namespace UnityEngine
         }
 
         // Where the pivot sits in the parent: the anchor point (the pivot's share of the way
-        // between the anchors in the parent rect) moved by anchoredPosition.
+        // between the anchors in the parent rect) moved by anchoredPosition. A screen canvas
+        // covers the screen, so its world units are the screen's pixels.
         private Vector3 Wanted
         {
             get
             {
+                if (ScreenCanvas != null) return new Vector3(Screen.width * _pivot.x, Screen.height * _pivot.y, localPosition.z);
                 var rectParent = parent as RectTransform;
                 Rect p = rectParent != null ? rectParent.rect : default;
                 float x = p.xMin + p.width * (_anchorMin.x + (_anchorMax.x - _anchorMin.x) * _pivot.x) + _anchoredPosition.x;
