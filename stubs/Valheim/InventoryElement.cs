@@ -1,4 +1,8 @@
-// Stand-in for InventoryElement, a type of the game: only what the mod uses, with plain behaviour.
-public partial class InventoryElement
+// Stand-in for InventoryElement, a type of the game: one slot of an InventoryGrid.
+using UnityEngine;
+
+public partial class InventoryElement : MonoBehaviour
 {
+    public Vector2i Position;
+    public GameObject m_equiped;
 }
