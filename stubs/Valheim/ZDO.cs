@@ -28,10 +28,6 @@ public partial class ZDO
     public readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
     public readonly Dictionary<int, ZDOID> m_zdoids = new Dictionary<int, ZDOID>();
 
-    public ZDO()
-    {
-    }
-
     public ZDO(ZDOID id, Vector3 position)
     {
         m_uid = id;

@@ -70,8 +70,6 @@ public partial class ZNetView : MonoBehaviour
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
     public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, f);
 
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
     // Sent to the object's owner.
     public void InvokeRPC(string method, params object[] parameters) =>
         InvokeRPC(m_zdo.GetOwner(), method, parameters);

@@ -47,9 +47,6 @@ public partial class ZPackage
         return (int)m_stream.Length;
     }
 
-    public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
-
     public byte[] GetArray()
     {
         m_writer.Flush();

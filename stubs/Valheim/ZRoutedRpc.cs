@@ -26,8 +26,6 @@ public partial class ZRoutedRpc
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
     public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, f);
 
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
     // This peer is the server.
     public long GetServerPeerID() => ZNet.GetUID();
 
