@@ -29,7 +29,7 @@ public partial class FejdStartup : MonoBehaviour
     public IEnumerator TryPlayIntroCinematic()
     {
         if (m_menuAnimator != null)
-            m_menuAnimator.SetTrigger("FadeIn");
+            m_menuAnimator.SetTrigger(Animator.StringToHash("FadeIn"));
         yield break;
     }
 

@@ -53,5 +53,5 @@ public static class Utils
         return null;
     }
 
-    public static Camera GetMainCamera() => Camera.main;
+    public static Camera GetMainCamera() => GameCamera.instance != null ? GameCamera.instance.GetComponent<Camera>() : null;
 }
