@@ -1,31 +1,33 @@
-// Stand-in for ZSyncAnimation, a type of the game: sets a character's animator parameters; floats travel in
-// the character's ZDO, as the game syncs them.
+// Stand-in for ZSyncAnimation, a type of the game: sets a character's animator values (and would share them over the network).
 using UnityEngine;
 
 public partial class ZSyncAnimation : MonoBehaviour
 {
     public Animator m_animator;
-    private ZNetView m_nview;
 
-    public void Awake() => m_nview = GetComponent<ZNetView>();
-
-    public static int GetHash(string name) => name.GetStableHashCode();
-
-    public void SetBool(string name, bool value)
+    private void Awake()
     {
-        if (m_animator != null)
-            m_animator.SetBool(Animator.StringToHash(name), value);
+        m_animator = GetComponentInChildren<Animator>();
     }
 
-    public void SetTrigger(string name)
-    {
-        if (m_animator != null)
-            m_animator.SetTrigger(Animator.StringToHash(name));
-    }
+    public static int GetHash(string name) => Animator.StringToHash(name);
 
     public void SetFloat(int hash, float value)
     {
-        if (m_nview != null && m_nview.IsValid())
-            m_nview.GetZDO().Set(hash, value);
+        if (m_animator != null) m_animator.SetFloat(hash, value);
+    }
+
+    public void SetFloat(string name, float value) => SetFloat(GetHash(name), value);
+
+    public void SetBool(int hash, bool value)
+    {
+        if (m_animator != null) m_animator.SetBool(hash, value);
+    }
+
+    public void SetBool(string name, bool value) => SetBool(GetHash(name), value);
+
+    public void SetTrigger(string name)
+    {
+        if (m_animator != null) m_animator.SetTrigger(name);
     }
 }
