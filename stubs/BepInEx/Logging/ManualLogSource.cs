@@ -1,7 +1,30 @@
-// Stand-in for BepInEx.Logging.ManualLogSource, a type of BepInEx: only what the mod uses, with plain behaviour.
+// Stand-in for BepInEx.Logging.ManualLogSource: a named log source that writes each line to standard output.
 namespace BepInEx.Logging
 {
     public partial class ManualLogSource
     {
+        public ManualLogSource(string sourceName)
+        {
+            SourceName = sourceName;
+        }
+
+        public string SourceName { get; }
+
+        public void Log(LogLevel level, object data)
+        {
+            System.Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        }
+
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+
+        public void LogError(object data) => Log(LogLevel.Error, data);
+
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
