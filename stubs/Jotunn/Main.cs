@@ -1,7 +1,8 @@
-// Stand-in for Jotunn.Main, a type of Jotunn: only what the mod uses, with plain behaviour.
+// Stand-in for Jotunn.Main: the library's plugin GUID, which mods name as their dependency.
 namespace Jotunn
 {
     public static partial class Main
     {
+        public const string ModGuid = "com.jotunn.jotunn";
     }
 }

@@ -1,7 +1,9 @@
-// Stand-in for Jotunn.Utils.CompatibilityLevel, a type of Jotunn: only what the mod uses, with plain behaviour.
+// Stand-in for Jotunn.Utils.CompatibilityLevel: which side of a connection must run a mod.
 namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
+        NotEnforced = 0,
+        EveryoneMustHaveMod = 2,
     }
 }

@@ -1,7 +1,9 @@
-// Stand-in for Jotunn.Utils.VersionStrictness, a type of Jotunn: only what the mod uses, with plain behaviour.
+// Stand-in for Jotunn.Utils.VersionStrictness: how closely both sides' mod versions must match.
 namespace Jotunn.Utils
 {
     public enum VersionStrictness
     {
+        None = 0,
+        Patch = 3,
     }
 }
