@@ -36,6 +36,7 @@ public partial class Character : MonoBehaviour, Hoverable
     public ZSyncAnimation m_zanim;
     public Animator m_animator;
     public Rigidbody m_body;
+    public CapsuleCollider m_collider;
     public GameObject m_visual;
     public Transform m_eye;
     public BaseAI m_baseAI;
@@ -70,6 +71,7 @@ public partial class Character : MonoBehaviour, Hoverable
         m_zanim = GetComponent<ZSyncAnimation>();
         m_animator = GetComponentInChildren<Animator>();
         m_body = GetComponent<Rigidbody>();
+        m_collider = GetComponent<CapsuleCollider>();
         m_baseAI = GetComponent<BaseAI>();
         m_health = m_maxHealth;
     }
@@ -136,7 +138,7 @@ public partial class Character : MonoBehaviour, Hoverable
 
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
 
-    public float GetRadius() => 0.5f;
+    public float GetRadius() => m_collider != null ? m_collider.radius : 0.5f;
 
     public Vector3 GetVelocity() => m_currentVel;
 

@@ -5,13 +5,11 @@ using UnityEngine;
 public partial class ImpactEffect : MonoBehaviour
 {
     public HitData.DamageTypes m_damages;
-    public float m_minVelocity;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCollisionEnter(Collision info)
     {
-        if (info == null || info.relativeVelocity.magnitude < m_minVelocity) return;
-        Character struck = info.collider != null ? info.collider.GetComponentInParent<Character>() : null;
+        Character struck = info != null && info.collider != null ? info.collider.GetComponentInParent<Character>() : null;
         if (struck == null) return;
         HitData hit = new HitData { m_damage = m_damages };
         struck.Damage(hit);

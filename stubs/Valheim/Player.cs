@@ -26,6 +26,7 @@ public partial class Player : Humanoid
     public int m_removeRayMask;
     public float m_maxPlaceDistance = 5f;
     public GameObject m_hovering;
+    public GameObject m_tombstone;
     public CraftingStation m_currentStation;
 
     public bool m_teleporting;
