@@ -1,5 +1,4 @@
-// Stand-in for UnityEngine.AI.NavMesh, a type of the Unity engine: the navigation mesh. No world geometry is ever baked into it,
-// so position and path queries find nothing; data, links and area costs added to it are kept.
+// Stand-in for UnityEngine.AI.NavMesh, a type of the Unity engine: the navmesh, with nothing baked in (queries find nothing); keeps data, links and costs added.
 using System.Collections.Generic;
 
 namespace UnityEngine.AI

@@ -1,5 +1,4 @@
-// Stand-in for UnityEngine.AI.NavMeshBuilder, a type of the Unity engine: collects build sources and bakes navmesh data.
-// Physics has no world geometry, so nothing is collected and a build bakes nothing.
+// Stand-in for UnityEngine.AI.NavMeshBuilder, a type of the Unity engine: collects sources and bakes; with no world geometry, both find nothing.
 using System.Collections.Generic;
 
 namespace UnityEngine.AI
