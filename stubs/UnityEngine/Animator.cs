@@ -43,6 +43,9 @@ namespace UnityEngine
         public void SetBool(int id, bool value) => Set(id, AnimatorControllerParameterType.Bool, value);
         public bool GetBool(int id) => m_Parameters.TryGetValue(id, out var p) && p.value is true;
         public void SetTrigger(int id) => Set(id, AnimatorControllerParameterType.Trigger, true);
+        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
+        public void SetFloat(int id, float value) => Set(id, AnimatorControllerParameterType.Float, value);
+        public float GetFloat(int id) => m_Parameters.TryGetValue(id, out var p) && p.value is float f ? f : 0f;
         public void ResetTrigger(int id) => Set(id, AnimatorControllerParameterType.Trigger, false);
 
         // Back to the default state: every parameter to its default (false).

@@ -5,6 +5,7 @@ namespace UnityEngine
     {
         Collider m_Collider;
 
+        public Vector3 relativeVelocity;
         public Collider collider => m_Collider;
         public GameObject gameObject => m_Collider?.gameObject;
         public Transform transform => m_Collider?.transform;

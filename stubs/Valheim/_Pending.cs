@@ -1,0 +1,21 @@
+// Stand-in pieces of the game that another helper's branch is still writing (temporary; removed at its merge).
+public partial class Piece
+{
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_amountPerLevel = 1;
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
+    }
+}
+
+public partial class Container
+{
+    public Inventory m_inventory;
+    public Inventory GetInventory() => m_inventory;
+}
+
+public partial class PieceTable : UnityEngine.MonoBehaviour
+{
+}
