@@ -3,5 +3,6 @@ namespace UnityEngine
 {
     public partial class ScriptableObject : Object
     {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)System.Activator.CreateInstance(typeof(T), true);
     }
 }
