@@ -119,6 +119,7 @@ public partial class ItemDrop : MonoBehaviour
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
+            public PieceTable m_buildPieces;
         }
 
         public SharedData m_shared = new SharedData();

@@ -20,6 +20,7 @@ public partial class Player : Humanoid
     public HashSet<string> m_knownMaterial = new HashSet<string>();
     public HashSet<string> m_shownTutorials = new HashSet<string>();
 
+    public PieceTable m_buildPieces;
     public GameObject m_placementGhost;
     public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     public int m_placeRayMask;
@@ -158,6 +159,81 @@ public partial class Player : Humanoid
         if (go == null) return false;
         Interactable interactable = go.GetComponentInParent<Interactable>();
         return interactable != null && interactable.Interact(this, hold, alt);
+    }
+
+    // Build mode: a build tool in hand carries the piece table.
+    public bool InPlaceMode() => m_buildPieces != null;
+
+    // The ghost sits where the look ray meets something; without world geometry a ray meets nothing.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (m_placementGhost == null)
+        {
+            m_placementStatus = PlacementStatus.Invalid;
+            return;
+        }
+        if (Physics.Raycast(GetEyePoint(), GetLookDir(), out RaycastHit hit, m_maxPlaceDistance, m_placeRayMask))
+        {
+            m_placementGhost.SetActive(true);
+            m_placementGhost.transform.position = hit.point;
+            m_placementStatus = PlacementStatus.Valid;
+        }
+        else
+        {
+            m_placementGhost.SetActive(false);
+            m_placementStatus = PlacementStatus.NoRayHits;
+        }
+    }
+
+    // Takes away the piece the look ray meets.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool RemovePiece()
+    {
+        if (!Physics.Raycast(GetEyePoint(), GetLookDir(), out RaycastHit hit, m_maxPlaceDistance, m_removeRayMask)) return false;
+        Piece piece = hit.collider != null ? hit.collider.GetComponentInParent<Piece>() : null;
+        if (piece == null) return false;
+        ZNetScene.instance.Destroy(piece.gameObject);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool HaveRequirements(Piece piece, RequirementMode mode)
+    {
+        if (mode == RequirementMode.IsKnown) return m_knownRecipes.Contains(piece.m_name);
+        foreach (Piece.Requirement req in piece.m_resources)
+        {
+            if (req.m_resItem == null) continue;
+            string name = req.m_resItem.m_itemData.m_shared.m_name;
+            if (mode == RequirementMode.CanAlmostBuild ? !m_knownMaterial.Contains(name) : m_inventory.CountItems(name) < req.m_amount)
+                return false;
+        }
+        return true;
+    }
+
+    // With discover, knowing every material is enough; otherwise the inventory must hold them.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1)
+    {
+        foreach (Piece.Requirement req in piece.m_resources)
+        {
+            if (req.m_resItem == null) continue;
+            string name = req.m_resItem.m_itemData.m_shared.m_name;
+            if (discover ? !m_knownMaterial.Contains(name) : m_inventory.CountItems(name) < req.GetAmount(qualityLevel) * amount)
+                return false;
+        }
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ConsumeResources(Piece.Requirement[] requirements, int itemQuality, int stationLevel = -1, int multiplier = 1)
+    {
+        foreach (Piece.Requirement req in requirements)
+        {
+            if (req.m_resItem == null) continue;
+            int amount = req.GetAmount(itemQuality) * multiplier;
+            if (amount > 0) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, amount);
+        }
     }
 
     // Materials picked up become known; a recipe becomes known once it is enabled.

@@ -9,4 +9,5 @@ public partial class Recipe : UnityEngine.ScriptableObject
     public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
     public float m_qualityResultAmountMultiplier = 1f;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }

@@ -28,19 +28,3 @@ public partial class PieceTable : UnityEngine.MonoBehaviour
 {
     public System.Collections.Generic.List<UnityEngine.GameObject> m_pieces = new System.Collections.Generic.List<UnityEngine.GameObject>();
 }
-
-public partial class Recipe
-{
-    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-}
-
-public partial class ItemDrop
-{
-    public partial class ItemData
-    {
-        public partial class SharedData
-        {
-            public PieceTable m_buildPieces;
-        }
-    }
-}
