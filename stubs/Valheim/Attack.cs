@@ -2,6 +2,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
+[System.Serializable]
 public partial class Attack
 {
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }

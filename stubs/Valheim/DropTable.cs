@@ -2,8 +2,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 
+[System.Serializable]
 public partial class DropTable
 {
+    [System.Serializable]
     public struct DropData
     {
         public GameObject m_item;

@@ -2,8 +2,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 
+[System.Serializable]
 public partial class EffectList
 {
+    [System.Serializable]
     public class EffectData
     {
         public GameObject m_prefab;

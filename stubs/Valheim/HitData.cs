@@ -7,6 +7,7 @@ public partial class HitData
 
     public enum HitType { Undefined, PlayerHit, EnemyHit, Projectile, Impact, Structural }
 
+    [System.Serializable]
     public struct DamageModifiers
     {
         public DamageModifier m_blunt;
@@ -16,6 +17,7 @@ public partial class HitData
         public DamageModifier m_pickaxe;
     }
 
+    [System.Serializable]
     public struct DamageTypes
     {
         public float m_damage;

@@ -4,12 +4,14 @@ using UnityEngine;
 
 public partial class Humanoid : Character
 {
+    [System.Serializable]
     public class ItemSet
     {
         public string m_name = "";
         public GameObject[] m_items = new GameObject[0];
     }
 
+    [System.Serializable]
     public class RandomItem
     {
         public GameObject m_prefab;

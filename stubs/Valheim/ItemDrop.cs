@@ -14,7 +14,8 @@ public partial class ItemDrop : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
-        if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = gameObject;
+        if (m_itemData.m_dropPrefab == null)
+            m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(gameObject)) ?? gameObject;
         Load();
     }
 
@@ -73,6 +74,7 @@ public partial class ItemDrop : MonoBehaviour
         m_itemData.m_crafterName = zdo.GetString("crafterName", m_itemData.m_crafterName);
     }
 
+    [System.Serializable]
     public partial class ItemData
     {
         public enum ItemType
@@ -83,6 +85,7 @@ public partial class ItemDrop : MonoBehaviour
         }
 
         // What every item of one kind shares (the prefab's data).
+        [System.Serializable]
         public partial class SharedData
         {
             public string m_name = "";
