@@ -14,8 +14,9 @@ public partial class ItemDrop : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
-        if (m_itemData.m_dropPrefab == null)
-            m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(gameObject)) ?? gameObject;
+        // A copy's reference to its prefab points at the copy itself, so the prefab is found by name.
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        m_itemData.m_dropPrefab = prefab != null ? prefab : m_itemData.m_dropPrefab ?? gameObject;
         Load();
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Projectile, a type of the game: a loosed arrow or bolt carrying a blow.
+// Stand-in for Projectile, a type of the game: a loosed arrow or bolt carrying a blow to what it hits.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -12,6 +12,17 @@ public partial class Projectile : MonoBehaviour
     public ItemDrop.ItemData m_weapon;
     public ItemDrop.ItemData m_ammo;
     public bool m_didHit;
+    public float m_ttl = 4f;
+
+    // Flies along its arc (the physics stand-in meets nothing on the way) until its time runs out.
+    private void FixedUpdate()
+    {
+        float dt = Time.fixedDeltaTime;
+        m_vel += Vector3.down * (m_gravity * dt);
+        transform.position += m_vel * dt;
+        m_ttl -= dt;
+        if (m_ttl <= 0f) Destroy(gameObject);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
