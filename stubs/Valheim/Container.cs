@@ -1,4 +1,156 @@
-// Stand-in for Container, a type of the game: only what the mod uses, with plain behaviour.
-public partial class Container : UnityEngine.MonoBehaviour
+// Stand-in for Container, a type of the game: a chest whose inventory is kept in its ZDO and opened by players.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class Container : MonoBehaviour, Hoverable, Interactable
 {
+    public enum PrivacySetting
+    {
+        Private,
+        Group,
+        Public
+    }
+
+    public string m_name = "Container";
+    public Sprite m_bkg;
+    public int m_width = 3;
+    public int m_height = 2;
+    public PrivacySetting m_privacy = PrivacySetting.Public;
+    public bool m_checkGuardStone;
+    public bool m_autoDestroyEmpty;
+    public EffectList m_openEffects = new EffectList();
+    public EffectList m_closeEffects = new EffectList();
+    public GameObject m_destroyedLootPrefab;
+    public Vagon m_wagon;
+    public ZNetView m_nview;
+    public Piece m_piece;
+    public Inventory m_inventory;
+    public uint m_lastRevision = uint.MaxValue;
+    public string m_lastDataString = "";
+    public bool m_loading;
+    public bool m_inUse;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        m_nview = m_wagon != null ? m_wagon.GetComponent<ZNetView>() : GetComponent<ZNetView>();
+        m_piece = GetComponent<Piece>();
+        m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
+        m_inventory.m_onChanged += OnContainerChanged;
+        if (m_nview != null && m_nview.GetZDO() != null)
+            Load();
+    }
+
+    // Picks up inventory written to the ZDO from elsewhere, and lets go of the chest once its panel is closed.
+    private void Update()
+    {
+        if (m_nview == null || !m_nview.IsValid())
+            return;
+        Load();
+        if (m_inUse && (InventoryGui.instance == null || InventoryGui.instance.m_currentContainer != this))
+            SetInUse(false);
+    }
+
+    public Inventory GetInventory() => m_inventory;
+
+    public bool IsInUse() => m_inUse || (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_inUse));
+
+    public void SetInUse(bool inUse)
+    {
+        if (m_inUse == inUse)
+            return;
+        m_inUse = inUse;
+        if (m_nview != null && m_nview.IsValid())
+            m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse);
+        (inUse ? m_openEffects : m_closeEffects)?.Create(transform.position, transform.rotation);
+    }
+
+    public bool CheckAccess(long playerID)
+    {
+        if (m_privacy != PrivacySetting.Private)
+            return true;
+        return m_piece == null || m_piece.GetCreator() == playerID;
+    }
+
+    public string GetHoverName() => m_name;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText()
+    {
+        string text = m_name + (m_inventory != null && m_inventory.NrOfItems() == 0 ? " ( $piece_container_empty )" : "");
+        return Localization.instance != null ? Localization.instance.Localize(text) : text;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold)
+            return false;
+        long playerID = character is Player player ? player.GetPlayerID() : 0L;
+        if (!CheckAccess(playerID) || IsInUse())
+        {
+            character.Message(MessageHud.MessageType.Center, "$msg_cantopen");
+            return true;
+        }
+        SetInUse(true);
+        if (character == Player.m_localPlayer && InventoryGui.instance != null)
+            InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    public void OnContainerChanged()
+    {
+        if (m_loading || m_nview == null || !m_nview.IsOwner())
+            return;
+        Save();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Save()
+    {
+        ZPackage pkg = new ZPackage();
+        m_inventory.Save(pkg);
+        string data = pkg.GetBase64();
+        ZDO zdo = m_nview.GetZDO();
+        zdo.Set(ZDOVars.s_items, data);
+        m_lastRevision = zdo.DataRevision;
+        m_lastDataString = data;
+    }
+
+    // Reads the inventory from the ZDO when the ZDO changed since the last read; false when nothing changed.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Load()
+    {
+        ZDO zdo = m_nview.GetZDO();
+        if (zdo.DataRevision == m_lastRevision)
+            return false;
+        m_lastRevision = zdo.DataRevision;
+        string data = zdo.GetString(ZDOVars.s_items, "");
+        if (data == m_lastDataString)
+            return true;
+        m_loading = true;
+        if (string.IsNullOrEmpty(data))
+            m_inventory.RemoveAll();
+        else
+            m_inventory.Load(new ZPackage(data));
+        m_loading = false;
+        m_lastDataString = data;
+        return true;
+    }
+
+    public void DropAllItems()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
+            ItemDrop.DropItem(item, 0, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+        m_inventory.RemoveAll();
+    }
+
+    // The chest is gone: its items fall out where it stood.
+    public void OnDestroyed()
+    {
+        if (m_nview != null && m_nview.IsOwner())
+            DropAllItems();
+    }
 }

@@ -1,4 +1,38 @@
-// Stand-in for TreeBase, a type of the game: only what the mod uses, with plain behaviour.
-public partial class TreeBase : UnityEngine.MonoBehaviour
+// Stand-in for TreeBase, a type of the game: a standing tree; chopped down (health in its ZDO) it leaves a stub and
+// a falling log.
+using UnityEngine;
+
+public partial class TreeBase : MonoBehaviour
 {
+    public float m_health = 1f;
+    public int m_minToolTier;
+    public GameObject m_logPrefab;
+    public GameObject m_stubPrefab;
+    public DropTable m_dropWhenDestroyed = new DropTable();
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public void Damage(HitData hit)
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || hit.m_toolTier < m_minToolTier || hit.m_damage.m_chop <= 0f)
+            return;
+        ZDO zdo = m_nview.GetZDO();
+        float health = zdo.GetFloat(ZDOVars.s_health, m_health) - hit.m_damage.m_chop;
+        zdo.Set(ZDOVars.s_health, health);
+        if (health > 0f)
+            return;
+        Vector3 at = transform.position;
+        foreach (DropTable.DropData drop in m_dropWhenDestroyed.m_drops)
+            if (drop.m_item != null)
+                Instantiate(drop.m_item, at + Vector3.up, Quaternion.identity);
+        if (m_stubPrefab != null)
+            Instantiate(m_stubPrefab, at, transform.rotation);
+        if (m_logPrefab != null)
+            Instantiate(m_logPrefab, at, transform.rotation);
+        m_nview.Destroy();
+    }
 }
