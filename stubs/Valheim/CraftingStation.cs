@@ -16,6 +16,9 @@ public partial class CraftingStation : MonoBehaviour
     public float m_fireCheckRadius = 1f;
     public bool m_upgrader;
     public bool m_haveFire;
+    public EffectList m_craftItemEffects = new EffectList();
+    public EffectList m_craftItemDoneEffects = new EffectList();
+    public EffectList m_repairItemDoneEffects = new EffectList();
 
     private void Awake() => m_allStations.Add(this);
 

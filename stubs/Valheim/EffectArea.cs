@@ -20,6 +20,13 @@ public partial class EffectArea : MonoBehaviour
 
     private void OnDestroy() => s_allAreas.Remove(this);
 
+    // How far the area reaches across from its centre.
+    public float GetRadius()
+    {
+        Collider collider = GetComponent<Collider>();
+        return collider != null ? Mathf.Max(collider.bounds.extents.x, collider.bounds.extents.z) : 0f;
+    }
+
     // The first active area of the type whose collider comes within radius of the point.
     public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
     {

@@ -8,28 +8,34 @@ public partial class Pickable : MonoBehaviour
     public GameObject m_itemPrefab;
     public int m_amount = 1;
     public float m_respawnTimeMinutes;
+    public GameObject m_hideWhenPicked;
     public ZNetView m_nview;
+    public bool m_picked;
+    public long m_pickedTime;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || m_nview.GetZDO() == null)
             return;
+        m_picked = m_nview.GetZDO().GetBool("picked");
+        m_pickedTime = m_nview.GetZDO().GetLong("picked_time", 0L);
+        SetEnabled(!m_picked);
         m_nview.Register<bool>("RPC_SetPicked", RPC_SetPicked);
     }
 
+    // Grows back once the respawn time has passed since it was picked.
     private void Update()
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || !GetPicked() || m_respawnTimeMinutes <= 0f || ZNet.instance == null)
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || !m_picked || m_respawnTimeMinutes <= 0f || ZNet.instance == null)
             return;
-        DateTime pickedAt = new DateTime(m_nview.GetZDO().GetLong("picked_time", 0L));
-        if ((ZNet.instance.GetTime() - pickedAt).TotalMinutes >= m_respawnTimeMinutes)
-            m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", false);
+        if ((ZNet.instance.GetTime() - new DateTime(m_pickedTime)).TotalMinutes >= m_respawnTimeMinutes)
+            SetPicked(false);
     }
 
-    public bool GetPicked() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("picked");
+    public bool GetPicked() => m_picked;
 
-    public bool CanBePicked() => m_nview != null && m_nview.IsValid() && !GetPicked();
+    public bool CanBePicked() => m_nview != null && m_nview.IsValid() && !m_picked;
 
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
@@ -46,11 +52,26 @@ public partial class Pickable : MonoBehaviour
     {
         if (!m_nview.IsOwner())
             return;
-        ZDO zdo = m_nview.GetZDO();
-        zdo.Set("picked", picked);
-        if (picked && ZNet.instance != null)
-            zdo.Set("picked_time", ZNet.instance.GetTime().Ticks);
+        SetPicked(picked);
         if (picked && m_respawnTimeMinutes <= 0f)
             m_nview.Destroy();
+    }
+
+    public void SetPicked(bool picked)
+    {
+        m_picked = picked;
+        if (picked && ZNet.instance != null)
+            m_pickedTime = ZNet.instance.GetTime().Ticks;
+        SetEnabled(!picked);
+        if (m_nview == null || !m_nview.IsValid())
+            return;
+        m_nview.GetZDO().Set("picked", picked);
+        m_nview.GetZDO().Set("picked_time", m_pickedTime);
+    }
+
+    public void SetEnabled(bool enabled)
+    {
+        if (m_hideWhenPicked != null)
+            m_hideWhenPicked.SetActive(enabled);
     }
 }

@@ -34,6 +34,9 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     public float m_stearForce = 0.5f;
     public float m_rudderSpeed = 0.5f;
     public float m_waterDrag = 0.5f;
+    public GameObject m_sailObject;
+    public Transform m_rudder;
+    public float m_rudderRotationMax = 30f;
     public ZNetView m_nview;
 
     private void Awake()
@@ -55,10 +58,14 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
         if (m_nview == null || !m_nview.IsValid())
             return;
         UpdatePlayersAboard();
+        bool controlled = HaveControllingPlayer();
+        UpdateControlls(fixedDeltaTime);
+        UpdateSail(fixedDeltaTime, controlled);
+        UpdateRudder(fixedDeltaTime, controlled);
         if (!m_nview.IsOwner() || m_body == null || m_body.isKinematic)
             return;
         // A ship nobody sails stops.
-        if (m_players.Count == 0 && !HaveControllingPlayer())
+        if (m_players.Count == 0 && !controlled)
             m_speed = Speed.Stop;
         float wind = EnvMan.instance != null ? EnvMan.instance.GetWindIntensity() : 0f;
         float push = 0f;
@@ -76,6 +83,35 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
         m_body.position += velocity * fixedDeltaTime;
         float turn = m_rudderValue * m_stearForce * Vector3.Dot(velocity, transform.forward) * fixedDeltaTime;
         transform.rotation = Quaternion.Euler(0f, turn, 0f) * transform.rotation;
+    }
+
+    // The owner writes speed and rudder to the ZDO; every other peer reads them from it.
+    private void UpdateControlls(float dt)
+    {
+        ZDO zdo = m_nview.GetZDO();
+        if (m_nview.IsOwner())
+        {
+            zdo.Set(ZDOVars.s_forward, (int)m_speed);
+            zdo.Set("rudder", m_rudderValue);
+        }
+        else
+        {
+            m_speed = (Speed)zdo.GetInt(ZDOVars.s_forward, 0);
+            m_rudderValue = zdo.GetFloat("rudder", 0f);
+        }
+    }
+
+    // The sail is set at half and full speed.
+    private void UpdateSail(float dt, bool haveControllingPlayer)
+    {
+        if (m_sailObject != null)
+            m_sailObject.SetActive(m_speed == Speed.Half || m_speed == Speed.Full);
+    }
+
+    private void UpdateRudder(float dt, bool haveControllingPlayer)
+    {
+        if (m_rudder != null)
+            m_rudder.localRotation = Quaternion.Euler(0f, m_rudderValue * m_rudderRotationMax, 0f);
     }
 
     private void UpdatePlayersAboard()
