@@ -37,12 +37,20 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         m_piece = GetComponent<Piece>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged += OnContainerChanged;
-        if (m_nview != null && m_nview.GetZDO() != null)
-            Load();
+        if (m_nview == null || m_nview.GetZDO() == null)
+            return;
+        m_nview.Register<long>("RPC_RequestOpen", RPC_RequestOpen);
+        m_nview.Register<bool>("RPC_OpenResponse", RPC_OpenResponse);
+        m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
+        m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
+        m_nview.Register<long>("RPC_RequestTakeAll", RPC_RequestTakeAll);
+        m_nview.Register<bool>("RPC_TakeAllResponse", RPC_TakeAllResponse);
+        Load();
+        InvokeRepeating("CheckForChanges", 0f, 1f);
     }
 
     // Picks up inventory written to the ZDO from elsewhere, and lets go of the chest once its panel is closed.
-    private void Update()
+    public void CheckForChanges()
     {
         if (m_nview == null || !m_nview.IsValid())
             return;
@@ -81,21 +89,79 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         return Localization.instance != null ? Localization.instance.Localize(text) : text;
     }
 
+    // Asks the chest's owner to open it; the answer opens the panel.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
-        if (hold)
+        if (hold || m_nview == null || !m_nview.IsValid())
             return false;
         long playerID = character is Player player ? player.GetPlayerID() : 0L;
-        if (!CheckAccess(playerID) || IsInUse())
+        if (!CheckAccess(playerID))
         {
             character.Message(MessageHud.MessageType.Center, "$msg_cantopen");
             return true;
         }
-        SetInUse(true);
-        if (character == Player.m_localPlayer && InventoryGui.instance != null)
-            InventoryGui.instance.Show(this);
+        m_nview.InvokeRPC("RPC_RequestOpen", playerID);
         return true;
+    }
+
+    // The owner grants a request when no other peer has the chest open and the player may use it, and hands the
+    // chest over.
+    private bool Grant(long uid, long playerID)
+    {
+        if ((IsInUse() && !m_inUse) || !CheckAccess(playerID))
+            return false;
+        m_nview.GetZDO().SetOwner(uid);
+        return true;
+    }
+
+    public void RPC_RequestOpen(long uid, long playerID)
+    {
+        if (m_nview.IsOwner())
+            m_nview.InvokeRPC(uid, "RPC_OpenResponse", Grant(uid, playerID));
+    }
+
+    public void RPC_OpenResponse(long uid, bool granted)
+    {
+        if (Player.m_localPlayer == null)
+            return;
+        if (!granted)
+        {
+            Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_inuse");
+            return;
+        }
+        SetInUse(true);
+        if (InventoryGui.instance != null)
+            InventoryGui.instance.Show(this);
+    }
+
+    public void RPC_RequestStack(long uid, long playerID)
+    {
+        if (m_nview.IsOwner())
+            m_nview.InvokeRPC(uid, "RPC_StackResponse", Grant(uid, playerID));
+    }
+
+    // Puts into the chest every carried item of a kind the chest already holds.
+    public void RPC_StackResponse(long uid, bool granted)
+    {
+        if (Player.m_localPlayer == null || !granted)
+            return;
+        Inventory carried = Player.m_localPlayer.GetInventory();
+        foreach (ItemDrop.ItemData item in carried.GetAllItems().ToArray())
+            if (!item.m_equipped && m_inventory.CountItems(item.m_shared.m_name) > 0)
+                m_inventory.MoveItemToThis(carried, item);
+    }
+
+    public void RPC_RequestTakeAll(long uid, long playerID)
+    {
+        if (m_nview.IsOwner())
+            m_nview.InvokeRPC(uid, "RPC_TakeAllResponse", Grant(uid, playerID));
+    }
+
+    public void RPC_TakeAllResponse(long uid, bool granted)
+    {
+        if (Player.m_localPlayer != null && granted)
+            Player.m_localPlayer.GetInventory().MoveAll(m_inventory);
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
