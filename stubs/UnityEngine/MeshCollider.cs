@@ -4,5 +4,6 @@ namespace UnityEngine
     public partial class MeshCollider : Collider
     {
         public bool convex { get; set; }
+        public Mesh sharedMesh { get; set; }
     }
 }
