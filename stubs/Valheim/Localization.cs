@@ -36,11 +36,11 @@ public partial class Localization
     // Tokens are kept without their leading '$'.
     public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
 
-    // Each known $token is replaced by its word; an unknown token stays as written.
+    // Each known $token is replaced by its word; an unknown one shows as [token], which the mod reads as untranslated.
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0)
             return text;
-        return s_token.Replace(text, m => m_translations.TryGetValue(m.Value.Substring(1), out string word) ? word : m.Value);
+        return s_token.Replace(text, m => m_translations.TryGetValue(m.Value.Substring(1), out string word) ? word : "[" + m.Value.Substring(1) + "]");
     }
 }
