@@ -164,6 +164,77 @@ public partial class Player : Humanoid
     // Build mode: a build tool in hand carries the piece table.
     public bool InPlaceMode() => m_buildPieces != null;
 
+    public override bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (!base.EquipItem(item, triggerEquipEffects)) return false;
+        if (item.m_shared.m_buildPieces != null)
+        {
+            m_buildPieces = item.m_shared.m_buildPieces;
+            UpdateAvailablePiecesList();
+            SetupPlacementGhost();
+        }
+        return true;
+    }
+
+    public override void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        base.UnequipItem(item, triggerEquipEffects);
+        if (item != null && item.m_shared.m_buildPieces != null && item.m_shared.m_buildPieces == m_buildPieces)
+        {
+            m_buildPieces = null;
+            SetupPlacementGhost();
+        }
+    }
+
+    // There is no build menu here to pick with, so the selection stays on the first piece the tool offers.
+    public Piece GetSelectedPiece()
+    {
+        if (m_buildPieces == null) return null;
+        foreach (List<Piece> row in m_buildPieces.m_availablePieces)
+            if (row.Count > 0) return row[0];
+        return null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetupPlacementGhost()
+    {
+        if (m_placementGhost != null)
+        {
+            Destroy(m_placementGhost);
+            m_placementGhost = null;
+        }
+        Piece piece = GetSelectedPiece();
+        if (piece == null) return;
+        // The ghost is copied asleep and without network views, so it makes no ZDO; it wakes where it is shown.
+        bool active = piece.gameObject.activeSelf;
+        piece.gameObject.SetActive(false);
+        m_placementGhost = Instantiate(piece.gameObject);
+        piece.gameObject.SetActive(active);
+        foreach (ZNetView view in m_placementGhost.GetComponentsInChildren<ZNetView>(true)) DestroyImmediate(view);
+        m_placementGhost.name = piece.gameObject.name;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    {
+        if (piece == null) return false;
+        GameObject placed = Instantiate(piece.gameObject, pos, rot);
+        Piece built = placed.GetComponent<Piece>();
+        if (built != null) built.SetCreator(GetPlayerID(), Splatform.PlatformUserID.None);
+        ConsumeResources(piece.m_resources, 0);
+        return true;
+    }
+
+    public void AddKnownPiece(Piece piece)
+    {
+        if (m_knownRecipes.Add(piece.m_name)) UpdateAvailablePiecesList();
+    }
+
+    public void UpdateAvailablePiecesList()
+    {
+        if (m_buildPieces != null) m_buildPieces.UpdateAvailable(m_knownRecipes, this, false, false);
+    }
+
     // The ghost sits where the look ray meets something; without world geometry a ray meets nothing.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacementGhost(bool flashGuardStone)
