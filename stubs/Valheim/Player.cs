@@ -148,6 +148,7 @@ public partial class Player : Humanoid
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
         UpdateTeleport(Time.deltaTime);
+        if (InPlaceMode()) UpdatePlacementGhost(false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
