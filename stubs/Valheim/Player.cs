@@ -27,6 +27,7 @@ public partial class Player : Humanoid
     public float m_maxPlaceDistance = 5f;
     public GameObject m_hovering;
     public CraftingStation m_currentStation;
+    public GameObject m_tombstone;
 
     public bool m_teleporting;
     public bool m_distantTeleport;

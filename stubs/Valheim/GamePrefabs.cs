@@ -1,0 +1,195 @@
+// Stand-in: the game's prefabs that the mod uses, as plain objects: the player body and its grave, the pieces it
+// clones or looks up (guard stone, torches, sign, banners, bed, stations, chests, table, Karve, repair), the items
+// and tools it names, with the components and values the mod reads from them. The host fills the scene with them.
+using System.Collections.Generic;
+using UnityEngine;
+
+public static class GamePrefabs
+{
+    // Makes the prefabs under one inactive holder (so nothing on them wakes) and lists them in the scene's
+    // prefabs and the item database; each item's name is added to the game's words.
+    public static void Fill(ZNetScene scene, ObjectDB objectDB)
+    {
+        GameObject holder = new GameObject("GamePrefabs");
+        holder.SetActive(false);
+
+        GameObject Make(string name)
+        {
+            GameObject prefab = new GameObject(name);
+            prefab.transform.SetParent(holder.transform, false);
+            prefab.AddComponent<ZNetView>().m_persistent = true;
+            scene.m_prefabs.Add(prefab);
+            return prefab;
+        }
+
+        ItemDrop Item(string name, string token, string word, ItemDrop.ItemData.ItemType type, int maxStack, float weight)
+        {
+            GameObject prefab = Make(name);
+            ItemDrop drop = prefab.AddComponent<ItemDrop>();
+            drop.m_itemData.m_dropPrefab = prefab;
+            ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+            shared.m_name = token;
+            shared.m_itemType = type;
+            shared.m_maxStackSize = maxStack;
+            shared.m_weight = weight;
+            objectDB.m_items.Add(prefab);
+            Localization.instance.AddWord(token, word);
+            return drop;
+        }
+
+        PieceTable Table(string name, params GameObject[] pieces)
+        {
+            GameObject table = new GameObject(name);
+            table.transform.SetParent(holder.transform, false);
+            PieceTable pieceTable = table.AddComponent<PieceTable>();
+            pieceTable.m_pieces.AddRange(pieces);
+            return pieceTable;
+        }
+
+        Piece.Requirement Cost(ItemDrop item, int amount) => new Piece.Requirement { m_resItem = item, m_amount = amount };
+
+        const ItemDrop.ItemData.ItemType Material = ItemDrop.ItemData.ItemType.Material;
+        ItemDrop wood = Item("Wood", "$item_wood", "Wood", Material, 50, 2f);
+        ItemDrop fineWood = Item("FineWood", "$item_finewood", "Fine wood", Material, 50, 2f);
+        Item("Stone", "$item_stone", "Stone", Material, 50, 2f);
+        ItemDrop resin = Item("Resin", "$item_resin", "Resin", Material, 50, 0.3f);
+        ItemDrop iron = Item("Iron", "$item_iron", "Iron", Material, 30, 12f);
+        Item("DeerHide", "$item_deerhide", "Deer hide", Material, 50, 1f);
+        Item("Coins", "$item_coins", "Coins", Material, 999, 0.1f);
+        Item("SurtlingCore", "$item_surtlingcore", "Surtling core", Material, 50, 1f);
+        Item("Amber", "$item_amber", "Amber", Material, 50, 0.1f);
+        Item("Ruby", "$item_ruby", "Ruby", Material, 50, 0.1f);
+        Item("Bronze", "$item_bronze", "Bronze", Material, 30, 6f);
+        Item("RawMeat", "$item_boar_meat", "Boar meat", Material, 20, 1f);
+        ItemDrop carrotSeeds = Item("CarrotSeeds", "$item_carrotseeds", "Carrot seeds", Material, 100, 0.1f);
+        ItemDrop carrot = Item("Carrot", "$item_carrot", "Carrot", ItemDrop.ItemData.ItemType.Consumable, 50, 0.3f);
+        carrot.m_itemData.m_shared.m_food = 10f;
+        carrot.m_itemData.m_shared.m_foodStamina = 32f;
+        Item("ArmorLeatherChest", "$item_chest_leather", "Leather tunic", ItemDrop.ItemData.ItemType.Chest, 1, 5f)
+            .m_itemData.m_shared.m_armor = 6f;
+        Item("ArmorLeatherLegs", "$item_legs_leather", "Leather pants", ItemDrop.ItemData.ItemType.Legs, 1, 5f)
+            .m_itemData.m_shared.m_armor = 6f;
+        Item("HelmetLeather", "$item_helmet_leather", "Leather helmet", ItemDrop.ItemData.ItemType.Helmet, 1, 1f)
+            .m_itemData.m_shared.m_armor = 2f;
+        Item("CapeDeerHide", "$item_cape_deerhide", "Deer hide cape", ItemDrop.ItemData.ItemType.Shoulder, 1, 4f)
+            .m_itemData.m_shared.m_armor = 1f;
+        ItemDrop.ItemData.SharedData pickaxe = Item("PickaxeAntler", "$item_pickaxe_antler", "Antler pickaxe",
+            ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, 2f).m_itemData.m_shared;
+        pickaxe.m_skillType = Skills.SkillType.Pickaxes;
+        pickaxe.m_damages.m_pickaxe = 20f;
+        pickaxe.m_useDurability = true;
+
+        GameObject Build(string name, string token, string word, Piece.PieceCategory category, CraftingStation station,
+            params Piece.Requirement[] cost)
+        {
+            GameObject prefab = Make(name);
+            Localization.instance.AddWord(token, word);
+            Piece piece = prefab.AddComponent<Piece>();
+            piece.m_name = token;
+            piece.m_category = category;
+            piece.m_craftingStation = station;
+            piece.m_resources = cost;
+            prefab.AddComponent<WearNTear>();
+            return prefab;
+        }
+
+        GameObject workbench = Build("piece_workbench", "$piece_workbench", "Workbench", Piece.PieceCategory.Crafting, null, Cost(wood, 10));
+        CraftingStation bench = workbench.AddComponent<CraftingStation>();
+        bench.m_name = "$piece_workbench";
+        GameObject stonecutter = Build("piece_stonecutter", "$piece_stonecutter", "Stonecutter", Piece.PieceCategory.Crafting, bench,
+            Cost(wood, 10), Cost(iron, 2));
+        stonecutter.AddComponent<CraftingStation>().m_name = "$piece_stonecutter";
+
+        // The guard stone's protected area, with its glow and ring as children.
+        GameObject guardStone = Build("guard_stone", "$piece_guardstone", "Ward", Piece.PieceCategory.Misc, bench);
+        PrivateArea area = guardStone.AddComponent<PrivateArea>();
+        area.m_radius = 32f;
+        area.m_enabledEffect = new GameObject("WayEffect");
+        area.m_enabledEffect.transform.SetParent(guardStone.transform, false);
+        area.m_enabledEffect.SetActive(false);
+        GameObject ring = new GameObject("AreaMarker");
+        ring.transform.SetParent(guardStone.transform, false);
+        ring.AddComponent<CircleProjector>();
+
+        GameObject Torch(string name, string token, string word, params Piece.Requirement[] cost)
+        {
+            GameObject torch = Build(name, token, word, Piece.PieceCategory.Furniture, null, cost);
+            Fireplace fire = torch.AddComponent<Fireplace>();
+            fire.m_name = token;
+            fire.m_fuelItem = resin;
+            return torch;
+        }
+        GameObject woodTorch = Torch("piece_groundtorch_wood", "$piece_groundtorchwood", "Standing wood torch", Cost(wood, 2), Cost(resin, 2));
+        GameObject ironTorch = Torch("piece_groundtorch", "$piece_groundtorch", "Standing iron torch", Cost(iron, 2), Cost(resin, 2));
+
+        GameObject sign = Build("sign", "$piece_sign", "Sign", Piece.PieceCategory.Furniture, bench, Cost(wood, 1));
+        sign.AddComponent<Sign>();
+        GameObject banner1 = Build("piece_banner01", "$piece_banner01", "Banner", Piece.PieceCategory.Furniture, bench);
+        GameObject banner3 = Build("piece_banner03", "$piece_banner03", "Banner", Piece.PieceCategory.Furniture, bench);
+        GameObject bed = Build("bed", "$piece_bed", "Bed", Piece.PieceCategory.Furniture, bench, Cost(wood, 8));
+        bed.AddComponent<Bed>();
+        GameObject table = Build("piece_table", "$piece_table", "Wood table", Piece.PieceCategory.Furniture, bench, Cost(wood, 5));
+
+        GameObject Chest(string name, string token, string word, int width, int height, params Piece.Requirement[] cost)
+        {
+            GameObject chest = Build(name, token, word, Piece.PieceCategory.Furniture, bench, cost);
+            Container container = chest.AddComponent<Container>();
+            container.m_name = token;
+            container.m_width = width;
+            container.m_height = height;
+            return chest;
+        }
+        GameObject woodChest = Chest("piece_chest_wood", "$piece_chestwood", "Chest", 5, 2, Cost(wood, 10));
+        GameObject ironChest = Chest("piece_chest", "$piece_chest", "Reinforced chest", 6, 4, Cost(fineWood, 10), Cost(iron, 2));
+
+        GameObject repair = Build("piece_repair", "$piece_repair", "Repair", Piece.PieceCategory.Misc, null);
+        repair.GetComponent<Piece>().m_repairPiece = true;
+        Object.DestroyImmediate(repair.GetComponent<WearNTear>());
+
+        GameObject karve = Build("Karve", "$ship_karve", "Karve", Piece.PieceCategory.Misc, bench);
+        karve.GetComponent<ZNetView>().m_type = ZDO.ObjectType.Prioritized;
+        karve.AddComponent<Rigidbody>();
+        karve.AddComponent<Ship>();
+
+        // One crop: the carrot sapling grows into a pickable carrot.
+        GameObject ripeCarrot = Make("Pickable_Carrot");
+        ripeCarrot.AddComponent<Pickable>().m_itemPrefab = carrot.gameObject;
+        GameObject sapling = Build("sapling_carrot", "$piece_sapling_carrot", "Carrot seedling", Piece.PieceCategory.Misc, null, Cost(carrotSeeds, 1));
+        Plant plant = sapling.AddComponent<Plant>();
+        plant.m_growTime = 3000f;
+        plant.m_growRadius = 0.5f;
+        plant.m_needCultivatedGround = true;
+        plant.m_grownPrefabs = new[] { ripeCarrot };
+
+        ItemDrop.ItemData.SharedData hammer = Item("Hammer", "$item_hammer", "Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f).m_itemData.m_shared;
+        hammer.m_useDurability = true;
+        hammer.m_buildPieces = Table("_HammerPieceTable", workbench, stonecutter, guardStone, woodTorch, ironTorch, sign,
+            banner1, banner3, bed, table, woodChest, ironChest, karve, repair);
+        ItemDrop.ItemData.SharedData cultivator = Item("Cultivator", "$item_cultivator", "Cultivator", ItemDrop.ItemData.ItemType.Tool, 1, 5f).m_itemData.m_shared;
+        cultivator.m_useDurability = true;
+        cultivator.m_buildPieces = Table("_CultivatorPieceTable", sapling);
+
+        // The player's body; its grave holds what a dead player carried.
+        GameObject grave = Make("Player_tombstone");
+        Container sack = grave.AddComponent<Container>();
+        sack.m_name = "$piece_tombstone";
+        sack.m_width = 8;
+        sack.m_height = 4;
+        grave.AddComponent<TombStone>();
+
+        GameObject player = Make("Player");
+        player.GetComponent<ZNetView>().m_type = ZDO.ObjectType.Prioritized;
+        player.AddComponent<Rigidbody>();
+        player.AddComponent<ZSyncAnimation>();
+        player.AddComponent<VisEquipment>();
+        player.AddComponent<Skills>();
+        player.AddComponent<Talker>();
+        Player body = player.AddComponent<Player>();
+        body.m_name = "Human";
+        body.m_tombstone = grave;
+        player.AddComponent<PlayerController>();
+        GameObject visual = new GameObject("Visual");
+        visual.transform.SetParent(player.transform, false);
+        visual.AddComponent<Animator>();
+    }
+}
