@@ -29,7 +29,6 @@ public partial class Player : Humanoid
     public GameObject m_hovering;
     public GameObject m_tombstone;
     public CraftingStation m_currentStation;
-    public GameObject m_tombstone;
 
     public bool m_teleporting;
     public bool m_distantTeleport;
