@@ -77,7 +77,7 @@ namespace Innangard
                 // inn_home falls back to where the resident stands now.
                 Vector3 old = resident.GetVec3("inn_home", resident.GetPosition());
                 Say($"{name}: {Utangard.Move(resident, to.Id, to.Position,
-                    to.OwnerId, to.Name, Utangard.StoneAt(old))}");
+                    to.OwnerId, to.Name, Utangard.StoneAt(old), Utangard.Is(to.Id))}");
             }
             foreach (string name in wanted) Say($"{name}: not found");
         }
@@ -154,7 +154,7 @@ namespace Innangard
             FrithstoneRegistry.Record record = here != null ? FrithstoneRegistry.Find(here.PersistentId) : null;
             ZDO zdo = record != null ? ZDOMan.instance.GetZDO(record.Id) : null;
             if (zdo == null || !Utangard.Is(zdo)) { Say("collect: stand at an outpost (Utangard)"); return; }
-            Say("collect: " + OutpostShip.Consider(record, zdo, collecting: true));
+            Say("collect: " + OutpostShip.Consider(record, zdo, force: true));
         }
         /// <summary>How the game's doors sort into doors and windows: every Door prefab the client holds,
         /// classified by name, and - with a player standing somewhere - the doors within 60 m of her with
@@ -438,7 +438,7 @@ namespace Innangard
                     if (rest.Trim().ToLowerInvariant() == "apply")
                     {
                         Say("chestplan: " + (here == null ? "stand in a settlement"
-                            : ChestPlan.ApplyNow(here, manualAction: false)));
+                            : ChestPlan.ApplyNow(here, full: false)));
                         break;
                     }
                     foreach (string line in ChestPlan.Report(here, rest.Trim().ToLowerInvariant() == "all"))
@@ -667,7 +667,7 @@ namespace Innangard
                     + $"in trade chest {snap.DockOf(kind),5}  ready {line.Shareable,5}  mode {NetMode.Get(ledger, kind)}  "
                     + "[" + NetNeeds.Why(ledger, kind) + "]");
             }
-            var offer = RemoteDock.Offer(record, willing: true);
+            var offer = RemoteDock.Offer(record, landedToo: true);
             Say("  trade chest now: " + (offer.Count == 0 ? "empty" : TradeGoods.Write(offer)));
         }
         /// <summary>`kitchen` - what the cook of the settlement the player stands at reads of the stores, or
@@ -713,10 +713,10 @@ namespace Innangard
             foreach (Container each in SceneObjectCache.Get<Container>(1f))
             {
                 if (each == null || !each.gameObject.activeInHierarchy) continue;
-                if (!ChestSortRules.CanConfigure(each, me.GetPlayerID(), shift: false)) continue;
+                if (!ChestSortRules.CanConfigure(each, me.GetPlayerID(), openHere: false)) continue;
                 // Standing in a settlement limits the search to chests within its footprint plus
                 // an 18 m margin. Away from one, any chest the player may configure counts.
-                if (town != null && !town.CoversPoint(each.transform.position, margin: 18f)) continue;
+                if (town != null && !town.CoversPoint(each.transform.position, minimumRadius: 18f)) continue;
                 float gap = Vector3.Distance(each.transform.position, me.transform.position);
                 if (gap > distance) continue;
                 distance = gap;
@@ -1169,7 +1169,7 @@ namespace Innangard
             Say($"road: surveying {SettlementName.Of(from)} -> {to.Name}...");
             RouteSurveyor.Begin(from, at, to.Position, SettlementName.Of(from), to.Name, survey =>
             {
-                if (survey.Result != RouteSurveyor.Outcome.Found) { Say($"road: survey said {survey.Result}"); return; }
+                if (survey.Result != RouteSurveyor.Verdict.Ok) { Say($"road: survey said {survey.Result}"); return; }
                 // The road is laid only from a survey that found a way. The start point is given
                 // for both the start and the origin.
                 bool laid = TradeRoute.Lay(mine, to.Id, at, to.Position, at, survey.Points, survey.Length, survey.Segments);
@@ -1269,6 +1269,14 @@ namespace Innangard
         {
             // A comma is read as the decimal point, so "12,5" is 12.5.
             return float.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+        }
+    }
+
+    internal static class SeaTradeVectorExtensions
+    {
+        internal static Vector3 WithY(this Vector3 v, float y)
+        {
+            return new Vector3(v.x, y, v.z);
         }
     }
 }

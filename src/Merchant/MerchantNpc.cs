@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using BepInEx;
-using Innangard.Domain.Settlements;
 using Jotunn.Managers;
 using UnityEngine;
 

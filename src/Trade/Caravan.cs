@@ -29,6 +29,8 @@ namespace Innangard.Trade
         internal enum Phase
         {
             None = 0,
+            // At home, nothing under way: the same state under the names the callers use.
+            Home = None, AtHome = None, Idle = None,
             Outbound = 1,
             Unloading = 2,
             Returning = 3

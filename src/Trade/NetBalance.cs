@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Innangard.Runtime;
 using UnityEngine;
 
 namespace Innangard.Trade

@@ -8,7 +8,7 @@ namespace Innangard.Trade
         /// Stored on the ledger as the enum's int, so reordering these members changes what
         /// settlements already wrote.
         /// </summary>
-        internal enum Mode { Share, Keep, Collect }
+        internal enum Mode { Share, Keep, Collect, Down }
 
         private const string KeyPrefix = "inn_net_mode_";
 

@@ -63,7 +63,7 @@ internal static class PackAnimals {
     /// </summary>
     internal static int MostFor(TradeRoute.Record route, Caravan.Lane lane) {
         if (MostPerRoad <= 0 || route == null) { return 0; }
-        Friendship with = Caravan.SentBy(route, lane);
+        ZDOID with = Caravan.SentBy(route, lane);
         int tier = SettlementTier.Of(with);
         // The settlement's tier bonus is added and the sum is clamped again, so 2 + 3 gives 5 and
         // a negative total gives 0.

@@ -326,7 +326,10 @@ namespace Innangard.Trade
         {
             None,
             Dirt,
-            Stone
+            Stone,
+            // Bare ground is None; a road built but not paved is Dirt.
+            Bare = None,
+            Built = Dirt
         }
 
         /// <summary>True when the terrain under the middle of this stretch is loaded.</summary>
@@ -548,7 +551,7 @@ namespace Innangard.Trade
                 }
             }
             // Counted as written unless the submit reports NotSent.
-            return SharedRoads.Submit(route, edits, "measured") != SharedRoads.Outcome.NotSent;
+            return SharedRoads.Submit(route, edits, "measured") != SharedRoads.NotSent;
         }
     }
 }

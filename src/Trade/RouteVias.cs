@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using HarmonyLib;
-using Innangard.Gate;
 using UnityEngine;
 
 namespace Innangard.Trade
@@ -330,7 +329,7 @@ namespace Innangard.Trade
             // A failed survey leaves the saved points in place but the road unchanged.
             RouteSurveyor.Begin(mine, there, onward, SettlementName.Of(mine), name, survey =>
             {
-                if (survey.Result != RouteSurveyor.Outcome.Routed)
+                if (survey.Result != RouteSurveyor.Verdict.Ok)
                 {
                     Player.m_localPlayer?.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$inn_via_no_way"));
                     return;

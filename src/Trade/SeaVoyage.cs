@@ -15,7 +15,7 @@ namespace Innangard.Trade
         /// <summary>
         /// Stored as an int in the lane's phase key. None means the lane is free.
         /// </summary>
-        internal enum Phase { None, Outbound, Unloading, Returning }
+        internal enum Phase { None, Outbound, Unloading, Returning, AtHome = None, Idle = None }
 
         internal sealed class Voyage
         {

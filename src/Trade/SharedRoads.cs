@@ -33,6 +33,8 @@ namespace Innangard.Trade
         internal const string ZdoSegmentsSeen = "inn_route_segments_seen";
         // What Submit answers when the edits went to another peer.
         internal const int Handed = -1;
+        // What Submit answers when nothing was sent or written.
+        internal const int NotSent = 0;
         const string WriteRpc = "Inn_RouteSegmentsWrite";
         const string AnswerRpc = "Inn_RouteSegmentsAnswer";
         static int _lastTicket;
