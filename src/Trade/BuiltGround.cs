@@ -214,7 +214,7 @@ namespace Innangard.Trade
         /// A depth check against the heightmap: the piece's colliders must
         /// start near the ground and reach head height.
         /// </summary>
-        private static bool InTheWay(Piece piece)
+        internal static bool InTheWay(Piece piece)
         {
             WorldGenerator gen = WorldGenerator.instance;
             if (gen == null)
