@@ -22,7 +22,8 @@ namespace Innangard
         {
             Bool,
             Long,
-            Vec3
+            Vec3,
+            Text
         }
 
         // The RPC can only be registered once the routed RPC instance exists.
@@ -64,6 +65,15 @@ namespace Innangard
             }, target => target.Set(key, value));
         }
 
+        internal static void Set(ZDO zdo, string key, string value, long requesterId = 0L)
+        {
+            Send(zdo, key, requesterId, package =>
+            {
+                package.Write((int)Kind.Text);
+                package.Write(value ?? string.Empty);
+            }, target => target.Set(key, value ?? string.Empty));
+        }
+
         // Keys any peer may write.
         static readonly HashSet<string> SettlementKeys = new HashSet<string>
         {
@@ -73,12 +83,15 @@ namespace Innangard
             "inn_defense_threat_until"
         };
 
-        // Player-set station flags. They change a station's behaviour for everyone in its settlement,
-        // so the settlement permission must allow the sender.
+        // Player-set station flags, and a settlement's way out and route vias. They change what a
+        // station or a settlement does for everyone in it, so the settlement permission must allow
+        // the sender.
         static readonly HashSet<string> PlayerKeys = new HashSet<string>
         {
             "inn_never_cut",
-            "inn_station_off"
+            "inn_station_off",
+            "inn_way_out",
+            "inn_route_vias"
         };
 
         static void Send(ZDO zdo, string key, long requesterId, System.Action<ZPackage> pack, System.Action<ZDO> apply)
@@ -124,6 +137,8 @@ namespace Innangard
                 zdo.Set(key, package.ReadLong());
             else if (kind == Kind.Vec3)
                 zdo.Set(key, package.ReadVector3());
+            else if (kind == Kind.Text)
+                zdo.Set(key, package.ReadString());
         }
 
         // The settlement permission: the nearest station stone within reach speaks for the settlement at
