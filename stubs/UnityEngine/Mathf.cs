@@ -23,6 +23,12 @@ namespace UnityEngine
         public static int Abs(int value) => Math.Abs(value);
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
+        public static int Min(params int[] values)
+        {
+            int least = values[0];
+            for (int i = 1; i < values.Length; i++) if (values[i] < least) least = values[i];
+            return least;
+        }
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Sign(float f) => f >= 0f ? 1f : -1f;

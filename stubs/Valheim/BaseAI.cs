@@ -8,6 +8,7 @@ public partial class BaseAI : MonoBehaviour
 {
     public Character m_character;
     public ZNetView m_nview;
+    public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
 
     public float m_viewRange = 50f;
     public float m_moveMinAngle = 10f;
