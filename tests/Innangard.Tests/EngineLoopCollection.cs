@@ -1,0 +1,11 @@
+using Xunit;
+
+namespace Innangard.Tests
+{
+    // Tests that make the world or step the engine's frame loop share its global state (ZNet, ZDOMan, the
+    // clock), so they run alone, after the parallel ones.
+    [CollectionDefinition("Engine loop", DisableParallelization = true)]
+    public class EngineLoopCollection
+    {
+    }
+}
