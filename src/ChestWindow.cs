@@ -83,17 +83,17 @@ namespace Innangard
 
             // Pins everything the chest holds.
             var pinObject = GUIManager.Instance.CreateButton(Localization.instance.Localize("$inn_chest_pin_contents"), _strip, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(112f, -(ButtonRow / 2f)), 210f, 32f);
-            pinObject.GetComponentInChildren<Text>().FitLabel();
+            InnangardGui.FitLabel(pinObject.GetComponentInChildren<Text>());
             _pinAll = pinObject.GetComponent<Button>();
             _pinAll.onClick.AddListener(PinEverything);
-            _pinAll.MouseOnly();
+            InnangardGui.MouseOnly(_pinAll);
 
             // Switches the slot frames on and off; it sits beside the pin in the same row.
             var framesObject = GUIManager.Instance.CreateButton(Localization.instance.Localize("$inn_chest_frames"), _strip, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(276f, -(ButtonRow / 2f)), 100f, 32f);
-            framesObject.GetComponentInChildren<Text>().FitLabel();
+            InnangardGui.FitLabel(framesObject.GetComponentInChildren<Text>());
             _framesToggle = framesObject.GetComponent<Button>();
             _framesToggle.onClick.AddListener(ToggleFrames);
-            _framesToggle.MouseOnly();
+            InnangardGui.MouseOnly(_framesToggle);
             // The switch shows the saved setting before the first frame is drawn.
             PaintFrames();
 
@@ -145,7 +145,7 @@ namespace Innangard
         private static void PaintFrames()
         {
             _framesShown = FramesOn;
-            if (_framesToggle != null) _framesToggle.Chosen(_framesShown);
+            if (_framesToggle != null) InnangardGui.Chosen(_framesToggle, _framesShown);
         }
 
         private static void ToggleFrames()

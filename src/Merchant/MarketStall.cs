@@ -212,14 +212,14 @@ namespace Innangard.Merchant
             _panel.name = "inn_market_stall_panel";
 
             var root = _panel.GetComponent<RectTransform>();
-            var body = InnangardGui.Stack(root, 8f, stretchWidth: false, childAlignment: TextAnchor.UpperLeft);
+            var body = InnangardGui.Stack(root, 8f, expand: false, align: TextAnchor.UpperLeft);
             body.anchorMin = Vector2.zero;
             body.anchorMax = Vector2.one;
             body.offsetMin = new Vector2(18f, 18f);
             body.offsetMax = new Vector2(-18f, -18f);
 
             /// The tab fills whatever the body leaves over.
-            var content = InnangardGui.Stack(body, 0f, stretchWidth: false, childAlignment: TextAnchor.UpperLeft);
+            var content = InnangardGui.Stack(body, 0f, expand: false, align: TextAnchor.UpperLeft);
             var elem = content.gameObject.AddComponent<LayoutElement>();
             elem.flexibleWidth = 1f;
             elem.flexibleHeight = 1f;
@@ -229,7 +229,7 @@ namespace Innangard.Merchant
             _tab = new MarketTab();
             _tab.Build(content);
 
-            var footer = InnangardGui.Rows(body, 8f, TextAnchor.MiddleRight, stretchWidth: false);
+            var footer = InnangardGui.Rows(body, 8f, TextAnchor.MiddleRight, expand: false);
             // The footer holds a fixed 36 and takes no spare height, so all of it goes to the tab.
             footer.GetComponent<HorizontalLayoutGroup>().childForceExpandHeight = false;
             var footerElem = footer.gameObject.AddComponent<LayoutElement>();

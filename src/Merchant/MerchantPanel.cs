@@ -259,7 +259,7 @@ internal sealed class MerchantPanel : MonoBehaviour
         _wantList = Side(halves, "$inn_merchant_wanted");
 
         RectTransform foot = Innangard.UI.InnangardGui.Rows(frame, spacing: 8f,
-            alignment: TextAnchor.MiddleRight);
+            align: TextAnchor.MiddleRight);
         Size(foot, height: 36f);
         Grow(Innangard.UI.InnangardGui.Write(foot,
             Localization.instance.Localize("$inn_merchant_hint"), 13,
@@ -294,7 +294,7 @@ internal sealed class MerchantPanel : MonoBehaviour
     private static Text Badge(RectTransform parent, string labelKey)
     {
         RectTransform badge = Innangard.UI.InnangardGui.Rows(parent, spacing: 4f,
-            alignment: TextAnchor.MiddleRight);
+            align: TextAnchor.MiddleRight);
         Size(Innangard.UI.InnangardGui.Write(badge, Localization.instance.Localize(labelKey), 14,
             Innangard.UI.InnangardGui.Muted, TextAnchor.MiddleRight), height: 32f);
         Icon(badge, CoinIcon(), 24f);
@@ -526,7 +526,7 @@ internal sealed class MerchantPanel : MonoBehaviour
         Size(detailText, height: 20f);
 
         RectTransform controls = Innangard.UI.InnangardGui.Rows(card, spacing: 5f,
-            alignment: TextAnchor.MiddleRight);
+            align: TextAnchor.MiddleRight);
         Size(controls, height: 30f);
         return controls;
     }

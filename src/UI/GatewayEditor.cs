@@ -42,7 +42,7 @@ internal sealed class GatewayEditor : IPanelScreen
 
     public void Build(RectTransform body)
     {
-        var content = InnangardGui.Stack(body, 6f, scroll: false);
+        var content = InnangardGui.Stack(body, 6f, fits: false);
         var top = InnangardGui.Row(content, "$inn_wayin_editor_title", 32f);
         top.Button("$inn_round_editor_back", 130f, InnangardGui.Drop);
         _mode = top.Value(240f, 16, TextAnchor.MiddleRight);
@@ -51,7 +51,7 @@ internal sealed class GatewayEditor : IPanelScreen
         _count = second.Label;
         _zoom = second.Value(110f, 16, TextAnchor.MiddleRight);
         second.Stepper(direction => Zoom(direction), 34f);
-        var mapArea = InnangardGui.Stack(content, 0f, scroll: false, TextAnchor.MiddleCenter, forceWidth: false);
+        var mapArea = InnangardGui.Stack(content, 0f, fits: false, TextAnchor.MiddleCenter, expand: false);
         mapArea.gameObject.AddComponent<LayoutElement>().flexibleHeight = 1f;
         _map = MapView.Make(mapArea, 460f);
         _map.Clicked = (world, _) => Touch(world);

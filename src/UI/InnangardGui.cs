@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Innangard.SettlementPanel;
 using Innangard.Trade;
 using Jotunn.Managers;
 using Jotunn.Utils;
@@ -1367,7 +1366,7 @@ namespace Innangard.UI
         /// With <paramref name="fits"/> the column is pinned to the top edge of its parent and
         /// sized to its content's preferred height.
         /// </summary>
-        internal static RectTransform Stack(RectTransform parent, float spacing, bool fits,
+        internal static RectTransform Stack(RectTransform parent, float spacing = 0f, bool fits = false,
             TextAnchor align = TextAnchor.UpperLeft, bool expand = true)
         {
             RectTransform rect = Child("inn_stack", parent);
@@ -1717,7 +1716,7 @@ namespace Innangard.UI
         /// One line with a label on the left and a group of controls on the right, laid out
         /// by a horizontal group so the two never overlap.
         /// </summary>
-        internal static RowWidget Row(RectTransform parent, string labelKey, float height = 32f)
+        internal static RowWidget Row(RectTransform parent, string labelKey = null, float height = 32f)
         {
             RectTransform rect = Child("inn_row", parent);
             var outer = rect.gameObject.AddComponent<LayoutElement>();

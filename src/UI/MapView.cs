@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Innangard.Placement;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

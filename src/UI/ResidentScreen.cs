@@ -114,7 +114,7 @@ public void Build(RectTransform body) {
     _sagaShown = null;
 
     // A back button, the name and the role on one row above the detail.
-    RectTransform column = InnangardGui.Stack(body, gap: 6f);
+    RectTransform column = InnangardGui.Stack(body, spacing: 6f);
     RowWidget nav = InnangardGui.Row(column, string.Empty, 32f);
     Component back = nav.Button("$inn_round_editor_back", 130f, InnangardGui.Drop);
     back.transform.SetParent(nav.Root, false);
@@ -146,7 +146,7 @@ private void SelectPage(int index) {
 
 /// <summary>One page of the overview: a list which scrolls when there is more of it than fits.</summary>
 private RectTransform Page(RectTransform live) {
-    RectTransform holder = InnangardGui.Stack(live, gap: 0f);
+    RectTransform holder = InnangardGui.Stack(live, spacing: 0f);
     // The page takes whatever it is given and lets its list scroll.
     LayoutElement grows = holder.gameObject.AddComponent<LayoutElement>();
     grows.flexibleWidth = 1f;
@@ -154,19 +154,19 @@ private RectTransform Page(RectTransform live) {
     // Keeps a page visible when the panel is squeezed.
     grows.minHeight = 60f;
     _pages.Add(holder);
-    return InnangardGui.Scroller(holder, gap: 6f);
+    return InnangardGui.Scroller(holder, spacing: 6f);
 }
 
 private void BuildDetail(RectTransform column) {
     // Emptied before Page() adds to it, so page indexes start again at 0.
     _pages.Clear();
     // A resident who has died or is away is named here with what has become of them.
-    RectTransform deadCard = InnangardGui.Card(column, gap: 2f);
+    RectTransform deadCard = InnangardGui.Card(column, spacing: 2f);
     _deadBox = deadCard.gameObject;
     _deadTitle = InnangardGui.Title(deadCard, Localization.instance.Localize("$inn_doing_dead"));
     _deadFor = InnangardGui.Note(deadCard, string.Empty);
 
-    RectTransform live = InnangardGui.Stack(column, gap: 6f);
+    RectTransform live = InnangardGui.Stack(column, spacing: 6f);
     // The live area takes what room is left and adds nothing of its own to the panel's width.
     LayoutElement liveSize = live.gameObject.AddComponent<LayoutElement>();
     liveSize.flexibleWidth = 1f;
@@ -177,7 +177,7 @@ private void BuildDetail(RectTransform column) {
 
     // What they are doing, how they are and what they are like: the overview page.
     _pageStrip = InnangardGui.Pages(live, PageKeys, SelectPage);
-    RectTransform pair = InnangardGui.Rows(Page(live), gap: 12f);
+    RectTransform pair = InnangardGui.Rows(Page(live), spacing: 12f);
     RectTransform overview = Half(pair);
     RectTransform decisions = Half(pair);
 
@@ -281,7 +281,7 @@ private void BuildRename(RectTransform card) {
 /// <summary>A growing half of the overview's pair — it fills what it is given and gives an equal
 /// share to the other, so the two never overlap whatever of their content does.</summary>
 private static RectTransform Half(RectTransform pair) {
-    RectTransform column = InnangardGui.Stack(pair, gap: 6f);
+    RectTransform column = InnangardGui.Stack(pair, spacing: 6f);
     LayoutElement grows = column.gameObject.AddComponent<LayoutElement>();
     grows.minWidth = 0f; grows.preferredWidth = 0f; grows.flexibleWidth = 1f;
     return column;
@@ -310,13 +310,13 @@ private void BuildRoles(RectTransform page) {
 
 /// <summary>How they look, and a portrait of them beside the choices.</summary>
 private void BuildLook(RectTransform live) {
-    RectTransform card = InnangardGui.Card(live, gap: 4f);
+    RectTransform card = InnangardGui.Card(live, spacing: 4f);
     _lookBox = card.gameObject;
     InnangardGui.Title(card, Localization.instance.Localize("$inn_tend_appearance_section"));
     InnangardGui.Note(card, Localization.instance.Localize("$inn_tend_appearance_desc"));
 
     RectTransform pair = InnangardGui.Rows(card, 12f, TextAnchor.UpperLeft, false);
-    RectTransform choices = InnangardGui.Stack(pair, gap: 4f);
+    RectTransform choices = InnangardGui.Stack(pair, spacing: 4f);
     LayoutElement choicesSize = choices.gameObject.AddComponent<LayoutElement>();
     choicesSize.flexibleWidth = 1f; choicesSize.minWidth = 0f;
     _looks.Add(Appearance.Make(choices, "$inn_look_body", SettlerAppearanceField.Body, this));
@@ -329,7 +329,7 @@ private void BuildLook(RectTransform live) {
         () => { Picked()?.Look.RequestCycleAppearance(SettlerAppearanceField.Randomize, +1); RetakePortrait(); });
 
     // A fixed width for the portrait, and taller than it is wide, since faces stand upright.
-    RectTransform portrait = InnangardGui.Stack(pair, gap: 0f);
+    RectTransform portrait = InnangardGui.Stack(pair, spacing: 0f);
     LayoutElement portraitSize = portrait.gameObject.AddComponent<LayoutElement>();
     portraitSize.preferredWidth = 228f; portraitSize.minWidth = 228f; portraitSize.flexibleWidth = 0f;
     GameObject image = new GameObject("inn_look_preview", typeof(RectTransform));
@@ -352,7 +352,7 @@ private void BuildLook(RectTransform live) {
 
 #region followers
 private void BuildFollower(RectTransform live) {
-    RectTransform card = InnangardGui.Card(live, gap: 4f);
+    RectTransform card = InnangardGui.Card(live, spacing: 4f);
     _followerBox = card.gameObject;
     InnangardGui.Title(card, Localization.instance.Localize("$inn_tend_follower_section"));
     InnangardGui.Note(card, string.Format(Localization.instance.Localize("$inn_tend_follower_desc"), Localization.instance.Localize(InnInput.MenuKeys)));
@@ -397,7 +397,7 @@ private void BuildCaravan(RectTransform live) {
 #region guards
 // A Guard's shift and rounds — shown only to a Guard.
 private void BuildGuard(RectTransform live) {
-    RectTransform card = InnangardGui.Card(live, gap: 4f);
+    RectTransform card = InnangardGui.Card(live, spacing: 4f);
     _guardBox = card.gameObject;
     InnangardGui.Title(card, Localization.instance.Localize("$inn_watch_schedule"));
     InnangardGui.Note(card, Localization.instance.Localize("$inn_watch_schedule_desc"));
@@ -422,7 +422,7 @@ private void Shift(int startBy, int endBy) {
 #region moving
 // Move them to another settlement, chosen from a list of fixed-width destination buttons.
 private void BuildTransfer(RectTransform live) {
-    RectTransform card = InnangardGui.Card(live, gap: 4f);
+    RectTransform card = InnangardGui.Card(live, spacing: 4f);
     _transferBox = card.gameObject;
     InnangardGui.Title(card, Localization.instance.Localize("$inn_tend_transfer_section"));
     InnangardGui.Note(card, Localization.instance.Localize("$inn_tend_transfer_desc"));
@@ -431,7 +431,7 @@ private void BuildTransfer(RectTransform live) {
     _transferWhy = InnangardGui.Note(card, string.Empty);
     _transferWhy.color = InnangardGui.Warning;
     _noTransfer = InnangardGui.Note(card, Localization.instance.Localize("$inn_tend_transfer_nowhere"));
-    RectTransform column = InnangardGui.Stack(card, gap: 3f);
+    RectTransform column = InnangardGui.Stack(card, spacing: 3f);
     _transfers = new RowPool<Button>(column, MakeDestination, b => b.gameObject);
 }
 
@@ -804,7 +804,7 @@ private void ShowCharacter(SettlerController settler) {
     }
     // What it reads for depends on what they are doing.
     SettlerRole role = settler.CurrentRole;
-    bool shows = role != SettlerRole.None;
+    bool shows = role != SettlerRole.Idle;
     // The label's parent is the row itself, so the whole skill row hides with its bar.
     _skillName.transform.parent.gameObject.SetActive(shows);
     _skill.Root.SetActive(shows);

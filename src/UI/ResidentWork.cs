@@ -97,7 +97,7 @@ namespace Innangard.UI
 
             // "Use all" clears the field choice; "use none" sets an empty list.
             InnangardGui.Title(block, Localization.instance.Localize("$inn_tend_farmer_fields_section"));
-            RowWidget fields = InnangardGui.Row(block, string.Empty, rowHeight: 30f);
+            RowWidget fields = InnangardGui.Row(block, string.Empty, height: 30f);
             // Null with false drops the configured choice, which the settler treats as using every
             // field.
             fields.Button("$inn_tillage_fields_use_all", 130f, () => _settler?.RequestSetFarmerMarkers(null, false));
@@ -320,7 +320,7 @@ namespace Innangard.UI
             internal static CropTarget Make(RectTransform parent)
             {
                 CropTarget target = new();
-                RowWidget row = InnangardGui.Row(parent, string.Empty, rowHeight: 28f);
+                RowWidget row = InnangardGui.Row(parent, string.Empty, height: 28f);
                 target.Root = row.Root;
                 target._label = row.Label;
                 row.Button("-10", 48f, () => target.Set(-CropStep));

@@ -32,21 +32,21 @@ namespace Innangard.UI
         public void Build(RectTransform body)
         {
             RectTransform block = InnangardGui.Stack(body, spacing: 6f);
-            RowWidget header = InnangardGui.Row(block, string.Empty, rowHeight: 32f);
+            RowWidget header = InnangardGui.Row(block, string.Empty, height: 32f);
             header.Button("$inn_round_editor_back", 130f, InnangardGui.Drop);
             _who = header.Label;
-            _mode = header.Value(240f, anchor: TextAnchor.MiddleRight);
+            _mode = header.Value(240f, align: TextAnchor.MiddleRight);
             InnangardGui.Note(block, Localization.instance.Localize("$inn_round_editor_desc"));
-            RowWidget zoom = InnangardGui.Row(block, string.Empty, rowHeight: 30f);
+            RowWidget zoom = InnangardGui.Row(block, string.Empty, height: 30f);
             _count = zoom.Label;
-            _zoom = zoom.Value(110f, anchor: TextAnchor.MiddleRight);
+            _zoom = zoom.Value(110f, align: TextAnchor.MiddleRight);
             zoom.Stepper(Zoom);
 
             RectTransform well = InnangardGui.Stack(block, 0f, false, TextAnchor.MiddleCenter, false);
             well.gameObject.AddComponent<LayoutElement>().flexibleHeight = 1f;
             _map = MapView.Make(well, 460f);
             _map.Clicked = (world, _) => Touch(world);
-            RowWidget commands = InnangardGui.Row(block, string.Empty, rowHeight: 32f);
+            RowWidget commands = InnangardGui.Row(block, string.Empty, height: 32f);
             // Undo takes off the last post added; it does nothing on an empty draft.
             _undo = commands.Button("$inn_round_undo", 130f, () => { if (_draft.Count > 0) _draft.RemoveAt(_draft.Count - 1); });
             _clear = commands.Button("$inn_round_clear", 130f, () => _draft.Clear());
@@ -59,7 +59,7 @@ namespace Innangard.UI
                 // seconds pass.
                 _savedUntil = Time.realtimeSinceStartup + SaidFor;
             });
-            _saved = commands.Value(90f, anchor: TextAnchor.MiddleRight);
+            _saved = commands.Value(90f, align: TextAnchor.MiddleRight);
             _save = commands.Button("$inn_round_save", 140f, () =>
             {
                 // Only the draft is sent; it stays in the editor after saving.

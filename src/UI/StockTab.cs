@@ -650,7 +650,7 @@ namespace Innangard.UI
             {
                 var group = new Group { Kind = kind };
                 group._root = InnangardGui.Card(column, 2f);
-                var rows = InnangardGui.Rows(group._root, 8f, TextAnchor.UpperLeft, scroll: false);
+                var rows = InnangardGui.Rows(group._root, 8f, TextAnchor.UpperLeft, expand: false);
                 rows.GetComponent<HorizontalLayoutGroup>().childForceExpandHeight = false;
 
                 // The whole heading area above the rows expands and collapses the card.
@@ -680,7 +680,7 @@ namespace Innangard.UI
                 InnangardGui.MouseOnly(group._toggle);
                 group._toggle.onClick.AddListener(() => toggled());
 
-                var headline = InnangardGui.Rows(pressable, 6f, TextAnchor.MiddleLeft, scroll: false);
+                var headline = InnangardGui.Rows(pressable, 6f, TextAnchor.MiddleLeft, expand: false);
                 var headlineHeight = headline.gameObject.AddComponent<LayoutElement>();
                 headlineHeight.preferredHeight = 28f;
                 headlineHeight.minHeight = 28f;

@@ -254,7 +254,7 @@ namespace Innangard.UI
                 // home is not null here, because _outposts is only filled when home was found.
                 int there2 = UtangardCrew.FromThere(there, home.Id);
                 // Only the first plan is shown, and it is also the one SendTo acts on.
-                UtangardCrew.Plan plan = UtangardCrew.Plans(there, home).FirstOrDefault();
+                UtangardCrew.Plan plan = UtangardCrew.Plans(there, new[] { home }).FirstOrDefault();
                 row.Say(string.Format(L("$inn_crews_row"), there.Name, rule != null ? L(rule.BiomeKey) : "?", crewCount, allowed, there2));
 
                 string crew = plan != null ? CrewLine(plan) : string.Empty;
@@ -315,7 +315,7 @@ namespace Innangard.UI
         {
             FrithstoneRegistry.Record home = _open != null ? FrithstoneRegistry.Find(_open.PersistentId) : null;
             if (home == null || slot >= _outposts.Count) return;
-            UtangardCrew.Plan plan = UtangardCrew.Plans(_outposts[slot], home).FirstOrDefault();
+            UtangardCrew.Plan plan = UtangardCrew.Plans(_outposts[slot], new[] { home }).FirstOrDefault();
             bool whole = plan != null && plan.Whole;
             // The call is still made when the plan is not whole; the notice is then marked as a
             // warning.
