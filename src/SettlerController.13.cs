@@ -47,7 +47,6 @@ private float _storagePostBestLeft = float.MaxValue;
 private Vector3 _boundFor = new Vector3(float.MaxValue, 0f, 0f);
 private float _rescuedAt = float.NegativeInfinity;
     private float _litterCheckedAt = float.NegativeInfinity;
-    private float _tableAskedAt = float.NegativeInfinity;
     private readonly Dictionary<string, KeyValuePair<float, bool>> _forageStockMet = new(StringComparer.Ordinal);
     private readonly Dictionary<int, SetAsideStrikes> _setAsideStrikes = new();
 private readonly Dictionary<string, bool> _roomFor = new(StringComparer.Ordinal);

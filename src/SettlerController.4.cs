@@ -14,7 +14,6 @@ namespace Innangard
 {
     internal sealed partial class SettlerController : MonoBehaviour, Interactable, Hoverable
     {
-        internal ZNetView _nview;
 
         /// <summary>
         /// Three gates in order: a config that is explicitly false always forbids a sortie.

@@ -249,9 +249,6 @@ namespace Innangard
         const float ForageDrawnFirst = 0.35f;
         const float SamePatch = 8f;
         const float SamePatchFirst = 0.6f;
-        Vector3? _lastForagePick;
-        bool _tableShort;
-        bool _tableBare;
         float _nextAnchorDump;
         float _nextForageReport;
         int _forageSeen;
