@@ -192,7 +192,35 @@ namespace Innangard
             return count;
         }
 
-        private static bool IsHostile(Character body, Vector3 home)
+        /// <summary>How many hostiles stand within <paramref name="radius"/> of <paramref name="at"/>
+        /// on the ground plane, judged as the settlement at <paramref name="home"/> judges them.</summary>
+        internal static int HostilesNear(Vector3 home, Vector3 at, float radius)
+        {
+            var count = 0;
+            foreach (var body in Character.GetAllCharacters())
+                if (IsHostile(body, home) && Utils.DistanceXZ(body.transform.position, at) <= radius)
+                    count++;
+            return count;
+        }
+
+        /// <summary>The nearest hostile within <paramref name="range"/> of <paramref name="from"/>,
+        /// or null; <paramref name="distance"/> is its ground-plane distance (MaxValue for none).</summary>
+        internal static Character NearestHostile(Vector3 home, Vector3 from, float range, out float distance)
+        {
+            Character nearest = null;
+            distance = float.MaxValue;
+            foreach (var body in Character.GetAllCharacters())
+            {
+                if (!IsHostile(body, home)) continue;
+                var d = Utils.DistanceXZ(body.transform.position, from);
+                if (d > range || d >= distance) continue;
+                nearest = body;
+                distance = d;
+            }
+            return nearest;
+        }
+
+        internal static bool IsHostile(Character body, Vector3 home)
         {
             if (body == null || body.IsDead() || body.IsTamed() || body is Player || body is SettlerBody ||
                 body.m_faction == Character.Faction.Players ||

@@ -92,7 +92,8 @@ namespace Innangard
         // The places a worker of a role is kept to.
         //
         // The circle round home, then every area that applies to the role and either
-        // forbids work or permits it within reach of home.
+        // forbids work or permits it within reach of home, then the bad ground the settlement
+        // remembers (SettlementHazards), as forbidden circles.
         // </summary>
         internal static List<WorkAnchor> Anchors(Vector3 home, long ownerId, SettlerRole role)
         {
@@ -112,6 +113,7 @@ namespace Innangard
                     anchors.Add(new WorkAnchor(area.Center, area.Radius, area.Forbidden));
                 }
             }
+            SettlementHazards.KeepOut(anchors, home, ownerId);
             return anchors;
         }
         internal static bool Contains(Vector3 point, List<WorkAnchor> anchors)
