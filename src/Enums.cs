@@ -85,6 +85,7 @@ namespace Innangard
         Melee,
         Ranged,
         Mixed,
+        Unarmed,
     }
 
     internal enum IntentKind

@@ -495,7 +495,7 @@ namespace Innangard
         }
 
         private float ThreatPickRadius =>
-            _controller != null && _controller.CurrentWeaponMode != DefensiveWeaponMode.Melee
+            _controller != null && _controller.CurrentWeaponMode != WeaponMode.Melee
                 && _controller.FindBow() != null
                 ? 20f : DefensiveThreatRadius;
 

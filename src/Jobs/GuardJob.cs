@@ -417,7 +417,7 @@ namespace Innangard.Jobs
         {
             // No posts anywhere, or no bow able to fire from one: the round below is the fallback.
             if (WatchPost.Instances.Count == 0
-                || s.CurrentWeaponMode == SettlerWeaponMode.Unarmed
+                || s.CurrentWeaponMode == WeaponMode.Unarmed
                 || s.FindBow() == null
                 || s.HasBowWithoutAmmo())
             {
