@@ -264,6 +264,44 @@ namespace Innangard
         }
 
         /// <summary>
+        /// Adds the highest-scoring item of the group that this settler can equip to
+        /// <paramref name="keep"/>. On equal scores the first carried one wins (stable sort).
+        /// </summary>
+        private void KeepBest(HashSet<ItemDrop.ItemData> keep, IEnumerable<ItemDrop.ItemData> items,
+            Func<ItemDrop.ItemData, float> score)
+        {
+            ItemDrop.ItemData best = items.Where(CanEquip).OrderByDescending(score).FirstOrDefault();
+            if (best != null) keep.Add(best);
+        }
+
+        /// <summary>
+        /// Whether this settler can wear or wield the item: not worn out, and not outside its gear
+        /// class (heavy armour it keeps as a fallback counts).
+        /// </summary>
+        private bool CanEquip(ItemDrop.ItemData item) =>
+            item?.m_shared != null && !(item.m_shared.m_useDurability && item.m_durability <= 0f)
+            && !OutOfGearClass(item);
+
+        /// <summary>
+        /// A weapon beside the kept melee weapon that nothing kept: a second arm the settler carries
+        /// for no use. Nothing is surplus while no melee weapon is kept.
+        /// </summary>
+        private static bool StillSurplus(ItemDrop.ItemData item, HashSet<ItemDrop.ItemData> keep,
+            ItemDrop.ItemData keptMelee) =>
+            keptMelee != null && item != keptMelee && !keep.Contains(item)
+            && IsWeaponType(item) && !IsWorkTool(item);
+
+        /// <summary>
+        /// A weapon that counts toward spare arms: gifts from a player are never put away, so
+        /// they do not count.
+        /// </summary>
+        private static bool IsSpareCandidate(ItemDrop.ItemData item) =>
+            IsWeaponType(item) && !GivenByPlayer(item);
+
+        /// <summary>An armour piece's armour, biased by this settler's gear class.</summary>
+        private float ArmourScore(ItemDrop.ItemData item) => item.GetArmor() + ClassBias(item.m_shared);
+
+        /// <summary>
         /// Picks the stored item with the highest GearUpgradeValue above zero, and ties keep the
         /// first found. Both outs stay null when no value exceeds zero.
         /// </summary>

@@ -122,9 +122,9 @@ private readonly Dictionary<string, bool> _roomFor = new(StringComparer.Ordinal)
         if(!IsWeaponType(candidate)||!IsUsableWeapon(candidate)) return 0f;
         // Bows and tools that their own trade wants are not taken as weapons.
         if((IsBow(candidate)||IsWorkTool(candidate))&&ToolWantedByItsTrade(candidate)) return 0f;
-        // Settlers other than hunters and Heavy class keep to melee once they carry a melee
+        // Settlers other than hunters and Fighter class keep to melee once they carry a melee
         // weapon.
-        if(IsBow(candidate)&&Role!=SettlerRole.Hunter&&Gear!=GearClass.Heavy&&FindMeleeWeapon()!=null) return 0f;
+        if(IsBow(candidate)&&Role!=SettlerRole.Hunter&&Gear!=GearClass.Fighter&&FindMeleeWeapon()!=null) return 0f;
         // A lumberjack with an axe takes no other melee weapon.
         if(!IsBow(candidate)&&Role==SettlerRole.Lumberjack&&FindAxe()!=null) return 0f;
         // A bow without matching ammo available scores nothing.
@@ -156,12 +156,12 @@ private readonly Dictionary<string, bool> _roomFor = new(StringComparer.Ordinal)
     }
 
     /// <summary>
-    /// The bias turns the movement modifier into armour points. At -0.05, Heavy gains 3 (0.05 × 60)
+    /// The bias turns the movement modifier into armour points. At -0.05, Fighter gains 3 (0.05 × 60)
     /// and Skirmisher loses 5 (0.05 × 100). Other classes ignore it.
     /// </summary>
     private float ClassBias(ItemDrop.ItemData.SharedData shared) {
         switch(Gear) {
-            case GearClass.Heavy: return -shared.m_movementModifier*60f;
+            case GearClass.Fighter: return -shared.m_movementModifier*60f;
             case GearClass.Skirmisher: return shared.m_movementModifier*100f;
             default: return 0f;
         }

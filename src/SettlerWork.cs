@@ -34,6 +34,8 @@ namespace Innangard
 
         internal sealed class Refusal
         {
+            // No refusal yet. It names no caller, so Refuse always replaces it and never counts on it.
+            internal static readonly Refusal None = new Refusal();
             internal TargetKind Kind;
             internal string By;
             internal Vector3 Point;
