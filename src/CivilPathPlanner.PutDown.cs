@@ -671,7 +671,7 @@ namespace Innangard
         }
 
         // A fireplace's own burning radius where it carries one.
-        private static float BurningRadius(Fireplace fireplace)
+        internal static float BurningRadius(Fireplace fireplace)
         {
             foreach (var area in fireplace.GetComponentsInChildren<EffectArea>(true))
             {

@@ -368,6 +368,10 @@ namespace Innangard
 
         internal static bool LastSearchProvedUnreachable { get; private set; }
 
+        // Whether the last path request went without a search because another mover held the
+        // frame's search slot (a wait, not a failure).
+        internal static bool LastAskWaitedForSlot { get; private set; }
+
         internal static Door LastShutDoorInTheWay { get; private set; }
 
         internal static bool TryNavmeshRoute(Vector3 from, Vector3 to, Pathfinding.AgentType agentType, out List<Vector3> waypoints)
@@ -510,6 +514,7 @@ namespace Innangard
             waypoints = null;
             pending = false;
             LastSearchProvedUnreachable = false;
+            LastAskWaitedForSlot = false;
             LastShutDoorInTheWay = null;
             float directDistance = Utils.DistanceXZ(start, goal);
             ForgetStaleSearches();
@@ -524,6 +529,7 @@ namespace Innangard
             if (TryRecall(mover, start, goal, allowPartial, out waypoints, out bool recalled)) return recalled;
             if (!HasFrameBudget(mover))
             {
+                LastAskWaitedForSlot = true;
                 if (NavigationDiagnostics.Permit("budget:" + NavigationDiagnostics.Id(mover), 2f))
                     DiagnosticLog("planner-wait", () => "actor=" + NavigationDiagnostics.Q(actor) + " moverId=" + NavigationDiagnostics.Id(mover) +
                         " inTurns=" + inTurns + " parked=" + PutDownSearches.Count + " finished=" + Finished.Count);

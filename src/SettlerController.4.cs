@@ -365,8 +365,8 @@ namespace Innangard
             if (Role == SettlerRole.Follower && InnInput.ModifierHeld())
             {
                 FollowerCommand command = Follower.FollowerTargetId != player.GetPlayerID() || Follower.CurrentFollowerMode != FollowerMode.Following
-                    ? FollowerCommand.Follow
-                    : FollowerCommand.Wait;
+                    ? FollowerCommand.FollowMe
+                    : FollowerCommand.WaitHere;
                 Follower.RequestFollowerCommand(player, command);
                 return true;
             }
@@ -721,7 +721,7 @@ namespace Innangard
                 return;
             }
             // Only these three modes are accepted. Anything else is ignored.
-            if (requestedMode != (int)FarmerDuties.Settlement && requestedMode != (int)FarmerDuties.SisterHomestead && requestedMode != (int)FarmerDuties.ManualTasks)
+            if (requestedMode != (int)FarmerDuties.Both && requestedMode != (int)FarmerDuties.Sowing && requestedMode != (int)FarmerDuties.Reaping)
             {
                 return;
             }
