@@ -371,7 +371,7 @@ namespace Innangard
             _controller.SetCombatStatus("$inn_status_fighting");
             if (_controller.CanSwing())
             {
-                _controller.FaceAndSwing(m_targetCreature.GetCenterPoint(), lethal: true, intendedTarget: m_targetCreature);
+                _controller.FaceAndSwing(m_targetCreature.GetCenterPoint(), allowTerrainHit: true, target: m_targetCreature);
             }
         }
 
@@ -421,7 +421,7 @@ namespace Innangard
                     float angle = i * (Mathf.PI / 4f);
                     if (!CivilPathPlanner.TryProjectWalkPoint(@base + new Vector3(
                         Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius,
-                        transform, out Vector3 candidate, allowHydrate: true)
+                        transform, out Vector3 candidate, avoidFire: true)
                         || WorkArea.Submerged(candidate) || IsLavaAt(candidate))
                     {
                         continue;

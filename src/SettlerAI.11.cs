@@ -161,7 +161,7 @@ namespace Innangard
             // Refreshed on every call, so the fleeing state lapses 0.5 s after the last one.
             this._fleeingUntil = Time.time + 0.5f;
             var chase = DriveCombatApproach(
-                dt, retreatPoint, reach: 1.5f, run: true, faceTarget: true, allowGateFallback: false);
+                dt, retreatPoint, stopDistance: 1.5f, run: true, allowDoors: false);
             // Tracks where the settler is really heading, so the log shows the fallback point when
             // one is used.
             Vector3 retreatApplied = retreatPoint;

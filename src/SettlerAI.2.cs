@@ -609,7 +609,7 @@ namespace Innangard
                     ? Mathf.Lerp(this.transform.position.y, target.y, (away - ending) / away)
                     : this.transform.position.y;
                 this._unwatchedRouteCheckClear = RouteTurn.IsPathClear(this.m_character,
-                    this.transform.position, body, out var blocker, captureTopology: false);
+                    this.transform.position, body, out var blocker);
                 if (this._unwatchedRouteCheckClear) this._unwatchedBlockedSince = 0f;
                 else if (targetMoved || this._unwatchedBlockedSince <= 0f)
                     this._unwatchedBlockedSince = Time.time;

@@ -12,8 +12,9 @@ namespace Innangard
         /// Moves what this settler has outgrown into <paramref name="storage"/>:
         /// items outside its gear class, tools of another trade, and pieces a
         /// better kept item of the same kind replaces. Gifts from a player stay.
+        /// <paramref name="logTheSet"/> logs what it kept once something moved.
         /// </summary>
-        private int PutAwayOutgrown(Container storage, bool onlyWhereWelcome = false)
+        private int PutAwayOutgrown(Container storage, bool onlyWhereWelcome = false, bool logTheSet = false)
         {
             // Returns 0 without moving anything unless the chest, this inventory and a valid
             // network view exist and Ownership.Take succeeds.
@@ -110,6 +111,10 @@ namespace Innangard
                     Diagnostics.Log($"Innangard[equip]: {PanelName} put its old {name} into {storage.name}");
                 }
             }
+            // With logTheSet, a sort that moved something is followed by the set it kept.
+            if (logTheSet && moved > 0)
+                Diagnostics.Log($"Innangard[equip]: {PanelName} keeps " +
+                    (keep.Count == 0 ? "nothing" : string.Join(", ", keep.Select(item => item.m_shared.m_name))));
             return moved;
         }
 

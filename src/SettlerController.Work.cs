@@ -139,7 +139,7 @@ internal sealed partial class SettlerController
         SettlerBonds.Mourn(this);
 
         bool fellAtHome = !InSettlementArea(transform.position);
-        bool nearFields = fellAtHome && IsInWorkArea(transform.position, heartland: 15f);
+        bool nearFields = fellAtHome && IsInWorkArea(transform.position, margin: 15f);
         if (Role == SettlerRole.Guard && !fellAtHome)
         {
             var stone = Frithstone.FindFor(Home, OwnerId);

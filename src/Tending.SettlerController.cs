@@ -491,7 +491,7 @@ namespace Innangard
             var posing = !reportedIncident && !emergency
                 && Emotes.PauseWanted;
             if (posing) _intents.Propose(SettlerIntent.Stay(IntentKind.Rest,
-                producerSource: "gesture"));
+                statusKey: null, source: "gesture"));
             var aboard = _helmShip != null;
             // Past reach of home the walk back can be longer than the need is
             // comfortable, so a body out on the road is not sent home for it.
@@ -685,7 +685,7 @@ namespace Innangard
             // Armed and not wounded: any flight ends and the settler fights.
             EndFlight(threat);
             _intents.Propose(SettlerIntent.Combat(IntentKind.Fight, threat,
-                statusKey: "$inn_status_fighting", producerSource: "combat"));
+                statusKey: "$inn_status_fighting", source: "combat"));
         }
 
         private void BeginFlight(Character threat, Vector3 retreat)
