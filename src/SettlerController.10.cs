@@ -530,8 +530,8 @@ namespace Innangard
         }
 
         /// <summary>Worth walking for: not refused by the settlement's production wants, and
-        /// the stores have room for it.</summary>
-        internal bool WorthGathering(string sharedName)
+        /// the stores have room for it. Without a name, whether the stores have an empty slot.</summary>
+        internal bool WorthGathering(string sharedName = null)
         {
             if (sharedName != null
                 && !SettlementProduction.WantsMore(this, sharedName, out bool known) && known) return false;

@@ -205,7 +205,7 @@ namespace Innangard
             }
             if (!CanReachStorage(chest.gameObject))
             {
-                ApproachStorage(chest.gameObject, holdAtArm: false);
+                ApproachStorage(chest.gameObject);
                 // A blocked path starts the same 60 second pause, and the resident stops walking.
                 if (_ai.PathBlocked)
                 {

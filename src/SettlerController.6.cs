@@ -175,7 +175,7 @@ namespace Innangard
         // Anything under a Container; walls, floors and roofs are never containers, so they still block.
         private static bool IsContainer(Transform what) => what.GetComponentInParent<Container>() != null;
 
-        internal void GoTo(Vector3 point, float stopDistance, bool run, SettlerWork.TargetKind kind = SettlerWork.TargetKind.WorkTarget,
+        internal void GoTo(Vector3 point, float stopDistance, bool run = false, SettlerWork.TargetKind kind = SettlerWork.TargetKind.WorkTarget,
             [CallerFilePath] string callerFile = "", [CallerMemberName] string callerMember = "")
         {
             if (TooNearFledThreat(point))
@@ -300,7 +300,7 @@ namespace Innangard
             _ai.MoveTo(point, stopDistance, AllowCivilRun(run, point));
         }
 
-        internal void ApproachStorage(GameObject storage, bool run)
+        internal void ApproachStorage(GameObject storage, bool run = false)
         {
             _errandRefused = false;
             if (!IntentsEnabled && CombatOwnsMovement) return;
