@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Innangard.Config;
-using Innangard.Integrations;
-using Innangard.Settler;
 using UnityEngine;
 
 namespace Innangard

@@ -723,7 +723,7 @@ namespace Innangard
                 return;
             }
 
-            float reach = usingBow ? this.RangedReach(weapon) : this.MeleeReach();
+            float reach = usingBow ? RangedReach(weapon) : this.MeleeReach();
             // Needs the target's edge within reach and, for a bow, a clear shot.
             if (Vector3.Distance(transform.position, position) - this.m_targetCreature.GetRadius() > reach ||
                 (usingBow && !this.CanFireAtTarget(this.m_targetCreature)))
