@@ -12,8 +12,9 @@ namespace Innangard
         /// Moves what this settler has outgrown into <paramref name="storage"/>:
         /// items outside its gear class, tools of another trade, and pieces a
         /// better kept item of the same kind replaces. Gifts from a player stay.
+        /// <paramref name="logTheSet"/> logs what it kept once something moved.
         /// </summary>
-        private int PutAwayOutgrown(Container storage, bool onlyWhereWelcome = false)
+        private int PutAwayOutgrown(Container storage, bool onlyWhereWelcome = false, bool logTheSet = false)
         {
             // Returns 0 without moving anything unless the chest, this inventory and a valid
             // network view exist and Ownership.Take succeeds.
@@ -110,6 +111,10 @@ namespace Innangard
                     Diagnostics.Log($"Innangard[equip]: {PanelName} put its old {name} into {storage.name}");
                 }
             }
+            // With logTheSet, a sort that moved something is followed by the set it kept.
+            if (logTheSet && moved > 0)
+                Diagnostics.Log($"Innangard[equip]: {PanelName} keeps " +
+                    (keep.Count == 0 ? "nothing" : string.Join(", ", keep.Select(item => item.m_shared.m_name))));
             return moved;
         }
 
@@ -262,6 +267,44 @@ namespace Innangard
                 kept != item && IsWeaponType(kept) && !IsAxe(kept) && kept.m_shared.m_damages.m_pickaxe <= 0f
                 && kept.m_shared.m_skillType == shared.m_skillType);
         }
+
+        /// <summary>
+        /// Adds the highest-scoring item of the group that this settler can equip to
+        /// <paramref name="keep"/>. On equal scores the first carried one wins (stable sort).
+        /// </summary>
+        private void KeepBest(HashSet<ItemDrop.ItemData> keep, IEnumerable<ItemDrop.ItemData> items,
+            Func<ItemDrop.ItemData, float> score)
+        {
+            ItemDrop.ItemData best = items.Where(CanEquip).OrderByDescending(score).FirstOrDefault();
+            if (best != null) keep.Add(best);
+        }
+
+        /// <summary>
+        /// Whether this settler can wear or wield the item: not worn out, and not outside its gear
+        /// class (heavy armour it keeps as a fallback counts).
+        /// </summary>
+        private bool CanEquip(ItemDrop.ItemData item) =>
+            item?.m_shared != null && !(item.m_shared.m_useDurability && item.m_durability <= 0f)
+            && !OutOfGearClass(item);
+
+        /// <summary>
+        /// A weapon beside the kept melee weapon that nothing kept: a second arm the settler carries
+        /// for no use. Nothing is surplus while no melee weapon is kept.
+        /// </summary>
+        private static bool StillSurplus(ItemDrop.ItemData item, HashSet<ItemDrop.ItemData> keep,
+            ItemDrop.ItemData keptMelee) =>
+            keptMelee != null && item != keptMelee && !keep.Contains(item)
+            && IsWeaponType(item) && !IsWorkTool(item);
+
+        /// <summary>
+        /// A weapon that counts toward spare arms: gifts from a player are never put away, so
+        /// they do not count.
+        /// </summary>
+        private static bool IsSpareCandidate(ItemDrop.ItemData item) =>
+            IsWeaponType(item) && !GivenByPlayer(item);
+
+        /// <summary>An armour piece's armour, biased by this settler's gear class.</summary>
+        private float ArmourScore(ItemDrop.ItemData item) => item.GetArmor() + ClassBias(item.m_shared);
 
         /// <summary>
         /// Picks the stored item with the highest GearUpgradeValue above zero, and ties keep the

@@ -14,7 +14,6 @@ namespace Innangard
 {
     internal sealed partial class SettlerController : MonoBehaviour, Interactable, Hoverable
     {
-        internal ZNetView _nview;
 
         /// <summary>
         /// Three gates in order: a config that is explicitly false always forbids a sortie.
@@ -206,7 +205,7 @@ namespace Innangard
             }
             if (!CanReachStorage(chest.gameObject))
             {
-                ApproachStorage(chest.gameObject, holdAtArm: false);
+                ApproachStorage(chest.gameObject);
                 // A blocked path starts the same 60 second pause, and the resident stops walking.
                 if (_ai.PathBlocked)
                 {
@@ -366,8 +365,8 @@ namespace Innangard
             if (Role == SettlerRole.Follower && InnInput.ModifierHeld())
             {
                 FollowerCommand command = Follower.FollowerTargetId != player.GetPlayerID() || Follower.CurrentFollowerMode != FollowerMode.Following
-                    ? FollowerCommand.Follow
-                    : FollowerCommand.Wait;
+                    ? FollowerCommand.FollowMe
+                    : FollowerCommand.WaitHere;
                 Follower.RequestFollowerCommand(player, command);
                 return true;
             }
@@ -722,7 +721,7 @@ namespace Innangard
                 return;
             }
             // Only these three modes are accepted. Anything else is ignored.
-            if (requestedMode != (int)FarmerDuties.Settlement && requestedMode != (int)FarmerDuties.SisterHomestead && requestedMode != (int)FarmerDuties.ManualTasks)
+            if (requestedMode != (int)FarmerDuties.Both && requestedMode != (int)FarmerDuties.Sowing && requestedMode != (int)FarmerDuties.Reaping)
             {
                 return;
             }
