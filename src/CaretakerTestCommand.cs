@@ -339,11 +339,11 @@ namespace Innangard
                 ChestSortRules.RequestLabel(home, "Test: " + ChestLabels.Pretty(name) + " goes here");
                 ChestSortRules.RequestLabel(strayA, "Test: strays A");
                 ChestSortRules.RequestLabel(strayB, "Test: strays B");
-                ChestSortRules.RequestSet(home, new[] { name }, keepsIt: true, armour: false);
-                // An empty keep list with keepsIt true makes the strays keep nothing, so
+                ChestSortRules.RequestSet(home, new[] { name }, configured: true, openHere: false);
+                // An empty keep list configured true makes the strays keep nothing, so
                 // everything in them counts as needing to be sorted away.
-                ChestSortRules.RequestSet(strayA, new string[0], keepsIt: true, armour: false);
-                ChestSortRules.RequestSet(strayB, new string[0], keepsIt: true, armour: false);
+                ChestSortRules.RequestSet(strayA, new string[0], configured: true, openHere: false);
+                ChestSortRules.RequestSet(strayB, new string[0], configured: true, openHere: false);
 
                 void AddItem(Container chest, int amount)
                 {

@@ -897,6 +897,20 @@ namespace Innangard
             return true;
         }
 
+        // Only the founder renames the clan; a name that cleans to nothing or to the current one
+        // changes nothing.
+        internal static bool Rename(ZDO zdo, long requester, string name)
+        {
+            if (zdo == null || !zdo.IsValid() || !zdo.IsOwner() || !Exists(zdo) || requester == 0L
+                || requester != FounderOf(zdo)) return false;
+            name = CleanName(name);
+            if (name.Length == 0 || name == NameOf(zdo)) return false;
+            zdo.Set(NameKey, name);
+            AppendEvent(zdo, requester, requester, "renamed", name);
+            Diagnostics.Log("Innangard[clan]: renamed to '" + name + "' by " + requester);
+            return true;
+        }
+
         // Rank None removes the member.
         internal static bool SetMember(ZDO zdo, long subjectId, Rank rank, string name)
         {

@@ -318,8 +318,8 @@ namespace Innangard
             FrithLore.Tell("inn_lore_stone");
             var folk = Residents();
             if (folk.Count > 0) FrithLore.Tell("inn_lore_recruit");
-            // Trade lore waits for a resident who has a role other than None.
-            if (folk.Exists(resident => resident != null && resident.Role != SettlerRole.None))
+            // Trade lore waits for a resident who has a role other than Idle.
+            if (folk.Exists(resident => resident != null && resident.Role != SettlerRole.Idle))
                 FrithLore.Tell("inn_lore_trade");
             // The Told checks skip scanning the registry and the players once that lore has been
             // told.
@@ -739,7 +739,7 @@ namespace Innangard
             // When the founder opens a stone that knows no recipes, they are shared at once rather
             // than on the next round.
             if (OwnerId == playerId && SettlementRecipes.Known(this).Count == 0)
-                SettlementRecipes.Share(this, immediately: true);
+                SettlementRecipes.Share(this, immediate: true);
             if (settlementManager)
                 Innangard.UI.InnangardGui.Toggle(this);
             else if (stewardManager)
@@ -759,7 +759,7 @@ namespace Innangard
             {
                 _piece.SetCreator(playerId, Splatform.PlatformUserID.None);
                 FrithstoneRegistry.Invalidate();
-                SettlementRecipes.Share(this, immediately: true);
+                SettlementRecipes.Share(this, immediate: true);
                 Diagnostics.Log($"Innangard[frithstone]: unowned Frithstone claimed by founder {playerId}");
                 return;
             }
@@ -936,12 +936,12 @@ namespace Innangard
             // Never the founder - titles are for the people beneath him - and of the bits,
             // only the two the roster knows.
             if (subjectId == 0L || subjectId == OwnerId) return;
-            // Rejects a negative title and any bit outside Thane and Steward, so a forged request
+            // Rejects a negative title and any bit outside Leader and Steward, so a forged request
             // cannot set other titles.
-            if (title < 0 || (title & ~(int)(SettlementRoster.Title.Thane | SettlementRoster.Title.Steward)) != 0) return;
+            if (title < 0 || (title & ~(int)(SettlementRoster.Title.Leader | SettlementRoster.Title.Steward)) != 0) return;
             // A steward must be a member of the clan.
             var granted = (SettlementRoster.Title)title;
-            // Thane needs no clan; Steward requires that the subject is a member of the
+            // Leader needs no clan; Steward requires that the subject is a member of the
             // settlement's clan.
             if ((granted & SettlementRoster.Title.Steward) != 0
                 && !ClanRoster.IsMember(ClanDataZdo, subjectId)) return;

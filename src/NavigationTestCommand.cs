@@ -682,7 +682,7 @@ namespace Innangard
             if (args.Length != 0 && args[0] == "merchant")
             {
                 // The hub is null when there is no local player, and it is passed on as is.
-                Frithstone hub = Player.m_localPlayer != null ? Frithstone.NearestTo(Player.m_localPlayer.transform.position) : null;
+                Frithstone hub = Player.m_localPlayer != null ? Frithstone.NearestTo(Player.m_localPlayer.transform.position, 0L) : null;
                 Console.instance?.Print("Merchant: " + Innangard.Merchant.MerchantVisit.TestCommand(hub, args));
                 return;
             }

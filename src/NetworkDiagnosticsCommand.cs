@@ -6,15 +6,9 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using Innangard.Config;
-using Innangard.Construction;
-using Innangard.Clan;
 using Innangard.Merchant;
-using Innangard.Settler;
 using Innangard.Trade;
 using Innangard.UI;
-using Innangard.Voice;
-using Innangard.Workshop;
 
 namespace Innangard
 {

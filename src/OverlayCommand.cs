@@ -1,12 +1,7 @@
 using Jotunn.Entities;
 using System;
-using Innangard.Config;
-using Innangard.Core;
-using Innangard.Integrations;
 using Innangard.Merchant;
-using Innangard.Settler;
 using Innangard.Trade;
-using Innangard.Workshop;
 
 namespace Innangard
 {

@@ -2,7 +2,6 @@ using HarmonyLib;
 using Jotunn.Managers;
 using System.Collections.Generic;
 using UnityEngine;
-using Innangard.Config;
 using Innangard.UI;
 
 namespace Innangard
