@@ -5,10 +5,11 @@ using System.Reflection;
 using System.Text;
 using Jotunn;
 using Jotunn.Managers;
-using Localization = global::Localization;
 
 namespace Innangard
 {
+    using Localization = global::Localization;
+
     /// <summary>
     /// Every player-facing string of the mod, from json files in the lang
     /// directory beside the DLL, with English as the ground layer.

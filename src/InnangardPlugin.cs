@@ -84,7 +84,7 @@ namespace Innangard
             SettlementAreaMap.Hook();
             Blueprints.PlanPieceDB.Hook();
 
-            // Same identifier as the plugin GUID. UnpatchSelf in OnDestroy removes only the
+            // Same identifier as the plugin GUID. UnpatchAll with this id in OnDestroy removes only the
             // patches made under it.
             _harmony = new Harmony("com.talritor.innangard");
             // Applies every Harmony patch class in this assembly.
@@ -181,7 +181,7 @@ namespace Innangard
             ZdoScan.Forget();
             // Null-conditional because Awake may have stopped before the Harmony instance was
             // created.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }
