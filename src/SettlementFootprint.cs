@@ -8,9 +8,9 @@ namespace Innangard
     /// the ground its pieces stand on, a margin around them (Settlement.FootprintMargin) and any
     /// ground they enclose, as a square grid of cells around the stone.
     /// <para>
-    /// Pieces count out to the work radius plus <see cref="Beyond"/> from the stone, and only
-    /// those joined to the stone through one another's margins, so a neighbour's base across the
-    /// valley stays out. No answer (false) while the setting is off or nothing but the stone
+    /// Pieces within the work radius always count; past it, out to the work radius plus
+    /// <see cref="Beyond"/>, only those joined to them through one another's margins, so a base
+    /// running down a ridge is followed and a neighbour's across the valley stays out. No answer (false) while the setting is off or nothing but the stone
     /// stands; the callers then use the work radius circle.
     /// </para>
     /// </summary>
@@ -147,28 +147,34 @@ namespace Innangard
                 Core = new bool[side * side],
             };
 
-            // The cell of each player-built piece in counting range, the stone's own included.
+            // The cell of each player-built piece in counting range, the stone's own left out.
+            // Pieces just past that range are kept apart: one joined to what counts means the
+            // building goes on past the limit.
             var standing = new List<KeyValuePair<int, Piece>>();
+            var past = new List<int>();
             var built = new bool[side * side];
-            int homeCell = CellOf(grid, home);
-            built[homeCell] = true;
             foreach (Piece piece in pieces)
             {
                 if (piece == null || !piece.gameObject.activeInHierarchy || !piece.IsPlacedByPlayer()) continue;
                 Vector3 at = piece.transform.position;
-                if (Utils.DistanceXZ(home, at) > counted || piece.GetComponent<Frithstone>() != null) continue;
+                float distance = Utils.DistanceXZ(home, at);
+                if (distance > half || piece.GetComponent<Frithstone>() != null) continue;
                 int cell = CellOf(grid, at);
+                if (distance > counted)
+                {
+                    past.Add(cell);
+                    continue;
+                }
                 built[cell] = true;
                 standing.Add(new KeyValuePair<int, Piece>(cell, piece));
             }
 
-            // The margin around every piece, then only what joins up with the stone.
+            // The margin around every piece, then only what lies within the work radius or joins
+            // up with it.
             bool[] covered = Grow(built, side, Mathf.CeilToInt(margin / CellSize));
-            bool[] joined = Flood(covered, side, homeCell);
+            bool[] joined = Flood(grid, covered, home, workRadius);
 
-            // The core: each joined piece's cell and its neighbours (a piece is about a cell or two
-            // across, and its position is its middle).
-            var core = new bool[side * side];
+            // The furthest piece that counts is what sets the size.
             Piece furthest = null;
             float far = -1f;
             foreach (KeyValuePair<int, Piece> each in standing)
@@ -184,6 +190,10 @@ namespace Innangard
             }
             // Nothing built beyond the stone: no answer.
             if (furthest == null) return grid;
+
+            // The core: each counted piece's cell and its neighbours (a piece is about a cell or
+            // two across, and its position is its middle), and the ground they enclose.
+            var core = new bool[side * side];
             for (int i = 0; i < built.Length; i++)
                 if (built[i] && joined[i]) core[i] = true;
             core = Grow(core, side, 1);
@@ -197,18 +207,22 @@ namespace Innangard
             grid.Furthest = Localization.instance != null
                 ? Localization.instance.Localize(furthest.m_name) : furthest.m_name;
             grid.Where = furthest.transform.position;
+            grid.Capped = past.Exists(cell => joined[cell]);
             for (int z = 0; z < side; z++)
             {
                 for (int x = 0; x < side; x++)
                 {
                     if (!joined[z * side + x]) continue;
                     grid.Cells++;
-                    if (x == 0 || z == 0 || x == side - 1 || z == side - 1) grid.Capped = true;
-                    Vector3 middle = new Vector3(grid.West + (x + 0.5f) * CellSize, 0f, grid.North + (z + 0.5f) * CellSize);
-                    grid.Reach = Mathf.Max(grid.Reach, Utils.DistanceXZ(home, middle));
+                    grid.Reach = Mathf.Max(grid.Reach, Utils.DistanceXZ(home, Middle(grid, x, z)));
                 }
             }
             return grid;
+        }
+
+        private static Vector3 Middle(Grid grid, int x, int z)
+        {
+            return new Vector3(grid.West + (x + 0.5f) * CellSize, 0f, grid.North + (z + 0.5f) * CellSize);
         }
 
         private static int CellOf(Grid grid, Vector3 at)
@@ -242,14 +256,20 @@ namespace Innangard
             return grown;
         }
 
-        /// <summary>The marked cells reachable from start through marked edge neighbours.</summary>
-        private static bool[] Flood(bool[] cells, int side, int start)
+        /// <summary>The marked cells within reach of home, and those joined to them through
+        /// marked edge neighbours.</summary>
+        private static bool[] Flood(Grid grid, bool[] cells, Vector3 home, float reach)
         {
+            int side = grid.Side;
             var reached = new bool[cells.Length];
-            if (!cells[start]) return reached;
             var open = new Stack<int>();
-            reached[start] = true;
-            open.Push(start);
+            for (int z = 0; z < side; z++)
+            {
+                for (int x = 0; x < side; x++)
+                {
+                    if (Utils.DistanceXZ(home, Middle(grid, x, z)) <= reach) Visit(cells, reached, open, side, x, z, true);
+                }
+            }
             while (open.Count > 0)
             {
                 int cell = open.Pop();
