@@ -160,6 +160,21 @@ public partial class ZDO
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
     public ZDOID GetZDOID(int hash) => Take(m_zdoids, hash, ZDOID.None);
 
+    // Whether the key holds a value of that kind, and the value.
+    public bool GetInt(string name, out int value) => m_ints.TryGetValue(name.GetStableHashCode(), out value);
+    public bool GetFloat(string name, out float value) => m_floats.TryGetValue(name.GetStableHashCode(), out value);
+    public bool GetString(string name, out string value) => m_strings.TryGetValue(name.GetStableHashCode(), out value);
+    public bool GetVec3(string name, out Vector3 value) => m_vec3.TryGetValue(name.GetStableHashCode(), out value);
+    public bool GetByteArray(string name, out byte[] value) => m_byteArrays.TryGetValue(name.GetStableHashCode(), out value);
+
+    // Left as it was when the key holds no rotation.
+    public bool GetQuaternion(string name, ref Quaternion value)
+    {
+        if (!m_quats.TryGetValue(name.GetStableHashCode(), out Quaternion found)) return false;
+        value = found;
+        return true;
+    }
+
     // The values (not the id, owner or place) as the network sends them.
     public void Serialize(ZPackage pkg)
     {
