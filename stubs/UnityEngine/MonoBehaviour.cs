@@ -81,6 +81,9 @@ namespace UnityEngine
             if (result is IEnumerator routine) StartCoroutine(routine);
         }
 
+        // Kept as set; the stand-in runs no GUI layout pass either way.
+        public bool useGUILayout { get; set; } = true;
+
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var coroutine = new Coroutine(routine);

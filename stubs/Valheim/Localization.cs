@@ -11,6 +11,8 @@ public partial class Localization
     public static event Action OnLanguageChange;
 
     public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    // Texts already localized. Adding a word does not clear it; a language change does.
+    public readonly TextCache m_cache = new TextCache();
     public string m_language = "English";
 
     public static Localization instance
@@ -30,6 +32,7 @@ public partial class Localization
     public void SetLanguage(string language)
     {
         m_language = language;
+        m_cache.EvictAll();
         OnLanguageChange?.Invoke();
     }
 
@@ -41,6 +44,17 @@ public partial class Localization
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0)
             return text;
-        return s_token.Replace(text, m => m_translations.TryGetValue(m.Value.Substring(1), out string word) ? word : m.Value);
+        if (m_cache.m_texts.TryGetValue(text, out string done))
+            return done;
+        done = s_token.Replace(text, m => m_translations.TryGetValue(m.Value.Substring(1), out string word) ? word : m.Value);
+        m_cache.m_texts[text] = done;
+        return done;
+    }
+
+    public class TextCache
+    {
+        public readonly Dictionary<string, string> m_texts = new Dictionary<string, string>();
+
+        public void EvictAll() => m_texts.Clear();
     }
 }
