@@ -43,7 +43,7 @@ namespace Innangard
         None = 0,
         /// <summary>
         /// Each member is its own bit, so a mask can combine trees, ores, forage and game; the
-        /// highest used bit is 27.
+        /// highest used bit is 28.
         /// </summary>
         Beech = 1 << 0,
         Fir = 1 << 1,
@@ -73,6 +73,8 @@ namespace Innangard
         Wolf = 1 << 25,
         Lox = 1 << 26,
         Asksvin = 1 << 27,
+        /// <summary>The lumberjack sets a sapling where he felled a tree.</summary>
+        Replant = 1 << 28,
         /// <summary>
         /// All sets every bit, so it also covers bits past Asksvin; test a single flag with HasFlag
         /// rather than comparing to All.

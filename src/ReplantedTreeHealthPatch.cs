@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using ZNetView = global::ZNetView;
 
 namespace Innangard
 {

@@ -116,7 +116,7 @@ internal static class TreeCatalog
     /// The kinds, preferred first, whose full costs the inventory holds.
     /// </summary>
     internal static IEnumerable<TreeKind> CarriedOptions(Inventory inventory,
-        TreeKind preferred)
+        TreeKind preferred = null)
     {
         if (inventory == null) yield break;
         foreach (TreeKind kind in Options(preferred))

@@ -856,7 +856,7 @@ internal static class Workplaces
         {
             // Forbidden areas and Idle ones are skipped. An area counts once, however many of the
             // trades it applies to.
-            if (area.Forbidden || area.Role == SettlerRole.Idle) continue;
+            if (area.Forbidden || area.Role == (int)SettlerRole.Idle) continue;
             foreach (var role in roles)
             {
                 if (!area.AppliesTo(role)) continue;

@@ -48,6 +48,28 @@ namespace Innangard.Jobs
 
         private static void IdleHere(SettlerController s) => s.Leisure.PassTheTime("$inn_status_build_none");
 
+        // Counts the changes SomethingChangedAt has heard of; a builder that has not yet seen the
+        // latest one looks again at the pieces it set aside.
+        private static int _changes;
+        private int _changesSeen;
+
+        /// <summary>
+        /// Pieces were placed, lost or removed at a point. Blocked sites within SiteRange of it are
+        /// opened again, and every builder drops the pieces it set aside as out of reach or waiting
+        /// on a station, since what was missing may be there now.
+        /// </summary>
+        internal static void SomethingChangedAt(Vector3 where)
+        {
+            _changes++;
+            foreach (SiteStake stake in SiteStake.Instances)
+            {
+                if (stake == null || !stake.Valid || stake.State != 1
+                    || Vector3.Distance(stake.transform.position, where) > SiteRange) continue;
+                stake.State = 0;
+                stake.Reason = string.Empty;
+            }
+        }
+
         /// <summary>
         /// Never work in the water. A builder that is swimming or wading drops
         /// what it was after and heads for dry ground before anything else.
@@ -206,6 +228,12 @@ namespace Innangard.Jobs
             // The claim is renewed on every tick before anything else, even while getting ashore
             // or mending, so it lapses only ClaimSeconds (30 s) after this builder stops ticking.
             if (_claimed != null) StationClaim.Renew(_claimed, s.PersistentId, ClaimSeconds);
+            if (_changesSeen != _changes)
+            {
+                _changesSeen = _changes;
+                _outOfReach.Clear();
+                _needsStation.Clear();
+            }
 
             // Getting out of the water comes before anything else.
             if (GetOutOfTheWater(s))
@@ -352,7 +380,7 @@ namespace Innangard.Jobs
 
             _swinging = null;
             var outcome = _piece.TryBuild(s.Inv, s.PersistentId.UserID);
-            if (outcome != PlanPiece.Outcome.Done)
+            if (outcome != PlanPiece.Outcome.Built)
             {
                 Complain(s, "could not raise " + (_piece.Target?.name ?? "?") + ": " + outcome);
             }

@@ -1,9 +1,4 @@
-using Innangard.Theming;
-using Innangard.Debug;
 using Innangard.Trade;
-using Innangard.Items;
-using Innangard.Persistence;
-using Innangard.Pathing;
 using UnityEngine;
 
 namespace Innangard.Jobs;

@@ -389,7 +389,7 @@ namespace Innangard.Jobs
                 s.SetStatus("$inn_doing_caretaker_collect");
                 return true;
             }
-            s.GoTo(at, 1.2f, runToTarget: s.DistanceTo(at) > 8f);
+            s.GoTo(at, 1.2f, run: s.DistanceTo(at) > 8f);
             // A product with no route to it is set aside for a worker that can reach it.
             if (s.Ai.PathBlocked)
             {
@@ -638,7 +638,7 @@ namespace Innangard.Jobs
             if (surveyForced && _loose != null && _loose.m_nview != null && _loose.m_nview.IsValid())
             {
                 var atDrop = _loose.transform.position;
-                s.GoTo(atDrop, 1.2f, runToTarget: s.DistanceTo(atDrop) > 8f);
+                s.GoTo(atDrop, 1.2f, run: s.DistanceTo(atDrop) > 8f);
                 s.SetStatus("$inn_doing_caretaker_collect");
                 return;
             }
@@ -692,7 +692,7 @@ namespace Innangard.Jobs
                 return true;
             }
 
-            s.GoTo(at, 1.2f, runToTarget: s.DistanceTo(at) > 8f);
+            s.GoTo(at, 1.2f, run: s.DistanceTo(at) > 8f);
             if (s.Ai.PathBlocked)
             {
                 Debug.Log($"Innangard[caretaker]: {s.PanelName} set aside {_loose.m_itemData?.m_shared.m_name} " +
@@ -2165,7 +2165,7 @@ namespace Innangard.Jobs
             var at = _hive.transform.position;
             if (Utils.DistanceXZ(s.Position, at) > HiveReach || Mathf.Abs(s.Position.y - at.y) > 2.5f)
             {
-                s.GoTo(at, 1.4f, runToTarget: false);
+                s.GoTo(at, 1.4f, run: false);
                 s.SetStatus("$inn_doing_caretaker_collect");
                 return true;
             }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Innangard.Buildings;
-using Innangard.Jobs.Assignments;
 using UnityEngine;
 
 namespace Innangard.Jobs

@@ -47,7 +47,7 @@ namespace Innangard.Jobs
                 return false;
             }
             // Runs only when more than 8 m away.
-            s.GoTo(position, DrawerApproach, chaseRun: s.DistanceTo(position) > 8f, SettlerWork.TargetKind.Field);
+            s.GoTo(position, DrawerApproach, run: s.DistanceTo(position) > 8f, SettlerWork.TargetKind.Field);
             if (s.Ai.PathBlocked)
             {
                 s.BlacklistDrop(_loose);
@@ -88,7 +88,7 @@ namespace Innangard.Jobs
             }
             if (s.DistanceTo(where) > HarvestReach)
             {
-                s.GoTo(where, 1.4f, chaseRun: s.DistanceTo(where) > 8f, SettlerWork.TargetKind.Field);
+                s.GoTo(where, 1.4f, run: s.DistanceTo(where) > 8f, SettlerWork.TargetKind.Field);
                 if (s.Ai.PathBlocked)
                 {
                     CouldNotReach(_ripe.gameObject);

@@ -120,7 +120,7 @@ namespace Innangard.Jobs
             var spot = _plantSpot.Value;
             if (s.DistanceTo(spot) > PlantingReach)
             {
-                s.GoTo(spot, 1.1f, chaseRun: s.DistanceTo(spot) > 8f, SettlerWork.TargetKind.Field);
+                s.GoTo(spot, 1.1f, run: s.DistanceTo(spot) > 8f, SettlerWork.TargetKind.Field);
                 if (s.Ai.PathBlocked)
                 {
                     CouldNotPlantAt(_plantField, spot);
@@ -398,7 +398,7 @@ namespace Innangard.Jobs
             var spot = _tillSpot.Value;
             if (s.DistanceTo(spot) > PlantingReach)
             {
-                s.GoTo(spot, 1.1f, chaseRun: s.DistanceTo(spot) > 8f, SettlerWork.TargetKind.Field);
+                s.GoTo(spot, 1.1f, run: s.DistanceTo(spot) > 8f, SettlerWork.TargetKind.Field);
                 if (s.Ai.PathBlocked)
                 {
                     CouldNotPlantAt(_tillField, spot);

@@ -158,7 +158,7 @@ namespace Innangard.Jobs
             }
             if (s.DistanceTo(where) > HarvestReach)
             {
-                s.GoTo(where, 1.4f, chaseRun: s.DistanceTo(where) > 8f, SettlerWork.TargetKind.Field);
+                s.GoTo(where, 1.4f, run: s.DistanceTo(where) > 8f, SettlerWork.TargetKind.Field);
                 if (s.Ai.PathBlocked)
                 {
                     CouldNotReach(_gardenRipe.gameObject);
@@ -335,7 +335,7 @@ namespace Innangard.Jobs
             var spot = _gardenBed.Spot;
             if (s.DistanceTo(spot) > PlantingReach)
             {
-                s.GoTo(spot, 1.1f, chaseRun: s.DistanceTo(spot) > 8f, SettlerWork.TargetKind.Field);
+                s.GoTo(spot, 1.1f, run: s.DistanceTo(spot) > 8f, SettlerWork.TargetKind.Field);
                 if (s.Ai.PathBlocked)
                 {
                     _gardenBedWaitUntil[BedKey(_gardenBed)] = UnityEngine.Time.time + GardenBedWaitsFor;

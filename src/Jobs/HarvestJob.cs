@@ -228,7 +228,7 @@ namespace Innangard.Jobs
             }
 
             // Beyond RunIfFurtherThan (8m) the worker runs; nearer it walks.
-            s.GoTo(where, 1.2f, runs: s.DistanceTo(where) > RunIfFurtherThan, kind);
+            s.GoTo(where, 1.2f, run: s.DistanceTo(where) > RunIfFurtherThan, kind);
             // Read straight after GoTo, so it reports the path just asked for.
             if (s.Ai.PathBlocked)
             {
@@ -281,7 +281,7 @@ namespace Innangard.Jobs
                 return false;
             }
 
-            s.GoTo(where, 1.2f, runs: s.DistanceTo(where) > RunIfFurtherThan, kind);
+            s.GoTo(where, 1.2f, run: s.DistanceTo(where) > RunIfFurtherThan, kind);
             if (s.Ai.PathBlocked)
             {
                 s.BlacklistDrop(target);

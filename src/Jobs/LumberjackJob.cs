@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 
-using Innangard.Settlements;
 
 using Jotunn.Managers;
 
 using UnityEngine;
 
-using Innangard.ChopWork;
-using Innangard.HarvestWork;
 
 namespace Innangard.Jobs;
 
@@ -408,7 +405,7 @@ internal sealed class LumberjackJob : ISettlerJob
         if (s.DistanceTo(target) > 1.5f + 0.2f)
         {
             s.GoTo(target, 1.1f, run: s.DistanceTo(target) > 8f,
-                target: SettlerWork.TargetKind.FelledTimber);
+                kind: SettlerWork.TargetKind.FelledTimber);
             if (s.Ai.PathBlocked)
             {
                 Diagnostics.Log($"Innangard[lumber]: replant spot at {target.x:0},{target.z:0} out of reach");
@@ -532,8 +529,8 @@ internal sealed class LumberjackJob : ISettlerJob
 
         // Arrival at 2.3 is inside SwingRange (3.5), so the settler stops already in range; it
         // runs only while out of range.
-        s.GoTo(SteadyApproach(inRange, aim), arrival: 2.3f, run: !inRange,
-            target: SettlerWork.TargetKind.FelledTimber);
+        s.GoTo(SteadyApproach(inRange, aim), stopDistance: 2.3f, run: !inRange,
+            kind: SettlerWork.TargetKind.FelledTimber);
 
         if (!inRange)
         {
@@ -716,8 +713,8 @@ internal sealed class LumberjackJob : ISettlerJob
         }
 
         // Runs only when more than 8 units away.
-        s.GoTo(at, arrival: 1.2f, run: s.DistanceTo(at) > 8f,
-            target: SettlerWork.TargetKind.Drop);
+        s.GoTo(at, stopDistance: 1.2f, run: s.DistanceTo(at) > 8f,
+            kind: SettlerWork.TargetKind.Drop);
         if (s.Ai.PathBlocked)
         {
             Diagnostics.Log($"Innangard[lumber]: wood drop at {at.x:0},{at.y:0},{at.z:0} "

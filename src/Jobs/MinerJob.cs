@@ -1,7 +1,5 @@
 using System;
 
-using Innangard.ChopWork;
-using Innangard.HarvestWork;
 
 using UnityEngine;
 
@@ -240,8 +238,8 @@ internal sealed class MinerJob : ISettlerJob
         bool inRange = dist <= SwingReach;
 
         // Arrival at 2.3 is inside SwingReach (3.5), so the settler stops already in range.
-        s.GoTo(ApproachAim(inRange, aim), arrival: 2.3f, run: !inRange,
-            target: SettlerWork.TargetKind.WorkTarget);
+        s.GoTo(ApproachAim(inRange, aim), stopDistance: 2.3f, run: !inRange,
+            kind: SettlerWork.TargetKind.WorkTarget);
 
         if (!inRange)
         {

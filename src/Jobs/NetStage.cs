@@ -140,7 +140,7 @@ internal sealed class NetStage
         if (key.StartsWith("#")) return key.Substring(1);
         if (key.StartsWith("@"))
         {
-            if (!System.Enum.TryParse(key.Substring(1), out Innangard.Trade.StockCategories.Kind kind))
+            if (!System.Enum.TryParse(key.Substring(1), out Innangard.StockCategories.Kind kind))
                 return null;
             string best = null;
             int bestN = 0;

@@ -361,9 +361,9 @@ namespace Innangard.Jobs
         /// <summary>Outside the settlement's footprint, clear of every farm, and away from anything built.</summary>
         private static bool OutsideTheTown(SettlerController s, Vector3 at)
         {
-            if (Innangard.Jobs.SettlementFootprint.ContainsPoint(s.Home, at)) return false;
+            if (Innangard.SettlementFootprint.ContainsPoint(s.Home, at)) return false;
 
-            foreach (var farm in Innangard.Jobs.FarmMarker.Instances)
+            foreach (var farm in Innangard.FarmMarker.Instances)
                 if (farm && Utils.DistanceXZ(farm.transform.position, at) <= farm.Radius + FieldClearance) return false;
 
             // The sphere is centred 1 up from the spot. The shared buffer holds 32 hits, and any
