@@ -320,7 +320,7 @@ internal static class DormantSettlerRegistry
 		int placed = 0;
 		foreach (ZDO zdo in OwnedBy(frithstone))
 		{
-			if (zdo.GetInt("inn_role") != (int)SettlerRole.Follower || zdo.GetInt("inn_follower_mode") != (int)FollowerMode.Follow)
+			if (zdo.GetInt("inn_role") != (int)SettlerRole.Follower || zdo.GetInt("inn_follower_mode") != (int)FollowerMode.Following)
 			{
 				continue;
 			}
@@ -366,7 +366,7 @@ internal static class DormantSettlerRegistry
 		int fetched = 0;
 		foreach (ZDO zdo in Cached)
 		{
-			if (zdo == null || !zdo.IsValid() || zdo.GetInt("inn_role") != (int)SettlerRole.Follower || zdo.GetInt("inn_follower_mode") != (int)FollowerMode.Follow || zdo.GetLong("inn_follower_target") != playerId || zdo.GetBool("inn_respawning"))
+			if (zdo == null || !zdo.IsValid() || zdo.GetInt("inn_role") != (int)SettlerRole.Follower || zdo.GetInt("inn_follower_mode") != (int)FollowerMode.Following || zdo.GetLong("inn_follower_target") != playerId || zdo.GetBool("inn_respawning"))
 			{
 				continue;
 			}

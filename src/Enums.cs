@@ -107,6 +107,8 @@ namespace Innangard
         None,
         Dinner,
         Breakfast,
+        // A feast portion at the table; stored as 3 in the meal kind (see SettlerFeast).
+        Feast,
     }
 
     /// <summary>

@@ -273,7 +273,7 @@ internal sealed class SettlerBonds
         int today = Today;
         // This runs before the dislike check, so talking with the disliked settler still refreshes
         // the grudge.
-        if (reason == BondReason.Talk) NoteGrudgeContact(id, today);
+        if (reason == BondReason.Talked) NoteGrudgeContact(id, today);
 
         // A cold shoulder is not encouragement, and a settler does not
         // forget his dislike of a man over a few minutes of fine weather.
@@ -321,7 +321,7 @@ internal sealed class SettlerBonds
         bond.Name = other.DisplayName;
 
         // Clashes build only from talk and only while the two are not friends.
-        if (reason == BondReason.Talk && Clash(_s.Trait, other.Trait) && !bond.Friend) bond.Clashes++;
+        if (reason == BondReason.Talked && Clash(_s.Trait, other.Trait) && !bond.Friend) bond.Clashes++;
 
         // Admit makes room before adding, so the list never passes six (five held, one on trial).
         // A newcomer always gets in and pushes out the weakest, even a bond stronger than his own
@@ -914,8 +914,8 @@ internal sealed class SettlerBonds
             // Entries past the held five are the one on trial.
             string kind = bond.Close ? "close friend" : bond.Friend ? "friend" : i >= Capacity ? "on trial" : "acquaintance";
             yield return $"{NameOf(bond)} {bond.Score:0.#} ({kind}) last gain day {bond.LastGain}, "
-                + $"today [talk {bond.Tally[(int)BondReason.Talk]:0.#} meal {bond.Tally[(int)BondReason.Meal]:0.#} "
-                + $"fire {bond.Tally[(int)BondReason.Fire]:0.#} raid {bond.Tally[(int)BondReason.Raid]:0.#} "
+                + $"today [talk {bond.Tally[(int)BondReason.Talked]:0.#} meal {bond.Tally[(int)BondReason.Ate]:0.#} "
+                + $"fire {bond.Tally[(int)BondReason.Fireside]:0.#} raid {bond.Tally[(int)BondReason.Raid]:0.#} "
                 + $"roof {bond.Tally[(int)BondReason.Roof]:0.#}]"
                 + (bond.TallyDay == today ? "" : " (none today)")
                 + $", deaths seen {bond.SeenDeaths}, clashes {bond.Clashes}, loaded {(Find(bond.Id) != null ? "yes" : "no")}";

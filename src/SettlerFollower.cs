@@ -1025,7 +1025,7 @@ internal sealed class SettlerFollower
             _nextSeaLine = now + UnityEngine.Random.Range(210f, 360f);
             if (ClaimCompanyLine(player.GetPlayerID(), "sea", 180f))
             {
-                _settler.Emotes.SayWorkOrBattle("$inn_line_follower_sea_", 3);
+                _settler.Emotes.SayWorkOrBattle("$inn_line_follower_sea_", 3, 0f);
             }
         }
     }
@@ -1059,7 +1059,7 @@ internal sealed class SettlerFollower
             _dungeonLineAt = 0f;
             if (Character.InInterior(_settler.Position))
             {
-                _settler.Emotes.SayWorkOrBattle("$inn_line_follower_dungeon_", 2);
+                _settler.Emotes.SayWorkOrBattle("$inn_line_follower_dungeon_", 2, 0f);
             }
             return;
         }
