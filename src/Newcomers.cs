@@ -1,5 +1,4 @@
 using UnityEngine;
-using Innangard.Config;
 using Innangard.UI;
 
 namespace Innangard

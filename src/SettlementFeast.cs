@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Innangard;
-using Innangard.Equipment;
 using Innangard.Jobs;
 using Innangard.Trade;
 using Innangard.UI;
