@@ -403,7 +403,8 @@ namespace Innangard
             {
                 _settler.Seats.KeepTheSeat();
                 MaintainMealPose();
-                if (kind != MealKind.Feast && Me.SeatedMealDay != day) Me.SeatedMealDay = day;
+                SettlerPersistence me = Me;
+                if (kind != MealKind.Feast && me.SeatedMealDay != day) me.SeatedMealDay = day;
             }
             else
             {
