@@ -4,5 +4,5 @@ using UnityEngine;
 public partial class InventoryElement : MonoBehaviour
 {
     public Vector2i Position;
-    public GameObject m_equiped;
+    public UnityEngine.UI.Image m_equiped;
 }
