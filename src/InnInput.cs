@@ -94,6 +94,13 @@ namespace Innangard
             }
         }
 
+        // True on the frame the shortcut's main key goes down while its modifiers are held
+        internal static bool ShortcutDown(BepInEx.Configuration.KeyboardShortcut shortcut)
+        {
+            return shortcut.MainKey != KeyCode.None && ZInput.GetKeyDown(shortcut.MainKey, false)
+                && (shortcut.Modifiers == null || shortcut.Modifiers.All(Held));
+        }
+
         // The marking modifier, read from its own setting; either Ctrl counts for the default
         internal static bool MarkHeld()
         {

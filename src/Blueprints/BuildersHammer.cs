@@ -94,7 +94,7 @@ namespace Innangard.Blueprints
             capture.Name = "InnangardCaptureBlueprint";
             capture.ShortcutConfig = InnConfig.CaptureKey;
             capture.HintToken = "$inn_bp_capture_hint";
-            InputManager.Instance.AddButton(InnangardPlugin.PluginGuid, capture);
+            InputManager.Instance.AddButton(InnConstants.PluginGuid, capture);
             if (InnConfig.CaptureKey != null)
             {
                 InnConfig.CaptureKey.SettingChanged += (_, __) =>
@@ -112,7 +112,7 @@ namespace Innangard.Blueprints
             delete.Name = "InnangardDeleteBlueprint";
             delete.ShortcutConfig = InnConfig.DeleteBlueprintKey;
             delete.HintToken = "$inn_bp_delete_key_hint";
-            InputManager.Instance.AddButton(InnangardPlugin.PluginGuid, delete);
+            InputManager.Instance.AddButton(InnConstants.PluginGuid, delete);
             if (InnConfig.DeleteBlueprintKey != null)
             {
                 InnConfig.DeleteBlueprintKey.SettingChanged += (_, __) =>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Innangard.Util;
 using UnityEngine;
 
 namespace Innangard.Blueprints
@@ -27,6 +26,7 @@ namespace Innangard.Blueprints
         internal const int StateActive = 0;
         internal const int StateBlocked = 1;
         internal const int StateDone = 2;
+        internal static class States { internal const int Planned = StateActive, Stale = StateDone; }
         private ZNetView _nview;
 
         // Hold Use to write the blueprint off. Long enough to be deliberate,
