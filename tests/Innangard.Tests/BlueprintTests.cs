@@ -81,5 +81,36 @@ namespace Innangard.Tests
                 File.Delete(other);
             }
         }
+        [Fact]
+        public void PlaceSnapsTheTurnAndStandsTheStakeBehindThePlan()
+        {
+            new ZDOMan(1L);
+            new GameObject("scene").AddComponent<ZNetScene>();
+            // A prefab lives under an inactive holder, so it wakes only in its copies.
+            var holder = new GameObject("prefabs");
+            holder.SetActive(false);
+            var stakePrefab = new GameObject("Innangard_SiteStake");
+            stakePrefab.transform.SetParent(holder.transform);
+            stakePrefab.AddComponent<ZNetView>();
+            stakePrefab.AddComponent<SiteStake>();
+            ZNetScene.instance.m_namedPrefabs["Innangard_SiteStake".GetStableHashCode()] = stakePrefab;
+
+            var bp = new Blueprint { Name = "hut" };
+            foreach (var (name, at) in new[] { ("no_such_wall", new Vector3(0f, 0f, 2f)), ("no_such_wall", new Vector3(4f, 1f, 6f)), ("no_such_roof", new Vector3(2f, 3f, 4f)) })
+                bp.Pieces.Add(new BlueprintPiece { Name = name, Position = at, Rotation = Quaternion.identity, Scale = Vector3.one });
+            var origin = new Vector3(100f, 5f, 50f);
+
+            BuildSite.Result result = BuildSite.Place(new BlueprintLibrary.Reading { Blueprint = bp }, origin, Quaternion.Euler(10f, 100f, 0f));
+
+            // 100 degrees of yaw snaps to 90 and the tilt is dropped.
+            Quaternion snapped = result.Stake.GetComponent<ZNetView>().GetZDO().GetQuaternion("inn_site_rot", Quaternion.identity);
+            Assert.True(Quaternion.Angle(snapped, Quaternion.Euler(0f, 90f, 0f)) < 0.01f);
+            // No doors: the stake stands 2.5 behind the plan's back edge, level with its lowest piece.
+            Vector3 expected = origin + Quaternion.Euler(0f, 90f, 0f) * new Vector3(2f, 0f, -2.5f);
+            Assert.True(Vector3.Distance(expected, result.Stake.transform.position) < 0.01f);
+            Assert.Equal(3, result.Missing);
+            Assert.Equal(2, result.MissingPrefabs.Count);
+            Assert.Equal(0, result.Placed);
+        }
     }
 }
