@@ -14,7 +14,9 @@ public partial class ItemDrop : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
-        if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = gameObject;
+        // A copy's reference to its prefab points at the copy itself, so the prefab is found by name.
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        m_itemData.m_dropPrefab = prefab != null ? prefab : m_itemData.m_dropPrefab ?? gameObject;
         Load();
     }
 
@@ -73,6 +75,7 @@ public partial class ItemDrop : MonoBehaviour
         m_itemData.m_crafterName = zdo.GetString("crafterName", m_itemData.m_crafterName);
     }
 
+    [System.Serializable]
     public partial class ItemData
     {
         public enum ItemType
@@ -83,6 +86,7 @@ public partial class ItemDrop : MonoBehaviour
         }
 
         // What every item of one kind shares (the prefab's data).
+        [System.Serializable]
         public partial class SharedData
         {
             public string m_name = "";
@@ -119,6 +123,7 @@ public partial class ItemDrop : MonoBehaviour
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
+            public PieceTable m_buildPieces;
         }
 
         public SharedData m_shared = new SharedData();
