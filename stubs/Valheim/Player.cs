@@ -20,12 +20,14 @@ public partial class Player : Humanoid
     public HashSet<string> m_knownMaterial = new HashSet<string>();
     public HashSet<string> m_shownTutorials = new HashSet<string>();
 
+    public PieceTable m_buildPieces;
     public GameObject m_placementGhost;
     public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     public int m_placeRayMask;
     public int m_removeRayMask;
     public float m_maxPlaceDistance = 5f;
     public GameObject m_hovering;
+    public GameObject m_tombstone;
     public CraftingStation m_currentStation;
 
     public bool m_teleporting;
@@ -146,6 +148,7 @@ public partial class Player : Humanoid
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
         UpdateTeleport(Time.deltaTime);
+        if (InPlaceMode()) UpdatePlacementGhost(false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -157,6 +160,152 @@ public partial class Player : Humanoid
         if (go == null) return false;
         Interactable interactable = go.GetComponentInParent<Interactable>();
         return interactable != null && interactable.Interact(this, hold, alt);
+    }
+
+    // Build mode: a build tool in hand carries the piece table.
+    public bool InPlaceMode() => m_buildPieces != null;
+
+    public override bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (!base.EquipItem(item, triggerEquipEffects)) return false;
+        if (item.m_shared.m_buildPieces != null)
+        {
+            m_buildPieces = item.m_shared.m_buildPieces;
+            UpdateAvailablePiecesList();
+            SetupPlacementGhost();
+        }
+        return true;
+    }
+
+    public override void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        base.UnequipItem(item, triggerEquipEffects);
+        if (item != null && item.m_shared.m_buildPieces != null && item.m_shared.m_buildPieces == m_buildPieces)
+        {
+            m_buildPieces = null;
+            SetupPlacementGhost();
+        }
+    }
+
+    // There is no build menu here to pick with, so the selection stays on the first piece the tool offers.
+    public Piece GetSelectedPiece()
+    {
+        if (m_buildPieces == null) return null;
+        foreach (List<Piece> row in m_buildPieces.m_availablePieces)
+            if (row.Count > 0) return row[0];
+        return null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetupPlacementGhost()
+    {
+        if (m_placementGhost != null)
+        {
+            Destroy(m_placementGhost);
+            m_placementGhost = null;
+        }
+        Piece piece = GetSelectedPiece();
+        if (piece == null) return;
+        // The ghost is copied asleep and without network views, so it makes no ZDO; it wakes where it is shown.
+        bool active = piece.gameObject.activeSelf;
+        piece.gameObject.SetActive(false);
+        m_placementGhost = Instantiate(piece.gameObject);
+        piece.gameObject.SetActive(active);
+        foreach (ZNetView view in m_placementGhost.GetComponentsInChildren<ZNetView>(true)) DestroyImmediate(view);
+        m_placementGhost.name = piece.gameObject.name;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    {
+        if (piece == null) return false;
+        GameObject placed = Instantiate(piece.gameObject, pos, rot);
+        Piece built = placed.GetComponent<Piece>();
+        if (built != null) built.SetCreator(GetPlayerID(), Splatform.PlatformUserID.None);
+        ConsumeResources(piece.m_resources, 0);
+        return true;
+    }
+
+    public void AddKnownPiece(Piece piece)
+    {
+        if (m_knownRecipes.Add(piece.m_name)) UpdateAvailablePiecesList();
+    }
+
+    public void UpdateAvailablePiecesList()
+    {
+        if (m_buildPieces != null) m_buildPieces.UpdateAvailable(m_knownRecipes, this, false, false);
+    }
+
+    // The ghost sits where the look ray meets something; without world geometry a ray meets nothing.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (m_placementGhost == null)
+        {
+            m_placementStatus = PlacementStatus.Invalid;
+            return;
+        }
+        if (Physics.Raycast(GetEyePoint(), GetLookDir(), out RaycastHit hit, m_maxPlaceDistance, m_placeRayMask))
+        {
+            m_placementGhost.SetActive(true);
+            m_placementGhost.transform.position = hit.point;
+            m_placementStatus = PlacementStatus.Valid;
+        }
+        else
+        {
+            m_placementGhost.SetActive(false);
+            m_placementStatus = PlacementStatus.NoRayHits;
+        }
+    }
+
+    // Takes away the piece the look ray meets.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool RemovePiece()
+    {
+        if (!Physics.Raycast(GetEyePoint(), GetLookDir(), out RaycastHit hit, m_maxPlaceDistance, m_removeRayMask)) return false;
+        Piece piece = hit.collider != null ? hit.collider.GetComponentInParent<Piece>() : null;
+        if (piece == null) return false;
+        ZNetScene.instance.Destroy(piece.gameObject);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool HaveRequirements(Piece piece, RequirementMode mode)
+    {
+        if (mode == RequirementMode.IsKnown) return m_knownRecipes.Contains(piece.m_name);
+        foreach (Piece.Requirement req in piece.m_resources)
+        {
+            if (req.m_resItem == null) continue;
+            string name = req.m_resItem.m_itemData.m_shared.m_name;
+            if (mode == RequirementMode.CanAlmostBuild ? !m_knownMaterial.Contains(name) : m_inventory.CountItems(name) < req.m_amount)
+                return false;
+        }
+        return true;
+    }
+
+    // With discover, knowing every material is enough; otherwise the inventory must hold them.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1)
+    {
+        foreach (Piece.Requirement req in piece.m_resources)
+        {
+            if (req.m_resItem == null) continue;
+            string name = req.m_resItem.m_itemData.m_shared.m_name;
+            if (discover ? !m_knownMaterial.Contains(name) : m_inventory.CountItems(name) < req.GetAmount(qualityLevel) * amount)
+                return false;
+        }
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ConsumeResources(Piece.Requirement[] requirements, int itemQuality, int stationLevel = -1, int multiplier = 1)
+    {
+        foreach (Piece.Requirement req in requirements)
+        {
+            if (req.m_resItem == null) continue;
+            int amount = req.GetAmount(itemQuality) * multiplier;
+            if (amount > 0) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, amount);
+        }
     }
 
     // Materials picked up become known; a recipe becomes known once it is enabled.
