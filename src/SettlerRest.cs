@@ -646,7 +646,7 @@ namespace Innangard
                 if (!CivilPathPlanner.TryProjectWalkPoint(offset, _settler.transform, out Vector3 point))
                     continue;
                 if (_settler.PostAllowed(point, bed.transform.position) &&
-                    _settler.CanInteractFrom(point, bed.gameObject, BedReach, includePaths: false))
+                    _settler.CanInteractFrom(point, bed.gameObject, BedReach))
                     return true;
             }
             return false;
@@ -700,8 +700,7 @@ namespace Innangard
             bed.m_spawnPoint != null ? bed.m_spawnPoint.position : bed.transform.position;
 
         bool CanReachBedFrom(Vector3 standingPoint) =>
-            _bed != null && _settler.CanInteractFrom(standingPoint, _bed.gameObject, BedReach,
-                                                     includePaths: false);
+            _bed != null && _settler.CanInteractFrom(standingPoint, _bed.gameObject, BedReach);
 
         /// <summary>
         /// _sleepWantedUntil is refreshed 3 s ahead on every tick. The settler sleeps straight away
