@@ -222,7 +222,7 @@ internal sealed class CaravanJob : ISettlerJob
         {
             // A smaller arrival radius than CloseEnough, so the settler ends well inside the 1.5m
             // band and then holds.
-            s.GoTo(behind, 0.6f, escort: false, SettlerWork.TargetKind.Escort);
+            s.GoTo(behind, 0.6f, run: false, SettlerWork.TargetKind.Escort);
         }
         else
         {
@@ -424,7 +424,7 @@ internal sealed class CaravanJob : ISettlerJob
         float along = fromLineStart ? aimed : route.Length - aimed;
         // The clamp keeps the point on the route, whatever length and progress hold.
         Vector3 aim = Innangard.Trade.CaravanCrew.At(route, Mathf.Clamp(along, 0f, route.Length));
-        s.GoTo(aim, CloseEnough, escort: false, SettlerWork.TargetKind.Escort);
+        s.GoTo(aim, CloseEnough, run: false, SettlerWork.TargetKind.Escort);
         s.SetStatus("$inn_status_caravan_walking");
     }
 }

@@ -676,7 +676,7 @@ namespace Innangard.Jobs
             if (s.DistanceTo3D(at) <= PickupReach)
             {
                 s.Hold();
-                if (!s.TryPickup(_loose, prioritiseTarget: false))
+                if (!s.TryPickup(_loose))
                 {
                     s.BlacklistDrop(_loose);
                 }

@@ -233,7 +233,7 @@ namespace Innangard.Jobs
             }
             if (!s.CanReachStorage(src.gameObject))
             {
-                s.ApproachStorage(src.gameObject, makeContact: true);
+                s.ApproachStorage(src.gameObject);
                 // A blocked path ends the job rather than retrying.
                 if (s.Ai.PathBlocked)
                 {
@@ -266,7 +266,7 @@ namespace Innangard.Jobs
             }
             if (!s.CanReachStorage(dock.gameObject))
             {
-                s.ApproachStorage(dock.gameObject, makeContact: true);
+                s.ApproachStorage(dock.gameObject);
                 if (s.Ai.PathBlocked)
                 {
                     GiveUp(s);

@@ -295,8 +295,8 @@ namespace Innangard.Jobs
         // Pass the time as a worker with nothing at all to do does.
         internal static void RestWhenIdle(SettlerController s, string status)
         {
-            // persist is true, so the status is kept while it rests.
-            s.Leisure.PassTheTime(status, persist: true);
+            // whyOnFoot is true, so the status is kept while it rests.
+            s.Leisure.PassTheTime(status, whyOnFoot: true);
         }
     }
 }

@@ -288,8 +288,8 @@ namespace Innangard.Jobs
                 {
                     if (s.DistanceTo(_killSite) > KillSiteReach)
                     {
-                        // Beyond 8 m "near" is enough; closer it has to get right up to the kill.
-                        s.GoTo(_killSite, FarWalkSecondsPerMetre, near: s.DistanceTo(_killSite) > 8f,
+                        // Beyond 8 m it runs to the kill.
+                        s.GoTo(_killSite, FarWalkSecondsPerMetre, run: s.DistanceTo(_killSite) > 8f,
                                kind: SettlerWork.TargetKind.Harvest);
                         if (s.Ai.PathBlocked && Time.time >= _nextKillBlockedNote)
                         {

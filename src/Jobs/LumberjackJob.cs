@@ -689,7 +689,7 @@ internal sealed class LumberjackJob : ISettlerJob
         {
             s.Hold();
             // A refused pickup blacklists the drop.
-            if (!s.TryPickup(_loose, run: false))
+            if (!s.TryPickup(_loose))
             {
                 Diagnostics.Log("Innangard[lumber]: pickup failed, blacklisting drop");
                 s.BlacklistDrop(_loose);

@@ -165,7 +165,7 @@ internal sealed class NetStage
         }
         if (!s.CanReachStorage(store.gameObject))
         {
-            s.ApproachStorage(store.gameObject, allowEsc3: true);
+            s.ApproachStorage(store.gameObject);
             if (s.Ai.PathBlocked || !StillGetting(s, store)) { Reset(); return false; }
             s.SetStatus("$inn_doing_net_fetch");
             return true;
@@ -192,7 +192,7 @@ internal sealed class NetStage
         }
         if (!s.CanReachStorage(chest.gameObject))
         {
-            s.ApproachStorage(chest.gameObject, allowEsc3: true);
+            s.ApproachStorage(chest.gameObject);
             if (s.Ai.PathBlocked || !StillGetting(s, chest))
             {
                 // StillGetting may already have reset the job.
