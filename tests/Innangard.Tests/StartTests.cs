@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Innangard.Tests
 {
+    [Collection("Engine loop")]
     public class StartTests
     {
         [Fact]
