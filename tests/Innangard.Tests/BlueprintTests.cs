@@ -84,6 +84,8 @@ namespace Innangard.Tests
         [Fact]
         public void PlaceSnapsTheTurnAndStandsTheStakeBehindThePlan()
         {
+            // No ground from an earlier test's world: the stake stands level with the plan.
+            ZoneSystem.instance = null;
             new ZDOMan(1L);
             new GameObject("scene").AddComponent<ZNetScene>();
             // A prefab lives under an inactive holder, so it wakes only in its copies.
