@@ -91,11 +91,15 @@ namespace GameHost
         /// <summary>Runs one typed line on the game's console.</summary>
         public static void Type(string line) => Console.instance.TryRunCommand(line);
 
-        /// <summary>Quits the game and takes the plugins away; their OnDestroy runs at the end of the next frame.</summary>
+        /// <summary>
+        /// Quits: raises the application's quitting, and the game's managers go with the world's objects at the end of
+        /// the next frame. The plugins stay loaded (BepInEx loads each once per run), so a later Start enters a new
+        /// world with them.
+        /// </summary>
         public static void Stop()
         {
             EngineLoop.Quit();
-            Object.Destroy(Chainloader.ManagerObject);
+            Object.Destroy(GameMain);
             Step(1);
         }
     }

@@ -816,7 +816,8 @@ namespace Innangard.UI
 
         internal static void Say(Button button, string text)
         {
-            Text label = button != null ? button.GetComponentInChildren<Text>() : null;
+            // Hidden buttons too: the dialog's yes button is labelled while the dialog is still hidden.
+            Text label = button != null ? button.GetComponentInChildren<Text>(true) : null;
             // A leading "$" marks a localization key; any other text is shown as given. Notice,
             // Hint and Confirm keep the same rule.
             if (label != null) label.text = text.StartsWith("$") ? Localization.instance.Localize(text) : text;

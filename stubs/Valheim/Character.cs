@@ -73,7 +73,8 @@ public partial class Character : MonoBehaviour, Hoverable
         m_body = GetComponent<Rigidbody>();
         m_collider = GetComponent<CapsuleCollider>();
         m_baseAI = GetComponent<BaseAI>();
-        m_health = m_maxHealth;
+        // The prefab's health is what a fresh character has, and its maximum until something sets another.
+        m_maxHealth = m_health;
     }
 
     protected virtual void OnDestroy()

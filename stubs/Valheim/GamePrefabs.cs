@@ -65,6 +65,10 @@ public static class GamePrefabs
         ItemDrop carrot = Item("Carrot", "$item_carrot", "Carrot", ItemDrop.ItemData.ItemType.Consumable, 50, 0.3f);
         carrot.m_itemData.m_shared.m_food = 10f;
         carrot.m_itemData.m_shared.m_foodStamina = 32f;
+        ItemDrop.ItemData.SharedData cookedMeat = Item("CookedMeat", "$item_boar_meat_cooked", "Cooked boar meat",
+            ItemDrop.ItemData.ItemType.Consumable, 20, 1f).m_itemData.m_shared;
+        cookedMeat.m_food = 30f;
+        cookedMeat.m_foodStamina = 10f;
         Item("ArmorLeatherChest", "$item_chest_leather", "Leather tunic", ItemDrop.ItemData.ItemType.Chest, 1, 5f)
             .m_itemData.m_shared.m_armor = 6f;
         Item("ArmorLeatherLegs", "$item_legs_leather", "Leather pants", ItemDrop.ItemData.ItemType.Legs, 1, 5f)
@@ -78,6 +82,16 @@ public static class GamePrefabs
         pickaxe.m_skillType = Skills.SkillType.Pickaxes;
         pickaxe.m_damages.m_pickaxe = 20f;
         pickaxe.m_useDurability = true;
+        ItemDrop.ItemData.SharedData axe = Item("AxeStone", "$item_axe_stone", "Stone axe",
+            ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f).m_itemData.m_shared;
+        axe.m_skillType = Skills.SkillType.Axes;
+        axe.m_damages.m_chop = 15f;
+        axe.m_useDurability = true;
+        ItemDrop.ItemData.SharedData club = Item("Club", "$item_club", "Club",
+            ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f).m_itemData.m_shared;
+        club.m_skillType = Skills.SkillType.Clubs;
+        club.m_damages.m_blunt = 12f;
+        club.m_useDurability = true;
 
         GameObject Build(string name, string token, string word, Piece.PieceCategory category, CraftingStation station,
             params Piece.Requirement[] cost)
@@ -160,6 +174,12 @@ public static class GamePrefabs
         plant.m_growRadius = 0.5f;
         plant.m_needCultivatedGround = true;
         plant.m_grownPrefabs = new[] { ripeCarrot };
+
+        // One tree: a beech that drops wood when felled.
+        GameObject beech = Make("Beech1");
+        TreeBase beechTree = beech.AddComponent<TreeBase>();
+        beechTree.m_health = 40f;
+        beechTree.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = wood.gameObject });
 
         ItemDrop.ItemData.SharedData hammer = Item("Hammer", "$item_hammer", "Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f).m_itemData.m_shared;
         hammer.m_useDurability = true;

@@ -20,6 +20,15 @@ public partial class ZNetScene : MonoBehaviour
             m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
+    // The scene's objects go with it, as when the game leaves a world.
+    private void OnDestroy()
+    {
+        foreach (ZNetView view in m_instances.Values)
+            if (view != null) Object.Destroy(view.gameObject);
+        m_instances.Clear();
+        if (instance == this) instance = null;
+    }
+
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
 
