@@ -51,7 +51,7 @@ public static class GamePrefabs
         const ItemDrop.ItemData.ItemType Material = ItemDrop.ItemData.ItemType.Material;
         ItemDrop wood = Item("Wood", "$item_wood", "Wood", Material, 50, 2f);
         ItemDrop fineWood = Item("FineWood", "$item_finewood", "Fine wood", Material, 50, 2f);
-        Item("Stone", "$item_stone", "Stone", Material, 50, 2f);
+        ItemDrop stone = Item("Stone", "$item_stone", "Stone", Material, 50, 2f);
         ItemDrop resin = Item("Resin", "$item_resin", "Resin", Material, 50, 0.3f);
         ItemDrop iron = Item("Iron", "$item_iron", "Iron", Material, 30, 12f);
         Item("DeerHide", "$item_deerhide", "Deer hide", Material, 50, 1f);
@@ -180,6 +180,17 @@ public static class GamePrefabs
         TreeBase beechTree = beech.AddComponent<TreeBase>();
         beechTree.m_health = 40f;
         beechTree.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = wood.gameObject });
+
+        // One boulder: broken with a pickaxe only, it leaves stone.
+        GameObject boulder = Make("Rock_4");
+        Destructible rock = boulder.AddComponent<Destructible>();
+        rock.m_health = 50f;
+        rock.m_damages.m_chop = HitData.DamageModifier.Immune;
+        rock.m_damages.m_slash = HitData.DamageModifier.Immune;
+        rock.m_spawnWhenDestroyed = stone.gameObject;
+        BoxCollider rockBody = boulder.AddComponent<BoxCollider>();
+        rockBody.center = new Vector3(0f, 1f, 0f);
+        rockBody.size = new Vector3(3f, 2f, 3f);
 
         ItemDrop.ItemData.SharedData hammer = Item("Hammer", "$item_hammer", "Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f).m_itemData.m_shared;
         hammer.m_useDurability = true;

@@ -193,7 +193,7 @@ namespace Innangard.Tests
         [InlineData("Lumberjack", "$inn_doing_chopping")]
         [InlineData("Guard", "$inn_doing_guarding")]
         [InlineData("Caretaker", "$inn_doing_caretaker_fire")]
-        [InlineData("Miner", "$inn_doing_no_rock")]
+        [InlineData("Miner", "$inn_doing_mining")]
         [InlineData("Follower", "$inn_doing_alongside_awaiting_player")]
         [InlineData("Farmer", "$inn_doing_farmer_tilling")]
         [InlineData("Cook", "$inn_doing_cook_idle")]
@@ -205,9 +205,10 @@ namespace Innangard.Tests
         public void EachRoleRunsItsJob(string role, string status)
         {
             Frithstone stone = Found();
-            // What the jobs can find on this bare ground: a beech, a wood torch that burns down and a
+            // What the jobs can find on this bare ground: a beech, a boulder, a wood torch that burns down and a
             // damaged one, a field marker for seeds the player knows.
             UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Beech1"), new Vector3(12f, 40f, -12f), Quaternion.identity);
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Rock_4"), new Vector3(-12f, 40f, -12f), Quaternion.identity);
             Place("piece_groundtorch_wood", new Vector3(6f, 0f, 6f));
             Place("piece_groundtorch_wood", new Vector3(-6f, 0f, -6f)).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 20f);
             Place("Innangard_FarmMarker", new Vector3(-8f, 0f, 8f));
@@ -223,6 +224,23 @@ namespace Innangard.Tests
 
             Assert.Equal(role, settler.Role.ToString());
             Assert.Contains(Localization.instance.Localize(status), seen);
+            Clean();
+        }
+
+        [Fact]
+        public void HandingOutATradeOnTheWorkBoardGivesItToThePickedResident()
+        {
+            SettlerController settler = Recruit(Found());
+            GameStart.Step(25);
+            Button holder = Labelled("<b>" + settler.PanelName + "</b>");
+            Text guards = GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().Single(t => t.text == SettlerController.RoleLabel(SettlerRole.Guard));
+            guards.transform.parent.GetComponentInChildren<Button>().onClick.Invoke();
+            GameStart.Step(25);
+            // Who may take it is listed under the card; picking them hands it over.
+            Buttons("<b>" + settler.PanelName + "</b>").Single(b => b != holder).onClick.Invoke();
+            GameStart.Step(25);
+
+            Assert.Equal(SettlerRole.Guard, settler.Role);
             Clean();
         }
 
