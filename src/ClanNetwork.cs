@@ -103,10 +103,12 @@ internal static class ClanNetwork
         internal long ApprovedBy;
     }
     private static bool _registered;
+    private static ZRoutedRpc _registeredOn;
 
     internal static void Register()
     {
-        if (ZRoutedRpc.instance == null || _registered)
+        // Each game start brings its own routed RPC table, so a new one is registered on again.
+        if (ZRoutedRpc.instance == null || _registered && ReferenceEquals(_registeredOn, ZRoutedRpc.instance))
         {
             return;
         }
@@ -173,6 +175,7 @@ internal static class ClanNetwork
             RaidMarkParticipantRpc,
             RPC_RaidMarkParticipant);
         _registered = true;
+        _registeredOn = ZRoutedRpc.instance;
     }
 
     internal static bool ServerPvpEnabled => ZoneSystem.instance != null &&

@@ -21,6 +21,8 @@ namespace GameHost
         /// <summary>The local player's character.</summary>
         public static Player Player { get; private set; }
 
+        private static GameObject s_gui;
+
         /// <summary>
         /// Points the loader's folders at <paramref name="gameRoot"/>, loads the plugins of the Innangard assembly,
         /// then starts the world <paramref name="worldName"/> with the local player <paramref name="playerName"/>.
@@ -57,8 +59,8 @@ namespace GameHost
 
             SpawnPlayer(playerName);
 
-            GameObject gui = new GameObject("GUI");
-            GUIManager.Instance.CreateCustomGUI(gui.transform);
+            s_gui = new GameObject("GUI");
+            GUIManager.Instance.CreateCustomGUI(s_gui.transform);
             MinimapManager.Instance.AnnounceVanillaMap();
             Step(5);
         }
@@ -91,11 +93,25 @@ namespace GameHost
         /// <summary>Runs one typed line on the game's console.</summary>
         public static void Type(string line) => Console.instance.TryRunCommand(line);
 
-        /// <summary>Quits the game and takes the plugins away; their OnDestroy runs at the end of the next frame.</summary>
+        /// <summary>
+        /// Quits the game and takes the plugins away; the world unloads with them (its objects, its ground, the
+        /// player, the GUI and the game's managers), so a later Start begins afresh. All go at the end of the next frame.
+        /// </summary>
         public static void Stop()
         {
             EngineLoop.Quit();
             Object.Destroy(Chainloader.ManagerObject);
+            foreach (ZNetView view in ZNetScene.instance.m_instances.Values)
+            {
+                if (view != null) Object.Destroy(view.gameObject);
+            }
+            foreach (Heightmap zone in ZoneSystem.instance.m_zones.Values)
+            {
+                Object.Destroy(zone.gameObject);
+            }
+            Object.Destroy(Player.gameObject);
+            Object.Destroy(s_gui);
+            Object.Destroy(GameMain);
             Step(1);
         }
     }

@@ -129,6 +129,10 @@ public static class GamePrefabs
         GameObject bed = Build("bed", "$piece_bed", "Bed", Piece.PieceCategory.Furniture, bench, Cost(wood, 8));
         bed.AddComponent<Bed>();
         GameObject table = Build("piece_table", "$piece_table", "Wood table", Piece.PieceCategory.Furniture, bench, Cost(wood, 5));
+        // The table's look: a mesh 2 m long, 1 m deep and 1 m high, standing on the table's origin.
+        GameObject tableTop = new GameObject("New");
+        tableTop.transform.SetParent(table.transform, false);
+        tableTop.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0f, 0.5f, 0f), new Vector3(2f, 1f, 1f)) };
 
         GameObject Chest(string name, string token, string word, int width, int height, params Piece.Requirement[] cost)
         {

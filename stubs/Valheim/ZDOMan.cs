@@ -31,9 +31,10 @@ public partial class ZDOMan
         while (m_objectsByID.ContainsKey(id))
             id = new ZDOID(s_sessionID, m_nextUid++);
         ZDO zdo = new ZDO(id, position);
-        zdo.m_prefab = prefabHash;
         zdo.SetOwner(s_sessionID);
         m_objectsByID[id] = zdo;
+        // Set through SetPrefab, as a new object's kind is: whoever watches for kinds sees it appear.
+        zdo.SetPrefab(prefabHash);
         return zdo;
     }
 

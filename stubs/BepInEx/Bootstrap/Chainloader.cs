@@ -13,7 +13,7 @@ namespace BepInEx.Bootstrap
 
         public static GameObject ManagerObject { get; private set; }
 
-        // Adds every plugin type of the assembly (not yet loaded) as a component of the manager
+        // Adds every plugin type of the assembly (not loaded, or taken away since) as a component of the manager
         // object, so its Awake runs as the engine would run it.
         public static List<PluginInfo> LoadPlugins(Assembly assembly)
         {
@@ -28,7 +28,8 @@ namespace BepInEx.Bootstrap
             foreach (Type type in types)
             {
                 BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-                if (PluginInfos.ContainsKey(metadata.GUID))
+                // A plugin taken away with its manager object (the host's Stop) loads again.
+                if (PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info) && info.Instance != null)
                 {
                     continue;
                 }

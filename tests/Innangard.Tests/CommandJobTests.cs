@@ -1,0 +1,380 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using GameHost;
+using Innangard.Blueprints;
+using Innangard.Trade;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Innangard.Tests
+{
+    // The game runs once for these tests; each one moves the player to ground of its own, so what one test built
+    // stays out of the next one's way.
+    public sealed class CommandGame : IDisposable
+    {
+        public CommandGame() => GameStart.Start(Path.Combine(Path.GetTempPath(), "innangard-commands-" + Guid.NewGuid().ToString("N")), "Commands", "Tester");
+
+        public void Dispose() => GameStart.Stop();
+    }
+
+    [Collection("Engine loop")]
+    public class CommandJobTests : IClassFixture<CommandGame>, IDisposable
+    {
+        private static int _plots;
+        private readonly TextWriter _was = System.Console.Out;
+        private readonly StringWriter _printed = new StringWriter();
+        private readonly List<GameObject> _made = new List<GameObject>();
+
+        private static Player Me => GameStart.Player;
+
+        public CommandJobTests()
+        {
+            System.Console.SetOut(_printed);
+            // A plot of its own, 1 km from the last, facing north; the zones around it load.
+            Vector3 plot = new Vector3(1000f * ++_plots, 0f, 0f);
+            plot.y = ZoneSystem.instance.GetGroundHeight(plot);
+            Me.transform.position = plot;
+            Me.transform.rotation = Quaternion.identity;
+            GameStart.Step(2);
+            GameStart.Type("inn.debug on");
+        }
+
+        public void Dispose()
+        {
+            foreach (GameObject made in _made)
+                if (made != null) ZNetScene.instance.Destroy(made);
+            GameStart.Step(1);
+            System.Console.SetOut(_was);
+            // Nothing the command set going broke a frame.
+            Assert.DoesNotContain("[Error", _printed.ToString());
+        }
+
+        // What the console printed for the typed line (and the frames after it).
+        private string Type(string line, int frames = 1)
+        {
+            int from = _printed.GetStringBuilder().Length;
+            GameStart.Type(line);
+            GameStart.Step(frames);
+            return _printed.ToString().Substring(from);
+        }
+
+        // What was printed while the frames passed.
+        private string Wait(int frames)
+        {
+            int from = _printed.GetStringBuilder().Length;
+            GameStart.Step(frames);
+            return _printed.ToString().Substring(from);
+        }
+
+        // A piece the player builds, as the game places it: a copy of the prefab with the player as its creator.
+        private GameObject Build(string prefab, Vector3 offset)
+        {
+            Piece piece = ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
+            typeof(Player).GetMethod("PlacePiece", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Me, new object[] { piece, Me.transform.position + offset, Quaternion.identity, false });
+            GameObject built = Piece.s_allPieces[Piece.s_allPieces.Count - 1].gameObject;
+            _made.Add(built);
+            return built;
+        }
+
+        // A Frithstone the player raised 4 m ahead, with one resident recruited at it.
+        private Frithstone Settle(out SettlerController resident)
+        {
+            Frithstone stone = Build("Innangard_Frithstone", new Vector3(0f, 0f, 4f)).GetComponent<Frithstone>();
+            GameStart.Step(2);
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 999);
+            stone.Recruit(Me);
+            GameStart.Step(2);
+            resident = SettlerController.Instances.Last();
+            _made.Add(resident.gameObject);
+            return stone;
+        }
+
+        private static string Blueprint(string name, params string[] pieces)
+        {
+            Directory.CreateDirectory(BlueprintLibrary.HomeDirectory);
+            string path = Path.Combine(BlueprintLibrary.HomeDirectory, name + ".blueprint");
+            File.WriteAllLines(path, new[] { "#Name:" + name, "#Creator:Tester", "#Pieces" }.Concat(pieces));
+            // The library looks for new files every ten seconds.
+            GameStart.Step(510);
+            return path;
+        }
+
+        [Fact]
+        public void TestCommandsWaitForInnDebug()
+        {
+            Assert.Contains("commands are off", Type("inn.debug off"));
+            Assert.Contains("inn.ground is a test command. Type \"inn.debug on\" first.", Type("inn.ground"));
+            Assert.Contains("commands are on", Type("inn.debug"));
+            Assert.DoesNotContain("is a test command", Type("inn.ground"));
+        }
+
+        [Fact]
+        public void BpDumpReportsPiecesMissingPrefabsAndMaterials()
+        {
+            Blueprint("dump-hut", "piece_table;Furniture;0;0;0;0;0;0;1;;1;1;1", "piece_table;Furniture;2;0;0;0;0;0;1;;1;1;1",
+                "no_such_roof;Building;1;3;0;0;0;0;1;;1;1;1");
+            string printed = Type("inn.bp.dump dump-hut");
+            Assert.Contains("dump-hut  by Tester", printed);
+            Assert.Contains("pieces: 3   buildable: 2   missing: 1", printed);
+            Assert.Contains("    no_such_roof", printed);
+            Assert.Contains("    Wood x10", printed);
+        }
+
+        [Fact]
+        public void BpPlaceLaysOutAStakeAndPlanPieces()
+        {
+            Blueprint("place-hut", "piece_table;Furniture;0;0;0;0;0;0;1;;1;1;1", "sign;Furniture;2;0;0;0;0;0;1;;1;1;1");
+            int stakes = SiteStake.Instances.Count;
+            string printed = Type("inn.bp.place place-hut");
+            Assert.Contains("'place-hut' laid out - 2 planned, 0 already standing, 0 skipped.", printed);
+            SiteStake stake = SiteStake.Instances.Last();
+            Assert.Equal(stakes + 1, SiteStake.Instances.Count);
+            Assert.Equal(2, stake.Ghosts().Count);
+            Assert.True(Vector3.Distance(Me.transform.position, stake.transform.position) < 12f);
+            Assert.Contains("site cancelled, 2 planned piece(s) removed", Type("inn.bp.place clear"));
+        }
+
+        [Fact]
+        public void BpCleanupFixRemovesAllButOneOfAStack()
+        {
+            Build("sign", new Vector3(3f, 0f, 0f));
+            Build("sign", new Vector3(3f, 0f, 0f));
+            Build("sign", new Vector3(3f, 0f, 0f));
+            Assert.Contains("2 duplicate piece(s) in 1 stack(s) within 10m.", Type("inn.bp.cleanup 10"));
+            Assert.Contains("removed 2 duplicate piece(s) from 1 stack(s)", Type("inn.bp.cleanup 10 fix", 2));
+            Assert.Single(_made, made => made != null);
+        }
+
+        [Fact]
+        public void BpMeasureTellsWhereTheOriginSitsInTheMesh()
+        {
+            Assert.Contains("piece_table: x -1.00..1.00  y 0.00..1.00  z -0.50..0.50", Type("inn.bp.measure piece_table"));
+        }
+
+        [Fact]
+        public void BpCaptureFindsNothingWithoutWorldGeometry()
+        {
+            // Capture finds pieces through physics overlaps; the stand-in's physics has no geometry.
+            Build("piece_table", new Vector3(2f, 0f, 2f));
+            Assert.Contains("nothing built within 8m of you.", Type("inn.bp.capture shed 8"));
+        }
+
+        [Fact]
+        public void BpDeleteRemovesASavedBlueprint()
+        {
+            string path = Blueprint("delete-hut", "piece_table;Furniture;0;0;0;0;0;0;1;;1;1;1");
+            Assert.Contains("deleted blueprint 'delete-hut'", Type("inn.bp.delete delete-hut"));
+            Assert.False(File.Exists(path));
+        }
+
+        [Fact]
+        public void BpMendFindsNoPlanBuiltPieceWithoutWorldGeometry()
+        {
+            // Mend finds the plan-built pieces through physics overlaps; the stand-in's physics has no geometry.
+            Assert.Contains("nothing within 24m was raised from a plan", Type("inn.bp.mend"));
+        }
+
+        [Fact]
+        public void OverlaySwitchesTheSetting()
+        {
+            Assert.Contains("resident overlay off.", Type("inn.overlay off"));
+            Assert.False(InnConfig.ShowOverlay.Value);
+            Assert.Contains("resident overlay on.", Type("inn.overlay"));
+            Assert.True(InnConfig.ShowOverlay.Value);
+        }
+
+        [Fact]
+        public void GroundReadsTheTerrainPaintUnderFoot()
+        {
+            Heightmap ground = Heightmap.FindHeightmap(Me.transform.position);
+            Color[] mask = ground.m_paintMask;
+            ground.m_paintMask = Enumerable.Repeat(new Color(1f, 0f, 0f, 0f), (ground.m_width + 1) * (ground.m_width + 1)).ToArray();
+            try
+            {
+                string printed = Type("inn.ground");
+                Assert.Contains("dirt path - counts as road.", printed);
+                Assert.Contains("paint r=1.00 g=0.00 b=0.00", printed);
+            }
+            finally
+            {
+                ground.m_paintMask = mask;
+            }
+        }
+
+        [Fact]
+        public void WorldBackupsListsTheCopyTakenAtStart()
+        {
+            string printed = Type("inn.world.backups");
+            Assert.Contains("copy(ies) of 'Commands', oldest first:", printed);
+            Assert.Contains("Commands-", printed);
+            Assert.Contains("-start", printed);
+        }
+
+        [Fact]
+        public void CloudRestoreRefusesWhileAWorldIsLoaded()
+        {
+            Assert.Contains("refused: a world is loaded; run this from the main menu.", Type("inn.cloudrestore " + Path.GetTempPath()));
+        }
+
+        [Fact]
+        public void PerfReportsAfterItsCapture()
+        {
+            Assert.Contains("capturing for 1s", Type("inn.perf 1"));
+            string report = Wait(70);
+            Assert.Contains("Innangard[perf]", report);
+        }
+
+        [Fact]
+        public void NetPrintsRoleAndLoadedResidents()
+        {
+            Settle(out _);
+            string printed = Type("inn.net");
+            Assert.Contains("; host; local peer", printed);
+            Assert.Contains("1 loaded resident(s)", printed);
+        }
+
+        [Fact]
+        public void NavtestMarksTheLogAndQueuesASnapshotPerResident()
+        {
+            Settle(out _);
+            string printed = Type("inn.navtest here");
+            Assert.Contains("navigation marker 'here'; queued snapshots for 1 residents", printed);
+            Assert.Contains("event=marker label=\"here\"", printed);
+            Type("inn.navtest off");
+        }
+
+        [Fact]
+        public void SeatradeStatusListsTheSettlements()
+        {
+            Frithstone stone = Settle(out _);
+            // The settlements are read from the world at most every 20 s.
+            GameStart.Step(1010);
+            string printed = Type("inn.seatrade status");
+            Assert.Contains("player at " + Me.transform.position.x.ToString("0"), printed);
+            Assert.Contains("settlement '" + SettlementName.Of(stone) + "'", printed);
+        }
+
+        [Fact]
+        public void FootprintDrawsAndMeasuresEachSettlement()
+        {
+            Settle(out _);
+            Build("piece_table", new Vector3(10f, 0f, 4f));
+            string printed = Type("inn.footprint on");
+            Assert.Contains("reaches ", printed);
+            Assert.Contains("the furthest thing built is a ", printed);
+            Assert.Contains("settlement edges off.", Type("inn.footprint"));
+        }
+
+        [Fact]
+        public void ChestsListsWhatTheSettlementMayUse()
+        {
+            Settle(out _);
+            Container chest = Build("piece_chest_wood", new Vector3(2f, 0f, 2f)).GetComponent<Container>();
+            chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 20);
+            string printed = Type("inn.chests");
+            Assert.Contains("1 chest(s)", printed);
+            Assert.Contains("1/10 slots", printed);
+            Assert.Contains("Wood", printed);
+        }
+
+        [Fact]
+        public void ReachExplainsWhetherAResidentCanUseTheChestLookedAt()
+        {
+            Settle(out SettlerController resident);
+            GameObject chest = Build("piece_chest_wood", new Vector3(2f, 0f, 2f));
+            Me.m_hovering = chest;
+            string printed = Type("inn.reach");
+            Me.m_hovering = null;
+            Assert.Contains("---- inn.reach: ", printed);
+            Assert.Contains(resident.PanelName, printed);
+        }
+
+        [Fact]
+        public void SelftestPassesInASettlement()
+        {
+            Settle(out _);
+            Build("piece_chest_wood", new Vector3(2f, 0f, 2f));
+            string printed = Type("inn.selftest", 400);
+            Assert.Contains("PASS", printed);
+            Assert.DoesNotContain("FAIL", printed);
+        }
+
+        [Fact]
+        public void ClanPvpSwitchesOnAndStatusSaysSo()
+        {
+            Assert.Contains("clan PvP setting change requested.", Type("inn.clan.pvp on", 2));
+            Assert.Contains("optional clan PvP is enabled", Type("inn.clan.pvp status"));
+            Type("inn.clan.pvp off", 2);
+        }
+
+        [Fact]
+        public void FrithAdoptTakesInResidentsWhoseStoneIsGone()
+        {
+            Frithstone old = Settle(out SettlerController resident);
+            ZNetScene.instance.Destroy(old.gameObject);
+            GameStart.Step(2);
+            Build("Innangard_Frithstone", new Vector3(-30f, 0f, 4f));
+            GameStart.Step(2);
+            string printed = Type("inn.frith.adopt");
+            Assert.Contains(resident.PanelName + " joined", printed);
+            Assert.Contains("1 joined the Frithstone", printed);
+        }
+    
+        [Fact]
+        public void FollowerHomeBringsAFollowerLeftInTheWorldBackToTheStone()
+        {
+            Frithstone stone = Settle(out SettlerController resident);
+            ZDO zdo = resident.GetComponent<ZNetView>().GetZDO();
+            // It went off following another player, who left the game 300 m away: it stays there, unloaded.
+            zdo.Set("inn_role", (int)SettlerRole.Follower);
+            zdo.Set("inn_follower_mode", (int)FollowerMode.Following);
+            zdo.Set("inn_follower_target", 4242L);
+            resident.transform.position = Me.transform.position + new Vector3(300f, 0f, 0f);
+            GameStart.Step(2);
+            Assert.Null(ZNetScene.instance.FindInstance(zdo.m_uid));
+
+            Assert.Contains("called back anyone left in the world", Type("inn.follower.home"));
+            Assert.True(Vector3.Distance(zdo.GetPosition(), stone.transform.position) < 8f);
+        }
+
+        [Fact]
+        public void ClanRecoverRestoresTheClanFromAVillagesBackup()
+        {
+            ZDO root = Build("Innangard_Frithstone", new Vector3(0f, 0f, 4f)).GetComponent<ZNetView>().GetZDO();
+            ZDO village = Build("Innangard_Frithstone", new Vector3(40f, 0f, 4f)).GetComponent<ZNetView>().GetZDO();
+            GameStart.Step(2);
+            Assert.True(ClanRoster.Create(root, Me.GetPlayerID(), "Wolves"));
+            Assert.True(ClanRoster.ApplyClanLink(village, ClanRoster.IdOf(root)));
+            // The root hands its record to the clan's villages every 30 s.
+            GameStart.Step(1600);
+            ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(root.m_uid));
+            GameStart.Step(2);
+
+            Assert.Contains("clan recovery requested", Type("inn.clan.recover " + SettlementCode.Of(village), 2));
+            Assert.Equal("Wolves", ClanRoster.NameOf(village));
+        }
+
+        [Fact]
+        public void CaretakerTestSetsUpWatchesReportsAndCleansUp()
+        {
+            Settle(out SettlerController resident);
+            resident.RequestRole(SettlerRole.Caretaker);
+            GameStart.Step(2);
+            int chests = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Length;
+            string printed = Type("inn.test.caretaker 30", 100);
+            Assert.Contains("Watching 1 caretaker(s) for up to 30 s.", printed);
+            Assert.Equal(chests + 3, Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Length);
+
+            printed = Wait(1600);
+            Assert.Contains("15 s: strays A ", printed);
+            Assert.Contains("---- caretaker test ----", printed);
+            Assert.Contains("Cleaned up: the test chests are gone.", printed);
+            Assert.Equal(chests, Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Length);
+        }
+    }
+}
