@@ -360,10 +360,12 @@ namespace Innangard.Tests
         }
 
         [Fact]
-        public void CaretakerTestSetsUpWatchesReportsAndCleansUp()
+        public void CaretakerTestWatchesTheCaretakerSortAndCleansUp()
         {
             Settle(out SettlerController resident);
             resident.RequestRole(SettlerRole.Caretaker);
+            // A resident with no bed of his own does no work.
+            Build("bed", new Vector3(-4f, 0f, 6f));
             GameStart.Step(2);
             int chests = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Length;
             string printed = Type("inn.test.caretaker 30", 100);
@@ -372,7 +374,8 @@ namespace Innangard.Tests
 
             printed = Wait(1600);
             Assert.Contains("15 s: strays A ", printed);
-            Assert.Contains("---- caretaker test ----", printed);
+            Assert.Contains("PASS  all of it reached the chest it belongs in", printed);
+            Assert.DoesNotContain("FAIL", printed);
             Assert.Contains("Cleaned up: the test chests are gone.", printed);
             Assert.Equal(chests, Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Length);
         }
