@@ -21,6 +21,8 @@ namespace GameHost
         /// <summary>The local player's character.</summary>
         public static Player Player { get; private set; }
 
+        private static GameObject s_gui;
+
         /// <summary>
         /// Points the loader's folders at <paramref name="gameRoot"/>, loads the plugins of the Innangard assembly,
         /// then starts the world <paramref name="worldName"/> with the local player <paramref name="playerName"/>.
@@ -57,8 +59,8 @@ namespace GameHost
 
             SpawnPlayer(playerName);
 
-            GameObject gui = new GameObject("GUI");
-            GUIManager.Instance.CreateCustomGUI(gui.transform);
+            s_gui = new GameObject("GUI");
+            GUIManager.Instance.CreateCustomGUI(s_gui.transform);
             MinimapManager.Instance.AnnounceVanillaMap();
             Step(5);
         }
@@ -92,13 +94,23 @@ namespace GameHost
         public static void Type(string line) => Console.instance.TryRunCommand(line);
 
         /// <summary>
-        /// Quits: raises the application's quitting, and the game's managers go with the world's objects at the end of
-        /// the next frame. The plugins stay loaded (BepInEx loads each once per run), so a later Start enters a new
-        /// world with them.
+        /// Quits the world: it unloads (its objects, its ground, the player, the GUI and the game's managers) at the end
+        /// of the next frame. The plugins stay loaded, as BepInEx loads each once per run (their static state could
+        /// not begin afresh anyway), so a later Start enters a new world with them.
         /// </summary>
         public static void Stop()
         {
             EngineLoop.Quit();
+            foreach (ZNetView view in ZNetScene.instance.m_instances.Values)
+            {
+                if (view != null) Object.Destroy(view.gameObject);
+            }
+            foreach (Heightmap zone in ZoneSystem.instance.m_zones.Values)
+            {
+                Object.Destroy(zone.gameObject);
+            }
+            Object.Destroy(Player.gameObject);
+            Object.Destroy(s_gui);
             Object.Destroy(GameMain);
             Step(1);
         }

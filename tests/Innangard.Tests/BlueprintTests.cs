@@ -87,7 +87,7 @@ namespace Innangard.Tests
             // No ground from an earlier test's world: the stake stands level with the plan.
             ZoneSystem.instance = null;
             new ZDOMan(1L);
-            new GameObject("scene").AddComponent<ZNetScene>();
+            var scene = new GameObject("scene").AddComponent<ZNetScene>();
             // A prefab lives under an inactive holder, so it wakes only in its copies.
             var holder = new GameObject("prefabs");
             holder.SetActive(false);
@@ -113,6 +113,9 @@ namespace Innangard.Tests
             Assert.Equal(3, result.Missing);
             Assert.Equal(2, result.MissingPrefabs.Count);
             Assert.Equal(0, result.Placed);
+            // The scene would go on making objects for later tests' records.
+            Object.DestroyImmediate(scene.gameObject);
+            Object.DestroyImmediate(result.Stake.gameObject);
         }
     }
 }

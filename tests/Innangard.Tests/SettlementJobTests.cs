@@ -20,7 +20,6 @@ namespace Innangard.Tests
 
         private readonly StringWriter _output = new StringWriter();
         private readonly TextWriter _console = System.Console.Out;
-        private readonly HashSet<ZNetView> _earlier = new HashSet<ZNetView>(UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None));
 
         // The world at morning with the player standing at its centre; what it prints is kept.
         public SettlementJobTests()
@@ -34,8 +33,6 @@ namespace Innangard.Tests
         {
             GameStart.Stop();
             System.Console.SetOut(_console);
-            foreach (ZNetView view in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
-                if (!_earlier.Contains(view)) UnityEngine.Object.DestroyImmediate(view.gameObject);
         }
 
         // No error and no failed tick was printed.
@@ -52,11 +49,8 @@ namespace Innangard.Tests
             Player player = GameStart.Player;
             PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
             var before = new HashSet<Piece>(UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None));
-            if (hammer.m_pieces.Count(p => p.name == piece) != 1) throw new Exception(string.Join(",", hammer.m_pieces.Select(p => p.name)) + " / " + ObjectDB.instance.GetInstanceID());
             PlacePiece.Invoke(player, new object[] { hammer.m_pieces.Single(p => p.name == piece).GetComponent<Piece>(), player.transform.position + offset, Quaternion.identity, false });
-            var made = UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Where(p => !before.Contains(p)).ToList();
-            if (made.Count != 1) throw new Exception(string.Join(",", made.Select(p => p.name + p.transform.position + p.GetInstanceID())));
-            return made[0].gameObject;
+            return UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Single(p => !before.Contains(p)).gameObject;
         }
 
         // The player's stone 3 m ahead, a bed beside it and a chest of supplies.

@@ -4,18 +4,27 @@ using Xunit;
 
 namespace Innangard.Tests
 {
-    public class SettlerLifeTests
+    public class SettlerLifeTests : System.IDisposable
     {
+        private readonly List<GameObject> _made = new List<GameObject>();
+
+        // The settlers go with the test, so later tests' resident lists hold only their own.
+        public void Dispose()
+        {
+            foreach (GameObject go in _made) Object.DestroyImmediate(go);
+        }
+
         private static ZDO NewZdo()
         {
             if (ZDOMan.instance == null) new ZDOMan(1L);
             return ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
         }
 
-        private static SettlerController NewSettler(string identity, SettlerTrait trait)
+        private SettlerController NewSettler(string identity, SettlerTrait trait)
         {
             if (ZDOMan.instance == null) new ZDOMan(1L);
             var go = new GameObject("settler " + identity);
+            _made.Add(go);
             ZNetView view = go.AddComponent<ZNetView>();
             SettlerPersistence me = SettlerPersistence.Of(view.GetZDO());
             me.Identity = identity;
