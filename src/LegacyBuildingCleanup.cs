@@ -10,7 +10,8 @@ namespace Innangard
     /// </summary>
     internal sealed class LegacyBuildingCleanup : MonoBehaviour
     {
-        internal bool RefundOnRemoval;
+        // Public, so the engine copies it from the prefab into each placed instance.
+        public bool RefundOnRemoval;
 
         // A worker counts as still based here only if its ZDO names this
         // building as its workstation.

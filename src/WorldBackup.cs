@@ -123,6 +123,9 @@ namespace Innangard
             long newest = 0;
             foreach (string path in paths)
             {
+                // A missing file reads as written in 1601, not as nothing.
+                if (!Directory.Exists(path) && !File.Exists(path))
+                    continue;
                 try
                 {
                     // Ticks of the newest write across files and folders; zero when nothing could

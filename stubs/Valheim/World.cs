@@ -14,7 +14,8 @@ public partial class World
     public string m_seedName;
     public int m_seed;
     public FileSource m_fileSource = FileSource.Local;
-    public string m_pathPrefix = "worlds_local";
+    // The game's own folder for worlds kept on this machine.
+    public string m_pathPrefix = Path.Combine(UnityEngine.Application.persistentDataPath, "worlds_local");
 
     public World(string name, string seedName = "")
     {

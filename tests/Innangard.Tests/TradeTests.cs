@@ -138,17 +138,17 @@ namespace Innangard.Tests
             ZDO ledger = Stone(new Vector3(-8000f, 0f, 8000f), "000000000777");
             ledger.Set("inn_settlement_deals", "1|000000000888|Wood:5|Stone:3|0|0|3600\n"
                 + "2|000000000888|Resin:2|Flint:1|1|0|10\n3|000000000888|Tin:1|Copper:1|0|0|99999");
-            // Past the ticks' spacing, whichever test ticked last.
-            EngineLoop.Step(6f);
+            // Past the ticks' spacing, whichever test ticked last; a loaded plugin may tick in the step.
             ZNet.instance.SetNetTime(3600);
+            EngineLoop.Step(6f);
             Deals.Tick();
             Assert.Equal("1|000000000888|Wood:5|Stone:3|4|0|3600\n3|000000000888|Tin:1|Copper:1|0|0|99999",
                 ledger.GetString("inn_settlement_deals"));
             Assert.Equal("Wood:5", ledger.GetString("inn_settlement_incoming"));
             Assert.True(Deals.AnyOpen(ledger));
 
-            EngineLoop.Step(6f);
             ZNet.instance.SetNetTime(3600 + 1800);
+            EngineLoop.Step(6f);
             Deals.Tick();
             Assert.Equal("3|000000000888|Tin:1|Copper:1|0|0|99999", ledger.GetString("inn_settlement_deals"));
             Assert.Equal("Wood:5", ledger.GetString("inn_settlement_incoming"));
