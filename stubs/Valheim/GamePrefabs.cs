@@ -1,7 +1,8 @@
 // Stand-in: the game's prefabs that the mod uses, as plain objects: the player body and its grave, the pieces it
-// clones or looks up (guard stone, torches, sign, banners, bed, stations, chests, table, Karve, repair), the items
+// clones or looks up (guard stone, torches, campfire, cooking station, sign, banners, bed, stations, chests, table, Karve, repair), the items
 // and tools it names, with the components and values the mod reads from them. The host fills the scene with them.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public static class GamePrefabs
@@ -135,6 +136,33 @@ public static class GamePrefabs
         }
         GameObject woodTorch = Torch("piece_groundtorch_wood", "$piece_groundtorchwood", "Standing wood torch", Cost(wood, 2), Cost(resin, 2));
         GameObject ironTorch = Torch("piece_groundtorch", "$piece_groundtorch", "Standing iron torch", Cost(iron, 2), Cost(resin, 2));
+
+        // A campfire, whose heat while it burns is a burning area, and a cooking station set over it: meat cooks in
+        // 25 s and burns to coal past twice that.
+        ItemDrop coal = Item("Coal", "$item_coal", "Coal", Material, 50, 2f);
+        GameObject firePit = Build("fire_pit", "$piece_firepit", "Campfire", Piece.PieceCategory.Misc, null, Cost(stone, 5), Cost(wood, 2));
+        Fireplace campfire = firePit.AddComponent<Fireplace>();
+        campfire.m_name = "$piece_firepit";
+        campfire.m_fuelItem = wood;
+        campfire.m_secPerFuel = 5000f;
+        campfire.m_enabledObject = new GameObject("_enabled");
+        campfire.m_enabledObject.transform.SetParent(firePit.transform, false);
+        campfire.m_enabledObject.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 1f);
+        campfire.m_enabledObject.AddComponent<EffectArea>().m_type = EffectArea.Type.Burning;
+        GameObject cooking = Build("piece_cookingstation", "$piece_cookingstation", "Cooking station", Piece.PieceCategory.Crafting, null,
+            Cost(wood, 2));
+        CookingStation station = cooking.AddComponent<CookingStation>();
+        station.m_name = "$piece_cookingstation";
+        station.m_slots = new[] { new GameObject("slot0").transform, new GameObject("slot1").transform };
+        station.m_fireCheckPoints = new[] { new GameObject("firecheck").transform };
+        foreach (Transform point in station.m_slots.Concat(station.m_fireCheckPoints)) point.SetParent(cooking.transform, false);
+        station.m_conversion.Add(new CookingStation.ItemConversion
+        {
+            m_from = objectDB.m_items.Find(item => item.name == "RawMeat").GetComponent<ItemDrop>(),
+            m_to = objectDB.m_items.Find(item => item.name == "CookedMeat").GetComponent<ItemDrop>(),
+            m_cookTime = 25f
+        });
+        station.m_overCookedItem = coal;
 
         GameObject sign = Build("sign", "$piece_sign", "Sign", Piece.PieceCategory.Furniture, bench, Cost(wood, 1));
         sign.AddComponent<Sign>();

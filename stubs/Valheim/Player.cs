@@ -298,12 +298,12 @@ public partial class Player : Humanoid
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ConsumeResources(Piece.Requirement[] requirements, int itemQuality, int stationLevel = -1, int multiplier = 1)
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
     {
         foreach (Piece.Requirement req in requirements)
         {
             if (req.m_resItem == null) continue;
-            int amount = req.GetAmount(itemQuality) * multiplier;
+            int amount = req.GetAmount(qualityLevel) * multiplier;
             if (amount > 0) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, amount);
         }
     }

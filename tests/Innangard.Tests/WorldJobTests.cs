@@ -151,5 +151,93 @@ namespace Innangard.Tests
             Assert.False(ClanNetwork.ServerPvpEnabled);
             NoTickFailed();
         }
+
+        [Fact]
+        public void AStoneBrokenByAnEnemyLeavesItsPlaceRememberedForTheNextStone()
+        {
+            Frithstone stone = Found(new Vector3(5f, 0f, 0f));
+            GameStart.Step(200);
+            ZDO zdo = stone.GetComponent<ZNetView>().GetZDO();
+            string code = SettlementCode.Of(zdo);
+            string name = SettlementName.Of(zdo);
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 1e6f;
+            stone.GetComponent<WearNTear>().Damage(hit);
+            GameStart.Step(2);
+            Assert.True(stone == null);
+            Assert.True(ZoneSystem.instance.GetGlobalKey("inn_vacant_" + code));
+
+            Frithstone again = Found(new Vector3(8f, 0f, 0f));
+            GameStart.Step(200);
+            Assert.Equal(code, SettlementCode.Of(again.GetComponent<ZNetView>().GetZDO()));
+            Assert.Equal(name, SettlementName.Of(again.GetComponent<ZNetView>().GetZDO()));
+            NoTickFailed();
+        }
+
+        [Fact]
+        public void APieceIsBuiltWithWoodFetchedFromTheSettlementsChest()
+        {
+            Found(new Vector3(5f, 0f, 0f));
+            Container chest = Place<Container>("piece_chest_wood", new Vector3(3f, 0f, 3f));
+            chest.GetInventory().AddItem("Wood", 20, 1, 0, 0L, "");
+            GameStart.Step(100);
+            Player player = GameStart.Player;
+            Assert.Equal(0, player.GetInventory().CountItems("$item_wood"));
+
+            Piece workbench = ZNetScene.instance.GetPrefab("piece_workbench").GetComponent<Piece>();
+            Assert.True((bool)HarmonyLib.AccessTools.Method(typeof(Player), "HaveRequirements")
+                .Invoke(player, new object[] { workbench, Player.RequirementMode.CanBuild }));
+            HarmonyLib.AccessTools.Method(typeof(Player), "PlacePiece")
+                .Invoke(player, new object[] { workbench, new Vector3(-3f, 0f, 3f), Quaternion.identity, false });
+            Assert.Equal(10, chest.GetInventory().CountItems("$item_wood"));
+            Assert.Equal(0, player.GetInventory().CountItems("$item_wood"));
+        }
+
+        [Fact]
+        public void MeatLeftOnASettlementsFireWhileAwayComesOffCookedNotBurnt()
+        {
+            Found(new Vector3(5f, 0f, 0f));
+            Place<Fireplace>("fire_pit", new Vector3(-4f, 0f, 0f));
+            CookingStation station = Place<CookingStation>("piece_cookingstation", new Vector3(-4f, 0f, 0f));
+            GameStart.Step(100);
+            station.m_nview.InvokeRPC("RPC_AddItem", "RawMeat", false);
+            GameStart.Step(1);
+            // The area lay unloaded for ten minutes; back in, the station catches up at once.
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 600);
+            GameStart.Step(1);
+            station.GetSlot(0, out string item, out _, out CookingStation.Status status, out _);
+            Assert.Equal("CookedMeat", item);
+            Assert.Equal(CookingStation.Status.Done, status);
+        }
+
+        [Fact]
+        public void ASaplingAResidentReplantedGrowsWithoutTilledGround()
+        {
+            Plant planted = Place<Plant>("sapling_carrot", new Vector3(-6f, 0f, 4f));
+            Plant replanted = Place<Plant>("sapling_carrot", new Vector3(-8f, 0f, 4f));
+            replanted.GetComponent<ZNetView>().GetZDO().Set("inn_lumber_replant", true);
+            GameStart.Step(20);
+            Assert.Equal(Plant.Status.NotCultivated, planted.m_status);
+            Assert.Equal(Plant.Status.Healthy, replanted.m_status);
+        }
+
+        [Fact]
+        public void ASkippedNightHealsAResidentInItsBed()
+        {
+            Frithstone stone = Found(new Vector3(5f, 0f, 0f));
+            Place<Bed>("bed", new Vector3(8f, 0f, 6f));
+            GameStart.Player.GetInventory().AddItem("Coins", 999, 1, 0, 0L, "");
+            GameStart.Step(50);
+            stone.Recruit(GameStart.Player);
+            GameStart.Step(300);
+            Character body = UnityEngine.Object.FindObjectsByType<SettlerController>(FindObjectsSortMode.None)[0].GetComponent<Character>();
+            body.SetHealth(5f);
+            // Night; everyone lies down and the server skips to morning.
+            ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec * 10.95);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SleepStart");
+            GameStart.Step(1);
+            Assert.Equal(body.GetMaxHealth(), body.GetHealth());
+            NoTickFailed();
+        }
     }
 }
