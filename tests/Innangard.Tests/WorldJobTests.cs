@@ -239,5 +239,109 @@ namespace Innangard.Tests
             Assert.Equal(body.GetMaxHealth(), body.GetHealth());
             NoTickFailed();
         }
+
+        [Fact]
+        public void AMerchantSentForArrivesAtTheStallAndLeaves()
+        {
+            Frithstone stone = Found(new Vector3(5f, 0f, 0f));
+            Piece stall = Place<Piece>("Innangard_MarketStall", new Vector3(0f, 0f, 8f));
+            GameStart.Player.GetInventory().AddItem("Coins", 300, 1, 0, 0L, "");
+            GameStart.Step(100);
+            ZDO zdo = stone.GetComponent<ZNetView>().GetZDO();
+
+            Assert.Null(Innangard.Merchant.MerchantVisit.Call(stone, Innangard.Merchant.MerchantKind.Woodsman));
+            GameStart.Step(2);
+            Assert.Equal(1, Innangard.Merchant.MerchantVisit.Read(zdo).State);
+            Assert.Equal(300 - Innangard.Merchant.MerchantVisit.CallCost, GameStart.Player.GetInventory().CountItems("$item_coins"));
+
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + EnvMan.instance.m_dayLengthSec);
+            GameStart.Step(100);
+            Innangard.Merchant.MerchantVisit.Snapshot here = Innangard.Merchant.MerchantVisit.Read(zdo);
+            Assert.Equal(2, here.State);
+            Assert.NotEmpty(here.Stock);
+            Innangard.Merchant.MerchantNpc merchant = Assert.Single(Innangard.Merchant.MerchantNpc.Instances);
+            Assert.True(Vector3.Distance(merchant.transform.position, stall.transform.position) < 6f);
+
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + EnvMan.instance.m_dayLengthSec * 4);
+            GameStart.Step(100);
+            Assert.Equal(0, Innangard.Merchant.MerchantVisit.Read(zdo).State);
+            Assert.Empty(Innangard.Merchant.MerchantNpc.Instances);
+            NoTickFailed();
+        }
+
+        // A road surveyed between two stones and laid as the Trade tab lays it.
+        private static TradeRoute.Record Road(Frithstone from, Frithstone to)
+        {
+            RouteSurveyor.Survey answer = null;
+            RouteSurveyor.Begin(from, from.transform.position, to.transform.position, SettlementName.Of(from), SettlementName.Of(to),
+                survey => answer = survey);
+            for (int i = 0; i < 3000 && answer == null; i++) GameStart.Step(1);
+            Assert.Equal(RouteSurveyor.Verdict.Ok, answer.Result);
+            Assert.True(TradeRoute.Lay(from.PersistentId, to.PersistentId, from.transform.position, to.transform.position,
+                from.transform.position, answer.Points, answer.Length, answer.Segments));
+            return TradeRoute.Between(from.PersistentId, to.PersistentId);
+        }
+
+        // The hoe's path: the ground's paint turns to dirt around the point.
+        private static void PaintPath(Vector3 at)
+        {
+            Heightmap map = Heightmap.FindHeightmap(at);
+            map.GetPaintMask(at);
+            int size = map.m_width + 1;
+            float half = map.m_width * map.m_scale * 0.5f;
+            Vector3 local = at - map.transform.position;
+            int x = Mathf.RoundToInt((local.x + half) / map.m_scale), y = Mathf.RoundToInt((local.z + half) / map.m_scale);
+            for (int dy = -1; dy <= 1; dy++)
+                for (int dx = -1; dx <= 1; dx++)
+                    if (x + dx >= 0 && x + dx < size && y + dy >= 0 && y + dy < size)
+                        map.m_paintMask[(y + dy) * size + x + dx] = new Color(1f, 0f, 0f, 0f);
+        }
+
+        [Fact]
+        public void ARoadIsSurveyedLaidAndCountsAsBuiltWhereTheGroundIsAPath()
+        {
+            Frithstone home = Found(new Vector3(5f, 0f, 0f));
+            Frithstone away = Found(new Vector3(90f, 0f, 0f));
+            GameStart.Step(200);
+            TradeRoute.Record road = Road(home, away);
+            Assert.NotNull(road);
+            Assert.All(road.Segments, built => Assert.Equal(0, built));
+
+            for (int i = 1; i < road.Points.Count; i++)
+                for (float t = 0f; t <= 1f; t += 0.1f)
+                    PaintPath(Vector3.Lerp(road.Points[i - 1], road.Points[i], t));
+            GameStart.Step(1000);
+            road = TradeRoute.Between(home.PersistentId, away.PersistentId);
+            Assert.All(road.Segments, built => Assert.NotEqual(0, built));
+            NoTickFailed();
+        }
+
+        [Fact]
+        public void ACaravanCarriesTheTradeChestsGoodsToTheOtherSettlementAndComesHome()
+        {
+            Frithstone home = Found(new Vector3(5f, 0f, 0f));
+            Frithstone away = Found(new Vector3(90f, 0f, 0f));
+            Container dock = Place<Container>("Innangard_TradeChest", new Vector3(5f, 0f, 6f));
+            Container farDock = Place<Container>("Innangard_TradeChest", new Vector3(90f, 0f, 6f));
+            dock.GetInventory().AddItem("Wood", 40, 1, 0, 0L, "");
+            GameStart.Step(200);
+            TradeRoute.Record road = Road(home, away);
+            Caravan.Lane lane = Caravan.LaneFor(road, home.PersistentId);
+            Assert.True(CaravanRuns.SetSchedule(road, lane, CaravanRuns.Schedule.Daily));
+
+            GameStart.Step(800);
+            Assert.Equal(Caravan.Phase.Outbound, Caravan.PhaseOf(road, lane));
+            Assert.Equal(0, dock.GetInventory().CountItems("$item_wood"));
+
+            // Over a day it gets there, unloads and comes back.
+            for (int i = 0; i < 4; i++)
+            {
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 600);
+                GameStart.Step(150);
+            }
+            Assert.Equal(Caravan.Phase.None, Caravan.PhaseOf(road, lane));
+            Assert.Equal(40, farDock.GetInventory().CountItems("$item_wood"));
+            NoTickFailed();
+        }
     }
 }
