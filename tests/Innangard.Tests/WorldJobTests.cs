@@ -343,5 +343,114 @@ namespace Innangard.Tests
             Assert.Equal(40, farDock.GetInventory().CountItems("$item_wood"));
             NoTickFailed();
         }
+
+        // Game time passes in jumps, as while the player is away, with frames stepped after each.
+        private static void Days(float days)
+        {
+            for (float t = 0f; t < days * EnvMan.instance.m_dayLengthSec; t += 300f)
+            {
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 300);
+                GameStart.Step(400);
+            }
+        }
+
+        [Fact]
+        public void ADealOfferedAndAcceptedBetweenTwoSettlementsIsCarriedBothWays()
+        {
+            Frithstone home = Found(new Vector3(5f, 0f, 0f));
+            Frithstone away = Found(new Vector3(90f, 0f, 0f));
+            Container homeDock = Place<Container>("Innangard_TradeChest", new Vector3(5f, 0f, 6f));
+            Container awayDock = Place<Container>("Innangard_TradeChest", new Vector3(90f, 0f, 6f));
+            homeDock.GetInventory().AddItem("Wood", 20, 1, 0, 0L, "");
+            awayDock.GetInventory().AddItem("Stone", 10, 1, 0, 0L, "");
+            GameStart.Step(200);
+            Road(home, away);
+            ZDO ledger = home.GetComponent<ZNetView>().GetZDO();
+
+            home.RequestDealPropose(Me, SettlementCode.Of(away), "Wood:20", "Stone:10");
+            GameStart.Step(2);
+            Assert.StartsWith("1|" + SettlementCode.Of(away) + "|Wood:20|Stone:10|0|", ledger.GetString("inn_settlement_deals"));
+            Assert.Equal(0, homeDock.GetInventory().CountItems("$item_wood"));
+            Assert.Contains(Localization.instance.Localize("$inn_deal_sent"), _log.ToString());
+
+            away.RequestDealAccept(Me, SettlementCode.Of(home), 1, "Stone:10");
+            GameStart.Step(2);
+            Assert.StartsWith("1|" + SettlementCode.Of(away) + "|Wood:20|Stone:10|1|", ledger.GetString("inn_settlement_deals"));
+            Days(1f);
+            Assert.Equal(20, awayDock.GetInventory().CountItems("$item_wood"));
+            Assert.Equal(10, homeDock.GetInventory().CountItems("$item_stone"));
+            NoTickFailed();
+        }
+
+        [Fact]
+        public void ASettlementShortOfAnImportOrdersItFromTheOwnersOtherSettlement()
+        {
+            Frithstone home = Found(new Vector3(5f, 0f, 0f));
+            Frithstone away = Found(new Vector3(90f, 0f, 0f));
+            Container homeDock = Place<Container>("Innangard_TradeChest", new Vector3(5f, 0f, 6f));
+            Container awayDock = Place<Container>("Innangard_TradeChest", new Vector3(90f, 0f, 6f));
+            awayDock.GetInventory().AddItem("Wood", 50, 1, 0, 0L, "");
+            GameStart.Step(200);
+            Road(home, away);
+
+            home.RequestLedgerSet(Me, "$item_wood", 30);
+            home.RequestImportSet(Me, "$item_wood", true);
+            Days(1f);
+            Assert.True(homeDock.GetInventory().CountItems("$item_wood") >= 30);
+            Assert.True(awayDock.GetInventory().CountItems("$item_wood") <= 20);
+            NoTickFailed();
+        }
+
+        [Fact]
+        public void MaterialASettlementKeepsDownGoesToTheOneThatCollectsIt()
+        {
+            Frithstone home = Found(new Vector3(5f, 0f, 0f));
+            Frithstone away = Found(new Vector3(90f, 0f, 0f));
+            Container homeDock = Place<Container>("Innangard_TradeChest", new Vector3(5f, 0f, 6f));
+            Container awayDock = Place<Container>("Innangard_TradeChest", new Vector3(90f, 0f, 6f));
+            homeDock.GetInventory().AddItem("Wood", 50, 1, 0, 0L, "");
+            GameStart.Step(200);
+            Road(home, away);
+
+            Assert.True(NetMode.Set(home, StockCategories.Kind.Material, NetMode.Mode.Down));
+            Assert.True(NetMode.Set(away, StockCategories.Kind.Material, NetMode.Mode.Collect));
+            Days(2f);
+            Assert.True(awayDock.GetInventory().CountItems("$item_wood") >= 20);
+            Assert.True(homeDock.GetInventory().CountItems("$item_wood") <= 30);
+            NoTickFailed();
+        }
+
+        [Fact]
+        public void ASeaWayIsChartedOnlyFromAHarbourAndDryLandHasNone()
+        {
+            Frithstone home = Found(new Vector3(5f, 0f, 0f));
+            Frithstone away = Found(new Vector3(90f, 0f, 0f));
+            GameStart.Step(200);
+            SeaSurveyor.Survey answer = null;
+            SeaSurveyor.Begin(home, home.transform.position, away.transform.position, SettlementName.Of(home), SettlementName.Of(away),
+                survey => answer = survey);
+            for (int i = 0; i < 3000 && answer == null; i++) GameStart.Step(1);
+            Assert.Equal(SeaSurveyor.Verdict.NoHarbourHere, answer.Result);
+            Assert.Empty(SeaRoute.All());
+            NoTickFailed();
+        }
+
+        [Fact]
+        public void AStoneMadeAnOutpostTakesNoRecruitsAndItsCrewFindsNoWildLandHere()
+        {
+            Found(new Vector3(5f, 0f, 0f));
+            Frithstone outpost = Found(new Vector3(90f, 0f, 0f));
+            GameStart.Player.GetInventory().AddItem("Coins", 999, 1, 0, 0L, "");
+            GameStart.Step(100);
+            Assert.True(Utangard.Decide(outpost, true));
+            Assert.True(Utangard.IsAt(outpost));
+
+            outpost.Recruit(GameStart.Player);
+            Assert.Contains(Localization.instance.Localize("$inn_utangard_no_recruit"), _log.ToString());
+            Assert.Empty(UnityEngine.Object.FindObjectsByType<SettlerController>(FindObjectsSortMode.None));
+            GameStart.Step(1000);
+            Assert.Equal("$inn_utangard_note_no_biome", outpost.LedgerZdo.GetString("inn_exp_note"));
+            NoTickFailed();
+        }
     }
 }
