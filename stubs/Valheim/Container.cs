@@ -1,4 +1,5 @@
 // Stand-in for Container, a type of the game: a chest whose inventory is kept in its ZDO and opened by players.
+using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -178,9 +179,11 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     {
         ZPackage pkg = new ZPackage();
         m_inventory.Save(pkg);
-        string data = pkg.GetBase64();
+        // Kept as bytes, as the mod reads and writes the items of chests that are not loaded.
+        byte[] bytes = pkg.GetArray();
+        string data = Convert.ToBase64String(bytes);
         ZDO zdo = m_nview.GetZDO();
-        zdo.Set(ZDOVars.s_items, data);
+        zdo.Set(ZDOVars.s_items, bytes);
         m_lastRevision = zdo.DataRevision;
         m_lastDataString = data;
     }
@@ -193,14 +196,15 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         if (zdo.DataRevision == m_lastRevision)
             return false;
         m_lastRevision = zdo.DataRevision;
-        string data = zdo.GetString(ZDOVars.s_items, "");
+        byte[] bytes = zdo.GetByteArray(ZDOVars.s_items, null);
+        string data = bytes != null ? Convert.ToBase64String(bytes) : "";
         if (data == m_lastDataString)
             return true;
         m_loading = true;
         if (string.IsNullOrEmpty(data))
             m_inventory.RemoveAll();
         else
-            m_inventory.Load(new ZPackage(data));
+            m_inventory.Load(new ZPackage(bytes));
         m_loading = false;
         m_lastDataString = data;
         return true;

@@ -452,5 +452,30 @@ namespace Innangard.Tests
             Assert.Equal("$inn_utangard_note_no_biome", outpost.LedgerZdo.GetString("inn_exp_note"));
             NoTickFailed();
         }
+
+        [Fact]
+        public void ASettlementLeftAloneIsReckonedWhileItsOwnerIsAway()
+        {
+            Frithstone stone = Found(new Vector3(5f, 0f, 0f));
+            Place<Container>("Innangard_TradeChest", new Vector3(5f, 0f, 6f)).GetInventory().AddItem("CookedMeat", 10, 1, 0, 0L, "");
+            GameStart.Player.GetInventory().AddItem("Coins", 999, 1, 0, 0L, "");
+            GameStart.Step(50);
+            stone.Recruit(GameStart.Player);
+            GameStart.Step(100);
+            ZDO zdo = stone.LedgerZdo;
+
+            // The player goes far off; the settlement unloads and a day passes.
+            GameStart.Player.transform.position = new Vector3(2000f, 0f, 2000f);
+            GameStart.Step(50);
+            Days(1f);
+            GameStart.Player.transform.position = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f);
+            GameStart.Step(50);
+
+            // What the Home page tells the owner on coming back; the resident's meals came out of the chest.
+            Assert.NotEqual(string.Empty, AwayTown.Note(zdo));
+            Container back = Assert.Single(UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None), TradeChest.Is);
+            Assert.True(back.GetInventory().CountItems("$item_boar_meat_cooked") < 10);
+            NoTickFailed();
+        }
     }
 }
