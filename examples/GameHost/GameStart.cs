@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -17,6 +18,9 @@ namespace GameHost
 
         /// <summary>The object carrying the game's managers (ZNet, ZNetScene, ObjectDB, the console, ...).</summary>
         public static GameObject GameMain { get; private set; }
+
+        /// <summary>The root of the game's GUI (the inventory screen, Jotunn's custom GUI).</summary>
+        public static GameObject Gui { get; private set; }
 
         /// <summary>The local player's character.</summary>
         public static Player Player { get; private set; }
@@ -57,8 +61,9 @@ namespace GameHost
 
             SpawnPlayer(playerName);
 
-            GameObject gui = new GameObject("GUI");
-            GUIManager.Instance.CreateCustomGUI(gui.transform);
+            Gui = new GameObject("GUI");
+            InventoryScreen(Gui.transform);
+            GUIManager.Instance.CreateCustomGUI(Gui.transform);
             MinimapManager.Instance.AnnounceVanillaMap();
             Step(5);
         }
@@ -79,6 +84,23 @@ namespace GameHost
             ZNet.instance.SetCharacterID(zdo.m_uid);
         }
 
+        // The game's inventory window with the container panel beside it: the chest's name and its grid of slots.
+        private static void InventoryScreen(Transform gui)
+        {
+            GameObject screen = new GameObject("Inventory_screen", typeof(RectTransform));
+            screen.transform.SetParent(gui, false);
+            screen.SetActive(false);
+            InventoryGui inventoryGui = screen.AddComponent<InventoryGui>();
+            inventoryGui.m_container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>();
+            inventoryGui.m_container.SetParent(screen.transform, false);
+            inventoryGui.m_containerName = new GameObject("Name", typeof(RectTransform)).AddComponent<UnityEngine.UI.Text>();
+            inventoryGui.m_containerName.transform.SetParent(inventoryGui.m_container, false);
+            inventoryGui.m_containerGrid = new GameObject("ContainerGrid", typeof(RectTransform)).AddComponent<InventoryGrid>();
+            inventoryGui.m_containerGrid.transform.SetParent(inventoryGui.m_container, false);
+            inventoryGui.m_container.gameObject.SetActive(false);
+            screen.SetActive(true);
+        }
+
         /// <summary>Steps <paramref name="frames"/> frames, so every live object updates.</summary>
         public static void Step(int frames)
         {
@@ -91,10 +113,19 @@ namespace GameHost
         /// <summary>Runs one typed line on the game's console.</summary>
         public static void Type(string line) => Console.instance.TryRunCommand(line);
 
-        /// <summary>Quits the game and takes the plugins away; their OnDestroy runs at the end of the next frame.</summary>
+        /// <summary>
+        /// Quits the game and takes the plugins away; their OnDestroy runs at the end of the next frame. The world's
+        /// scene goes with it, as when the game unloads it: the world's objects, the game's managers and the GUI.
+        /// </summary>
         public static void Stop()
         {
             EngineLoop.Quit();
+            foreach (ZNetView view in new List<ZNetView>(ZNetScene.instance.m_instances.Values))
+            {
+                if (view != null) Object.Destroy(view.gameObject);
+            }
+            Object.Destroy(GameMain);
+            Object.Destroy(Gui);
             Object.Destroy(Chainloader.ManagerObject);
             Step(1);
         }

@@ -47,13 +47,15 @@ public partial class InventoryGui : MonoBehaviour
         if (m_currentContainer == null)
         {
             if (m_containerGrid != null)
-                m_containerGrid.m_inventory = null;
+                m_containerGrid.UpdateInventory(null);
             return;
         }
         if (m_container != null)
             m_container.gameObject.SetActive(true);
+        if (m_containerName != null)
+            m_containerName.text = Localization.instance.Localize(m_currentContainer.GetHoverName());
         if (m_containerGrid != null)
-            m_containerGrid.m_inventory = m_currentContainer.GetInventory();
+            m_containerGrid.UpdateInventory(m_currentContainer.GetInventory());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -63,7 +65,7 @@ public partial class InventoryGui : MonoBehaviour
         if (m_container != null)
             m_container.gameObject.SetActive(false);
         if (m_containerGrid != null)
-            m_containerGrid.m_inventory = null;
+            m_containerGrid.UpdateInventory(null);
     }
 
     // A right click uses the item: here it is only remembered as the grid's selection.

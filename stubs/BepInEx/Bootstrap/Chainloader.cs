@@ -19,7 +19,9 @@ namespace BepInEx.Bootstrap
         {
             if (ManagerObject == null)
             {
+                // Plugins whose manager object was destroyed are gone with it, so they load anew.
                 ManagerObject = new GameObject("BepInEx_Manager");
+                PluginInfos.Clear();
             }
             var loaded = new List<PluginInfo>();
             var types = assembly.GetTypes()
