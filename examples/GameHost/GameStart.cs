@@ -63,6 +63,7 @@ namespace GameHost
 
             Gui = new GameObject("GUI");
             InventoryScreen(Gui.transform);
+            PauseMenu(Gui.transform);
             GUIManager.Instance.CreateCustomGUI(Gui.transform);
             MinimapManager.Instance.AnnounceVanillaMap();
             Step(5);
@@ -99,6 +100,28 @@ namespace GameHost
             inventoryGui.m_containerGrid.transform.SetParent(inventoryGui.m_container, false);
             inventoryGui.m_container.gameObject.SetActive(false);
             screen.SetActive(true);
+        }
+
+        // The game's pause menu with its column of entries, Settings among them.
+        private static void PauseMenu(Transform gui)
+        {
+            GameObject menu = new GameObject("Menu", typeof(RectTransform));
+            menu.transform.SetParent(gui, false);
+            menu.SetActive(false);
+            Menu pause = menu.AddComponent<Menu>();
+            Transform entries = new GameObject("MenuEntries", typeof(RectTransform)).transform;
+            entries.SetParent(menu.transform, false);
+            foreach (string entry in new[] { "Continue", "Settings", "Logout" })
+            {
+                GameObject button = new GameObject(entry, typeof(RectTransform));
+                button.transform.SetParent(entries, false);
+                GameObject label = new GameObject("Text", typeof(RectTransform));
+                label.transform.SetParent(button.transform, false);
+                label.AddComponent<UnityEngine.UI.Text>().text = entry;
+                if (entry == "Settings") pause.m_settingsButton = button.AddComponent<UnityEngine.UI.Button>();
+                else button.AddComponent<UnityEngine.UI.Button>();
+            }
+            menu.SetActive(true);
         }
 
         /// <summary>Steps <paramref name="frames"/> frames, so every live object updates.</summary>

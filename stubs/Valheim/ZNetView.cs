@@ -32,10 +32,12 @@ public partial class ZNetView : MonoBehaviour
         {
             if (ZDOMan.instance == null)
                 return;
-            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+            int prefab = Utils.GetPrefabName(gameObject).GetStableHashCode();
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab);
             m_zdo.Persistent = m_persistent;
             m_zdo.Type = m_type;
             m_zdo.Distant = m_distant;
+            m_zdo.SetPrefab(prefab);
             m_zdo.SetRotation(transform.rotation);
         }
         ZNetScene.instance?.AddInstance(m_zdo, this);

@@ -3,6 +3,7 @@ using System.IO;
 using GameHost;
 using UnityEngine;
 using UnityEngine.UI;
+using Innangard.Merchant;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -35,6 +36,9 @@ namespace Innangard.Tests
             GameStart.Step(2);
             return go;
         }
+
+        // The player's Frithstone beside the player.
+        private static Frithstone Stone() => Place("Innangard_Frithstone", new Vector3(4f, 0f, 0f)).GetComponent<Frithstone>();
 
         private static bool WithKey(KeyCode key, Func<bool> act)
         {
@@ -80,7 +84,7 @@ namespace Innangard.Tests
         [Fact]
         public void ShiftUseOnAManagedChestOpensTheSortPanelAndKeepsTheChosenItems()
         {
-            Place("Innangard_Frithstone", new Vector3(4f, 0f, 0f));
+            Stone();
             Container chest = Place("piece_chest_wood", new Vector3(2f, 0f, 0f)).GetComponent<Container>();
             chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
             Assert.True(WithKey(KeyCode.LeftShift, () => GameStart.Player.Interact(chest.gameObject, false, false)));
@@ -96,7 +100,7 @@ namespace Innangard.Tests
         [Fact]
         public void AChestOpenedWithUseShowsTheStripWhosePinsLandOnTheChest()
         {
-            Place("Innangard_Frithstone", new Vector3(4f, 0f, 0f));
+            Stone();
             Container chest = Place("piece_chest_wood", new Vector3(2f, 0f, 0f)).GetComponent<Container>();
             Assert.Contains("Chest rules", chest.GetHoverText());
             chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
@@ -115,6 +119,161 @@ namespace Innangard.Tests
             GameStart.Step(2);
             Assert.DoesNotContain("$item_stone", ChestSortRules.ReadItems(chest));
             Assert.Null(gui.m_containerGrid.m_selected);
+            NoFailures();
+        }
+
+        [Fact]
+        public void UseOnAFarmMarkerCyclesTheCropAndShiftUseOpensTheFieldPanel()
+        {
+            Stone();
+            Container chest = Place("piece_chest_wood", new Vector3(2f, 0f, 2f)).GetComponent<Container>();
+            chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("CarrotSeeds"), 10);
+            GameStart.Player.m_knownMaterial.Add("$item_carrotseeds");
+            FarmMarker field = Place("Innangard_FarmMarker", new Vector3(2f, 0f, -2f)).GetComponent<FarmMarker>();
+
+            Assert.True(GameStart.Player.Interact(field.gameObject, false, false));
+            GameStart.Step(2);
+            Assert.Equal("sapling_carrot", field.Crop?.SeedlingPrefabName);
+            Assert.True(WithKey(KeyCode.LeftShift, () => GameStart.Player.Interact(field.gameObject, false, false)));
+            GameStart.Step(2);
+            Shown("inn_field_panel");
+            NoFailures();
+        }
+
+        // A stone with the market stall beside it, and the player's purse.
+        private static Frithstone SendForMerchant(int kind)
+        {
+            Frithstone stone = Stone();
+            GameObject stall = Place("Innangard_MarketStall", new Vector3(2f, 0f, -2f));
+            GameStart.Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 300);
+            Assert.True(GameStart.Player.Interact(stall, false, false));
+            GameStart.Step(2);
+            GameObject panel = Shown("inn_market_stall_panel");
+            string cost = Localization.instance.Localize("$inn_market_call").Replace("{0}", MerchantVisit.CallCost.ToString());
+            var calls = new System.Collections.Generic.List<Button>();
+            foreach (Button button in panel.GetComponentsInChildren<Button>(true))
+                if (button.GetComponentInChildren<Text>(true)?.text == cost) calls.Add(button);
+            Assert.Equal(5, calls.Count);
+            calls[kind].onClick.Invoke();
+            GameStart.Step(2);
+            return stone;
+        }
+
+        [Fact]
+        public void UseOnTheMarketStallSendsForTheChosenMerchant()
+        {
+            Frithstone stone = SendForMerchant(2);
+            ZDO zdo = stone.Net.GetZDO();
+            Assert.Equal(1, zdo.GetInt("inn_merchant_state"));
+            Assert.Equal(2, zdo.GetInt("inn_merchant_kind"));
+            Assert.Equal(300 - MerchantVisit.CallCost, GameStart.Player.GetInventory().CountItems("$item_coins"));
+            NoFailures();
+        }
+
+        [Fact]
+        public void UseOnAVisitingMerchantOpensTheTradeWindowThatSells()
+        {
+            SendForMerchant(0);
+            GameStart.Type("inn.debug on");
+            GameStart.Type("inn.navtest merchant arrive");
+            GameStart.Type("inn.debug off");
+            GameStart.Step(80);
+            MerchantNpc npc = Assert.Single(MerchantNpc.Instances);
+            Assert.True(GameStart.Player.Interact(npc.gameObject, false, false));
+            GameStart.Step(2);
+            GameObject panel = Shown("inn_merchant_panel");
+            int coins = GameStart.Player.GetInventory().CountItems("$item_coins");
+            Click(panel, "$inn_merchant_buy");
+            GameStart.Step(5);
+            Assert.True(GameStart.Player.GetInventory().CountItems("$item_coins") < coins);
+            NoFailures();
+        }
+
+        [Fact]
+        public void ThePauseMenuOpensTheModSettingsWhoseResetRestoresTheDefaults()
+        {
+            Button settings = Menu.instance.m_settingsButton;
+            Transform entries = settings.transform.parent;
+            Transform mine = entries.GetChild(settings.transform.GetSiblingIndex() + 1);
+            Assert.Equal("inn_settings_button", mine.name);
+            Menu.instance.Show();
+            mine.GetComponent<Button>().onClick.Invoke();
+            GameStart.Step(2);
+            Assert.False(Menu.IsVisible());
+            GameObject window = Shown("inn_mod_settings");
+
+            float radius = InnConfig.WorkRadius.Value;
+            InnConfig.WorkRadius.Value = radius + 10f;
+            Click(window, "$inn_settings_reset");
+            Click(window, "$inn_settings_reset_yes");
+            Assert.Equal(radius, InnConfig.WorkRadius.Value);
+            NoFailures();
+        }
+
+        // A resident of the player's stone, taken on as the mod's own test commands take one on.
+        private static SettlerController Settler(SettlerRole role)
+        {
+            Frithstone stone = Stone();
+            GameObject body = Object.Instantiate(ZNetScene.instance.GetPrefab("Innangard_Settler"), new Vector3(1f, stone.transform.position.y, 1f), Quaternion.identity);
+            ZDO zdo = body.GetComponent<ZNetView>().GetZDO();
+            zdo.Set("inn_owner", GameStart.Player.GetPlayerID());
+            zdo.Set("inn_home", stone.transform.position);
+            zdo.Set("inn_name", "Ulf");
+            zdo.Set("inn_role", (int)role);
+            GameStart.Step(10);
+            return body.GetComponent<SettlerController>();
+        }
+
+        [Fact]
+        public void UseOnOnesResidentOpensItsPackAndAFoodItemUsedOnItIsAGift()
+        {
+            SettlerController ulf = Settler(SettlerRole.Idle);
+            Assert.True(GameStart.Player.Interact(ulf.gameObject, false, false));
+            GameStart.Step(2);
+            Assert.IsType<SettlerInventory>(InventoryGui.instance.m_currentContainer);
+            InventoryGui.instance.Hide();
+
+            Inventory pack = GameStart.Player.GetInventory();
+            pack.AddItem(ObjectDB.instance.GetItemPrefab("Carrot"), 2);
+            ItemDrop.ItemData carrot = pack.GetAllItems().Find(i => i.m_shared.m_name == "$item_carrot");
+            Assert.True(ulf.UseItem(GameStart.Player, carrot));
+            GameStart.Step(2);
+            Assert.Equal(1, pack.CountItems("$item_carrot"));
+            Assert.Equal("Tester", ulf.GetComponent<ZNetView>().GetZDO().GetString("inn_gift_from"));
+            NoFailures();
+        }
+
+        [Fact]
+        public void ShiftUseOnAFollowerTogglesFollowAndWait()
+        {
+            SettlerController ulf = Settler(SettlerRole.Follower);
+            Assert.True(WithKey(KeyCode.LeftShift, () => GameStart.Player.Interact(ulf.gameObject, false, false)));
+            GameStart.Step(2);
+            Assert.Equal(GameStart.Player.GetPlayerID(), ulf.Follower.FollowerTargetId);
+            Assert.Equal(FollowerMode.Following, ulf.Follower.CurrentFollowerMode);
+            Assert.True(WithKey(KeyCode.LeftShift, () => GameStart.Player.Interact(ulf.gameObject, false, false)));
+            GameStart.Step(2);
+            Assert.NotEqual(FollowerMode.Following, ulf.Follower.CurrentFollowerMode);
+            NoFailures();
+        }
+
+        [Fact]
+        public void CtrlUseChoosesAResidentForABedAndIdlesAWorkstation()
+        {
+            SettlerController ulf = Settler(SettlerRole.Idle);
+            Bed bed = Place("bed", new Vector3(-2f, 0f, 2f)).GetComponent<Bed>();
+            GameObject bench = Place("piece_workbench", new Vector3(-2f, 0f, -2f));
+
+            WithKey(KeyCode.LeftControl, () => GameStart.Player.Interact(ulf.gameObject, false, false));
+            Assert.Contains("Ulf", bed.GetHoverText());
+            WithKey(KeyCode.LeftControl, () => GameStart.Player.Interact(bed.gameObject, false, false));
+            GameStart.Step(5);
+            Assert.True(SettlerRest.HeldByResident(bed));
+
+            WithKey(KeyCode.LeftControl, () => GameStart.Player.Interact(bench, false, false));
+            GameStart.Step(2);
+            Assert.True(SettlementMarks.StationOff(bench.GetComponent<CraftingStation>()));
+            Assert.Contains(Localization.instance.Localize("$inn_station_off_hover"), bench.GetComponent<CraftingStation>().GetHoverText());
             NoFailures();
         }
     }
