@@ -64,6 +64,7 @@ namespace GameHost
             Gui = new GameObject("GUI");
             InventoryScreen(Gui.transform);
             PauseMenu(Gui.transform);
+            HudParts(Gui.transform);
             GUIManager.Instance.CreateCustomGUI(Gui.transform);
             MinimapManager.Instance.AnnounceVanillaMap();
             Step(5);
@@ -122,6 +123,46 @@ namespace GameHost
                 else button.AddComponent<UnityEngine.UI.Button>();
             }
             menu.SetActive(true);
+        }
+
+        // The HUD's parts the mod reaches: the HUD itself, the key hints with the build rows (key and label in each),
+        // the text box asking for a line, and the popup stack.
+        private static void HudParts(Transform gui)
+        {
+            GameObject hud = new GameObject("hud", typeof(RectTransform));
+            hud.transform.SetParent(gui, false);
+            hud.SetActive(false);
+            hud.AddComponent<Hud>();
+            hud.AddComponent<UnifiedPopup>();
+
+            KeyHints hints = hud.AddComponent<KeyHints>();
+            hints.m_buildHints = new GameObject("BuildHints", typeof(RectTransform));
+            hints.m_buildHints.transform.SetParent(hud.transform, false);
+            hints.m_buildHints.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
+            UnityEngine.UI.Text Row(string key, string label)
+            {
+                GameObject row = new GameObject(label, typeof(RectTransform));
+                row.transform.SetParent(hints.m_buildHints.transform, false);
+                GameObject keyText = new GameObject("Key", typeof(RectTransform));
+                keyText.transform.SetParent(row.transform, false);
+                GameObject labelText = new GameObject("Text", typeof(RectTransform));
+                labelText.transform.SetParent(row.transform, false);
+                labelText.AddComponent<UnityEngine.UI.Text>().text = label;
+                UnityEngine.UI.Text shown = keyText.AddComponent<UnityEngine.UI.Text>();
+                shown.text = key;
+                return shown;
+            }
+            Row("Mouse1", "Place");
+            hints.m_buildRotateKey = Row("Scroll", "Rotate");
+            hints.m_buildAlternativePlacingKey = Row("Shift", "Alternative placing");
+            hints.m_cycleSnapKey = Row("Q", "Cycle snap points");
+
+            TextInput textInput = hud.AddComponent<TextInput>();
+            textInput.m_panel = new GameObject("TextInput", typeof(RectTransform));
+            textInput.m_panel.transform.SetParent(hud.transform, false);
+            textInput.m_inputField = textInput.m_panel.AddComponent<UnityEngine.UI.InputField>();
+            textInput.m_panel.SetActive(false);
+            hud.SetActive(true);
         }
 
         /// <summary>Steps <paramref name="frames"/> frames, so every live object updates.</summary>

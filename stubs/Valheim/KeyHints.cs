@@ -11,7 +11,6 @@ public partial class KeyHints : MonoBehaviour
     public Text m_cycleSnapKey;
     public Text m_buildRotateKey;
     public Text m_buildAlternativePlacingKey;
-    public bool m_building;
 
     public void Awake() => instance = this;
 
@@ -21,6 +20,6 @@ public partial class KeyHints : MonoBehaviour
     public void UpdateHints()
     {
         if (m_buildHints != null)
-            m_buildHints.SetActive(m_building);
+            m_buildHints.SetActive(Player.m_localPlayer != null && Player.m_localPlayer.InPlaceMode());
     }
 }

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using GameHost;
 using UnityEngine;
 using UnityEngine.UI;
+using Innangard.Blueprints;
 using Innangard.Merchant;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -18,7 +20,12 @@ namespace Innangard.Tests
         public WindowsJobTests()
         {
             System.Console.SetOut(_out);
-            GameStart.Start(Path.Combine(Path.GetTempPath(), "innangard-win-" + Guid.NewGuid().ToString("N")), "Test", "Tester");
+            string root = Path.Combine(Path.GetTempPath(), "innangard-win-" + Guid.NewGuid().ToString("N"));
+            // One blueprint the player saved in an earlier session.
+            string saved = Path.Combine(root, "BepInEx", "config", "Innangard", "blueprints");
+            Directory.CreateDirectory(saved);
+            File.WriteAllLines(Path.Combine(saved, "shed.blueprint"), new[] { "#Name:Shed", "#Pieces", "piece_workbench;Crafting;0;0;0;0;0;0;1" });
+            GameStart.Start(root, "Test", "Tester");
         }
 
         public void Dispose()
@@ -274,6 +281,44 @@ namespace Innangard.Tests
             GameStart.Step(2);
             Assert.True(SettlementMarks.StationOff(bench.GetComponent<CraftingStation>()));
             Assert.Contains(Localization.instance.Localize("$inn_station_off_hover"), bench.GetComponent<CraftingStation>().GetHoverText());
+            NoFailures();
+        }
+
+        private static void Press(KeyCode key)
+        {
+            EngineLoop.Press(key);
+            GameStart.Step(1);
+            EngineLoop.Release(key);
+            GameStart.Step(1);
+        }
+
+        [Fact]
+        public void TheBuildersHammerShowsItsKeysAsksANameOnCaptureAndDeletesASavedBlueprint()
+        {
+            Inventory pack = GameStart.Player.GetInventory();
+            pack.AddItem(ObjectDB.instance.GetItemPrefab("Innangard_BuildersHammer"), 1);
+            GameStart.Player.EquipItem(pack.GetAllItems().Find(i => i.m_dropPrefab?.name == "Innangard_BuildersHammer"));
+            GameStart.Step(2);
+            Transform rows = KeyHints.instance.m_buildHints.transform;
+            Assert.True(rows.Find("Innangard_CaptureBlueprintHint").gameObject.activeSelf);
+            Assert.True(rows.Find("Innangard_DeleteBlueprintHint").gameObject.activeSelf);
+
+            Press(KeyCode.B);
+            Assert.True(TextInput.IsVisible());
+            TextInput.instance.m_inputField.text = "hall";
+            TextInput.instance.OnEnter();
+            Assert.Contains(Localization.instance.Localize("$inn_bp_capture_look"), _out.ToString());
+
+            // The mouse over the saved blueprint's tile in the build menu.
+            Hud.instance.m_pieceSelectionVisible = true;
+            Hud.instance.m_hoveredPiece = GameStart.Player.m_buildPieces.m_pieces.Select(p => p.GetComponent<Piece>())
+                .First(p => BuildersHammer.FileFor(p.gameObject.name.GetStableHashCode()) != null);
+            string file = BuildersHammer.FileFor(Hud.instance.m_hoveredPiece.gameObject.name.GetStableHashCode());
+            Assert.True(File.Exists(file));
+            Press(KeyCode.Delete);
+            var ask = Assert.IsType<YesNoPopup>(UnifiedPopup.instance.m_popupStack.Peek());
+            ask.m_yesCallback();
+            Assert.False(File.Exists(file));
             NoFailures();
         }
     }
