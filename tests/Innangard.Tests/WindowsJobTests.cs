@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Innangard.Blueprints;
 using Innangard.Merchant;
+using Innangard.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -20,12 +21,7 @@ namespace Innangard.Tests
         public WindowsJobTests()
         {
             System.Console.SetOut(_out);
-            string root = Path.Combine(Path.GetTempPath(), "innangard-win-" + Guid.NewGuid().ToString("N"));
-            // One blueprint the player saved in an earlier session.
-            string saved = Path.Combine(root, "BepInEx", "config", "Innangard", "blueprints");
-            Directory.CreateDirectory(saved);
-            File.WriteAllLines(Path.Combine(saved, "shed.blueprint"), new[] { "#Name:Shed", "#Pieces", "piece_workbench;Crafting;0;0;0;0;0;0;1" });
-            GameStart.Start(root, "Test", "Tester");
+            GameStart.Start(Path.Combine(Path.GetTempPath(), "innangard-win-" + Guid.NewGuid().ToString("N")), "Test", "Tester");
         }
 
         public void Dispose()
@@ -295,6 +291,12 @@ namespace Innangard.Tests
         [Fact]
         public void TheBuildersHammerShowsItsKeysAsksANameOnCaptureAndDeletesASavedBlueprint()
         {
+            // A blueprint the player saved earlier. The hammer takes the saved ones in at the first world of a
+            // session; this test's world may not be the first, so the taking in is done here as at that start.
+            string shed = Path.Combine(BlueprintLibrary.HomeDirectory, "shed" + Guid.NewGuid().ToString("N") + ".blueprint");
+            Directory.CreateDirectory(BlueprintLibrary.HomeDirectory);
+            File.WriteAllLines(shed, new[] { "#Pieces", "piece_workbench;Crafting;0;0;0;0;0;0;1" });
+            BuildersHammer.RegisterBlueprints();
             Inventory pack = GameStart.Player.GetInventory();
             pack.AddItem(ObjectDB.instance.GetItemPrefab("Innangard_BuildersHammer"), 1);
             GameStart.Player.EquipItem(pack.GetAllItems().Find(i => i.m_dropPrefab?.name == "Innangard_BuildersHammer"));
@@ -312,13 +314,11 @@ namespace Innangard.Tests
             // The mouse over the saved blueprint's tile in the build menu.
             Hud.instance.m_pieceSelectionVisible = true;
             Hud.instance.m_hoveredPiece = GameStart.Player.m_buildPieces.m_pieces.Select(p => p.GetComponent<Piece>())
-                .First(p => BuildersHammer.FileFor(p.gameObject.name.GetStableHashCode()) != null);
-            string file = BuildersHammer.FileFor(Hud.instance.m_hoveredPiece.gameObject.name.GetStableHashCode());
-            Assert.True(File.Exists(file));
+                .First(p => BuildersHammer.FileFor(p.gameObject.name.GetStableHashCode()) == shed);
             Press(KeyCode.Delete);
             var ask = Assert.IsType<YesNoPopup>(UnifiedPopup.instance.m_popupStack.Peek());
             ask.m_yesCallback();
-            Assert.False(File.Exists(file));
+            Assert.False(File.Exists(shed));
             NoFailures();
         }
     }
