@@ -19,11 +19,10 @@ namespace GameHost
         /// <summary>The object carrying the game's managers (ZNet, ZNetScene, ObjectDB, the console, ...).</summary>
         public static GameObject GameMain { get; private set; }
 
-        /// <summary>The root of the game's GUI (the inventory screen, Jotunn's custom GUI).</summary>
-        public static GameObject Gui { get; private set; }
-
         /// <summary>The local player's character.</summary>
         public static Player Player { get; private set; }
+
+        private static GameObject s_gui;
 
         /// <summary>
         /// Points the loader's folders at <paramref name="gameRoot"/>, loads the plugins of the Innangard assembly,
@@ -61,11 +60,11 @@ namespace GameHost
 
             SpawnPlayer(playerName);
 
-            Gui = new GameObject("GUI");
-            InventoryScreen(Gui.transform);
-            PauseMenu(Gui.transform);
-            HudParts(Gui.transform);
-            GUIManager.Instance.CreateCustomGUI(Gui.transform);
+            s_gui = new GameObject("GUI");
+            InventoryScreen(s_gui.transform);
+            PauseMenu(s_gui.transform);
+            HudParts(s_gui.transform);
+            GUIManager.Instance.CreateCustomGUI(s_gui.transform);
             MinimapManager.Instance.AnnounceVanillaMap();
             Step(5);
         }
@@ -178,19 +177,24 @@ namespace GameHost
         public static void Type(string line) => Console.instance.TryRunCommand(line);
 
         /// <summary>
-        /// Quits the game and takes the plugins away; their OnDestroy runs at the end of the next frame. The world's
-        /// scene goes with it, as when the game unloads it: the world's objects, the game's managers and the GUI.
+        /// Quits the game and takes the plugins away; the world unloads with them (its objects, its ground, the
+        /// player, the GUI and the game's managers), so a later Start begins afresh. All go at the end of the next frame.
         /// </summary>
         public static void Stop()
         {
             EngineLoop.Quit();
-            foreach (ZNetView view in new List<ZNetView>(ZNetScene.instance.m_instances.Values))
+            Object.Destroy(Chainloader.ManagerObject);
+            foreach (ZNetView view in ZNetScene.instance.m_instances.Values)
             {
                 if (view != null) Object.Destroy(view.gameObject);
             }
+            foreach (Heightmap zone in ZoneSystem.instance.m_zones.Values)
+            {
+                Object.Destroy(zone.gameObject);
+            }
+            Object.Destroy(Player.gameObject);
+            Object.Destroy(s_gui);
             Object.Destroy(GameMain);
-            Object.Destroy(Gui);
-            Object.Destroy(Chainloader.ManagerObject);
             Step(1);
         }
     }

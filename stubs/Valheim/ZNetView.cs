@@ -32,12 +32,10 @@ public partial class ZNetView : MonoBehaviour
         {
             if (ZDOMan.instance == null)
                 return;
-            int prefab = Utils.GetPrefabName(gameObject).GetStableHashCode();
-            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab);
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
             m_zdo.Persistent = m_persistent;
             m_zdo.Type = m_type;
             m_zdo.Distant = m_distant;
-            m_zdo.SetPrefab(prefab);
             m_zdo.SetRotation(transform.rotation);
         }
         ZNetScene.instance?.AddInstance(m_zdo, this);

@@ -13,15 +13,13 @@ namespace BepInEx.Bootstrap
 
         public static GameObject ManagerObject { get; private set; }
 
-        // Adds every plugin type of the assembly (not yet loaded) as a component of the manager
+        // Adds every plugin type of the assembly (not loaded, or taken away since) as a component of the manager
         // object, so its Awake runs as the engine would run it.
         public static List<PluginInfo> LoadPlugins(Assembly assembly)
         {
             if (ManagerObject == null)
             {
-                // Plugins whose manager object was destroyed are gone with it, so they load anew.
                 ManagerObject = new GameObject("BepInEx_Manager");
-                PluginInfos.Clear();
             }
             var loaded = new List<PluginInfo>();
             var types = assembly.GetTypes()
@@ -30,7 +28,8 @@ namespace BepInEx.Bootstrap
             foreach (Type type in types)
             {
                 BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-                if (PluginInfos.ContainsKey(metadata.GUID))
+                // A plugin taken away with its manager object (the host's Stop) loads again.
+                if (PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info) && info.Instance != null)
                 {
                     continue;
                 }
