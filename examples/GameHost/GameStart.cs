@@ -49,6 +49,7 @@ namespace GameHost
             GameMain.AddComponent<Chat>();
             GameMain.AddComponent<MessageHud>();
             GameMain.AddComponent<Minimap>();
+            GameMain.AddComponent<Tutorial>();
             GamePrefabs.Fill(scene, objectDB);
             GameMain.SetActive(true);
 

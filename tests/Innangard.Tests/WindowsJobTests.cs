@@ -321,5 +321,53 @@ namespace Innangard.Tests
             Assert.False(File.Exists(shed));
             NoFailures();
         }
+
+        private int Said(string key)
+        {
+            string text = Localization.instance.Localize(key);
+            string printed = _out.ToString();
+            int count = 0;
+            for (int at = printed.IndexOf(text, StringComparison.Ordinal); at >= 0; at = printed.IndexOf(text, at + 1, StringComparison.Ordinal)) count++;
+            return count;
+        }
+
+        [Fact]
+        public void HuginTellsTheStoneLoreOnceAndTheRecruitLoreOnlyAfterIt()
+        {
+            Settler(SettlerRole.Idle);
+            GameStart.Step(200);
+            Assert.Equal(1, Said("$inn_lore_stone_text"));
+            Assert.Equal(1, Said("$inn_lore_recruit_text"));
+            Assert.True(_out.ToString().IndexOf(Localization.instance.Localize("$inn_lore_stone_text"), StringComparison.Ordinal)
+                < _out.ToString().IndexOf(Localization.instance.Localize("$inn_lore_recruit_text"), StringComparison.Ordinal));
+            NoFailures();
+        }
+
+        // The news package as a peer sends it: one part, the feast news for the settlement "Hov".
+        private static ZPackage News(long owner, long serial)
+        {
+            var package = new ZPackage();
+            package.Write(1);
+            package.Write(owner);
+            package.Write(serial);
+            package.Write((int)MessageHud.MessageType.Center);
+            package.Write(1);
+            package.Write("$inn_feast_news");
+            package.Write(1);
+            package.Write("Hov");
+            return package;
+        }
+
+        [Fact]
+        public void SettlementNewsFromAPeerShowsOnceAndOnlyToTheOwner()
+        {
+            long me = GameStart.Player.GetPlayerID();
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "inn_SettlementNews", News(me + 1, 7L));
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "inn_SettlementNews", News(me, 8L));
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "inn_SettlementNews", News(me, 8L));
+            GameStart.Step(2);
+            Assert.Equal(1, Said(Localization.instance.Localize("$inn_feast_news").Replace("{0}", "Hov")));
+            NoFailures();
+        }
     }
 }
