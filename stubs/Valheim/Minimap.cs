@@ -46,7 +46,11 @@ public partial class Minimap : MonoBehaviour
     public float m_pinClickRadius = 32f;
     public readonly List<PinData> m_pins = new List<PinData>();
 
-    public void Awake() => instance = this;
+    public void Awake()
+    {
+        instance = this;
+        m_mapTexture = new Texture2D(m_textureSize, m_textureSize);
+    }
 
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
 

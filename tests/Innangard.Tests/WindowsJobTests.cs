@@ -369,5 +369,50 @@ namespace Innangard.Tests
             Assert.Equal(1, Said(Localization.instance.Localize("$inn_feast_news").Replace("{0}", "Hov")));
             NoFailures();
         }
+
+        // Ctrl+click with the mouse on the large map at the given offset (in screen pixels) from its centre; the map's
+        // own click goes to the game's handler too.
+        private static void CtrlClickMap(int button, float dx, float dy)
+        {
+            EngineLoop.MoveMouse(new Vector3(Screen.width / 2f + dx, Screen.height / 2f + dy, 0f));
+            WithKey(KeyCode.LeftControl, () =>
+            {
+                EngineLoop.Press(KeyCode.Mouse0 + button);
+                if (button == 0) Minimap.instance.OnMapLeftClick();
+                GameStart.Step(1);
+                EngineLoop.Release(KeyCode.Mouse0 + button);
+                return true;
+            });
+            GameStart.Step(1);
+        }
+
+        [Fact]
+        public void CtrlClickOnTheLargeMapBendsTheRoadThroughAViaPointAndTheMapShowsIt()
+        {
+            // The diagnostic log says what the map overlay painted.
+            InnConfig.DebugLog.Value = true;
+            Frithstone home = Stone();
+            Frithstone other = Place("Innangard_Frithstone", new Vector3(120f, 0f, 0f)).GetComponent<Frithstone>();
+            GameStart.Step(150);
+            string code = Innangard.Trade.SettlementCode.Of(other.Net.GetZDO());
+            Assert.False(string.IsNullOrEmpty(code));
+            // As the trade tab's "bend the road" does: armed for the way to the other settlement, the map opened halfway.
+            Innangard.Trade.RouteVias.Arm(home.PersistentId, code);
+            Innangard.Trade.RouteVias.OpenMapAt(new Vector3(62f, 0f, 0f));
+            GameStart.Step(2);
+
+            CtrlClickMap(0, 0f, 10f);
+            GameStart.Step(300);
+            // The road is surveyed again through the point, laid, and drawn on the map.
+            Assert.NotNull(Innangard.Trade.TradeRoute.Between(home.PersistentId, other.PersistentId));
+            Assert.Contains("painted 1 route(s)", _out.ToString());
+            Vector3 via = Assert.Single(Innangard.Trade.RouteVias.Now(home.Net.GetZDO(), code));
+            Assert.Equal(new Vector3(62f, 0f, 40f), via);
+            Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name == "1" && pin.m_pos == via);
+            CtrlClickMap(1, 0f, 10f);
+            Assert.Empty(Innangard.Trade.RouteVias.Now(home.Net.GetZDO(), code));
+            InnConfig.DebugLog.Value = false;
+            NoFailures();
+        }
     }
 }
