@@ -103,7 +103,8 @@ namespace Innangard.Tests
         [Fact]
         public void AChestOpenedWithUseShowsTheStripWhosePinsLandOnTheChest()
         {
-            Stone();
+            // A resident, so the item tooltips can tell where the settlement keeps an item.
+            Settler(SettlerRole.Idle);
             Container chest = Place("piece_chest_wood", new Vector3(2f, 0f, 0f)).GetComponent<Container>();
             Assert.Contains("Chest rules", chest.GetHoverText());
             chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
@@ -117,6 +118,8 @@ namespace Innangard.Tests
 
             Click(strip, "$inn_chest_pin_contents");
             Assert.Contains("$item_wood", ChestSortRules.ReadItems(chest));
+            ItemDrop.ItemData wood = chest.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "$item_wood");
+            Assert.Contains(Localization.instance.Localize("$inn_chest_tip_stays"), wood.GetTooltip());
             ItemDrop.ItemData stone = chest.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "$item_stone");
             WithKey(KeyCode.LeftShift, () => { gui.OnRightClickItem(gui.m_containerGrid, stone, stone.m_gridPos); return true; });
             GameStart.Step(2);
@@ -412,6 +415,33 @@ namespace Innangard.Tests
             CtrlClickMap(1, 0f, 10f);
             Assert.Empty(Innangard.Trade.RouteVias.Now(home.Net.GetZDO(), code));
             InnConfig.DebugLog.Value = false;
+            NoFailures();
+        }
+
+        [Fact]
+        public void AKeySetToOpenMenusAloneOpensTheFieldPanelOfTheFieldLookedAt()
+        {
+            InnConfig.InteractModifier.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.G);
+            InnConfig.InteractModifierAlone.Value = true;
+            Stone();
+            FarmMarker field = Place("Innangard_FarmMarker", new Vector3(2f, 0f, -2f)).GetComponent<FarmMarker>();
+            // What the player's look ray finds.
+            GameStart.Player.m_hovering = field.gameObject;
+            Press(KeyCode.G);
+            Shown("inn_field_panel");
+            NoFailures();
+        }
+
+        [Fact]
+        public void TheMapPinsTheSettlementAndTheFollowerWalkingWithThePlayer()
+        {
+            SettlerController ulf = Settler(SettlerRole.Follower);
+            WithKey(KeyCode.LeftShift, () => GameStart.Player.Interact(ulf.gameObject, false, false));
+            GameStart.Step(150);
+            Frithstone stone = Frithstone.NearestTo(ulf.transform.position, 0L);
+            Assert.NotEmpty(Innangard.Trade.SettlementName.Of(stone));
+            Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name == Innangard.Trade.SettlementName.Of(stone) && pin.m_pos == stone.transform.position);
+            Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name == ulf.DisplayName);
             NoFailures();
         }
     }
