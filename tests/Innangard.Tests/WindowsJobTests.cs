@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Innangard.Blueprints;
 using Innangard.Merchant;
-using Innangard.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
