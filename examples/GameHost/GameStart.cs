@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -48,6 +49,7 @@ namespace GameHost
             GameMain.AddComponent<Chat>();
             GameMain.AddComponent<MessageHud>();
             GameMain.AddComponent<Minimap>();
+            GameMain.AddComponent<Tutorial>();
             GamePrefabs.Fill(scene, objectDB);
             GameMain.SetActive(true);
 
@@ -60,6 +62,9 @@ namespace GameHost
             SpawnPlayer(playerName);
 
             s_gui = new GameObject("GUI");
+            InventoryScreen(s_gui.transform);
+            PauseMenu(s_gui.transform);
+            HudParts(s_gui.transform);
             GUIManager.Instance.CreateCustomGUI(s_gui.transform);
             MinimapManager.Instance.AnnounceVanillaMap();
             Step(5);
@@ -79,6 +84,85 @@ namespace GameHost
             zdo.Set(ZDOVars.s_playerName, playerName);
             Player.m_localPlayer = Player;
             ZNet.instance.SetCharacterID(zdo.m_uid);
+        }
+
+        // The game's inventory window with the container panel beside it: the chest's name and its grid of slots.
+        private static void InventoryScreen(Transform gui)
+        {
+            GameObject screen = new GameObject("Inventory_screen", typeof(RectTransform));
+            screen.transform.SetParent(gui, false);
+            screen.SetActive(false);
+            InventoryGui inventoryGui = screen.AddComponent<InventoryGui>();
+            inventoryGui.m_container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>();
+            inventoryGui.m_container.SetParent(screen.transform, false);
+            inventoryGui.m_containerName = new GameObject("Name", typeof(RectTransform)).AddComponent<UnityEngine.UI.Text>();
+            inventoryGui.m_containerName.transform.SetParent(inventoryGui.m_container, false);
+            inventoryGui.m_containerGrid = new GameObject("ContainerGrid", typeof(RectTransform)).AddComponent<InventoryGrid>();
+            inventoryGui.m_containerGrid.transform.SetParent(inventoryGui.m_container, false);
+            inventoryGui.m_container.gameObject.SetActive(false);
+            screen.SetActive(true);
+        }
+
+        // The game's pause menu with its column of entries, Settings among them.
+        private static void PauseMenu(Transform gui)
+        {
+            GameObject menu = new GameObject("Menu", typeof(RectTransform));
+            menu.transform.SetParent(gui, false);
+            menu.SetActive(false);
+            Menu pause = menu.AddComponent<Menu>();
+            Transform entries = new GameObject("MenuEntries", typeof(RectTransform)).transform;
+            entries.SetParent(menu.transform, false);
+            foreach (string entry in new[] { "Continue", "Settings", "Logout" })
+            {
+                GameObject button = new GameObject(entry, typeof(RectTransform));
+                button.transform.SetParent(entries, false);
+                GameObject label = new GameObject("Text", typeof(RectTransform));
+                label.transform.SetParent(button.transform, false);
+                label.AddComponent<UnityEngine.UI.Text>().text = entry;
+                if (entry == "Settings") pause.m_settingsButton = button.AddComponent<UnityEngine.UI.Button>();
+                else button.AddComponent<UnityEngine.UI.Button>();
+            }
+            menu.SetActive(true);
+        }
+
+        // The HUD's parts the mod reaches: the HUD itself, the key hints with the build rows (key and label in each),
+        // the text box asking for a line, and the popup stack.
+        private static void HudParts(Transform gui)
+        {
+            GameObject hud = new GameObject("hud", typeof(RectTransform));
+            hud.transform.SetParent(gui, false);
+            hud.SetActive(false);
+            hud.AddComponent<Hud>();
+            hud.AddComponent<UnifiedPopup>();
+
+            KeyHints hints = hud.AddComponent<KeyHints>();
+            hints.m_buildHints = new GameObject("BuildHints", typeof(RectTransform));
+            hints.m_buildHints.transform.SetParent(hud.transform, false);
+            hints.m_buildHints.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
+            UnityEngine.UI.Text Row(string key, string label)
+            {
+                GameObject row = new GameObject(label, typeof(RectTransform));
+                row.transform.SetParent(hints.m_buildHints.transform, false);
+                GameObject keyText = new GameObject("Key", typeof(RectTransform));
+                keyText.transform.SetParent(row.transform, false);
+                GameObject labelText = new GameObject("Text", typeof(RectTransform));
+                labelText.transform.SetParent(row.transform, false);
+                labelText.AddComponent<UnityEngine.UI.Text>().text = label;
+                UnityEngine.UI.Text shown = keyText.AddComponent<UnityEngine.UI.Text>();
+                shown.text = key;
+                return shown;
+            }
+            Row("Mouse1", "Place");
+            hints.m_buildRotateKey = Row("Scroll", "Rotate");
+            hints.m_buildAlternativePlacingKey = Row("Shift", "Alternative placing");
+            hints.m_cycleSnapKey = Row("Q", "Cycle snap points");
+
+            TextInput textInput = hud.AddComponent<TextInput>();
+            textInput.m_panel = new GameObject("TextInput", typeof(RectTransform));
+            textInput.m_panel.transform.SetParent(hud.transform, false);
+            textInput.m_inputField = textInput.m_panel.AddComponent<UnityEngine.UI.InputField>();
+            textInput.m_panel.SetActive(false);
+            hud.SetActive(true);
         }
 
         /// <summary>Steps <paramref name="frames"/> frames, so every live object updates.</summary>
