@@ -39,7 +39,8 @@ namespace Innangard.Tests
 
         private static Frithstone Found(Vector3 at) => Place<Frithstone>("Innangard_Frithstone", at);
 
-        private void NoTickFailed() => Assert.DoesNotContain(" failed", _log.ToString());
+        // No tick (nor any other part) said it failed, for the first time or again.
+        private void NoTickFailed() => Assert.DoesNotMatch("failed|still failing", _log.ToString());
 
         [Fact]
         public void ANewSettlementIsNamedAndCodedAndTheOwnerRenamesIt()
@@ -475,6 +476,33 @@ namespace Innangard.Tests
             Assert.NotEqual(string.Empty, AwayTown.Note(zdo));
             Container back = Assert.Single(UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None), TradeChest.Is);
             Assert.True(back.GetInventory().CountItems("$item_boar_meat_cooked") < 10);
+            NoTickFailed();
+        }
+
+        [Fact]
+        public void EveryTickRunsOverASettledWorldWithoutFailing()
+        {
+            Frithstone home = Found(new Vector3(5f, 0f, 0f));
+            Frithstone away = Found(new Vector3(90f, 0f, 0f));
+            Place<Container>("Innangard_TradeChest", new Vector3(5f, 0f, 6f)).GetInventory().AddItem("Wood", 40, 1, 0, 0L, "");
+            Place<Container>("Innangard_TradeChest", new Vector3(90f, 0f, 6f)).GetInventory().AddItem("CookedMeat", 20, 1, 0, 0L, "");
+            Place<Container>("piece_chest_wood", new Vector3(-3f, 0f, 6f)).GetInventory().AddItem("Stone", 30, 1, 0, 0L, "");
+            Place<Piece>("Innangard_MarketStall", new Vector3(0f, 0f, 10f));
+            Place<Fireplace>("fire_pit", new Vector3(-6f, 0f, 0f));
+            Place<CookingStation>("piece_cookingstation", new Vector3(-6f, 0f, 0f));
+            Place<Bed>("bed", new Vector3(8f, 0f, 8f));
+            GameStart.Player.GetInventory().AddItem("Coins", 999, 1, 0, 0L, "");
+            GameStart.Step(100);
+            for (int i = 0; i < 3; i++) home.Recruit(GameStart.Player);
+            home.RequestCreateClan(Me, "Wolves");
+            Innangard.Merchant.MerchantVisit.Call(home, Innangard.Merchant.MerchantKind.Grocer);
+            TradeRoute.Record road = Road(home, away);
+            CaravanRuns.SetSchedule(road, Caravan.LaneFor(road, home.PersistentId), CaravanRuns.Schedule.Daily);
+            home.RequestLedgerSet(Me, "$item_boar_meat_cooked", 10);
+            home.RequestImportSet(Me, "$item_boar_meat_cooked", true);
+
+            GameStart.Step(3000);
+            Days(2f);
             NoTickFailed();
         }
     }
