@@ -422,13 +422,22 @@ namespace Innangard.Tests
         {
             InnConfig.InteractModifier.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.G);
             InnConfig.InteractModifierAlone.Value = true;
-            Stone();
-            FarmMarker field = Place("Innangard_FarmMarker", new Vector3(2f, 0f, -2f)).GetComponent<FarmMarker>();
-            // What the player's look ray finds.
-            GameStart.Player.m_hovering = field.gameObject;
-            Press(KeyCode.G);
-            Shown("inn_field_panel");
-            NoFailures();
+            try
+            {
+                Stone();
+                FarmMarker field = Place("Innangard_FarmMarker", new Vector3(2f, 0f, -2f)).GetComponent<FarmMarker>();
+                // What the player's look ray finds.
+                GameStart.Player.m_hovering = field.gameObject;
+                Press(KeyCode.G);
+                Shown("inn_field_panel");
+                NoFailures();
+            }
+            finally
+            {
+                // The settings outlive the test: later tests use the modifier's default.
+                InnConfig.InteractModifier.Value = (BepInEx.Configuration.KeyboardShortcut)InnConfig.InteractModifier.DefaultValue;
+                InnConfig.InteractModifierAlone.Value = (bool)InnConfig.InteractModifierAlone.DefaultValue;
+            }
         }
 
         [Fact]
