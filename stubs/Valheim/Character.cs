@@ -117,9 +117,14 @@ public partial class Character : MonoBehaviour, Hoverable
 
     public virtual bool IsPlayer() => false;
 
-    public bool IsTamed() => m_tamed;
+    // The tamed state lives on the ZDO once there is one (it outlasts the loaded creature).
+    public bool IsTamed() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool(ZDOVars.s_tamed, m_tamed) : m_tamed;
 
-    public void SetTamed(bool tamed) => m_tamed = tamed;
+    public void SetTamed(bool tamed)
+    {
+        m_tamed = tamed;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed);
+    }
 
     public float GetHealth() => m_health;
 

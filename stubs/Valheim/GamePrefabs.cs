@@ -1,4 +1,4 @@
-// Stand-in: the game's prefabs that the mod uses, as plain objects: the player body and its grave, the pieces it
+// Stand-in: the game's prefabs that the mod uses, as plain objects: the player body and its grave, a boar, the pieces it
 // clones or looks up (guard stone, torches, campfire, cooking station, sign, banners, bed, stations, chests, table, Karve, repair), the items
 // and tools it names, with the components and values the mod reads from them. The host fills the scene with them.
 using System.Collections.Generic;
@@ -223,6 +223,15 @@ public static class GamePrefabs
         BoxCollider rockBody = boulder.AddComponent<BoxCollider>();
         rockBody.center = new Vector3(0f, 1f, 0f);
         rockBody.size = new Vector3(3f, 2f, 3f);
+
+        // One creature that can be tamed: a boar.
+        GameObject boar = Make("Boar");
+        Character boarBody = boar.AddComponent<Character>();
+        boarBody.m_name = "$enemy_boar";
+        boarBody.m_health = 20f;
+        boar.AddComponent<MonsterAI>();
+        boar.AddComponent<Tameable>();
+        Localization.instance.AddWord("$enemy_boar", "Boar");
 
         ItemDrop.ItemData.SharedData hammer = Item("Hammer", "$item_hammer", "Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f).m_itemData.m_shared;
         hammer.m_useDurability = true;

@@ -505,5 +505,35 @@ namespace Innangard.Tests
             Days(2f);
             NoTickFailed();
         }
+
+        [Fact]
+        public void ATamedBoarGivenToTheRoadCarriesMoreAndWalksWithTheCaravan()
+        {
+            Frithstone home = Found(new Vector3(5f, 0f, 0f));
+            Frithstone away = Found(new Vector3(90f, 0f, 0f));
+            Place<Container>("Innangard_TradeChest", new Vector3(5f, 0f, 6f)).GetInventory().AddItem("Wood", 40, 1, 0, 0L, "");
+            Place<Container>("Innangard_TradeChest", new Vector3(90f, 0f, 6f));
+            Character boar = Place<Character>("Boar", new Vector3(10f, 0f, -4f));
+            boar.SetTamed(true);
+            GameStart.Step(200);
+            TradeRoute.Record road = Road(home, away);
+            Caravan.Lane lane = Caravan.LaneFor(road, home.PersistentId);
+            float alone = Caravan.Capacity(road, lane);
+
+            Assert.Equal(1, PackAnimals.GiveFrom(road, home));
+            Assert.True(Caravan.Capacity(road, lane) > alone);
+            CaravanRuns.SetSchedule(road, lane, CaravanRuns.Schedule.Daily);
+            GameStart.Step(800);
+            Assert.Equal(Caravan.Phase.Outbound, Caravan.PhaseOf(road, lane));
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 20);
+            GameStart.Step(600);
+            // Along the road towards the other settlement, in the line behind the crew.
+            Assert.True(boar.transform.position.x > 15f);
+
+            Days(1f);
+            Assert.Equal(Caravan.Phase.None, Caravan.PhaseOf(road, lane));
+            Assert.True(Utils.DistanceXZ(boar.transform.position, home.transform.position) < 12f);
+            NoTickFailed();
+        }
     }
 }
