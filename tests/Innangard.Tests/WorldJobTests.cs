@@ -535,5 +535,23 @@ namespace Innangard.Tests
             Assert.True(Utils.DistanceXZ(boar.transform.position, home.transform.position) < 12f);
             NoTickFailed();
         }
+
+        [Fact]
+        public void AnOutpostsGoodsAreFetchedHomeByAPartyOnItsPath()
+        {
+            Frithstone hub = Found(new Vector3(5f, 0f, 0f));
+            Frithstone outpost = Found(new Vector3(90f, 0f, 0f));
+            Container hubDock = Place<Container>("Innangard_TradeChest", new Vector3(5f, 0f, 6f));
+            Container outpostDock = Place<Container>("Innangard_TradeChest", new Vector3(90f, 0f, 6f));
+            outpostDock.GetInventory().AddItem("Wood", 40, 1, 0, 0L, "");
+            GameStart.Step(100);
+            Assert.True(Utangard.Decide(outpost, true));
+            Road(hub, outpost);
+            // The hub sends a party on foot when enough waits at the outpost; it brings it home.
+            Days(2f);
+            Assert.Equal(40, hubDock.GetInventory().CountItems("$item_wood"));
+            Assert.Equal(0, outpostDock.GetInventory().CountItems("$item_wood"));
+            NoTickFailed();
+        }
     }
 }
