@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -31,6 +32,8 @@ namespace GameHost
         public static void Start(string gameRoot, string worldName, string playerName)
         {
             Paths.SetGameRoot(gameRoot);
+            // The game's own save folder (worlds, backups) sits in the game folder too.
+            Application.persistentDataPath = Path.Combine(gameRoot, "userdata");
             // As at the game's start: BepInEx creates each plugin on its manager object, so Awake runs.
             Chainloader.LoadPlugins(Assembly.Load(new AssemblyName("Innangard")));
 

@@ -10,8 +10,8 @@ namespace UnityEngine
 
         public static string unityVersion => "6000.0 (stand-in)";
 
-        // Where the engine keeps the game's own files for this user.
-        public static string persistentDataPath =>
+        // Where the engine keeps the game's own files for this user; the host may point it elsewhere.
+        public static string persistentDataPath { get; set; } =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "IronGate", "Valheim");
 
         internal static void Quit() => quitting?.Invoke();

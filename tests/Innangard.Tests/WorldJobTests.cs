@@ -63,10 +63,13 @@ namespace Innangard.Tests
             // A world saved in an earlier session, then a new session on it.
             GameStart.Stop();
             string world = "Saved" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string root = Path.Combine(Path.GetTempPath(), "innangard-world-" + Guid.NewGuid().ToString("N"));
+            // The game's save folder of that game folder, as the host sets it.
+            Application.persistentDataPath = Path.Combine(root, "userdata");
             var saved = new World(world);
             Directory.CreateDirectory(saved.m_pathPrefix);
             foreach (string path in saved.GetSavePaths()) File.WriteAllText(path, "saved " + world);
-            GameStart.Start(Path.Combine(Path.GetTempPath(), "innangard-world-" + Guid.NewGuid().ToString("N")), world, "Tester");
+            GameStart.Start(root, world, "Tester");
 
             string copy = Assert.Single(Directory.GetDirectories(WorldBackup.Folder(), world + "-*-start"));
             Assert.Equal("saved " + world, File.ReadAllText(Path.Combine(copy, world + ".db")));
