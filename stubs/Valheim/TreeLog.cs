@@ -17,19 +17,10 @@ public partial class TreeLog : MonoBehaviour
 
     public void Damage(HitData hit)
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || hit.m_toolTier < m_minToolTier || hit.m_damage.m_chop <= 0f)
+        if (!Felling.Chopped(m_nview, m_health, m_minToolTier, hit, m_dropWhenDestroyed, transform, 0.5f))
             return;
-        ZDO zdo = m_nview.GetZDO();
-        float health = zdo.GetFloat(ZDOVars.s_health, m_health) - hit.m_damage.m_chop;
-        zdo.Set(ZDOVars.s_health, health);
-        if (health > 0f)
-            return;
-        Vector3 at = transform.position;
-        foreach (DropTable.DropData drop in m_dropWhenDestroyed.m_drops)
-            if (drop.m_item != null)
-                Instantiate(drop.m_item, at + Vector3.up * 0.5f, Quaternion.identity);
         if (m_subLogPrefab != null)
-            Instantiate(m_subLogPrefab, at, transform.rotation);
+            Instantiate(m_subLogPrefab, transform.position, transform.rotation);
         m_nview.Destroy();
     }
 }
