@@ -24,6 +24,7 @@ namespace GameHost
         public static Player Player { get; private set; }
 
         private static GameObject s_gui;
+        private static GameObject s_camera;
 
         /// <summary>
         /// Points the loader's folders at <paramref name="gameRoot"/>, loads the plugins of the Innangard assembly,
@@ -63,6 +64,8 @@ namespace GameHost
             PieceManager.Instance.RegisterInPieceTables();
 
             SpawnPlayer(playerName);
+            // The game's main camera, which follows the player's eyes.
+            s_camera = new GameObject("Main Camera", typeof(Camera), typeof(GameCamera));
 
             s_gui = new GameObject("GUI");
             InventoryScreen(s_gui.transform);
@@ -198,6 +201,7 @@ namespace GameHost
             }
             Object.Destroy(Player.gameObject);
             Object.Destroy(s_gui);
+            Object.Destroy(s_camera);
             Object.Destroy(GameMain);
             Step(1);
         }
