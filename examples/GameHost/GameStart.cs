@@ -109,7 +109,7 @@ namespace GameHost
             screen.SetActive(true);
         }
 
-        // The game's pause menu with its column of entries, Settings among them.
+        // The game's pause menu with its column of entries, Settings among them, each labelled by a TextMeshPro text.
         private static void PauseMenu(Transform gui)
         {
             GameObject menu = new GameObject("Menu", typeof(RectTransform));
@@ -124,7 +124,7 @@ namespace GameHost
                 button.transform.SetParent(entries, false);
                 GameObject label = new GameObject("Text", typeof(RectTransform));
                 label.transform.SetParent(button.transform, false);
-                label.AddComponent<UnityEngine.UI.Text>().text = entry;
+                label.AddComponent<TMPro.TextMeshProUGUI>().text = entry;
                 if (entry == "Settings") pause.m_settingsButton = button.AddComponent<UnityEngine.UI.Button>();
                 else button.AddComponent<UnityEngine.UI.Button>();
             }

@@ -1,5 +1,5 @@
 // Part of the Unity stand-in: how Object.Instantiate copies. A GameObject is copied with its children and components;
-// fields are copied the way the engine serializes them (public fields of the game's scripts, every
+// fields are copied the way the engine serializes them (public and [SerializeField] fields of the game's scripts, every
 // field of the engine's own components) and references into the copied hierarchy point at the copies.
 using System;
 using System.Collections;
@@ -81,7 +81,7 @@ namespace UnityEngine
                 foreach (FieldInfo field in type.GetFields(Fields))
                 {
                     bool engine = type.Assembly == Engine;
-                    if (!engine && (field.IsInitOnly || field.IsDefined(typeof(NonSerializedAttribute), false) || !field.IsPublic))
+                    if (!engine && (field.IsInitOnly || field.IsDefined(typeof(NonSerializedAttribute), false) || !field.IsPublic && !field.IsDefined(typeof(SerializeField), false)))
                         continue;
                     object value = CopyValue(field.GetValue(from), field.FieldType, engine, map, depth);
                     if (value != Skip) field.SetValue(to, value);

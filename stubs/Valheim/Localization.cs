@@ -1,7 +1,9 @@
-// Stand-in for Localization, a type of the game: holds words by token and replaces $tokens in text with them.
+// Stand-in for Localization, a type of the game: holds words by token and replaces $tokens in text with them;
+// $KEY_<button> gives the name of the key bound to that button in ZInput.
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using UnityEngine;
 
 public partial class Localization
 {
@@ -39,16 +41,27 @@ public partial class Localization
     // Tokens are kept without their leading '$'.
     public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
 
-    // Each known $token is replaced by its word; an unknown one shows as [token], which the mod reads as untranslated.
+    // Each known $token is replaced by its word, $KEY_<button> by its bound key (E for Use); an unknown one shows as
+    // [token], which the mod reads as untranslated.
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0)
             return text;
         if (m_cache.m_texts.TryGetValue(text, out string done))
             return done;
-        done = s_token.Replace(text, m => m_translations.TryGetValue(m.Value.Substring(1), out string word) ? word : "[" + m.Value.Substring(1) + "]");
+        done = s_token.Replace(text, m => Word(m.Value.Substring(1)));
         m_cache.m_texts[text] = done;
         return done;
+    }
+
+    private string Word(string token)
+    {
+        if (m_translations.TryGetValue(token, out string word))
+            return word;
+        if (token.StartsWith("KEY_", StringComparison.Ordinal)
+            && ZInput.instance.m_buttons.TryGetValue(token.Substring(4), out ZInput.ButtonDef button) && button.Key != KeyCode.None)
+            return button.Key.ToString();
+        return "[" + token + "]";
     }
 
     public class TextCache

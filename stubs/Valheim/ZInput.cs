@@ -31,7 +31,11 @@ public partial class ZInput
 
     public static ZInput instance = new ZInput();
 
-    public readonly Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>();
+    // The game's default bindings: Use is E.
+    public readonly Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>
+    {
+        ["Use"] = new ButtonDef("Use", KeyCodeToPath(KeyCode.E)),
+    };
 
     public static string KeyCodeToPath(KeyCode keyCode, bool isGamepad = false) =>
         (isGamepad ? "<Gamepad>/" : "<Keyboard>/") + keyCode.ToString().ToLowerInvariant();

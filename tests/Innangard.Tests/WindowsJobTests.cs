@@ -105,7 +105,8 @@ namespace Innangard.Tests
             // A resident, so the item tooltips can tell where the settlement keeps an item.
             Settler(SettlerRole.Idle);
             Container chest = Place("piece_chest_wood", new Vector3(2f, 0f, 0f)).GetComponent<Container>();
-            Assert.Contains("Chest rules", chest.GetHoverText());
+            // The line names the key bound to Use (E), as the game's $KEY_Use does.
+            Assert.Contains("[<color=yellow><b>Shift+E</b></color>] Chest rules", chest.GetHoverText());
             chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
             chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 5);
             Assert.True(GameStart.Player.Interact(chest.gameObject, false, false));
@@ -201,6 +202,7 @@ namespace Innangard.Tests
             Transform entries = settings.transform.parent;
             Transform mine = entries.GetChild(settings.transform.GetSiblingIndex() + 1);
             Assert.Equal("inn_settings_button", mine.name);
+            Assert.Equal(Localization.instance.Localize("$inn_settings_menu_button"), mine.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
             Menu.instance.Show();
             mine.GetComponent<Button>().onClick.Invoke();
             GameStart.Step(2);
