@@ -32,11 +32,7 @@ namespace GameHost
         /// </summary>
         public static void Start(string gameRoot, string worldName, string playerName)
         {
-            Paths.SetGameRoot(gameRoot);
-            // The game's own save folder (worlds, backups) sits in the game folder too.
-            Application.persistentDataPath = Path.Combine(gameRoot, "userdata");
-            // As at the game's start: BepInEx creates each plugin on its manager object, so Awake runs.
-            Chainloader.LoadPlugins(Assembly.Load(new AssemblyName("Innangard")));
+            LoadGame(gameRoot);
 
             // The game's managers wake together (ZNet first) once their object turns active; the
             // prefabs are listed before, so ZNetScene finds them when it wakes.
@@ -74,6 +70,28 @@ namespace GameHost
             GUIManager.Instance.CreateCustomGUI(s_gui.transform);
             MinimapManager.Instance.AnnounceVanillaMap();
             Step(5);
+        }
+
+        /// <summary>
+        /// Points the loader's folders at <paramref name="gameRoot"/>, loads the plugins of the Innangard assembly and
+        /// stays at the game's main menu: the start menu and the console run, with no world loaded.
+        /// </summary>
+        public static void StartAtMenu(string gameRoot)
+        {
+            LoadGame(gameRoot);
+            GameMain = new GameObject("_GameMain", typeof(FejdStartup), typeof(Console));
+            Step(5);
+        }
+
+        private static void LoadGame(string gameRoot)
+        {
+            Paths.SetGameRoot(gameRoot);
+            // The game's own save folder (worlds, backups) sits in the game folder too.
+            Application.persistentDataPath = Path.Combine(gameRoot, "userdata");
+            // The game's Steam library, which the game loads at its start.
+            Assembly.Load(new AssemblyName("com.rlabrecque.steamworks.net"));
+            // As at the game's start: BepInEx creates each plugin on its manager object, so Awake runs.
+            Chainloader.LoadPlugins(Assembly.Load(new AssemblyName("Innangard")));
         }
 
         // The player's body from the game's Player prefab, on the ground at the world's centre; its character is
@@ -191,6 +209,13 @@ namespace GameHost
         public static void Stop()
         {
             EngineLoop.Quit();
+            // At the main menu no world is loaded: only the menu goes.
+            if (ZNet.instance == null)
+            {
+                Object.Destroy(GameMain);
+                Step(1);
+                return;
+            }
             foreach (ZNetView view in ZNetScene.instance.m_instances.Values)
             {
                 if (view != null) Object.Destroy(view.gameObject);
