@@ -22,8 +22,8 @@ namespace UnityEngine
             }
         }
 
-        // The camera being rendered; nothing renders in the stand-in, so none.
-        public static Camera current => null;
+        // The camera being rendered: the main camera while the frame loop sends OnRenderObject, else none.
+        public static Camera current { get; internal set; }
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;

@@ -1,6 +1,7 @@
 // Part of the Unity stand-in: the stand-in's frame loop for the host. Step(deltaTime) advances Time and runs one
-// frame of every live MonoBehaviour (Start once, then FixedUpdate, Update, invokes and coroutines, LateUpdate, OnGUI),
-// then the Destroy calls that are due; Press/Release/MoveMouse are what Input reports; Quit raises Application.quitting.
+// frame of every live MonoBehaviour (Start once, then FixedUpdate, Update, invokes and coroutines, LateUpdate,
+// OnRenderObject for the main camera, OnGUI), then the Destroy calls that are due; Press/Release/MoveMouse are what
+// Input reports; Quit raises Application.quitting.
 namespace UnityEngine
 {
     public static class EngineLoop
@@ -20,6 +21,7 @@ namespace UnityEngine
             foreach (MonoBehaviour b in live)
                 if (!b.m_Destroyed && b.gameObject.activeInHierarchy) b.StepWaiting();
             Send(live, "LateUpdate");
+            Render(live);
             Send(live, "OnGUI");
             Object.FlushDestroys();
             Input.EndFrame();
@@ -29,6 +31,17 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour b in live)
                 if (b.m_Started && !b.m_Destroyed && b.isActiveAndEnabled) b.Send(message);
+        }
+
+        // The frame's picture starts empty (GL's lines, GUI's labels); the main camera, if there is one, renders:
+        // OnRenderObject is sent with Camera.current set to it.
+        static void Render(MonoBehaviour[] live)
+        {
+            GL.NewFrame();
+            GUI.NewFrame();
+            Camera.current = Camera.main;
+            if (Camera.current != null) Send(live, "OnRenderObject");
+            Camera.current = null;
         }
 
         public static void Press(KeyCode key) => Input.Press(key);

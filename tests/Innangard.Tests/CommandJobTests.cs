@@ -180,12 +180,31 @@ namespace Innangard.Tests
         }
 
         [Fact]
-        public void OverlaySwitchesTheSetting()
+        public void OverlaySwitchesTheSettingAndLabelsAResidentWithItsTradeAndDoing()
         {
+            Settle(out SettlerController resident);
+            Wait(50);
             Assert.Contains("resident overlay off.", Type("inn.overlay off"));
             Assert.False(InnConfig.ShowOverlay.Value);
+            Assert.Empty(GUI.LastFrameLabels);
+            // The player (and with him the camera) turns to the resident.
+            Me.SetLookDir(resident.Position - Me.transform.position);
+            Wait(1);
+            string before = Localization.instance.Localize(resident.CurrentStatusText);
             Assert.Contains("resident overlay on.", Type("inn.overlay"));
             Assert.True(InnConfig.ShowOverlay.Value);
+
+            // Over its head (the last label; a shadow copy lies under it): its name and trade, then what it is doing
+            // when the overlay read it.
+            (Rect place, string text) = GUI.LastFrameLabels.Last();
+            string[] lines = text.Split('\n');
+            Assert.Equal(resident.PanelName + "  [" + SettlerController.RoleLabel(resident.Role) + "]", lines[0]);
+            Assert.NotEmpty(lines[1]);
+            Assert.Contains(lines[1], new[] { before, Localization.instance.Localize(resident.CurrentStatusText) });
+            Assert.InRange(place.center.x, Screen.width / 2f - 50f, Screen.width / 2f + 50f);
+            Assert.True(place.center.y < Screen.height / 2f);
+            Type("inn.overlay off");
+            Assert.Empty(GUI.LastFrameLabels);
         }
 
         [Fact]
@@ -263,11 +282,19 @@ namespace Innangard.Tests
         public void FootprintDrawsAndMeasuresEachSettlement()
         {
             Settle(out _);
-            Build("piece_table", new Vector3(10f, 0f, 4f));
-            string printed = Type("inn.footprint on");
+            Vector3 table = Build("piece_table", new Vector3(10f, 0f, 4f)).transform.position;
+            string printed = Type("inn.footprint on", 60);
             Assert.Contains("reaches ", printed);
             Assert.Contains("the furthest thing built is a ", printed);
+            // The edge on the ground (posts left out) goes round the table, the margin (8 m, four 2 m cells) off it.
+            var edge = GL.LastFrameLines.Where(line => line.from.x != line.to.x || line.from.z != line.to.z).ToList();
+            Assert.NotEmpty(edge);
+            Assert.InRange(table.x - edge.Min(line => Mathf.Min(line.from.x, line.to.x)), 8f, 10f);
+            Assert.InRange(edge.Max(line => Mathf.Max(line.from.x, line.to.x)) - table.x, 8f, 10f);
+            Assert.InRange(table.z - edge.Min(line => Mathf.Min(line.from.z, line.to.z)), 8f, 10f);
+            Assert.InRange(edge.Max(line => Mathf.Max(line.from.z, line.to.z)) - table.z, 8f, 10f);
             Assert.Contains("settlement edges off.", Type("inn.footprint"));
+            Assert.Empty(GL.LastFrameLines);
         }
 
         [Fact]

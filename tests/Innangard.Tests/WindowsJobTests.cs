@@ -418,6 +418,47 @@ namespace Innangard.Tests
         }
 
         [Fact]
+        public void ARoadSurveyedOnTheTradeTabIsMarkedAlongItInTheWorld()
+        {
+            Frithstone home = Stone();
+            Frithstone other = Place("Innangard_Frithstone", new Vector3(90f, 0f, 0f)).GetComponent<Frithstone>();
+            GameStart.Step(200);
+            GameStart.Player.Interact(home.gameObject, false, false);
+            GameObject panel = Jotunn.Managers.GUIManager.CustomGUIFront;
+            Click(panel, "$inn_tend_tab_trade");
+            Click(panel, "$inn_trade_route_survey");
+            for (int i = 0; i < 3000 && Innangard.Trade.RouteSurveyor.Working; i++) GameStart.Step(1);
+            Innangard.Trade.TradeRoute.Record road = Innangard.Trade.TradeRoute.Between(home.PersistentId, other.PersistentId);
+            Assert.NotNull(road);
+            GameStart.Step(20);
+
+            // Lines and stakes stand on the road, within 24 m of the player: yellow where it is still to build, and
+            // a stake where each stretch still to build begins.
+            var drawn = GL.LastFrameLines;
+            Assert.NotEmpty(drawn);
+            Vector3 me = GameStart.Player.transform.position;
+            foreach (var (from, to, color) in drawn)
+            {
+                Assert.True(Utils.DistanceXZ(from, me) <= 24f);
+                Assert.Contains(Enumerable.Range(1, road.Points.Count - 1), i => OnLeg(from, road.Points[i - 1], road.Points[i]));
+            }
+            Assert.InRange(drawn.Max(line => Utils.DistanceXZ(line.to, me)), 22f, 24f);
+            Assert.Contains(drawn, line => line.color == new Color(1f, 0.85f, 0.25f, 1f) && line.from.y == line.to.y);
+            Assert.Contains(drawn, line => Mathf.Abs(line.to.y - line.from.y - 1.6f) < 0.01f);
+            NoFailures();
+        }
+
+        // Whether the point lies (across the ground) on the leg from a to b.
+        private static bool OnLeg(Vector3 point, Vector3 a, Vector3 b)
+        {
+            Vector3 leg = b - a, off = point - a;
+            leg.y = 0f;
+            off.y = 0f;
+            float along = Mathf.Clamp01(Vector3.Dot(off, leg) / leg.sqrMagnitude);
+            return (off - leg * along).magnitude < 0.05f;
+        }
+
+        [Fact]
         public void AKeySetToOpenMenusAloneOpensTheFieldPanelOfTheFieldLookedAt()
         {
             InnConfig.InteractModifier.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.G);
