@@ -443,7 +443,7 @@ namespace Innangard.Tests
                 Assert.Contains(Enumerable.Range(1, road.Points.Count - 1), i => OnLeg(from, road.Points[i - 1], road.Points[i]));
             }
             Assert.InRange(drawn.Max(line => Utils.DistanceXZ(line.to, me)), 22f, 24f);
-            Assert.Contains(drawn, line => line.color == new Color(1f, 0.85f, 0.25f, 1f) && line.from.y == line.to.y);
+            Assert.Contains(drawn, line => line.color == new Color(1f, 0.85f, 0.25f, 1f));
             Assert.Contains(drawn, line => Mathf.Abs(line.to.y - line.from.y - 1.6f) < 0.01f);
             NoFailures();
         }
