@@ -61,6 +61,8 @@ public static class GamePrefabs
         Item("Amber", "$item_amber", "Amber", Material, 50, 0.1f);
         Item("Ruby", "$item_ruby", "Ruby", Material, 50, 0.1f);
         Item("Bronze", "$item_bronze", "Bronze", Material, 30, 6f);
+        Item("Flint", "$item_flint", "Flint", Material, 50, 1f);
+        Item("ElderBark", "$item_elderbark", "Ancient bark", Material, 50, 1f);
         Item("RawMeat", "$item_boar_meat", "Boar meat", Material, 20, 1f);
         ItemDrop carrotSeeds = Item("CarrotSeeds", "$item_carrotseeds", "Carrot seeds", Material, 100, 0.1f);
         ItemDrop carrot = Item("Carrot", "$item_carrot", "Carrot", ItemDrop.ItemData.ItemType.Consumable, 50, 0.3f);

@@ -1,4 +1,4 @@
-// Stand-in for Heightmap, a type of the game: the terrain of one zone, flat at the world's ground height,
+// Stand-in for Heightmap, a type of the game: the terrain of one zone, at the heights of the world generator,
 // with a paint mask that starts bare.
 using System;
 using System.Collections.Generic;

@@ -74,7 +74,7 @@ public partial class ZNetScene : MonoBehaviour
     public static bool InActiveArea(Vector3 point, Vector3 refPoint) =>
         InActiveArea(ZoneSystem.GetZone(point), ZoneSystem.GetZone(refPoint));
 
-    // The ground is flat and always there, so an area is ready once its zone is loaded.
+    // The ground is always there, so an area is ready once its zone is loaded.
     public bool IsAreaReady(Vector3 point) => ZoneSystem.instance == null || ZoneSystem.instance.IsZoneLoaded(point);
 
     public void Update()

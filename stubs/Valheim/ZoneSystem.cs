@@ -1,4 +1,4 @@
-// Stand-in for ZoneSystem, a type of the game: zones of flat ground loaded around the reference position,
+// Stand-in for ZoneSystem, a type of the game: zones of ground loaded around the reference position,
 // ground heights, the sea level, locations and the world's global keys.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -37,7 +37,7 @@ public partial class ZoneSystem : MonoBehaviour
         ZRoutedRpc.instance.Register<string>("RemoveGlobalKey", RPC_RemoveGlobalKey);
     }
 
-    // Loads (makes the flat terrain of) every zone in the active area around the reference position.
+    // Loads (makes the terrain of) every zone in the active area around the reference position.
     public void Update()
     {
         if (ZNet.instance == null)

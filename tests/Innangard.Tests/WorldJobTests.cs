@@ -425,7 +425,7 @@ namespace Innangard.Tests
         }
 
         [Fact]
-        public void ASeaWayIsChartedOnlyFromAHarbourAndDryLandHasNone()
+        public void ASeaWayIsChartedOnlyFromAHarbour()
         {
             Frithstone home = Found(new Vector3(5f, 0f, 0f));
             Frithstone away = Found(new Vector3(90f, 0f, 0f));
@@ -440,7 +440,7 @@ namespace Innangard.Tests
         }
 
         [Fact]
-        public void AStoneMadeAnOutpostTakesNoRecruitsAndItsCrewFindsNoWildLandHere()
+        public void AStoneMadeAnOutpostTakesNoRecruits()
         {
             Found(new Vector3(5f, 0f, 0f));
             Frithstone outpost = Found(new Vector3(90f, 0f, 0f));
@@ -452,8 +452,96 @@ namespace Innangard.Tests
             outpost.Recruit(GameStart.Player);
             Assert.Contains(Localization.instance.Localize("$inn_utangard_no_recruit"), _log.ToString());
             Assert.Empty(UnityEngine.Object.FindObjectsByType<SettlerController>(FindObjectsSortMode.None));
-            GameStart.Step(1000);
-            Assert.Equal("$inn_utangard_note_no_biome", outpost.LedgerZdo.GetString("inn_exp_note"));
+            NoTickFailed();
+        }
+
+        // Presses the shown panel button with the label of this key.
+        private static void Press(string key)
+        {
+            string label = Localization.instance.Localize(key);
+            Assert.Single(Jotunn.Managers.GUIManager.CustomGUIFront.GetComponentsInChildren<UnityEngine.UI.Button>(),
+                button => button.GetComponentInChildren<UnityEngine.UI.Text>()?.text == label).onClick.Invoke();
+            GameStart.Step(10);
+        }
+
+        [Fact]
+        public void AShipSentOnASeaWayCarriesTheGoodsToTheOtherHarbourAndComesHome()
+        {
+            // Two settlements on the shore of the sea in the south, a Karve afloat by the first, where the player stands.
+            GameStart.Player.transform.position = new Vector3(-57f, 40f, -800f);
+            GameStart.Step(10);
+            Frithstone home = Found(new Vector3(-60f, 0f, -805f));
+            Frithstone away = Found(new Vector3(60f, 0f, -805f));
+            Container dock = Place<Container>("Innangard_TradeChest", new Vector3(-60f, 0f, -799f));
+            Container farDock = Place<Container>("Innangard_TradeChest", new Vector3(60f, 0f, -799f));
+            dock.GetInventory().AddItem("Wood", 40, 1, 0, 0L, "");
+            GameObject karve = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(-60f, 30.5f, -835f), Quaternion.identity);
+            karve.GetComponent<Piece>().SetCreator(Me, Splatform.PlatformUserID.None);
+            GameStart.Player.GetInventory().AddItem("Coins", 999, 1, 0, 0L, "");
+            GameStart.Step(100);
+            home.Recruit(GameStart.Player);
+            GameStart.Step(300);
+
+            GameStart.Player.Interact(home.gameObject, false, false);
+            Press("$inn_tend_tab_trade");
+            Press("$inn_sea_survey");
+            for (int i = 0; i < 100 && SeaRoute.Between(home.PersistentId, away.PersistentId) == null; i++) GameStart.Step(10);
+            SeaRoute.Record route = SeaRoute.Between(home.PersistentId, away.PersistentId);
+            Assert.NotNull(route);
+            Press("$inn_sea_send");
+            Caravan.Lane lane = SeaVoyage.LaneFor(route, home.PersistentId);
+            Assert.Equal(SeaVoyage.Phase.Outbound, SeaVoyage.PhaseOf(route, lane));
+            Assert.Equal(0, dock.GetInventory().CountItems("$item_wood"));
+
+            // The crew boards for at most two and a half minutes, then she sails.
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 150);
+            GameStart.Step(1500);
+            Assert.Equal(SeaVoyage.Phase.Unloading, SeaVoyage.PhaseOf(route, lane));
+            Assert.True(Utils.DistanceXZ(karve.transform.position, away.transform.position) < 40f);
+            Assert.Equal(40, farDock.GetInventory().CountItems("$item_wood"));
+
+            // Two minutes unloading, then home again.
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 120);
+            GameStart.Step(1500);
+            Assert.Equal(SeaVoyage.Phase.None, SeaVoyage.PhaseOf(route, lane));
+            Assert.True(Utils.DistanceXZ(karve.transform.position, new Vector3(-60f, 0f, -835f)) < 2f);
+            NoTickFailed();
+        }
+
+        [Fact]
+        public void AnOutpostInTheSwampSendsOutAnExpeditionThatComesBackWithItsYield()
+        {
+            // A settlement raised in the swamp in the east, its resident a woodcutter, food in its trade chest.
+            GameStart.Player.transform.position = new Vector3(1000f, 40f, -5f);
+            GameStart.Step(10);
+            Frithstone outpost = Found(new Vector3(1000f, 0f, 0f));
+            Container dock = Place<Container>("Innangard_TradeChest", new Vector3(1000f, 0f, 6f));
+            dock.GetInventory().AddItem("CookedMeat", 10, 1, 0, 0L, "");
+            GameStart.Player.GetInventory().AddItem("Coins", 999, 1, 0, 0L, "");
+            GameStart.Step(100);
+            outpost.Recruit(GameStart.Player);
+            GameStart.Step(300);
+            SettlerController woodcutter = Assert.Single(UnityEngine.Object.FindObjectsByType<SettlerController>(FindObjectsSortMode.None));
+            ZDO resident = woodcutter.GetComponent<ZNetView>().GetZDO();
+            woodcutter.RequestRole(SettlerRole.Lumberjack);
+            Assert.True(Utangard.Decide(outpost, true));
+            ZDO ledger = outpost.LedgerZdo;
+            // Nobody falls on the way, so the yield does not hang on a throw of the dice.
+            InnConfig.UtangardDanger.Value = 0f;
+            try
+            {
+                for (int i = 0; i < 30 && ledger.GetLong("inn_exp_back") == 0L; i++) GameStart.Step(100);
+                Assert.True(Utangard.OnExpedition(resident));
+
+                // The trip lasts twenty minutes on the wall clock; its recorded return is moved back instead.
+                ledger.Set("inn_exp_back", DateTime.UtcNow.Ticks);
+                for (int i = 0; i < 30 && ledger.GetLong("inn_exp_back") != 0L; i++) GameStart.Step(100);
+                Assert.True(dock.GetInventory().CountItems("$item_elderbark") > 0);
+            }
+            finally
+            {
+                InnConfig.UtangardDanger.Value = (float)InnConfig.UtangardDanger.DefaultValue;
+            }
             NoTickFailed();
         }
 
