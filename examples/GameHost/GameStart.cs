@@ -63,7 +63,7 @@ namespace GameHost
             ItemManager.Instance.RegisterToObjectDB(ObjectDB.instance);
             PieceManager.Instance.RegisterInPieceTables();
 
-            SpawnPlayer(playerName);
+            Player = SpawnPlayer(playerName, Vector3.zero, ZNet.GetUID());
             // The game's main camera, which follows the player's eyes.
             s_camera = new GameObject("Main Camera", typeof(Camera), typeof(GameCamera));
 
@@ -76,20 +76,35 @@ namespace GameHost
             Step(5);
         }
 
-        // The player's body from the game's Player prefab, on the ground at the world's centre; its character is
-        // the reference position around which the world is loaded.
-        private static void SpawnPlayer(string playerName)
+        // A player's body from the game's Player prefab, on the ground; the running game's character, around which
+        // the world is loaded.
+        private static Player SpawnPlayer(string playerName, Vector3 at, long playerID)
         {
-            Vector3 spawn = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f);
-            GameObject body = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), spawn, Quaternion.identity);
-            Player = body.GetComponent<Player>();
-            Player.m_playerID = ZNet.GetUID();
-            Player.m_playerName = playerName;
-            ZDO zdo = Player.m_nview.GetZDO();
-            zdo.Set(ZDOVars.s_playerID, Player.m_playerID);
+            at.y = ZoneSystem.instance.GetGroundHeight(at);
+            GameObject body = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity);
+            Player player = body.GetComponent<Player>();
+            player.m_playerID = playerID;
+            player.m_playerName = playerName;
+            ZDO zdo = player.m_nview.GetZDO();
+            zdo.Set(ZDOVars.s_playerID, playerID);
             zdo.Set(ZDOVars.s_playerName, playerName);
-            Player.m_localPlayer = Player;
+            Player.m_localPlayer = player;
             ZNet.instance.SetCharacterID(zdo.m_uid);
+            return player;
+        }
+
+        /// <summary>
+        /// A second player's game in this process, a peer of the world's server: its player
+        /// <paramref name="playerName"/> enters at <paramref name="at"/>, made in that game, so the peer owns its
+        /// character. <c>ZNet.instance.RunAs(peer.m_uid, ...)</c> runs code in that game.
+        /// </summary>
+        public static ZNetPeer Join(string playerName, Vector3 at)
+        {
+            System.Random random = new System.Random();
+            ZNetPeer peer = new ZNetPeer { m_uid = random.NextInt64(1L, long.MaxValue), m_playerName = playerName, m_refPos = at };
+            ZNet.instance.m_peers.Add(peer);
+            ZNet.instance.RunAs(peer.m_uid, () => SpawnPlayer(playerName, at, random.NextInt64(1L, long.MaxValue)));
+            return peer;
         }
 
         // The game's inventory window with the container panel beside it: the chest's name and its grid of slots.

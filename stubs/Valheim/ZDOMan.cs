@@ -1,4 +1,5 @@
-// Stand-in for ZDOMan, a type of the game: holds, creates, finds and destroys the ZDOs of this (only) peer.
+// Stand-in for ZDOMan, a type of the game: holds, creates, finds and destroys the world's ZDOs, one store for the
+// games held in this process (see ZNet.RunAs, which sets the running game's session id).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -7,7 +8,7 @@ using UnityEngine;
 public partial class ZDOMan
 {
     public static ZDOMan instance;
-    private static long s_sessionID;
+    internal static long s_sessionID;
 
     public readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     public Action<ZDO> m_onZDODestroyed;
@@ -73,7 +74,7 @@ public partial class ZDOMan
 
     public int GetClientChangeQueue() => m_clientChangeQueue.Count;
 
-    // One peer, so no one to send to: the ZDO simply counts as sent.
+    // The games here share this one store, so nothing needs sending: the ZDO simply counts as sent.
     public void ForceSendZDO(long peerID, ZDOID id)
     {
         ZDO zdo = GetZDO(id);
@@ -84,7 +85,7 @@ public partial class ZDOMan
         }
     }
 
-    // Gathers what changed since the last call; with no remote peer the changes are sent nowhere.
+    // Gathers what changed since the last call; with one store for all games the changes are sent nowhere.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update(float dt)
     {

@@ -1,4 +1,5 @@
-// Stand-in for ZNet, a type of the game: one peer that is the server. Awake makes the world's ZDOMan and
+// Stand-in for ZNet, a type of the game: this game is the server, and each of its peers is another player's game
+// held in the same process (one world, one ZDOMan), which RunAs runs code in. Awake makes the world's ZDOMan and
 // ZRoutedRpc; Update advances the network time.
 using System;
 using System.Collections.Generic;
@@ -28,11 +29,15 @@ public partial class ZNet : MonoBehaviour
     public int m_nearSimulationDistance = 2;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public readonly List<string> m_adminList = new List<string>();
-    public ZDOID LocalPlayerCharacterID { get; private set; } = ZDOID.None;
+    public ZDOID LocalPlayerCharacterID => m_running != null ? m_running.m_characterID : m_characterID;
 
     public ZRoutedRpc m_routedRpc;
     public ZDOMan m_zdoMan;
     private bool m_saving;
+    private ZDOID m_characterID = ZDOID.None;
+    // This server as its peers know it, and the peer whose game runs now (null: the server's own).
+    private readonly ZNetPeer m_serverPeer = new ZNetPeer { m_server = true };
+    private ZNetPeer m_running;
 
     public void Awake()
     {
@@ -42,7 +47,8 @@ public partial class ZNet : MonoBehaviour
         WorldGenerator.Initialize(m_world);
         m_routedRpc = new ZRoutedRpc(true);
         // Any non-zero id: this session's peer id and the owner of what it creates.
-        m_zdoMan = new ZDOMan(new System.Random().NextInt64(1L, long.MaxValue));
+        m_serverPeer.m_uid = new System.Random().NextInt64(1L, long.MaxValue);
+        m_zdoMan = new ZDOMan(m_serverPeer.m_uid);
     }
 
     public void Update()
@@ -53,7 +59,7 @@ public partial class ZNet : MonoBehaviour
 
     public static long GetUID() => ZDOMan.GetSessionID();
 
-    public bool IsServer() => true;
+    public bool IsServer() => m_running == null;
     public bool IsDedicated() => m_dedicated;
     public string GetWorldName() => m_world?.m_name ?? string.Empty;
 
@@ -71,10 +77,44 @@ public partial class ZNet : MonoBehaviour
 
     public ZNetPeer GetPeer(long uid) => m_peers.Find(peer => peer.m_uid == uid);
 
-    // This peer is the server, so it has no server peer.
-    public ZNetPeer GetServerPeer() => null;
+    public ZNetPeer GetServerPeer() => IsServer() ? null : m_serverPeer;
 
-    public void SetCharacterID(ZDOID id) => LocalPlayerCharacterID = id;
+    // A peer's game tells the server its character.
+    public void SetCharacterID(ZDOID id)
+    {
+        if (m_running != null)
+            m_running.m_characterID = id;
+        else
+            m_characterID = id;
+    }
+
+    // Runs code in the game of the peer with this uid (the server's own game for the server's uid): meanwhile the
+    // session's id, the local character and player, and who is server are that game's.
+    public void RunAs(long uid, Action act)
+    {
+        if (uid == ZDOMan.GetSessionID())
+        {
+            act();
+            return;
+        }
+        ZNetPeer running = m_running;
+        long session = ZDOMan.GetSessionID();
+        Player local = Player.m_localPlayer;
+        m_running = uid == m_serverPeer.m_uid ? null : GetPeer(uid);
+        ZDOMan.s_sessionID = uid;
+        GameObject body = ZNetScene.instance?.FindInstance(LocalPlayerCharacterID);
+        Player.m_localPlayer = body != null ? body.GetComponent<Player>() : null;
+        try
+        {
+            act();
+        }
+        finally
+        {
+            m_running = running;
+            ZDOMan.s_sessionID = session;
+            Player.m_localPlayer = local;
+        }
+    }
 
     public void SetReferencePosition(Vector3 position) => m_referencePosition = position;
 
@@ -88,16 +128,17 @@ public partial class ZNet : MonoBehaviour
     public SimulationDistance GetSyncedSimulationDistance() =>
         new SimulationDistance { NearSimulationDistance = m_nearSimulationDistance };
 
+    // The server's list, as its peers get it too: its own character, then each peer's.
     public List<PlayerInfo> GetPlayerList()
     {
         List<PlayerInfo> players = new List<PlayerInfo>();
-        ZDO local = ZDOMan.instance?.GetZDO(LocalPlayerCharacterID);
+        ZDO local = ZDOMan.instance?.GetZDO(m_characterID);
         if (local != null)
         {
             players.Add(new PlayerInfo
             {
                 m_name = local.GetString(ZDOVars.s_playerName),
-                m_characterID = LocalPlayerCharacterID,
+                m_characterID = m_characterID,
                 m_position = local.GetPosition()
             });
         }

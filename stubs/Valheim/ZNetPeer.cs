@@ -1,4 +1,5 @@
-// Stand-in for ZNetPeer, a type of the game: a connected peer as the server knows it.
+// Stand-in for ZNetPeer, a type of the game: a connected peer as the server knows it (here another player's game
+// held in the same process, see ZNet.RunAs).
 using UnityEngine;
 
 public partial class ZNetPeer

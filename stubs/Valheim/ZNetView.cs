@@ -1,5 +1,5 @@
 // Stand-in for ZNetView, a type of the game: ties a GameObject to its ZDO (made on Awake, or handed over by
-// ZNetScene.CreateObject) and carries the object's RPCs, which loop back through ZRoutedRpc.
+// ZNetScene.CreateObject) and carries the object's RPCs, which go through ZRoutedRpc.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,7 @@
-// Stand-in for ZRoutedRpc, a type of the game: routed RPCs; with one peer, calls go straight to the handlers
-// registered here (or on the target object's ZNetView), their arguments packed and unpacked on the way.
+// Stand-in for ZRoutedRpc, a type of the game: routed RPCs between the games held in this process (the server's and
+// its peers', see ZNet.RunAs). A call goes out from the running game's peer and goes straight to the handlers
+// registered here (or on the target object's ZNetView), run in each game it is for; its arguments are packed and
+// unpacked on the way.
 using System;
 using System.Collections.Generic;
 
@@ -26,8 +28,7 @@ public partial class ZRoutedRpc
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
     public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, f);
 
-    // This peer is the server.
-    public long GetServerPeerID() => ZNet.GetUID();
+    public long GetServerPeerID() => ZNet.instance.IsServer() ? ZNet.GetUID() : ZNet.instance.GetServerPeer().m_uid;
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
         InvokeRoutedRPC(GetServerPeerID(), ZDOID.None, methodName, parameters);
@@ -37,12 +38,18 @@ public partial class ZRoutedRpc
 
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
-        // Only this peer exists: a call for anyone else reaches nobody.
-        if (targetPeerID != Everybody && targetPeerID != ZNet.GetUID())
-            return;
         ZPackage pkg = new ZPackage();
         ZRpc.Serialize(parameters, pkg);
-        HandleRoutedRPC(ZNet.GetUID(), targetZDO, methodName.GetStableHashCode(), new ZPackage(pkg.GetArray()));
+        long sender = ZNet.GetUID();
+        // Everybody is every game, the sender's own too; a call for a peer that no game here has reaches nobody.
+        List<long> games = ZNet.instance.m_peers.ConvertAll(peer => peer.m_uid);
+        games.Insert(0, GetServerPeerID());
+        foreach (long game in games)
+        {
+            if (targetPeerID == Everybody || targetPeerID == game)
+                ZNet.instance.RunAs(game, () =>
+                    HandleRoutedRPC(sender, targetZDO, methodName.GetStableHashCode(), new ZPackage(pkg.GetArray())));
+        }
     }
 
     private void HandleRoutedRPC(long sender, ZDOID targetZDO, int methodHash, ZPackage pkg)
