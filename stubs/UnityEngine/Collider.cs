@@ -1,9 +1,11 @@
 // Stand-in for UnityEngine.Collider, a type of the Unity engine: a collider's shape settings and its world bounds
-// (worked out from its shape and Transform); there is no physics world, so a ray against it finds nothing.
+// (worked out from its shape and Transform), which the physics queries and a ray against it test.
 namespace UnityEngine
 {
     public partial class Collider : Component
     {
+        public Collider() => Physics.Add(this);
+
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
@@ -17,18 +19,19 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            return false;
+            Bounds box = bounds;
+            if (!Physics.Enter(box.min, box.max, ray.origin, ray.direction, maxDistance, false, out float distance, out Vector3 normal)) return false;
+            hitInfo = new RaycastHit { m_Collider = this, point = ray.GetPoint(distance), normal = normal, distance = distance };
+            return true;
         }
 
-        // The world bounds of a box given in this collider's local space.
+        // The world bounds of a box given in this collider's local space: its turned sides, added up on each axis.
         internal Bounds WorldBounds(Vector3 center, Vector3 size)
         {
             Transform t = transform;
-            Vector3 half = size * 0.5f;
-            var result = new Bounds(t.TransformPoint(center), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                result.Encapsulate(t.TransformPoint(center + new Vector3((i & 1) == 0 ? -half.x : half.x, (i & 2) == 0 ? -half.y : half.y, (i & 4) == 0 ? -half.z : half.z)));
-            return result;
+            Vector3 x = t.TransformVector(new Vector3(size.x, 0f, 0f)), y = t.TransformVector(new Vector3(0f, size.y, 0f)),
+                z = t.TransformVector(new Vector3(0f, 0f, size.z));
+            return new Bounds(t.TransformPoint(center), Vector3.Max(x, -x) + Vector3.Max(y, -y) + Vector3.Max(z, -z));
         }
     }
 }

@@ -52,9 +52,10 @@ namespace UnityEngine
             if (was != activeInHierarchy) Refresh();
         }
 
-        // Tells the scripts here and below that the active state may have changed.
+        // Tells the scripts here and below, and the physics scene, that the active state may have changed.
         internal void Refresh()
         {
+            Physics.Changed();
             foreach (Component c in m_Components.ToArray())
                 if (c is MonoBehaviour behaviour) behaviour.Refresh();
             foreach (Transform child in transform.m_Children.ToArray())

@@ -1,9 +1,9 @@
-// Stand-in for UnityEngine.RaycastHit, a type of the Unity engine: what a cast hit (casts find nothing here).
+// Stand-in for UnityEngine.RaycastHit, a type of the Unity engine: what a cast hit.
 namespace UnityEngine
 {
     public partial struct RaycastHit
     {
-        Collider m_Collider;
+        internal Collider m_Collider;
 
         public Collider collider => m_Collider;
         public Transform transform => m_Collider?.transform;

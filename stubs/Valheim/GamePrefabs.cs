@@ -1,6 +1,7 @@
 // Stand-in: the game's prefabs that the mod uses, as plain objects: the player body and its grave, a boar, the pieces it
 // clones or looks up (guard stone, torches, campfire, cooking station, sign, banners, bed, stations, chests, table, Karve, repair), the items
-// and tools it names, with the components and values the mod reads from them. The host fills the scene with them.
+// and tools it names, with the components and values the mod reads from them; pieces and items carry a box collider of
+// their size on the game's layers. The host fills the scene with them.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -23,9 +24,20 @@ public static class GamePrefabs
             return prefab;
         }
 
+        // A solid box of the given size standing on the object's origin, the object on the given layer.
+        void Body(GameObject prefab, string layer, Vector3 size)
+        {
+            prefab.layer = LayerMask.NameToLayer(layer);
+            BoxCollider box = prefab.AddComponent<BoxCollider>();
+            box.center = new Vector3(0f, size.y * 0.5f, 0f);
+            box.size = size;
+        }
+
+        // Items lie on the ground as small boxes on the item layer.
         ItemDrop Item(string name, string token, string word, ItemDrop.ItemData.ItemType type, int maxStack, float weight)
         {
             GameObject prefab = Make(name);
+            Body(prefab, "item", new Vector3(0.4f, 0.3f, 0.4f));
             ItemDrop drop = prefab.AddComponent<ItemDrop>();
             drop.m_itemData.m_dropPrefab = prefab;
             ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
@@ -94,10 +106,12 @@ public static class GamePrefabs
         club.m_damages.m_blunt = 12f;
         club.m_useDurability = true;
 
-        GameObject Build(string name, string token, string word, Piece.PieceCategory category, CraftingStation station,
+        // A piece: a box of its size (width, height, depth) on the piece layer.
+        GameObject Build(string name, string token, string word, Piece.PieceCategory category, CraftingStation station, Vector3 size,
             params Piece.Requirement[] cost)
         {
             GameObject prefab = Make(name);
+            Body(prefab, "piece", size);
             Localization.instance.AddWord(token, word);
             Piece piece = prefab.AddComponent<Piece>();
             piece.m_name = token;
@@ -108,15 +122,16 @@ public static class GamePrefabs
             return prefab;
         }
 
-        GameObject workbench = Build("piece_workbench", "$piece_workbench", "Workbench", Piece.PieceCategory.Crafting, null, Cost(wood, 10));
+        GameObject workbench = Build("piece_workbench", "$piece_workbench", "Workbench", Piece.PieceCategory.Crafting, null,
+            new Vector3(2f, 1f, 1f), Cost(wood, 10));
         CraftingStation bench = workbench.AddComponent<CraftingStation>();
         bench.m_name = "$piece_workbench";
         GameObject stonecutter = Build("piece_stonecutter", "$piece_stonecutter", "Stonecutter", Piece.PieceCategory.Crafting, bench,
-            Cost(wood, 10), Cost(iron, 2));
+            new Vector3(1.5f, 1f, 1.5f), Cost(wood, 10), Cost(iron, 2));
         stonecutter.AddComponent<CraftingStation>().m_name = "$piece_stonecutter";
 
         // The guard stone's protected area, with its glow and ring as children.
-        GameObject guardStone = Build("guard_stone", "$piece_guardstone", "Ward", Piece.PieceCategory.Misc, bench);
+        GameObject guardStone = Build("guard_stone", "$piece_guardstone", "Ward", Piece.PieceCategory.Misc, bench, new Vector3(0.6f, 1.8f, 0.6f));
         PrivateArea area = guardStone.AddComponent<PrivateArea>();
         area.m_radius = 32f;
         area.m_enabledEffect = new GameObject("WayEffect");
@@ -128,7 +143,7 @@ public static class GamePrefabs
 
         GameObject Torch(string name, string token, string word, params Piece.Requirement[] cost)
         {
-            GameObject torch = Build(name, token, word, Piece.PieceCategory.Furniture, null, cost);
+            GameObject torch = Build(name, token, word, Piece.PieceCategory.Furniture, null, new Vector3(0.3f, 1.6f, 0.3f), cost);
             Fireplace fire = torch.AddComponent<Fireplace>();
             fire.m_name = token;
             fire.m_fuelItem = resin;
@@ -140,17 +155,19 @@ public static class GamePrefabs
         // A campfire, whose heat while it burns is a burning area, and a cooking station set over it: meat cooks in
         // 25 s and burns to coal past twice that.
         ItemDrop coal = Item("Coal", "$item_coal", "Coal", Material, 50, 2f);
-        GameObject firePit = Build("fire_pit", "$piece_firepit", "Campfire", Piece.PieceCategory.Misc, null, Cost(stone, 5), Cost(wood, 2));
+        GameObject firePit = Build("fire_pit", "$piece_firepit", "Campfire", Piece.PieceCategory.Misc, null, new Vector3(1.5f, 0.4f, 1.5f), Cost(stone, 5), Cost(wood, 2));
         Fireplace campfire = firePit.AddComponent<Fireplace>();
         campfire.m_name = "$piece_firepit";
         campfire.m_fuelItem = wood;
         campfire.m_secPerFuel = 5000f;
         campfire.m_enabledObject = new GameObject("_enabled");
         campfire.m_enabledObject.transform.SetParent(firePit.transform, false);
-        campfire.m_enabledObject.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 1f);
+        BoxCollider heat = campfire.m_enabledObject.AddComponent<BoxCollider>();
+        heat.size = new Vector3(1f, 1f, 1f);
+        heat.isTrigger = true;
         campfire.m_enabledObject.AddComponent<EffectArea>().m_type = EffectArea.Type.Burning;
         GameObject cooking = Build("piece_cookingstation", "$piece_cookingstation", "Cooking station", Piece.PieceCategory.Crafting, null,
-            Cost(wood, 2));
+            new Vector3(1.5f, 0.9f, 0.4f), Cost(wood, 2));
         CookingStation station = cooking.AddComponent<CookingStation>();
         station.m_name = "$piece_cookingstation";
         station.m_slots = new[] { new GameObject("slot0").transform, new GameObject("slot1").transform };
@@ -164,35 +181,38 @@ public static class GamePrefabs
         });
         station.m_overCookedItem = coal;
 
-        GameObject sign = Build("sign", "$piece_sign", "Sign", Piece.PieceCategory.Furniture, bench, Cost(wood, 1));
+        GameObject sign = Build("sign", "$piece_sign", "Sign", Piece.PieceCategory.Furniture, bench, new Vector3(1f, 0.6f, 0.1f), Cost(wood, 1));
         sign.AddComponent<Sign>();
-        GameObject banner1 = Build("piece_banner01", "$piece_banner01", "Banner", Piece.PieceCategory.Furniture, bench);
-        GameObject banner3 = Build("piece_banner03", "$piece_banner03", "Banner", Piece.PieceCategory.Furniture, bench);
-        GameObject bed = Build("bed", "$piece_bed", "Bed", Piece.PieceCategory.Furniture, bench, Cost(wood, 8));
+        GameObject banner1 = Build("piece_banner01", "$piece_banner01", "Banner", Piece.PieceCategory.Furniture, bench, new Vector3(0.6f, 2f, 0.1f));
+        GameObject banner3 = Build("piece_banner03", "$piece_banner03", "Banner", Piece.PieceCategory.Furniture, bench, new Vector3(0.6f, 2f, 0.1f));
+        GameObject bed = Build("bed", "$piece_bed", "Bed", Piece.PieceCategory.Furniture, bench, new Vector3(1.2f, 0.6f, 2.2f), Cost(wood, 8));
         bed.AddComponent<Bed>();
-        GameObject table = Build("piece_table", "$piece_table", "Wood table", Piece.PieceCategory.Furniture, bench, Cost(wood, 5));
+        GameObject table = Build("piece_table", "$piece_table", "Wood table", Piece.PieceCategory.Furniture, bench, new Vector3(2f, 1f, 1f), Cost(wood, 5));
         // The table's look: a mesh 2 m long, 1 m deep and 1 m high, standing on the table's origin.
         GameObject tableTop = new GameObject("New");
         tableTop.transform.SetParent(table.transform, false);
         tableTop.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0f, 0.5f, 0f), new Vector3(2f, 1f, 1f)) };
 
-        GameObject Chest(string name, string token, string word, int width, int height, params Piece.Requirement[] cost)
+        GameObject Chest(string name, string token, string word, int width, int height, Vector3 size, params Piece.Requirement[] cost)
         {
-            GameObject chest = Build(name, token, word, Piece.PieceCategory.Furniture, bench, cost);
+            GameObject chest = Build(name, token, word, Piece.PieceCategory.Furniture, bench, size, cost);
             Container container = chest.AddComponent<Container>();
             container.m_name = token;
             container.m_width = width;
             container.m_height = height;
             return chest;
         }
-        GameObject woodChest = Chest("piece_chest_wood", "$piece_chestwood", "Chest", 5, 2, Cost(wood, 10));
-        GameObject ironChest = Chest("piece_chest", "$piece_chest", "Reinforced chest", 6, 4, Cost(fineWood, 10), Cost(iron, 2));
+        GameObject woodChest = Chest("piece_chest_wood", "$piece_chestwood", "Chest", 5, 2, new Vector3(1.4f, 0.8f, 0.8f), Cost(wood, 10));
+        GameObject ironChest = Chest("piece_chest", "$piece_chest", "Reinforced chest", 6, 4, new Vector3(1.6f, 1f, 1f), Cost(fineWood, 10), Cost(iron, 2));
 
-        GameObject repair = Build("piece_repair", "$piece_repair", "Repair", Piece.PieceCategory.Misc, null);
+        GameObject repair = Build("piece_repair", "$piece_repair", "Repair", Piece.PieceCategory.Misc, null, Vector3.zero);
         repair.GetComponent<Piece>().m_repairPiece = true;
         Object.DestroyImmediate(repair.GetComponent<WearNTear>());
+        Object.DestroyImmediate(repair.GetComponent<BoxCollider>());
 
-        GameObject karve = Build("Karve", "$ship_karve", "Karve", Piece.PieceCategory.Misc, bench);
+        GameObject karve = Build("Karve", "$ship_karve", "Karve", Piece.PieceCategory.Misc, bench, new Vector3(2.5f, 2f, 9f));
+        // A ship is on the vehicle layer.
+        karve.layer = LayerMask.NameToLayer("vehicle");
         karve.GetComponent<ZNetView>().m_type = ZDO.ObjectType.Prioritized;
         karve.AddComponent<Rigidbody>();
         karve.AddComponent<Ship>();
@@ -200,7 +220,10 @@ public static class GamePrefabs
         // One crop: the carrot sapling grows into a pickable carrot.
         GameObject ripeCarrot = Make("Pickable_Carrot");
         ripeCarrot.AddComponent<Pickable>().m_itemPrefab = carrot.gameObject;
-        GameObject sapling = Build("sapling_carrot", "$piece_sapling_carrot", "Carrot seedling", Piece.PieceCategory.Misc, null, Cost(carrotSeeds, 1));
+        GameObject sapling = Build("sapling_carrot", "$piece_sapling_carrot", "Carrot seedling", Piece.PieceCategory.Misc, null,
+            new Vector3(0.4f, 0.5f, 0.4f), Cost(carrotSeeds, 1));
+        // Growing things do not block the way.
+        sapling.layer = LayerMask.NameToLayer("piece_nonsolid");
         Plant plant = sapling.AddComponent<Plant>();
         plant.m_growTime = 3000f;
         plant.m_growRadius = 0.5f;

@@ -1,4 +1,4 @@
-// Stand-in for Player, a type of the game: the local player (id, name, inventory, build mode, known recipes) and the list of players.
+// Stand-in for Player, a type of the game: the local player (id, name, inventory, build mode, known recipes, what it looks at) and the list of players.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -26,6 +26,7 @@ public partial class Player : Humanoid
     public int m_placeRayMask;
     public int m_removeRayMask;
     public float m_maxPlaceDistance = 5f;
+    public float m_maxInteractDistance = 5f;
     public GameObject m_hovering;
     public GameObject m_tombstone;
     public CraftingStation m_currentStation;
@@ -148,7 +149,23 @@ public partial class Player : Humanoid
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
         UpdateTeleport(Time.deltaTime);
+        if (this == m_localPlayer) UpdateHover();
         if (InPlaceMode()) UpdatePlacementGhost(false);
+    }
+
+    // The layers the player can look at something on.
+    private static readonly int s_interactMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid",
+        "item", "vehicle");
+
+    // What the player looks at: the first thing the game camera's ray through the middle of the screen meets within reach.
+    private void UpdateHover()
+    {
+        m_hovering = null;
+        if (GameCamera.instance == null) return;
+        Transform eye = GameCamera.instance.transform;
+        if (Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 50f, s_interactMask)
+            && Vector3.Distance(GetEyePoint(), hit.point) <= m_maxInteractDistance)
+            m_hovering = hit.collider.gameObject;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -236,7 +253,7 @@ public partial class Player : Humanoid
         if (m_buildPieces != null) m_buildPieces.UpdateAvailable(m_knownRecipes, this, false, false);
     }
 
-    // The ghost sits where the look ray meets something; without world geometry a ray meets nothing.
+    // The ghost sits where the look ray meets something (there is no ground to meet, only colliders).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacementGhost(bool flashGuardStone)
     {

@@ -39,6 +39,7 @@ namespace Innangard.Tests
             plot.y = ZoneSystem.instance.GetGroundHeight(plot);
             Me.transform.position = plot;
             Me.transform.rotation = Quaternion.identity;
+            Me.m_lookDir = Vector3.forward;
             GameStart.Step(2);
             GameStart.Type("inn.debug on");
         }
@@ -156,12 +157,35 @@ namespace Innangard.Tests
             Assert.Contains("piece_table: x -1.00..1.00  y 0.00..1.00  z -0.50..0.50", Type("inn.bp.measure piece_table"));
         }
 
-        [Fact]
-        public void BpCaptureFindsNothingWithoutWorldGeometry()
+        // The player looks at a point (the camera follows the look at the end of the frame, the hover the frame after).
+        private static void LookAt(Vector3 point)
         {
-            // Capture finds pieces through physics overlaps; the stand-in's physics has no geometry.
-            Build("piece_table", new Vector3(2f, 0f, 2f));
-            Assert.Contains("nothing built within 8m of you.", Type("inn.bp.capture shed 8"));
+            Me.m_lookDir = (point - Me.GetEyePoint()).normalized;
+            GameStart.Step(2);
+        }
+
+        [Fact]
+        public void BpCaptureSavesTheBuildingByRadiusAndByLookAndLaysItOutAgain()
+        {
+            // A table with a sign against it, and a chest standing apart.
+            GameObject table = Build("piece_table", new Vector3(4f, 0f, 0f));
+            Build("sign", new Vector3(4f, 0f, 0.55f));
+            Build("piece_chest_wood", new Vector3(4f, 0f, -3f));
+            string around = Type("inn.bp.capture yard 8");
+            Assert.Contains("Saved yard.blueprint with 3 pieces.", around);
+            Assert.Contains("1 x piece_chest_wood", around);
+
+            LookAt(table.transform.position + new Vector3(0f, 0.5f, 0f));
+            string looked = Type("inn.bp.capture hut");
+            Assert.Contains("Saved hut.blueprint with 2 pieces.", looked);
+            Assert.DoesNotContain("piece_chest_wood", looked);
+
+            // Laid out 6 m ahead on open ground: the table and the sign, as far apart as they stand.
+            Assert.Contains("'hut' laid out - 2 planned, 0 already standing, 0 skipped.", Type("inn.bp.place hut"));
+            List<PlanPiece> plan = SiteStake.Instances.Last().Ghosts();
+            Assert.Equal(2, plan.Count);
+            Assert.Equal(0.55f, Vector3.Distance(plan[0].transform.position, plan[1].transform.position), 3);
+            Type("inn.bp.place clear");
         }
 
         [Fact]
@@ -173,10 +197,24 @@ namespace Innangard.Tests
         }
 
         [Fact]
-        public void BpMendFindsNoPlanBuiltPieceWithoutWorldGeometry()
+        public void BpMendPlansBackWhatWasRemovedFromAPlanBuiltBuilding()
         {
-            // Mend finds the plan-built pieces through physics overlaps; the stand-in's physics has no geometry.
-            Assert.Contains("nothing within 24m was raised from a plan", Type("inn.bp.mend"));
+            Build("piece_workbench", new Vector3(-4f, 0f, 6f));
+            Blueprint("mend-hut", "piece_table;Furniture;0;0;0;0;0;0;1;;1;1;1", "sign;Furniture;0;0;0.55;0;0;0;1;;1;1;1");
+            Type("inn.bp.place mend-hut");
+            // A tap on the stake raises what the player's pack pays for.
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 6);
+            Me.Interact(SiteStake.Instances.Last().gameObject, false, false);
+            GameStart.Step(100);
+            List<Piece> raised = Piece.s_allPieces.Where(p => p.GetComponent<ZNetView>().GetZDO().GetString("inn_bp_file") != "").ToList();
+            Assert.Equal(2, raised.Count);
+            _made.AddRange(raised.Select(p => p.gameObject));
+
+            Assert.Contains("nothing is missing - all 2 piece(s) are standing.", Type("inn.bp.mend"));
+            ZNetScene.instance.Destroy(raised.Single(p => p.name.StartsWith("piece_table")).gameObject);
+            GameStart.Step(1);
+            Assert.Contains("1 piece(s) planned back in, 1 already standing.", Type("inn.bp.mend"));
+            Type("inn.bp.place clear");
         }
 
         [Fact]
@@ -287,9 +325,8 @@ namespace Innangard.Tests
         {
             Settle(out SettlerController resident);
             GameObject chest = Build("piece_chest_wood", new Vector3(2f, 0f, 2f));
-            Me.m_hovering = chest;
+            LookAt(chest.transform.position + new Vector3(0f, 0.4f, 0f));
             string printed = Type("inn.reach");
-            Me.m_hovering = null;
             Assert.Contains("---- inn.reach: ", printed);
             Assert.Contains(resident.PanelName, printed);
         }

@@ -222,6 +222,24 @@ namespace Innangard.Tests
         }
 
         [Fact]
+        public void AFarmersHarvestEndsInTheSettlementsChest()
+        {
+            Frithstone stone = Found();
+            Inventory chest = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single().GetInventory();
+            // A field of the carrots the player knows, with one ripe in it.
+            GameStart.Player.m_knownMaterial.Add("$item_carrotseeds");
+            Vector3 field = Place("Innangard_FarmMarker", new Vector3(-8f, 0f, 8f)).transform.position;
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Pickable_Carrot"), field + Vector3.right * 1.5f, Quaternion.identity);
+            SettlerController settler = Recruit(stone);
+            settler.RequestRole(SettlerRole.Farmer);
+
+            // Picked, gathered from the ground and carried home.
+            for (int i = 0; i < 40 && chest.CountItems("$item_carrot") == 0; i++) GameStart.Step(50);
+            Assert.Equal(1, chest.CountItems("$item_carrot"));
+            Clean();
+        }
+
+        [Fact]
         public void HandingOutATradeOnTheWorkBoardGivesItToThePickedResident()
         {
             SettlerController settler = Recruit(Found());

@@ -426,8 +426,9 @@ namespace Innangard.Tests
             {
                 Stone();
                 FarmMarker field = Place("Innangard_FarmMarker", new Vector3(2f, 0f, -2f)).GetComponent<FarmMarker>();
-                // What the player's look ray finds.
-                GameStart.Player.m_hovering = field.gameObject;
+                // The player looks at it (the camera follows at the end of the frame, the hover the frame after).
+                GameStart.Player.m_lookDir = (field.transform.position + Vector3.up * 0.3f - GameStart.Player.GetEyePoint()).normalized;
+                GameStart.Step(2);
                 Press(KeyCode.G);
                 Shown("inn_field_panel");
                 NoFailures();
