@@ -31,7 +31,7 @@ namespace UnityEngine
             Transform t = transform;
             Vector3 x = t.TransformVector(new Vector3(size.x, 0f, 0f)), y = t.TransformVector(new Vector3(0f, size.y, 0f)),
                 z = t.TransformVector(new Vector3(0f, 0f, size.z));
-            return new Bounds(t.TransformPoint(center), Vector3.Max(x, -x) + Vector3.Max(y, -y) + Vector3.Max(z, -z));
+            return new Bounds(t.TransformPoint(center), Physics.Span(x, y, z));
         }
     }
 }

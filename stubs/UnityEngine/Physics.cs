@@ -140,8 +140,7 @@ namespace UnityEngine
                 float distance;
                 Vector3 normal;
                 if ((layerMask & e.layerBit) == 0
-                    || !(sweep ? Enter(e.min - grow, e.max + grow, origin, direction, maxDistance, true, out distance, out normal)
-                        : Enter(e.min, e.max, origin, direction, maxDistance, false, out distance, out normal))
+                    || !Enter(e.min - grow, e.max + grow, origin, direction, maxDistance, sweep, out distance, out normal)
                     || !Seen(e.collider, triggers))
                     continue;
                 Vector3 point = sweep && distance == 0f ? Vector3.zero : origin + direction * distance - Vector3.Scale(normal, grow);
@@ -167,6 +166,9 @@ namespace UnityEngine
             for (int i = 0; i < count; i++) results[i] = found[i];
             return count;
         }
+
+        // The size along each world axis of a box whose turned sides are x, y and z.
+        internal static Vector3 Span(Vector3 x, Vector3 y, Vector3 z) => Vector3.Max(x, -x) + Vector3.Max(y, -y) + Vector3.Max(z, -z);
 
         // A capsule's half size along each axis, from the middle of its two end spheres.
         static Vector3 CapsuleGrow(Vector3 point1, Vector3 point2, float radius) =>
@@ -241,7 +243,7 @@ namespace UnityEngine
         {
             Vector3 x = orientation * new Vector3(halfExtents.x, 0f, 0f), y = orientation * new Vector3(0f, halfExtents.y, 0f),
                 z = orientation * new Vector3(0f, 0f, halfExtents.z);
-            var query = new Bounds(center, (Vector3.Max(x, -x) + Vector3.Max(y, -y) + Vector3.Max(z, -z)) * 2f);
+            var query = new Bounds(center, Span(x, y, z) * 2f);
             return Overlapping(layerMask, queryTriggerInteraction, box => box.Intersects(query));
         }
 
