@@ -499,11 +499,15 @@ namespace Innangard.Blueprints
                 List<PlanPiece> building = KeylessBuilding(plan);
                 foreach (PlanPiece member in building) placed.Add(member);
 
-                first = first ?? Readopt(building, keyless: true);
+                SiteStake adopted = Readopt(building, keyless: true);
+                first = first ?? adopted;
             }
 
             foreach (List<PlanPiece> building in keyed.Values)
-                first = first ?? Readopt(building, keyless: false);
+            {
+                SiteStake adopted = Readopt(building, keyless: false);
+                first = first ?? adopted;
+            }
 
             return first;
         }
