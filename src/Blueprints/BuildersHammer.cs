@@ -469,7 +469,11 @@ namespace Innangard.Blueprints
                 // The copy is made from what PlanPieceDB returns, not from the looked-up prefab.
                 // It is placed by the piece's position, rotation and scale relative to the ghost
                 // root.
-                GameObject copy = Object.Instantiate(match, root.transform);
+                bool initWasOff = ZNetView.m_forceDisableInit;
+                ZNetView.m_forceDisableInit = true;
+                GameObject copy;
+                try { copy = Object.Instantiate(match, root.transform); }
+                finally { ZNetView.m_forceDisableInit = initWasOff; }
                 copy.transform.localPosition = piece.Position;
                 copy.transform.localRotation = piece.Rotation;
                 // A scale with length under 0.01 (sqrMagnitude 0.0001) is treated as unset and

@@ -11,6 +11,8 @@ public partial class ZNetView : MonoBehaviour
     // Set by ZNetScene.CreateObject so the instance takes an existing ZDO instead of making one.
     public static bool m_useInitZDO;
     public static ZDO m_initZDO;
+    // While set, a new instance wakes without a ZDO (the game's placement ghosts and previews).
+    public static bool m_forceDisableInit;
 
     public bool m_persistent;
     public bool m_distant;
@@ -22,6 +24,8 @@ public partial class ZNetView : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
+        if (m_forceDisableInit)
+            return;
         if (m_useInitZDO)
         {
             m_zdo = m_initZDO;
