@@ -259,7 +259,7 @@ namespace Innangard
             var heap = _heap;
             int end = -1;
             bool truncated = false;
-            while (heap.Count > 0 && s.Expanded < MaxExpandedNodes)
+            while ((s.PendingNode >= 0 || heap.Count > 0) && s.Expanded < MaxExpandedNodes)
             {
                 int node = s.PendingNode;
                 int x = 0, z = 0;
