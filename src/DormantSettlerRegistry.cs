@@ -457,8 +457,8 @@ internal static class DormantSettlerRegistry
 		foreach (ZDO zdo in OwnedBy(frithstone))
 		{
 			// Anything with a reason to be away is skipped: respawning, on a road crew, with a
-			// caravan, or a follower.
-			if (ZNetScene.instance.FindInstance(zdo.m_uid) != null || zdo.GetBool("inn_respawning") || zdo.GetLong("inn_road_crew") != 0L || zdo.GetZDOID("inn_caravan_of") != ZDOID.None || zdo.GetInt("inn_role") == (int)SettlerRole.Follower)
+			// caravan, at sea, on an expedition, or a follower.
+			if (ZNetScene.instance.FindInstance(zdo.m_uid) != null || zdo.GetBool("inn_respawning") || zdo.GetLong("inn_road_crew") != 0L || zdo.GetZDOID("inn_caravan_of") != ZDOID.None || zdo.GetLong("inn_crew_voyage") != 0L || zdo.GetInt("inn_away_kind") == 1 || zdo.GetInt("inn_role") == (int)SettlerRole.Follower)
 			{
 				continue;
 			}
