@@ -70,6 +70,7 @@ internal sealed class FarmFieldPanel : MonoBehaviour
         _cropList = null;
         _cropsShown = null;
         _crops.Clear();
+        Release();
     }
 
     private void Open(FarmMarker field)

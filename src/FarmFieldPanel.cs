@@ -93,6 +93,7 @@ internal sealed class FarmFieldPanel : MonoBehaviour
         this._cropGrid = null;
         this._cropsShown = null;
         this._crops.Clear();
+        this.Release();
     }
 
     private void Open(FarmMarker field)
