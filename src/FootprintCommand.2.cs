@@ -14,11 +14,11 @@ namespace Innangard
 
         public override void Run(string[] args)
         {
-            // With no argument the current state is swapped; args[0] is the command name itself.
+            // With no argument the current state is swapped; args[0] is the first word after the command name.
             bool wanted = !FootprintWorldLines.Wanted;
-            if (args != null && args.Length > 1)
+            if (args != null && args.Length > 0)
             {
-                switch (args[1].Trim().ToLowerInvariant())
+                switch (args[0].Trim().ToLowerInvariant())
                 {
                     case "on":
                     case "1":
