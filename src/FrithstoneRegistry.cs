@@ -301,6 +301,8 @@ namespace Innangard
             /// in TryBridge.
             /// </summary>
             internal readonly List<NavMeshLinkInstance> Instances = new List<NavMeshLinkInstance>(2);
+            // The agent IDs whose meshes already hold a link for this bridge.
+            internal readonly List<int> AgentIds = new List<int>(2);
         }
 
         private const float SweepInterval = 0.25f;
@@ -377,14 +379,9 @@ namespace Innangard
                     continue;
                 }
                 int id = door.gameObject.GetInstanceID();
-                // A door already bridged is not revisited. An agent type that first appears later
-                // gets a link there only after the bridge is dropped and rebuilt.
-                if (!Bridges.ContainsKey(id))
-                {
-                    // A door for which no link succeeded is not recorded, so it is tried again on
-                    // every sweep.
-                    TryBridge(door, id);
-                }
+                // A door for which no link succeeded is not recorded, so it is tried again on every
+                // sweep; a bridged door gets links only for meshes the bridge does not cover yet.
+                TryBridge(door, id);
             }
         }
 
@@ -496,10 +493,14 @@ namespace Innangard
             // (1, 0, 0).
             Vector3 sideways = new Vector3(entry.z, 0f, -entry.x);
 
-            Bridge bridge = null;
+            Bridges.TryGetValue(id, out Bridge bridge);
             for (int agent = 0; agent < Agents.Count; agent++)
             {
                 int agentId = Pathfinding.instance.GetAgentID(Agents[agent]);
+                if (bridge != null && bridge.AgentIds.Contains(agentId))
+                {
+                    continue;
+                }
                 if (!FindEnds(centre, entry, sideways, agentId, out Vector3 start, out Vector3 end))
                 {
                     // Reported at most once per door and agent in a while.
@@ -532,6 +533,7 @@ namespace Innangard
                     Bridges[id] = bridge;
                 }
                 bridge.Instances.Add(instance);
+                bridge.AgentIds.Add(agentId);
 
                 // Whether a path now exists across the link, for the log.
                 bool reaches = Pathfinding.instance.GetPath(start, end, (List<Vector3>)null, Agents[agent], true, false, false);

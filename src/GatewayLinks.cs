@@ -120,9 +120,8 @@ namespace Innangard
                 // many sweeps see it open.
                 int id = door.gameObject.GetInstanceID();
                 // An existing bridge is not relaid here; DropExpired has already removed it if its
-                // door shut or moved, so a bridge reaching this line still holds.
-                if (Bridges.ContainsKey(id)) continue;
-
+                // door shut or moved, so a bridge reaching this line still holds. TryBridge adds
+                // links only for meshes the bridge does not cover yet.
                 TryBridge(door, id);
                 // No else arm: a door that would not bridge is retried each sweep, and
                 // nothing may be logged off that repetition.
@@ -216,10 +215,11 @@ namespace Innangard
             // opening's width. For across (0,0,1) this gives (1,0,0).
             Vector3 along = new Vector3(across.z, 0f, -across.x);
 
-            Bridge bridge = null;
+            Bridges.TryGetValue(id, out Bridge bridge);
             for (int a = 0; a < Agents.Count; a++)
             {
                 int agentId = Pathfinding.instance.GetAgentID(Agents[a]);
+                if (bridge != null && bridge.AgentIds.Contains(agentId)) continue;
 
                 if (!FindEnds(centre, across, along, agentId,
                         out Vector3 start, out Vector3 end))
@@ -260,6 +260,7 @@ namespace Innangard
                     Bridges[id] = bridge;
                 }
                 bridge.Instances.Add(instance);
+                bridge.AgentIds.Add(agentId);
 
                 // What the pathfinder the game will use says once the link is in, which
                 // is the evidence that this is the mesh this mod navigates.
@@ -356,6 +357,9 @@ namespace Innangard
             // One per mesh in use that laid the bridge.
             internal readonly List<NavMeshLinkInstance> Instances =
                 new List<NavMeshLinkInstance>(2);
+
+            // The agent IDs whose meshes already hold a link for this bridge.
+            internal readonly List<int> AgentIds = new List<int>(2);
         }
     }
 }
