@@ -292,7 +292,7 @@ namespace Innangard.Jobs
                 return;
             }
             // A helper fetches whatever the whole site is still owed.
-            if (_helping)
+            if (_helping && !_piece.Stocked)
             {
                 var owed = Shortfall(s);
                 if (owed.Count > 0)
@@ -383,6 +383,7 @@ namespace Innangard.Jobs
             if (outcome != PlanPiece.Outcome.Built)
             {
                 Complain(s, "could not raise " + (_piece.Target?.name ?? "?") + ": " + outcome);
+                _outOfReach[_piece.GetInstanceID()] = Time.time + BlockedSiteReview;
             }
             else
             {
