@@ -202,10 +202,10 @@ namespace Innangard.Jobs
                 s.Char.m_walkSpeed = pace;
                 s.Char.SetWalk(true);
             }
-            // Walking backward counts from the far end of the route. For example, Length 200 and
-            // offset 50 give an aim at 146. The clamp keeps the aim on the route near either end.
-            share = forward ? offset + AimAhead : route.Length - offset - AimAhead;
-            aim = CaravanCrew.At(route, Mathf.Clamp(share, 0f, route.Length));
+            // The aim is the member's own place in the line, a little further along; PlaceInLine
+            // handles either direction. The clamp keeps the aim on the route near either end.
+            share = offset + AimAhead;
+            aim = CaravanCrew.PlaceInLine(route, Mathf.Clamp(share, 0f, route.Length), forward, rank);
             s.GoTo(aim, CloseEnough, false, SettlerWork.TargetKind.Escort);
             s.SetStatus("$inn_status_caravan_walking");
         }
