@@ -795,8 +795,8 @@ namespace Innangard.Jobs
             {
                 Consignment item = _load[i];
                 if (item == null || item.Amount <= 0 ||
-                    item.To != null && (item.To.m_nview == null || !item.To.m_nview.IsValid() ||
-                                        SettlementStorage.InUse(item.To) || !SettlementStorage.IsManaged(s, item.To)))
+                    item.To == null || item.To.m_nview == null || !item.To.m_nview.IsValid() ||
+                    SettlementStorage.InUse(item.To) || !SettlementStorage.IsManaged(s, item.To))
                 {
                     _load.RemoveAt(i);
                     continue;
