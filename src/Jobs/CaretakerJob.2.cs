@@ -1518,7 +1518,8 @@ namespace Innangard.Jobs
                     if (other == inbox || intake.Contains(other) || TradeChest.Is(other) ||
                         Refused(other.gameObject) || !Unclaimed(s, other.gameObject)) continue;
                     Inventory room = other.GetInventory();
-                    if (room == null || ChestSortRules.Precision(other, item.m_shared.m_name) != bestPrecision) continue;
+                    if (room == null || bestPrecision == int.MaxValue ||
+                        ChestSortRules.Precision(other, item.m_shared.m_name) != bestPrecision) continue;
                     int stackRoom = room.FindFreeStackSpace(item.m_shared.m_name, item.m_worldLevel);
                     int freeSlots = Mathf.Max(0, room.GetEmptySlots() - PromisedSlots(other));
                     int fits = stackRoom + freeSlots * item.m_shared.m_maxStackSize;

@@ -1666,7 +1666,8 @@ namespace Innangard.Jobs
                         Refused(into.gameObject) || !Unclaimed(s, into.gameObject))
                         continue;
                     var intoInv = into.GetInventory();
-                    if (intoInv == null || ChestSortRules.Precision(into, name) != bestPrecision) continue;
+                    if (intoInv == null || bestPrecision == int.MaxValue ||
+                        ChestSortRules.Precision(into, name) != bestPrecision) continue;
                     var fits = intoInv.FindFreeStackSpace(name, item.m_worldLevel);
                     var spare = Mathf.Max(0, intoInv.GetEmptySlots() - PromisedSlots(into));
                     var amount = Mathf.Min(available, fits + spare * item.m_shared.m_maxStackSize);
