@@ -367,10 +367,10 @@ namespace Innangard.Jobs
             _takeAt = Time.time + TakeEvery;
 
             s.SetStatus("$inn_doing_cook_take");
-            Lift(s, _target);
-            // The errand ends once the station has nothing done, even if Lift failed for lack of
-            // room.
-            if (!_target.HaveDoneItem())
+            bool lifted = Lift(s, _target);
+            // The errand ends once the station has nothing done, or when Lift failed for lack of
+            // room or ownership.
+            if (!lifted || !_target.HaveDoneItem())
                 Abandon();
             return true;
         }
