@@ -90,6 +90,9 @@ internal sealed class FarmerJob : ISettlerJob
     private static readonly int ItemLayer = LayerMask.GetMask("item");
     private static readonly Collider[] DropHits = new Collider[256];
     private static readonly Dictionary<CropKind, HashSet<string>> DropFamilies = new();
+    /// Spots where a seedling could not be kept healthy, with the time until which they are
+    /// passed over.
+    private static readonly Dictionary<Vector3, float> BarrenUntil = new();
 
     public SettlerRole Role => SettlerRole.Farmer;
 
@@ -484,6 +487,12 @@ internal sealed class FarmerJob : ISettlerJob
             ForgetStockAnswers();
             Diagnostics.Log("Innangard[farm]: planted " + _planting.SeedlingPrefabName);
         }
+        else
+        {
+            // The spot could not keep the seedling; it is passed over for a while.
+            if (BarrenUntil.Count > 64) BarrenUntil.Clear();
+            BarrenUntil[spot] = Time.time + UnreachableFor;
+        }
         ForgetPlantingErrand();
         _searchAt = Time.time + PauseAfterPlanting;
         s.SetStatus("$inn_doing_farmer_planting");
@@ -508,6 +517,7 @@ internal sealed class FarmerJob : ISettlerJob
         {
             s.Hold();
             s.SetStatus("Missing " + CropCatalog.FriendlyName(_planting.SeedPrefab) + " above reserve");
+            ForgetPlantingErrand();
             return false;
         }
         // The drawer is chosen when the chest has none of the seed, or when the drawer is nearer.
@@ -539,8 +549,9 @@ internal sealed class FarmerJob : ISettlerJob
         if (taken <= 0)
         {
             s.SetStatus("Missing " + CropCatalog.FriendlyName(_planting.SeedPrefab) + " above reserve");
-            // A false return leaves Sow reporting that it is still busy, and the errand is checked
-            // again on the next tick.
+            // A false return leaves Sow reporting that it is still busy for this tick; the errand
+            // is dropped so the next search looks again.
+            ForgetPlantingErrand();
             return false;   // someone else emptied the chest; look elsewhere
         }
         return true;
@@ -932,6 +943,7 @@ internal sealed class FarmerJob : ISettlerJob
                 Heightmap ground = Heightmap.FindHeightmap(spot);
                 if (ground == null || !ground.GetWorldHeight(spot, out float height)) continue;
                 spot.y = height;
+                if (BarrenUntil.TryGetValue(spot, out float barren) && Time.time < barren) continue;
                 bool needsTilled = grower != null && grower.m_needCultivatedGround;
                 // Sowing wants cultivated ground where the seed needs it; tilling wants only
                 // ground that needs turning and has not been turned yet. A crop that needs no

@@ -180,6 +180,7 @@ namespace Innangard.Jobs
             {
                 s.Hold();
                 s.SetStatus("Missing " + CropCatalog.FriendlyName(_planting.SeedPrefab) + " above reserve");
+                ForgetPlantingErrand();
                 return false;
             }
             // The drawer is used when the chest has none or the drawer is nearer.
@@ -211,6 +212,7 @@ namespace Innangard.Jobs
             if (taken <= 0)
             {
                 s.SetStatus("Missing " + CropCatalog.FriendlyName(_planting.SeedPrefab) + " above reserve");
+                ForgetPlantingErrand();
                 return false;
             }
             return true;

@@ -320,7 +320,7 @@ namespace Innangard.Jobs
                 // FetchSeed works on the planting errand; borrow it for the bed.
                 _planting = crop;
                 // A null field means no recovery partner and the plain reserve. FetchSeed clears
-                // _planting only when the path was blocked.
+                // _planting when the path was blocked or no seed could be taken.
                 _plantField = null;
                 bool fetched = FetchSeed(s, storage);
                 bool givenUp = _planting == null;
