@@ -150,6 +150,7 @@ namespace Innangard.Jobs
                     // moving, so it is not pulled from a walk already under way.
                     s.Seats.StopWaitingSit();
                     s.Hold();
+                    DropWalks.Remove(s.GetInstanceID());
                 }
             }
             if (target == null)
@@ -257,7 +258,8 @@ namespace Innangard.Jobs
             internal float From;
         }
         /// <summary>
-        /// Static, so entries outlive the job; one is only removed when a walk runs out of time.
+        /// Static, so entries outlive the job; one is removed when a walk runs out of time or a
+        /// target is taken up afresh.
         /// </summary>
         private static readonly Dictionary<int, DropWalk> DropWalks = new Dictionary<int, DropWalk>();
 
@@ -271,6 +273,7 @@ namespace Innangard.Jobs
             if (target == null || target.m_nview == null || !target.m_nview.IsValid())
             {
                 target = findNext();
+                DropWalks.Remove(s.GetInstanceID());
             }
             if (target == null)
             {
