@@ -146,7 +146,8 @@ namespace Innangard.Jobs
             int want = target.GetInstanceID();
             DropWalk walking;
             // The clock starts on the first call for a drop, and that call never gives up. The
-            // entry is replaced only by another drop and removed only on giving up.
+            // entry is replaced by another drop and removed on giving up or when a drop is taken up
+            // afresh.
             if (!DropWalks.TryGetValue(owner, out walking) || walking.TargetId != want)
             {
                 DropWalks[owner] = new DropWalk
@@ -184,7 +185,7 @@ namespace Innangard.Jobs
             {
                 target = findNext();
                 // Something to walk to: the worker stops waiting to sit and stands up for it.
-                if (target != null) { s.Seats.StopWaitingSit(); s.Hold(); }
+                if (target != null) { s.Seats.StopWaitingSit(); s.Hold(); DropWalks.Remove(s.GetInstanceID()); }
             }
             if (target == null) return false;
 
@@ -247,7 +248,10 @@ namespace Innangard.Jobs
             SettlerWork.TargetKind kind = SettlerWork.TargetKind.Drop)
         {
             if (target == null || target.m_nview == null || !target.m_nview.IsValid())
+            {
                 target = findNext();
+                if (target != null) DropWalks.Remove(s.GetInstanceID());
+            }
             if (target == null)
                 return false;
 
