@@ -318,8 +318,13 @@ namespace Innangard.Jobs
                     ? ItemDrawerBridge.Withdraw(s.Inv, drawer, kind.SeedName, want)
                     : s.WithdrawAvailableFromStorage(storage, kind.SeedName, want);
                 if (moved > 0) Diagnostics.Log($"Innangard[lumber]: fetched {moved} x {kind.SeedName} for seed mode");
+                if (moved <= 0)
+                {
+                    _searchAt = Time.time + PauseAfterUnreachableStore;
+                    return false;
+                }
                 s.SetStatus("$inn_doing_lumber_fetch_seeds");
-                // Returns true even when nothing moved, so this tick does not fall through to
+                // Returns true once seeds have moved, so this tick does not fall through to
                 // resting.
                 return true;
             }

@@ -447,8 +447,12 @@ namespace Innangard.Jobs
                 int take = inADrawer ? ItemDrawerBridge.Withdraw(s.Inv, drawer, mouth, grant) : s.WithdrawAvailableFromStorage(source, mouth, grant, false);
                 if (take > 0)
                     Diagnostics.Log($"Innangard[lumber]: fetched {take} x {mouth} for seed mode ({kind.SaplingPrefabName})"); 
+                if (take <= 0) {
+                    _searchAt = Time.time + PauseAfterUnreachableStore;
+                    return false;
+                }
                 s.SetStatus("$inn_doing_lumber_fetch_seeds");
-                // True even if nothing came out; the next tick sees what is carried.
+                // True once something came out; the next tick sees what is carried.
                 return true;
             }
             return false;
