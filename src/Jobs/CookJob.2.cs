@@ -206,8 +206,9 @@ namespace Innangard.Jobs
                 if (s.Ai.PathBlocked)
                 {
                     s.Hold();
+                    _haulPausedUntil = Time.time + BlockedPathPause;
                     s.SetStatus("$inn_doing_chest_out_of_reach");
-                    return true;
+                    return false;
                 }
                 s.SetStatus("$inn_doing_cook_deposit");
                 return true;

@@ -669,12 +669,13 @@ namespace Innangard.Jobs
             if (!s.CanReachStorage(chest.gameObject))
             {
                 s.ApproachStorage(chest.gameObject, true);
-                // A chest it cannot walk to still takes the tick, showing an out-of-reach status.
+                // A chest it cannot walk to pauses hauling, showing an out-of-reach status.
                 if (s.Ai.PathBlocked)
                 {
                     s.Hold();
+                    _haulPausedUntil = Time.time + BlockedPathPause;
                     s.SetStatus("$inn_doing_chest_out_of_reach");
-                    return true;
+                    return false;
                 }
                 s.SetStatus("$inn_doing_cook_deposit");
                 return true;

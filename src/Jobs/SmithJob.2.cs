@@ -1444,8 +1444,9 @@ namespace Innangard.Jobs
                 if (s.Ai.PathBlocked)
                 {
                     s.Hold();
+                    _haulPausedUntil = Time.time + BlockedPause;
                     s.SetStatus("$inn_doing_chest_out_of_reach");
-                    return true;
+                    return false;
                 }
                 s.SetStatus("$inn_doing_smith_deposit");
                 return true;

@@ -1877,11 +1877,12 @@ namespace Innangard.Jobs
                 s.ApproachStorage(chest.gameObject, true);
                 if (s.Ai.PathBlocked)
                 {
-                    // With the way blocked the settler waits in place with the load rather than
-                    // taking other work.
+                    // With the way blocked hauling waits BlockedPause and the tick goes on to
+                    // other work.
                     s.Hold();
+                    _haulPausedUntil = Time.time + BlockedPause;
                     s.SetStatus("$inn_doing_chest_out_of_reach");
-                    return true;
+                    return false;
                 }
                 s.SetStatus("$inn_doing_smith_deposit");
                 return true;
