@@ -125,7 +125,7 @@ namespace Innangard.Merchant
             if (_instance == this) _instance = null;
         }
 
-        private void Forget() { _panel = null; _tab = null; _stone = null; _stall = null; }
+        private void Forget() { Release(); _panel = null; _tab = null; _stone = null; _stall = null; }
 
         private void Show(Frithstone stone, MarketStall stall)
         {
@@ -172,12 +172,12 @@ namespace Innangard.Merchant
 
         private void Update()
         {
-            if (_stone == null) return;
+            if (ReferenceEquals(_stone, null)) return;
 
             var player = Player.m_localPlayer;
-            // The panel closes when the stall is destroyed, the stone's view is gone, the player
+            // The panel closes when the stall is destroyed, the stone or its view is gone, the player
             // is more than 8 away, or Escape is pressed.
-            if (player == null || _stall == null || !_stone.Net.IsValid() ||
+            if (player == null || _stall == null || _stone == null || !_stone.Net.IsValid() ||
                 Vector3.Distance(player.transform.position, _stall.transform.position) > MaxUseDistance ||
                 Input.GetKeyDown(KeyCode.Escape))
             {

@@ -184,14 +184,14 @@ internal sealed class MerchantPanel : MonoBehaviour
 
     private void Update()
     {
-        if (_stone == null)
+        if (ReferenceEquals(_stone, null))
         {
             return;
         }
         Player player = Player.m_localPlayer;
-        // Distance is measured to the merchant, not the stone. A lost network object or Escape
-        // also closes the window.
-        if (player == null || _npc == null || !_stone.Net.IsValid()
+        // Distance is measured to the merchant, not the stone. A lost stone or network object or
+        // Escape also closes the window.
+        if (player == null || _npc == null || _stone == null || !_stone.Net.IsValid()
             || Vector3.Distance(player.transform.position, _npc.transform.position) > MaxUseDistance
             || Input.GetKeyDown(KeyCode.Escape))
         {

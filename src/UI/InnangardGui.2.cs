@@ -415,15 +415,15 @@ namespace Innangard.UI
 
         private void Update()
         {
-            if (_frithstone == null)
+            if (ReferenceEquals(_frithstone, null))
             {
                 return;
             }
 
             Player player = Player.m_localPlayer;
-            // Walking more than MaxUseDistance (10 units) from the settlement, the local player
-            // going away, or Escape all close the panel.
-            if (player == null
+            // Walking more than MaxUseDistance (10 units) from the settlement, the local player or
+            // the stone going away, or Escape all close the panel.
+            if (player == null || _frithstone == null
                 || Vector3.Distance(player.transform.position, _frithstone.transform.position) > MaxUseDistance
                 || Input.GetKeyDown(KeyCode.Escape))
             {

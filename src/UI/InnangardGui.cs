@@ -491,12 +491,12 @@ namespace Innangard.UI
 
         private void Update()
         {
-            if (_frithstone == null) return;
+            if (ReferenceEquals(_frithstone, null)) return;
 
             Player player = Player.m_localPlayer;
-            // With no local player, or the player more than 10 units from the stone, the panel
-            // closes.
-            if (player == null || Vector3.Distance(player.transform.position, _frithstone.transform.position) > MaxUseDistance)
+            // With no local player, the stone gone, or the player more than 10 units from the
+            // stone, the panel closes.
+            if (player == null || _frithstone == null || Vector3.Distance(player.transform.position, _frithstone.transform.position) > MaxUseDistance)
             {
                 Close();
                 return;
