@@ -117,6 +117,7 @@ internal sealed class MerchantPanel : MonoBehaviour
         _saleRows = null;
         _wantRows = null;
         _shown = null;
+        Release();
     }
 
     private void Show(Frithstone stone, MerchantNpc npc)
