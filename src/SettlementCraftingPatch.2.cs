@@ -135,7 +135,7 @@ namespace Innangard
         private static class FetchBeforeConsuming
         {
             [HarmonyPrefix]
-            private static void Prefix(Player __instance, Piece.Requirement[] requirements, int itemQuality, int multiplier)
+            private static void Prefix(Player __instance, Piece.Requirement[] requirements, int qualityLevel, int itemQuality, int multiplier)
             {
                 if (!Wanted(__instance) || requirements == null)
                 {
@@ -164,7 +164,7 @@ namespace Innangard
                         continue;
                     }
                     // The same amount the consumption removes
-                    int wanted = req.GetAmount(itemQuality) * multiplier;
+                    int wanted = req.GetAmount(qualityLevel) * multiplier;
                     if (wanted <= 0)
                     {
                         continue;
