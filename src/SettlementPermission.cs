@@ -86,9 +86,10 @@ namespace Innangard
 
         private static SettlementRoster.Title TitleAt(Vector3 home, long ownerId, long requesterId)
         {
-            // When no stone is found for the home position, the owner's nearest stone is used.
+            // When no stone is found for the home position, the owner's nearest stone is used. Only
+            // a stone this owner holds counts.
             Frithstone stone = Frithstone.FindFor(home, ownerId) ?? Frithstone.NearestTo(home, ownerId);
-            ZNetView view = stone != null ? stone.Net : null;
+            ZNetView view = stone != null && stone.OwnerId == ownerId ? stone.Net : null;
             if (view == null || !view.IsValid()) return SettlementRoster.Title.None;
             return SettlementRoster.TitleOf(view.GetZDO(), requesterId);
         }
