@@ -438,7 +438,7 @@ namespace Innangard
             _recoveryRoute = new WaypointRoute
             {
                 Points = new List<Vector3> { escape },
-                ExpiresAt = Time.time + DefensiveThreatRadius,
+                ExpiresAt = Time.time + 10f,
                 SteepGroundEscape = true
             };
             _moveTarget = escape;
