@@ -200,6 +200,7 @@ namespace Innangard
             // at all. Take(6) caps the doors judged per search. Each door is ranked by the walk
             // through it, so 8 m to the door plus 12 m from it to the target ranks as 20.
             List<Door> settlementDoors = searchDoors.Where(candidate => candidate != null
+                && _controller != null
                 && _controller.InSettlementArea(candidate.transform.position)).ToList();
             // The settlement's own doors first, nearest by the walk through them to the target.
             foreach (Door door in (settlementDoors.Count > 0 ? settlementDoors : searchDoors)
