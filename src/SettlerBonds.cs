@@ -365,7 +365,7 @@ internal sealed class SettlerBonds
 
         if (bond == null)
         {
-            bond = new Bond { Id = id, Name = other.DisplayName, SeenDeaths = other.Saga.Deaths };
+            bond = new Bond { Id = id, Name = other.DisplayName, SeenDeaths = other.Saga.Deaths, Score = Mathf.Clamp(score, 0f, 100f) };
             _all.Add(bond);
             Sort();
             while (_all.Count > Capacity + 1) _all.RemoveAt(_all.Count - 1);
