@@ -654,10 +654,12 @@ namespace Innangard
             foreach (var carried in _inv.GetAllItems().Where(item => item?.m_shared != null && !item.m_equipped && item.m_shared.m_name == sharedName).ToList())
             {
                 var before = carried.m_stack;
+                var staleData = carried.m_customData != null ? new Dictionary<string, string>(carried.m_customData) : null;
                 StripCargoMarks(carried);
                 // Only what left the pack is counted. For example, 20 before with 8 still carried
                 // adds 12, and a pile no longer carried adds all 20.
                 if (MoveIntoChest(storage, inside, carried)) moved += before - (_inv.ContainsItem(carried) ? carried.m_stack : 0);
+                else carried.m_customData = staleData ?? carried.m_customData;
             }
             if (moved > 0) { inside.Changed(); _inv.Changed(); }
             return moved;
