@@ -913,7 +913,7 @@ namespace Innangard
                 GoTo(Home, 2f, false, SettlerWork.TargetKind.WorkTarget);
                 // A blocked path starts a 15-second cooldown. During it the settler holds in place
                 // before trying the walk home again.
-                if (_ai.PathBlocked)
+                if (_ai != null && _ai.PathBlocked)
                 {
                     _homeUnreachableUntil = Time.time + 15f;
                     Hold();

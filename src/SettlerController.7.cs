@@ -338,7 +338,7 @@ namespace Innangard
                     2f,
                     false,
                     SettlerWork.TargetKind.WorkTarget);
-                if (_ai.PathBlocked)
+                if (_ai != null && _ai.PathBlocked)
                 {
                     // A blocked path marks home unreachable for 15s, so the next calls hold
                     // instead of retrying the route.
