@@ -590,7 +590,7 @@ namespace Innangard
             if (flat.sqrMagnitude > 0.001f)
                 transform.rotation = Quaternion.RotateTowards(transform.rotation,
                                                               Quaternion.LookRotation(flat),
-                                                              StationsOfTheSettlement);
+                                                              40f);
             ItemDrop.ItemData weapon = _body.GetCurrentWeapon();
             bool fighting = target != null;
             // A melee blow cannot land through a built piece, so it is held and judged again after
