@@ -679,11 +679,12 @@ namespace Innangard
                     persist.OwnerId = stoneOwnerId;
                 }
             }
-            _settler.Rest.StopSleep();
+            StopWorkAndSleep();
             _settler.Seats.StopWaitingSit();
             // The bed and the chest belonged to the old stone; a held bed would stay refused
             // to every other settler there.
             _settler.Rest.ReleaseBed();
+            _settler.ReleaseWorkstation();
             StorageLink.Clear(zdo);
             SettlerPersistence persist2 = SettlerPersistence.Of(zdo);
             persist2.Workstation = ZDOID.None;

@@ -722,7 +722,7 @@ internal sealed class SettlerFollower
             Jotunn.Logger.LogInfo($"Innangard[transfer]: {_settler.PanelName} now belongs to {frithstoneOwnerId} " + $"(was {SettlerPersistence.Of(zdo).OwnerId})");
             SettlerPersistence.Of(zdo).OwnerId = frithstoneOwnerId;
         }
-        _settler.Rest.StopSleep();
+        StopWorkAndSleep();
         _settler.Seats.StopWaitingSit();
         // Moving to a Utangard keeps the bed's mark; any other move releases the bed.
         if (Utangard.Is(frithstoneId))
