@@ -222,7 +222,7 @@ namespace Innangard
 
             // A body already being looked at is kept, not searched for again, so the look switches
             // only when it ends.
-            Component look = _looking ?? Passerby(body, moving, now);
+            Component look = _looking != null ? _looking : Passerby(body, moving, now);
             if (look == null) { EndLook(body, moving); return; }
 
             Vector3 eye = body.GetEyePoint();
