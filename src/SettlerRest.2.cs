@@ -430,7 +430,7 @@ internal sealed class SettlerRest
         Own(bed, force: true);
         ZDO zdo = bed.m_nview.GetZDO();
         // Clear ONLY this resident's claim - never a player's bed.
-        if (!OursByMark(zdo))
+        if (!OursByMark(zdo) || !Unowned(zdo))
             return;
         SettlerPersistence claimMark = SettlerPersistence.Of(zdo);
         claimMark.Claim = ZDOID.None;

@@ -420,6 +420,8 @@ namespace Innangard
             sRef1.Claim = ZDOID.None;
             sRef1 = SettlerPersistence.Of(zdo);
             sRef1.ClaimIdentity = string.Empty;
+            // A player's own claim on the bed stays.
+            if (!Unowned(zdo)) return;
             zdo.Set(ZDOVars.s_owner, 0L);
             zdo.Set(ZDOVars.s_ownerName, string.Empty);
         }
