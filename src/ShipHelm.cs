@@ -655,6 +655,7 @@ namespace Innangard
             if (helmsman == null || !helmsman.IsValidSettler)
             {
                 // An invalid helmsman is dropped here, so callers never see a stale one.
+                Slacken(ship);
                 Helms.Remove(ship);
                 return null;
             }
