@@ -414,7 +414,9 @@ namespace Innangard.Trade
             var sentBy = SentBy(route, lane);
             var sender = sentBy == ZDOID.None ? null : ZDOMan.instance.GetZDO(sentBy);
             // What comes back is what it still carries.
-            HandBack(sender, zdo.GetString(CargoKey[(int)lane]));
+            var cargo = zdo.GetString(CargoKey[(int)lane]);
+            if (CannotHandBackYet(sender, cargo)) return;
+            HandBack(sender, cargo);
             CaravanCrew.Disband(route.Id, lane, sender != null ? sender.GetPosition() : SentFrom(route, lane));
             Clear(zdo, lane);
             Diagnostics.Log($"Innangard[caravan]: the {lane}-lane caravan on route {route.Id} was called off");
@@ -611,6 +613,8 @@ namespace Innangard.Trade
             var senderId = SentBy(route, lane);
             var sender = senderId == ZDOID.None ? null : ZDOMan.instance.GetZDO(senderId);
             var cargo = zdo.GetString(CargoKey[(int)lane]);
+            // A home owned elsewhere keeps the lane waiting until a later pass can hand it back.
+            if (CannotHandBackYet(sender, cargo)) return;
             HandBack(sender, cargo);
 
             Diagnostics.Log($"Innangard[caravan]: route {route.Id} {lane} lane is home"
@@ -618,6 +622,10 @@ namespace Innangard.Trade
             CaravanCrew.Disband(route.Id, lane, sender != null ? sender.GetPosition() : SentFrom(route, lane));
             Clear(zdo, lane);
         }
+
+        private static bool CannotHandBackYet(ZDO home, string cargo)
+            => home != null && home.IsValid() && !string.IsNullOrEmpty(cargo)
+               && !Ownership.TakeAbandoned(home);
 
         private static void HandBack(ZDO home, string cargo)
         {

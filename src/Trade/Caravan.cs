@@ -562,8 +562,10 @@ namespace Innangard.Trade
             ZDOID sender = SentBy(route, lane);
             ZDO from = sender == ZDOID.None ? null : ZDOMan.instance.GetZDO(sender);
             // The cargo is read before Clear empties it, and it goes into the sender's returned
-            // goods, not its incoming goods.
-            HandBack(from, zdo.GetString(CargoKey[(int)lane]));
+            // goods, not its incoming goods. A sender held by another peer keeps the caravan out.
+            string cargo = zdo.GetString(CargoKey[(int)lane]);
+            if (!string.IsNullOrEmpty(cargo) && from != null && from.IsValid() && !Ownership.TakeAbandoned(from)) return;
+            HandBack(from, cargo);
             // When the sender's ZDO is not loaded, the crew and animals are placed at the position
             // stored on the route.
             CaravanCrew.Disband(route.Id, lane, from != null ? from.GetPosition() : SentFrom(route, lane));
