@@ -613,8 +613,10 @@ namespace Innangard.Trade
             var senderId = SentBy(route, lane);
             var sender = senderId == ZDOID.None ? null : ZDOMan.instance.GetZDO(senderId);
             var cargo = zdo.GetString(CargoKey[(int)lane]);
-            // A home owned elsewhere keeps the lane waiting until a later pass can hand it back.
-            if (CannotHandBackYet(sender, cargo)) return;
+            // A home not loaded here or owned elsewhere keeps the lane waiting until a later pass
+            // can hand it back.
+            if (senderId != ZDOID.None && !string.IsNullOrEmpty(cargo)
+                && (sender == null || CannotHandBackYet(sender, cargo))) return;
             HandBack(sender, cargo);
 
             Diagnostics.Log($"Innangard[caravan]: route {route.Id} {lane} lane is home"

@@ -812,9 +812,10 @@ namespace Innangard.Trade
             ZDO home = senderOf == ZDOID.None ? null : ZDOMan.instance.GetZDO(senderOf);
             string cargo = zdo.GetString(CargoKey[(int)lane]);
 
-            // Waits only while there is cargo and the sender's ZDO is there but cannot be taken.
+            // Waits while there is cargo and the sender's ZDO is not loaded here or cannot be taken.
             // The lane stays Returning at full length and is retried each tick.
-            if (!string.IsNullOrEmpty(cargo) && home != null && home.IsValid() && !Ownership.TakeAbandoned(home))
+            if (!string.IsNullOrEmpty(cargo) && senderOf != ZDOID.None &&
+                (home == null || !home.IsValid() || !Ownership.TakeAbandoned(home)))
             {
                 if (Time.time >= _nextWaitSaid)
                 {
