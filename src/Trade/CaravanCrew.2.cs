@@ -25,10 +25,9 @@ namespace Innangard.Trade
         /// whatever pace the line earns, which is slow next to a frame.</summary>
         private const float BetweenCarries = 10f;
         /// <summary>
-        /// One timer per lane, indexed like Caravan's key arrays, shared by every route on that
-        /// lane.
+        /// One timer per route and lane.
         /// </summary>
-        private static readonly float[] _nextCarry = new float[2];
+        private static readonly Dictionary<(ZDOID, int), float> _nextCarry = new Dictionary<(ZDOID, int), float>();
 
         /// <summary>The route a settler is going with, or none.</summary>
         internal static ZDOID Of(SettlerController settler)
@@ -70,9 +69,10 @@ namespace Innangard.Trade
                 if (settler == null || !settler.IsValidSettler) continue;
                 if (Of(settler) != ZDOID.None) continue;
                 if (settler.RoadCrewOf != 0L) continue;
-                // Guards and cooks stay; settlers already with a caravan or on a road crew are
-                // skipped above.
-                if (settler.CurrentRole == SettlerRole.Guard || settler.CurrentRole == SettlerRole.Cook) continue;
+                // Followers, guards and cooks stay; settlers already with a caravan or on a road
+                // crew are skipped above.
+                if (settler.CurrentRole == SettlerRole.Follower || settler.CurrentRole == SettlerRole.Guard
+                    || settler.CurrentRole == SettlerRole.Cook) continue;
                 free.Add(settler);
             }
             var stoneAt = stone.transform.position;
@@ -138,9 +138,10 @@ namespace Innangard.Trade
         internal static void Carry(TradeRoute.Record route, Caravan.Lane lane, float progress, bool fromLineStart)
         {
             if (route == null || ZDOMan.instance == null || ZNetScene.instance == null) return;
-            // At most one rewrite per lane every BetweenCarries seconds, across every route.
-            if (Time.time < _nextCarry[(int)lane]) return;
-            _nextCarry[(int)lane] = Time.time + BetweenCarries;
+            // At most one rewrite per route and lane every BetweenCarries seconds.
+            var carryKey = (route.Id, (int)lane);
+            if (_nextCarry.TryGetValue(carryKey, out var nextCarry) && Time.time < nextCarry) return;
+            _nextCarry[carryKey] = Time.time + BetweenCarries;
             var place = 0;
             var walked = 0;
             var stores = 0;

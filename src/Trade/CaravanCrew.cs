@@ -110,7 +110,7 @@ internal static class CaravanCrew
             // load.
             if (settler == null || !settler.IsValidSettler || Of(settler) != ZDOID.None) continue;
             if (settler.RoadCrewOf != 0) continue;                      // already sent on the road, by token
-            if (settler.CurrentRole is SettlerRole.Guard or SettlerRole.Cook) continue;
+            if (settler.CurrentRole is SettlerRole.Follower or SettlerRole.Guard or SettlerRole.Cook) continue;
             if (Excluded(settler)) continue;
             candidates.Add(settler);
         }
@@ -221,18 +221,19 @@ internal static class CaravanCrew
         Diagnostics.Log($"Innangard[caravan]: the crew of route {routeId} " + (lane.HasValue ? $"({lane.Value} lane) " : string.Empty) + "is home");
     }
 
-    /// <summary>When each lane's crew may next be carried along its line.</summary>
-    private static readonly float[] _nextCarry = new float[2];
+    /// <summary>When each route's crew in each lane may next be carried along its line.</summary>
+    private static readonly Dictionary<(ZDOID, int), float> _nextCarryOf = new Dictionary<(ZDOID, int), float>();
 
     /// <summary>Keeps a lane's crew together on the move. A settler loaded nearby is walking and only
     /// holds a place in the line; one nobody has loaded is moved to its place behind the caravan.</summary>
     internal static void Carry(TradeRoute.Record route, Caravan.Lane lane, float progress, bool fromLineStart)
     {
         if (route == null || ZDOMan.instance == null || ZNetScene.instance == null) return;
-        // There is one timer per lane, indexed by the lane's value, so the lanes must be 0 and 1.
+        // There is one timer per route and lane.
         // The timer is reset before the scan, so a scan that finds nobody still waits 10 s.
-        if (Time.time < _nextCarry[(int)lane]) return;
-        _nextCarry[(int)lane] = Time.time + BetweenCarries;
+        (ZDOID, int) carryKey = (route.Id, (int)lane);
+        if (_nextCarryOf.TryGetValue(carryKey, out float nextCarry) && Time.time < nextCarry) return;
+        _nextCarryOf[carryKey] = Time.time + BetweenCarries;
 
         int place = 0, carried = 0, walking = 0;
         foreach (ZDO zdo in ZdoScan.All("Innangard_Settler", BetweenCarries))
