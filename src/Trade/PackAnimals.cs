@@ -532,18 +532,19 @@ internal static class PackAnimals {
         }
     }
 
-    // Per lane, so the two lanes are moved independently.
-    private static readonly float[] _nextCarry = new float[2];
+    // When each road's lane may next move its animals, so one road does not hold back another.
+    private static readonly Dictionary<(ZDOID, Caravan.Lane), float> _nextCarryOf = new();
 
     /// <summary>
     /// Moving each animal out with the caravan to its place in the line. An animal that is not
     /// loaded has its stored position moved instead.
     /// </summary>
     internal static void Carry(TradeRoute.Record route, ZDO routeZdo, Caravan.Lane lane, float progress, bool fromLineStart) {
-        // The lane is used as an array index, so Lane values must be 0 or 1. Each lane moves its
-        // animals at most every 10 s.
-        if (Time.time < _nextCarry[(int)lane] || ZNetScene.instance == null || route == null || routeZdo == null) { return; }
-        _nextCarry[(int)lane] = Time.time + BetweenCarries;
+        // Each lane of each road moves its animals at most every 10 s.
+        if (ZNetScene.instance == null || route == null || routeZdo == null) { return; }
+        var which = (routeZdo.m_uid, lane);
+        if (_nextCarryOf.TryGetValue(which, out float nextCarry) && Time.time < nextCarry) { return; }
+        _nextCarryOf[which] = Time.time + BetweenCarries;
         Tick();
         Migrate(route, routeZdo);
         List<ZDO> beside = Of(route, routeZdo, lane, true);
