@@ -180,9 +180,9 @@ namespace Innangard.Trade
                     out_++; bend += side;
                 }
             }
-            // Strayed needs at least 60% of the 8 m-wide band on either side painted, with their
-            // average offset beyond the threshold.
-            if (out_ > 0 && out_ >= samples * 0.6f)
+            // Strayed needs painted samples worth at least 60% of a corridor-wide road within the
+            // 8 m-wide band on either side, with their average offset beyond the threshold.
+            if (out_ > 0 && out_ >= samples * (2f * CorridorHalf + SampleStep) / (2f * StrayHalf + SampleStep) * 0.6f)
             {
                 float offBy = bend / out_;
                 if (Mathf.Abs(offBy) > TooFar)
