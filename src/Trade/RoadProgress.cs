@@ -416,27 +416,32 @@ namespace Innangard.Trade
             // Not built on the line: look wider for track laid off to one side of it.
             int off = 0;
             int probed = 0;
+            int painted = 0;
             float mean = 0f;
-            // Here every probe is counted, loaded or not. Unloaded ground reads as None and so
+            // Here every sample is counted, loaded or not. Unloaded ground reads as None and so
             // weighs against straying.
             for (float along = from; along <= to; along += SampleStep)
             {
                 Vector3 here = At(route, along, out Vector3 side);
+                probed++;
+                bool hit = false;
                 // From -8 to 8 m at 1 m steps is 17 probes across, or 289 for a 16 m stretch.
                 for (float out2 = -StrayHalf; out2 <= StrayHalf; out2 += SampleStep)
                 {
-                    probed++;
                     Ground got = Surface(here + side * out2);
                     if (got == Ground.None) { continue; }
                     off++;
+                    hit = true;
                     // Offsets are signed, so paint on both sides of the line averages towards
                     // zero.
                     mean += out2;
                 }
+                if (hit) { painted++; }
             }
 
-            // At least 60% of all probes must be painted before the mean offset is trusted.
-            if (off > 0 && off >= probed * 0.6f)
+            // At least 60% of the samples along must have paint somewhere across before the mean
+            // offset is trusted.
+            if (off > 0 && painted >= probed * 0.6f)
             {
                 float dev = mean / off;
                 if (Mathf.Abs(dev) > TooFar)
