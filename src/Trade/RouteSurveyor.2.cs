@@ -34,6 +34,9 @@ namespace Innangard.Trade
         /// <summary>Only one survey at a time.</summary>
         private static bool _working;
 
+        /// <summary>The behaviour running the current survey.</summary>
+        private static MonoBehaviour _host;
+
         /// <summary>How far from the way out a gate may stand, and how much longer the plain way may be before a gate wins.</summary>
         private const float GateReach = 80f;
         private const float GateDetour = 40f;
@@ -54,14 +57,14 @@ namespace Innangard.Trade
         /// </summary>
         private static float CellSize => InnConfig.RouteCellSize?.Value ?? 8f;
 
-        internal static bool Working => _working;
+        internal static bool Working => _working && _host != null && _host.gameObject.activeInHierarchy;
 
         /// <summary>Surveys in the background, handing the answer back. Ignores a second request while one is out.</summary>
         internal static void Begin(MonoBehaviour host, Vector3 from, Vector3 to, string fromName, string toName, System.Action<Survey> done)
         {
             // A second request while one is running is dropped, not queued; a missing host also
             // drops it without logging.
-            if (_working || host == null) return;
+            if (Working || host == null) return;
 
             if (WorldGenerator.instance == null)
             {
@@ -70,10 +73,11 @@ namespace Innangard.Trade
                 return;
             }
 
-            // Set before the coroutine starts and cleared only in Finish, which every exit of Run
-            // reaches.
+            // Set before the coroutine starts and cleared in Finish, or when Run throws; a survey
+            // whose host is gone or inactive no longer holds it.
             _working = true;
-            host.StartCoroutine(Run(from, to, fromName, toName, done));
+            _host = host;
+            host.StartCoroutine(Guarded(Run(from, to, fromName, toName, done)));
         }
 
         /// <summary>
@@ -131,6 +135,26 @@ namespace Innangard.Trade
             }
 
             return found;
+        }
+
+        private static IEnumerator Guarded(IEnumerator run)
+        {
+            while (true)
+            {
+                bool more;
+                try
+                {
+                    more = run.MoveNext();
+                }
+                catch
+                {
+                    _working = false;
+                    throw;
+                }
+
+                if (!more) yield break;
+                yield return run.Current;
+            }
         }
 
         private static IEnumerator Run(
