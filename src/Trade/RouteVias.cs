@@ -348,8 +348,8 @@ namespace Innangard.Trade
 
         /// <summary>
         /// Called from the map‑click patches: while picking on the large map, a double
-        /// click is always ours, a left click only with ctrl held (the placing happens
-        /// in <see cref="Update"/>).
+        /// click is always ours, a left or right click only with ctrl held (the placing
+        /// and removing happen in <see cref="Update"/>).
         /// </summary>
         internal static bool Swallow(bool needsCtrl)
         {
@@ -376,6 +376,16 @@ namespace Innangard.Trade
     /// </summary>
     [HarmonyPatch(typeof(Minimap), "OnMapLeftClick")]
     internal static class RouteViasLeftClickPatch
+    {
+        [HarmonyPrefix]
+        private static bool Prefix() => !RouteVias.Swallow(true);
+    }
+
+    /// <summary>
+    /// `Minimap.OnMapRightClick` — a ctrl+right‑click takes a point off and nothing else.
+    /// </summary>
+    [HarmonyPatch(typeof(Minimap), "OnMapRightClick")]
+    internal static class RouteViasRightClickPatch
     {
         [HarmonyPrefix]
         private static bool Prefix() => !RouteVias.Swallow(true);

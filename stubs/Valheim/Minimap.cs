@@ -108,4 +108,13 @@ public partial class Minimap : MonoBehaviour
         if (pin != null)
             pin.m_checked = !pin.m_checked;
     }
+
+    // A right click takes the nearest pin off the map.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnMapRightClick()
+    {
+        PinData pin = GetClosestPin(ScreenToWorldPoint(Input.mousePosition), m_pinClickRadius);
+        if (pin != null)
+            RemovePin(pin);
+    }
 }
