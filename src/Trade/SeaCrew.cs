@@ -407,6 +407,7 @@ namespace Innangard.Trade
                 bool ours = Ownership.TakeAbandoned(zdo);
                 if (!ours) continue;
 
+                int wasAboard = zdo.GetInt("inn_crew_aboard", 0);
                 Unmark(zdo);
                 var render = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo.m_uid) : null;
                 var controller = render != null ? render.GetComponent<SettlerController>() : null;
@@ -438,6 +439,15 @@ namespace Innangard.Trade
                             ashore++;
                         }
                     }
+                }
+                else if (wasAboard != 0 && (spots.Count > 0 || home != Vector3.zero))
+                {
+                    var step = spots.Count > 0
+                        ? spots[ashore % spots.Count]
+                        : home + new Vector3(Mathf.Sin(ashore * 2.4f), 0f, Mathf.Cos(ashore * 2.4f))
+                            * (2.5f + ashore * 0.6f);
+                    zdo.SetPosition(step);
+                    ashore++;
                 }
                 released++;
             }
