@@ -42,20 +42,23 @@ namespace Innangard.Trade
         private const float WorldEdge = 10000f;
 
         private static bool _working;
+        // Frame on which the running survey last made progress; it yields one frame at a time.
+        private static int _tick;
 
-        internal static bool Working => _working;
+        internal static bool Working => _working && Time.frameCount - _tick <= 1;
 
         // Surveys the sea from one stone to another and hands the route to `done`.
         internal static void Begin(MonoBehaviour host, Vector3 from, Vector3 to, string fromName, string toName, Action<Survey> done)
         {
             // A request made while a survey is running is dropped silently, and `done` is not
             // called.
-            if (_working || host == null || WorldGenerator.instance == null ||
+            if (Working || host == null || WorldGenerator.instance == null ||
                 ZoneSystem.instance == null)
             {
                 return;
             }
 
+            _tick = Time.frameCount;
             _working = true;
             host.StartCoroutine(Run(from, to, fromName, toName, done));
         }
@@ -282,6 +285,7 @@ namespace Innangard.Trade
                 {
                     frameSteps = 0;
                     yield return null;
+                    _tick = Time.frameCount;
                 }
             }
 
