@@ -805,7 +805,9 @@ namespace Innangard.Trade
         private static void ComeHome(SeaRoute.Record route, ZDO zdo, Caravan.Lane lane, ZDO ship)
         {
             ZDOID   sender = SentBy(route, lane);
-            HandBack(sender, zdo.GetString(K("inn_voyage_cargo", lane), string.Empty));
+            // While the sender's record cannot be taken, the lane stays at the end of its leg and
+            // the hand-back is tried again on the next run of the clock.
+            if (!TryHandBack(sender, zdo.GetString(K("inn_voyage_cargo", lane), string.Empty))) return;
 
             // Back to where the ship was taken, facing the way it was left.
             if (ship != null && ZNetScene.instance != null &&
@@ -832,7 +834,8 @@ namespace Innangard.Trade
         private static void Wreck(SeaRoute.Record route, ZDO zdo, Caravan.Lane lane)
         {
             ZDOID sender = SentBy(route, lane);
-            HandBack(sender, zdo.GetString(K("inn_voyage_cargo", lane), string.Empty));
+            // While the sender's record cannot be taken, the lane is kept and tried again next run.
+            if (!TryHandBack(sender, zdo.GetString(K("inn_voyage_cargo", lane), string.Empty))) return;
             Diagnostics.Log(
                 $"Innangard[sea]: the ship on sea way {route.Id} {lane} lane is gone; its load went back " +
                 $"to {FrithstoneRegistry.NameOf(sender)}'s trade chest");
@@ -852,6 +855,20 @@ namespace Innangard.Trade
             string pending = zdo.GetString("inn_settlement_returned", string.Empty);
             zdo.Set("inn_settlement_returned",
                     string.IsNullOrEmpty(pending) ? cargo : pending + ";" + cargo);
+        }
+
+        /// <summary>
+        /// Hands goods back when the sender's record can be taken; false while it is there but
+        /// cannot be taken. A settlement that is gone has nowhere to take them, and counts as done.
+        /// </summary>
+        private static bool TryHandBack(ZDOID sender, string cargo)
+        {
+            if (string.IsNullOrEmpty(cargo)) return true;
+            ZDO zdo = sender == ZDOID.None ? null : ZDOMan.instance.GetZDO(sender);
+            if (zdo == null || !zdo.IsValid()) return true;
+            if (!Ownership.TakeAbandoned(zdo)) return false;
+            HandBack(sender, cargo);
+            return true;
         }
 
         /// <summary>
