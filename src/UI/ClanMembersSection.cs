@@ -717,8 +717,8 @@ namespace Innangard.UI
             var lines = new List<string>();
             foreach (ClanRoster.Event item in entries)
             {
-                int kind = KindOf(item.Action);
-                string action = ActionOf(item.Action);
+                int kind = KindOf(item.Action ?? string.Empty);
+                string action = ActionOf(item.Action ?? string.Empty);
                 string who = PlayerOf(item.ActorId);
                 string whom = PlayerOf(item.SubjectId);
                 string detail = DetailOf(item, whom);
