@@ -51,7 +51,7 @@ internal sealed class GridFit : MonoBehaviour
             (width - _grid.spacing.x * (constraint - 1)) / constraint);
         // Setting the same values again would mark the layout dirty and trigger another dimension
         // change, so an unchanged fit returns early.
-        if (constraint == _grid.constraintCount && Mathf.Approximately(cell, _grid.cellSize.x))
+        if (constraint == _grid.constraintCount && Mathf.Approximately(cell, _grid.cellSize.x) && Mathf.Approximately(_height, _grid.cellSize.y))
         {
             return;
         }

@@ -57,7 +57,7 @@ namespace Innangard.UI
             // wider than the row.
             float cell = Mathf.Max(LeastCell, (width - _grid.spacing.x * (columns - 1)) / columns);
             // Writes only on change, so a size pass that changes nothing sets nothing.
-            if (columns != _grid.constraintCount || !Mathf.Approximately(cell, _grid.cellSize.x))
+            if (columns != _grid.constraintCount || !Mathf.Approximately(cell, _grid.cellSize.x) || !Mathf.Approximately(_height, _grid.cellSize.y))
             {
                 _grid.constraintCount = columns;
                 _grid.cellSize = new Vector2(cell, _height);
