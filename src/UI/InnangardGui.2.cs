@@ -808,7 +808,7 @@ namespace Innangard.UI
             }
 
             // This clears the body's children, screen pages included. _screens and _screenBodies
-            // are left as they are.
+            // are cleared and built again below.
             for (int i = _body.childCount - 1; i >= 0; i--)
             {
                 UnityEngine.Object.Destroy(_body.GetChild(i).gameObject);
@@ -818,9 +818,12 @@ namespace Innangard.UI
             _tabButtons.Clear();
             _tabBodies.Clear();
             _broken.Clear();
+            _screens.Clear();
+            _screenBodies.Clear();
             // -1 means no tab is open until Show opens one.
             _open = -1;
             BuildTabs();
+            BuildScreens();
         }
 
         /// <summary>Full-panel screens, each built on its own hidden page beside the tabs.</summary>
