@@ -166,10 +166,10 @@ namespace Innangard.UI
             {
                 FarmMarker marker = belonging[i];
                 ZDOID id = marker.PersistentId;
-                // Each row copies the set as it stood when the list was drawn, so a click flips
-                // only this row's field against that snapshot and then saves the whole set. The
-                // click handler does not redraw the list.
-                HashSet<ZDOID> after = new HashSet<ZDOID>(tilled);
+                // All rows share one set, so clicks on several rows before the list is redrawn
+                // build on one another. A click flips only this row's field and then saves the
+                // whole set. The click handler does not redraw the list.
+                HashSet<ZDOID> after = tilled;
                 markers.At(i).Show(
                     string.Format(
                         Localization.instance.Localize("$inn_tillage_field_label"),
@@ -185,7 +185,7 @@ namespace Innangard.UI
                         {
                             after.Add(id);
                         }
-                        settler.RequestSetFarmerMarkers(after, markersConfigured: true);
+                        settler.RequestSetFarmerMarkers(new HashSet<ZDOID>(after), markersConfigured: true);
                     });
             }
             markers.HideFrom(belonging.Count);

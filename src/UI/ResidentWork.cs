@@ -141,11 +141,11 @@ namespace Innangard.UI
             {
                 FarmMarker marker = all[i];
                 ZDOID id = marker.PersistentId;
-                // Each row gets its own copy of the held set, taken at refresh time, so pressing a
-                // row sends the whole choice with just that field flipped; the first press on an
-                // "all fields" farmer turns the implicit full list into an explicit one minus that
-                // field.
-                HashSet<ZDOID> after = new(held);
+                // All rows share the held set taken at refresh time, so presses on several rows
+                // before the next refresh build on one another; each press sends the whole choice
+                // with that field flipped. The first press on an "all fields" farmer turns the
+                // implicit full list into an explicit one minus that field.
+                HashSet<ZDOID> after = held;
                 markers.At(i).Show(
                     string.Format(Localization.instance.Localize("$inn_tillage_field_label"),
                         i + 1, marker.Crop?.Label ?? "?", Vector3.Distance(settler.Home, marker.Position).ToString("0")),
