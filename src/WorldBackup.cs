@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using HarmonyLib;
 
@@ -81,9 +82,16 @@ namespace Innangard
             if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
                 return found;
             // The pattern needs the dash after the name, so the copies of a world called "a" are
-            // matched without a bare "ab" folder; a name like "a-b" would still match "a-*".
+            // matched without a bare "ab" folder; a name like "a-b" would still match "a-*", so the
+            // stamp must follow the dash directly.
             foreach (string path in Directory.GetDirectories(folder, world + "-*"))
-                found.Add(path);
+            {
+                string rest = Path.GetFileName(path).Substring(world.Length + 1);
+                DateTime when;
+                if (rest.Length >= 15 && DateTime.TryParseExact(rest.Substring(0, 15), "yyyyMMdd-HHmmss",
+                        CultureInfo.InvariantCulture, DateTimeStyles.None, out when))
+                    found.Add(path);
+            }
             // Names start with the world and a yyyyMMdd-HHmmss stamp, so ordinal order is oldest
             // first and Prune deletes from the front.
             found.Sort(StringComparer.Ordinal);
