@@ -273,6 +273,24 @@ namespace Innangard.Tests
         }
 
         [Fact]
+        public void WorldBackupsLeaveOutTheCopiesOfAWorldWhoseNameRunsOn()
+        {
+            // Another world, "Commands-Old", saved in the same folder, has a copy of its own there.
+            string other = Path.Combine(WorldBackup.Folder(), "Commands-Old-20200101-120000-start");
+            Directory.CreateDirectory(other);
+            try
+            {
+                string printed = Type("inn.world.backups");
+                Assert.Contains("1 copy(ies) of 'Commands'", printed);
+                Assert.DoesNotContain("Commands-Old-", printed);
+            }
+            finally
+            {
+                Directory.Delete(other);
+            }
+        }
+
+        [Fact]
         public void CloudRestoreRefusesWhileAWorldIsLoaded()
         {
             Assert.Contains("refused: a world is loaded; run this from the main menu.", Type("inn.cloudrestore " + Path.GetTempPath()));
