@@ -240,6 +240,32 @@ namespace Innangard.Tests
         }
 
         [Fact]
+        public void AFarmerWhoseSeedIsTakenOnTheWayGoesBackToHarvesting()
+        {
+            Frithstone stone = Found();
+            Inventory chest = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single().GetInventory();
+            // A field of known carrots on ground already turned.
+            GameStart.Player.m_knownMaterial.Add("$item_carrotseeds");
+            Vector3 field = Place("Innangard_FarmMarker", new Vector3(-8f, 0f, 8f)).transform.position;
+            Heightmap ground = Heightmap.FindHeightmap(field);
+            ground.GetPaintMask(field);
+            Array.Fill(ground.m_paintMask, Color.green);
+            SettlerController settler = Recruit(stone);
+            settler.GetComponent<Humanoid>().GetInventory().AddItem("Cultivator", 1, 1, 0, 0L, "");
+            settler.RequestRole(SettlerRole.Farmer);
+            string fetching = Localization.instance.Localize("$inn_doing_farmer_fetch_seed");
+            for (int i = 0; i < 500 && settler.CurrentStatusText != fetching; i++) GameStart.Step(1);
+            Assert.Equal(fetching, settler.CurrentStatusText);
+
+            // The player takes the seed while the farmer walks to it; later a carrot stands ripe in the field.
+            chest.RemoveItem("$item_carrotseeds", chest.CountItems("$item_carrotseeds"));
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Pickable_Carrot"), field + Vector3.right * 1.5f, Quaternion.identity);
+            for (int i = 0; i < 100 && chest.CountItems("$item_carrot") == 0; i++) GameStart.Step(50);
+            Assert.Equal(1, chest.CountItems("$item_carrot"));
+            Clean();
+        }
+
+        [Fact]
         public void HandingOutATradeOnTheWorkBoardGivesItToThePickedResident()
         {
             SettlerController settler = Recruit(Found());
