@@ -141,6 +141,32 @@ namespace Innangard.Tests
         }
 
         [Fact]
+        public void AHelperRaisesAStockedPlanItsClaimantCannot()
+        {
+            // A banner costs nothing, so its plan is stocked from the start; a workbench stands by.
+            Blueprint("banner-plan", "piece_banner01;Furniture;0;0;0;0;0;0;1;;1;1;1");
+            Build("piece_workbench", new Vector3(0f, 0f, -4f));
+            Frithstone stone = Settle(out SettlerController claimant);
+            Build("bed", new Vector3(-4f, 0f, 6f));
+            Build("bed", new Vector3(4f, 0f, 6f));
+            Type("inn.bp.place banner-plan");
+            SiteStake stake = SiteStake.Instances.Last();
+            // The first builder takes the site but has no hammer; a second, with one, joins it.
+            string noHammer = Localization.instance.Localize("$inn_status_build_no_hammer");
+            for (int i = 0; i < 40 && claimant.CurrentStatusText != noHammer; i++) GameStart.Step(25);
+            Assert.Equal(noHammer, claimant.CurrentStatusText);
+            stone.Recruit(Me);
+            GameStart.Step(2);
+            SettlerController helper = SettlerController.Instances.Last();
+            _made.Add(helper.gameObject);
+            helper.GetComponent<Humanoid>().GetInventory().AddItem("Hammer", 1, 1, 0, 0L, "");
+
+            // Raised, and the stake pulled.
+            for (int i = 0; i < 40 && stake != null; i++) GameStart.Step(50);
+            Assert.True(stake == null);
+        }
+
+        [Fact]
         public void BpCleanupFixRemovesAllButOneOfAStack()
         {
             Build("sign", new Vector3(3f, 0f, 0f));
