@@ -251,6 +251,30 @@ namespace Innangard.Tests
         }
 
         [Fact]
+        public void TwoFieldsSwitchedOffOnTheResidentScreenBothStayOff()
+        {
+            SettlerController ulf = Settler(SettlerRole.Farmer);
+            GameStart.Player.m_knownMaterial.Add("$item_carrotseeds");
+            Place("Innangard_FarmMarker", new Vector3(2f, 0f, -2f));
+            Place("Innangard_FarmMarker", new Vector3(-2f, 0f, -2f));
+            GameStart.Player.Interact(Frithstone.NearestTo(ulf.transform.position, 0L).gameObject, false, false);
+            // As a resident's card on the staff tab does.
+            Innangard.UI.InnangardGui.Raise(Innangard.UI.PanelTabs.Resident, ulf.PersistentId);
+            GameStart.Step(2);
+            Click(Jotunn.Managers.GUIManager.CustomGUIFront, "$inn_resident_page_work");
+            string field = Localization.instance.Localize("$inn_tillage_field_label").Split('{')[0];
+            var switches = Jotunn.Managers.GUIManager.CustomGUIFront.GetComponentsInChildren<Text>()
+                .Where(t => t.text.StartsWith(field)).Select(t => t.transform.parent.GetComponentInChildren<Button>()).ToList();
+            Assert.Equal(2, switches.Count);
+            // Both pressed before the screen is drawn again.
+            switches.ForEach(s => s.onClick.Invoke());
+            GameStart.Step(2);
+            Assert.True(ulf.FarmerMarkersConfigured);
+            Assert.Empty(ulf.FarmerMarkerIds);
+            NoFailures();
+        }
+
+        [Fact]
         public void ShiftUseOnAFollowerTogglesFollowAndWait()
         {
             SettlerController ulf = Settler(SettlerRole.Follower);
