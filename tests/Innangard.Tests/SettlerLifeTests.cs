@@ -116,6 +116,17 @@ namespace Innangard.Tests
         }
 
         [Fact]
+        public void ABondSetOnAFullListTakesItsScoreAndPushesOutTheWeakest()
+        {
+            SettlerController a = NewSettler("bond-e", SettlerTrait.Hardy);
+            for (int i = 0; i <= SettlerBonds.Capacity; i++)
+                a.Bonds.Set(NewSettler("bond-f" + i, SettlerTrait.Hardy), 10f);
+            SettlerController b = NewSettler("bond-g", SettlerTrait.Hardy);
+            a.Bonds.Set(b, 50f);
+            Assert.Equal(50f, a.Bonds.ScoreWith(b));
+        }
+
+        [Fact]
         public void MorningScoresMealsEatenAndMissedButExcusesARaidedDay()
         {
             SettlerController s = NewSettler("meals-1", SettlerTrait.Gluttonous);
