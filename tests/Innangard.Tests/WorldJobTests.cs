@@ -321,6 +321,25 @@ namespace Innangard.Tests
         }
 
         [Fact]
+        public void ARoadLaidEightMetresBesideTheSurveyedLineCountsAsStrayed()
+        {
+            Frithstone home = Found(new Vector3(5f, 0f, 0f));
+            Frithstone away = Found(new Vector3(90f, 0f, 0f));
+            GameStart.Step(200);
+            TradeRoute.Record road = Road(home, away);
+
+            // The road runs east, the track beside it on the north.
+            for (int i = 1; i < road.Points.Count; i++)
+                for (float t = 0f; t <= 1f; t += 0.1f)
+                    PaintPath(Vector3.Lerp(road.Points[i - 1], road.Points[i], t) + new Vector3(0f, 0f, 8f));
+            GameStart.Step(1000);
+            road = TradeRoute.Between(home.PersistentId, away.PersistentId);
+            // The last stretch reaches past the far stone, where no track is.
+            for (int i = 0; i < road.Segments.Length - 1; i++) Assert.Equal(TradeRoute.Stretch.Strayed, road.StateOf(i));
+            NoTickFailed();
+        }
+
+        [Fact]
         public void ACaravanCarriesTheTradeChestsGoodsToTheOtherSettlementAndComesHome()
         {
             Frithstone home = Found(new Vector3(5f, 0f, 0f));
