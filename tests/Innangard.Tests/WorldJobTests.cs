@@ -647,6 +647,42 @@ namespace Innangard.Tests
         }
 
         [Fact]
+        public void TamedBoarsGivenToTwoRoadsEachWalkWithTheirOwnCaravan()
+        {
+            Frithstone home = Found(new Vector3(5f, 0f, 0f));
+            Frithstone east = Found(new Vector3(90f, 0f, 0f));
+            Frithstone west = Found(new Vector3(-80f, 0f, 0f));
+            Container dock = Place<Container>("Innangard_TradeChest", new Vector3(5f, 0f, 6f));
+            dock.GetInventory().AddItem("Wood", 40, 1, 0, 0L, "");
+            Place<Container>("Innangard_TradeChest", new Vector3(90f, 0f, 6f));
+            Place<Container>("Innangard_TradeChest", new Vector3(-80f, 0f, 6f));
+            Character eastBoar = Place<Character>("Boar", new Vector3(10f, 0f, -4f));
+            eastBoar.SetTamed(true);
+            GameStart.Step(200);
+            TradeRoute.Record eastRoad = Road(home, east);
+            TradeRoute.Record westRoad = Road(home, west);
+            Assert.Equal(1, PackAnimals.GiveFrom(eastRoad, home));
+            Character westBoar = Place<Character>("Boar", new Vector3(0f, 0f, -4f));
+            westBoar.SetTamed(true);
+            GameStart.Step(2);
+            Assert.Equal(1, PackAnimals.GiveFrom(westRoad, home));
+
+            // One load for each road, the second put in once the first has left.
+            CaravanRuns.SetSchedule(eastRoad, Caravan.LaneFor(eastRoad, home.PersistentId), CaravanRuns.Schedule.Daily);
+            GameStart.Step(800);
+            dock.GetInventory().AddItem("Wood", 40, 1, 0, 0L, "");
+            CaravanRuns.SetSchedule(westRoad, Caravan.LaneFor(westRoad, home.PersistentId), CaravanRuns.Schedule.Daily);
+            GameStart.Step(800);
+            Assert.Equal(Caravan.Phase.Outbound, Caravan.PhaseOf(eastRoad, Caravan.LaneFor(eastRoad, home.PersistentId)));
+            Assert.Equal(Caravan.Phase.Outbound, Caravan.PhaseOf(westRoad, Caravan.LaneFor(westRoad, home.PersistentId)));
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 20);
+            GameStart.Step(600);
+            Assert.True(eastBoar.transform.position.x > 15f);
+            Assert.True(westBoar.transform.position.x < -5f);
+            NoTickFailed();
+        }
+
+        [Fact]
         public void AnOutpostsGoodsAreFetchedHomeByAPartyOnItsPath()
         {
             Frithstone hub = Found(new Vector3(5f, 0f, 0f));
