@@ -367,6 +367,35 @@ namespace Innangard.Tests
             NoTickFailed();
         }
 
+        [Fact]
+        public void ACaravanCalledOffWhileAnotherPlayersGameHasTheStoneKeepsItsGoods()
+        {
+            Frithstone home = Found(new Vector3(5f, 0f, 0f));
+            Frithstone away = Found(new Vector3(90f, 0f, 0f));
+            Container dock = Place<Container>("Innangard_TradeChest", new Vector3(5f, 0f, 6f));
+            Place<Container>("Innangard_TradeChest", new Vector3(90f, 0f, 6f));
+            dock.GetInventory().AddItem("Wood", 40, 1, 0, 0L, "");
+            GameStart.Step(200);
+            TradeRoute.Record road = Road(home, away);
+            Caravan.Lane lane = Caravan.LaneFor(road, home.PersistentId);
+            CaravanRuns.SetSchedule(road, lane, CaravanRuns.Schedule.Daily);
+            GameStart.Step(800);
+            Assert.Equal(Caravan.Phase.Outbound, Caravan.PhaseOf(road, lane));
+
+            // A second player standing by the stone has it in their game just now.
+            ZDO stone = home.GetComponent<ZNetView>().GetZDO();
+            stone.SetOwner(GameStart.Join("Other", new Vector3(8f, 0f, 3f)).m_uid);
+            Caravan.Abandon(road, lane, Me);
+            Assert.Equal(Caravan.Phase.Outbound, Caravan.PhaseOf(road, lane));
+
+            stone.SetOwner(ZDOMan.GetSessionID());
+            Caravan.Abandon(road, lane, Me);
+            GameStart.Step(200);
+            Assert.Equal(Caravan.Phase.None, Caravan.PhaseOf(road, lane));
+            Assert.Equal(40, dock.GetInventory().CountItems("$item_wood"));
+            NoTickFailed();
+        }
+
         // Game time passes in jumps, as while the player is away, with frames stepped after each.
         private static void Days(float days)
         {
