@@ -407,6 +407,7 @@ namespace Innangard.Tests
             {
                 EngineLoop.Press(KeyCode.Mouse0 + button);
                 if (button == 0) Minimap.instance.OnMapLeftClick();
+                else Minimap.instance.OnMapRightClick();
                 GameStart.Step(1);
                 EngineLoop.Release(KeyCode.Mouse0 + button);
                 return true;
@@ -440,6 +441,27 @@ namespace Innangard.Tests
             CtrlClickMap(1, 0f, 10f);
             Assert.Empty(Innangard.Trade.RouteVias.Now(home.Net.GetZDO(), code));
             InnConfig.DebugLog.Value = false;
+            NoFailures();
+        }
+
+        [Fact]
+        public void CtrlRightClickOnTheLargeMapTakesTheViaPointOffAndLeavesThePlayersOwnPin()
+        {
+            Frithstone home = Stone();
+            Frithstone other = Place("Innangard_Frithstone", new Vector3(120f, 0f, 0f)).GetComponent<Frithstone>();
+            GameStart.Step(150);
+            string code = Innangard.Trade.SettlementCode.Of(other.Net.GetZDO());
+            Innangard.Trade.RouteVias.Arm(home.PersistentId, code);
+            Innangard.Trade.RouteVias.OpenMapAt(new Vector3(62f, 0f, 0f));
+            GameStart.Step(2);
+            CtrlClickMap(0, 0f, 10f);
+            GameStart.Step(300);
+
+            // The player's own pin 8 m past the point, where the right click lands.
+            Minimap.PinData camp = Minimap.instance.AddPin(new Vector3(62f, 0f, 48f), Minimap.PinType.Icon0, "camp", true, false);
+            CtrlClickMap(1, 0f, 12f);
+            Assert.Empty(Innangard.Trade.RouteVias.Now(home.Net.GetZDO(), code));
+            Assert.Contains(camp, Minimap.instance.m_pins);
             NoFailures();
         }
 
