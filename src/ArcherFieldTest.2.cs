@@ -5,7 +5,7 @@ using Innangard.Trade;
 
 namespace Innangard
 {
-    // An archer against a creature, on demand and with everything needed to put it in the chronicle (#34).
+    // An archer against a creature, on demand and with everything needed to put it in the chronicle.
     // Needs a test world - the archer is homed at the nearest Frithstone. Counts what cannot be seen from
     // the outside: arrows used, and where the archer spent its time by branch.
     internal static class ArcherFieldTest

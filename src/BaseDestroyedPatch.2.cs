@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Innangard
 {
-    // When a piece is destroyed (#25): the settlement's alarm hears of who broke it, and a piece that
+    // When a piece is destroyed: the settlement's alarm hears of who broke it, and a piece that
     // belongs to a Frithstone has its settlement remembered as vacated.
     [HarmonyPatch(typeof(WearNTear), nameof(WearNTear.Destroy))]
     internal static class BaseDestroyedPatch
@@ -11,7 +11,7 @@ namespace Innangard
         [HarmonyPrefix]
         private static void Prefix(WearNTear __instance, HitData hitData)
         {
-            // The answer to a break-in, before the base is gone with it (#28). Only when something
+            // The answer to a break-in, before the base is gone with it. Only when something
             // actually did the breaking: most destructions are nothing to do with anyone's ward.
             if (hitData != null) SettlementAlarm.StructureLost(__instance, hitData.GetAttacker());
 
@@ -22,7 +22,7 @@ namespace Innangard
         }
     }
 
-    // The build menu (#29). The mod's pieces carry a usage tag of their own, and every by-usage piece
+    // The build menu. The mod's pieces carry a usage tag of their own, and every by-usage piece
     // list gets that tag as its first tab, labelled with the mod's name.
     //
     // If the list's fields are not as expected, the mod's pieces stay under Misc, and that is logged.
