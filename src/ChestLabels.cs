@@ -283,7 +283,7 @@ namespace Innangard
                 if (cfg == null) continue;
                 // Capacity is the free space in existing stacks plus empty slots times the stack
                 // size. No stack room, 2 empty slots and a stack size of 50 give 100.
-                int room = cfg.FindFreeStackSpace(name, (float)item.m_worldLevel);
+                int room = cfg.FindFreeStackSpace(name, item.m_worldLevel);
                 if (room + cfg.GetEmptySlots() * item.m_shared.m_maxStackSize <= 0)
                 { fullAtRule |= claim < 6; continue; }
 

@@ -150,7 +150,7 @@ internal static class ChestPlan {
     internal static bool IsOn(ZDO stone) => stone != null && stone.GetBool("inn_chest_plan", false);
     /// <summary>switch is on</summary>
     internal static bool IsOn(Frithstone stone) =>
-        stone != (UnityEngine.Object)null && IsOn(stone.LedgerZdo);
+        stone != null && IsOn(stone.LedgerZdo);
 
     /// <summary>The nearest Frithstone whose bounds cover the chest.</summary>
     internal static Frithstone StoneFor(Container chest) {
@@ -232,19 +232,19 @@ internal static class ChestPlan {
             _playersAt = Time.time;
             Players.Clear();
             foreach (var player in Player.GetAllPlayers()) {
-                if (player != (UnityEngine.Object)null) {
+                if (player != null) {
                     Players.Add(player.GetPlayerID());
                 }
             }
 
             foreach (var area in PrivateArea.m_allAreas) {
-                if (area?.m_piece != (UnityEngine.Object)null) {
+                if (area?.m_piece != null) {
                     Players.Add(area.m_piece.GetCreator());
                 }
             }
 
             foreach (var bed in SceneObjectCache.Get<Bed>()) {
-                if (bed != (UnityEngine.Object)null) {
+                if (bed != null) {
                     Players.Add(bed.GetOwner());
                 }
             }
@@ -257,7 +257,7 @@ internal static class ChestPlan {
         }
 
         foreach (var area in PrivateArea.m_allAreas) {
-            if (area != (UnityEngine.Object)null && area.IsPermitted(id)) {
+            if (area != null && area.IsPermitted(id)) {
                 return true;
             }
         }
@@ -271,13 +271,13 @@ internal static class ChestPlan {
     /// </summary>
     private static bool RaisedBySettlement(Container box, long builder) {
         var nview = box.m_nview;
-        if (nview != (UnityEngine.Object)null && nview.IsValid()
+        if (nview != null && nview.IsValid()
             && nview.GetZDO() is { } zdo
             && zdo.GetString("inn_bp_file", string.Empty).Length > 0) {
             return true;
         }
         foreach (var other in SettlerController.Instances) {
-            if (other != (UnityEngine.Object)null && other.IsValidSettler
+            if (other != null && other.IsValidSettler
                 && other.PersistentId.UserID == builder) {
                 return true;
             }

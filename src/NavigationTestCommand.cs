@@ -54,7 +54,7 @@ namespace Innangard
             SettlerController bed = FindResident(string.Join(" ", args, 1, args.Length - 1));
             if (bed == null) { Console.instance?.Print("Innangard: inn.navtest quirks <resident name>"); return; }
             string msg = bed.PanelName + ": " + bed.Quirks.Describe();
-            Logger.LogInfo((object)("Innangard[quirks]: " + msg));
+            Logger.LogInfo("Innangard[quirks]: " + msg);
             Console.instance?.Print("Innangard: " + msg);
         }
         private static void RunPastime(string[] args)
@@ -76,7 +76,7 @@ namespace Innangard
             bool begun = bed.Leisure.TestErrand(which, out why);
             string msg = begun ? bed.PanelName + " starts '" + which + "'"
                                : bed.PanelName + " cannot start '" + which + "': " + why;
-            Logger.LogInfo((object)("Innangard[quirks]: test " + msg));
+            Logger.LogInfo("Innangard[quirks]: test " + msg);
             Console.instance?.Print("Innangard: " + msg);
         }
         // `inn.navtest saga Havard` lists what Havard remembers; `inn.navtest saga
@@ -109,19 +109,19 @@ namespace Innangard
                 // Record returns null when it declines the entry, which the log line reports as
                 // "refused".
                 SagaEntry e = bed.Saga.Record(kind, subject);
-                Logger.LogInfo((object)("Innangard[saga]: test " + bed.PanelName + " add " + kind
-                    + " '" + subject + "' -> " + (e != null ? "recorded" : "refused")));
+                Logger.LogInfo("Innangard[saga]: test " + bed.PanelName + " add " + kind
+                    + " '" + subject + "' -> " + (e != null ? "recorded" : "refused"));
             }
 
             // The listing runs after any add, so a recorded entry already shows in it.
             IReadOnlyList<SagaEntry> entries = bed.Saga.Entries;
-            Logger.LogInfo((object)("Innangard[saga]: " + bed.PanelName + ": " + entries.Count + "/" + 12
+            Logger.LogInfo("Innangard[saga]: " + bed.PanelName + ": " + entries.Count + "/" + 12
                 + " entries, " + "deaths " + bed.Saga.Deaths + ", raids fought " + bed.Saga.RaidsFought
-                + ", today " + SettlerSaga.Today));
+                + ", today " + SettlerSaga.Today);
             foreach (SagaEntry e in entries)
-                Logger.LogInfo((object)("Innangard[saga]:   day " + e.Day + " " + e.Kind
+                Logger.LogInfo("Innangard[saga]:   day " + e.Day + " " + e.Kind
                     + " subject='" + e.Subject + "' number=" + e.Number
-                    + " told=" + e.Told + (e.Milestone ? " milestone" : "") + " | " + SettlerSaga.Describe(e)));
+                    + " told=" + e.Told + (e.Milestone ? " milestone" : "") + " | " + SettlerSaga.Describe(e));
             Console.instance?.Print("Innangard: " + bed.PanelName + " has " + entries.Count
                 + " saga entries (see the log, Innangard[saga])");
         }
@@ -162,15 +162,15 @@ namespace Innangard
                 if (!bed._nview.IsOwner())
                 { Console.instance?.Print("Innangard: " + bed.PanelName + " is owned by another peer; set it there"); return; }
                 bed.Bonds.Set(other, score);
-                Logger.LogInfo((object)("Innangard[bonds]: test " + bed.PanelName + " -> " + other.PanelName
-                    + " set to " + score.ToString("0.#")));
+                Logger.LogInfo("Innangard[bonds]: test " + bed.PanelName + " -> " + other.PanelName
+                    + " set to " + score.ToString("0.#"));
             }
 
-            Logger.LogInfo((object)("Innangard[bonds]: " + bed.PanelName + " (" + bed.Trait + "): "
-                + bed.Bonds.Held.Count + "/" + 5 + " bonds, " + "today " + SettlerSaga.Today));
+            Logger.LogInfo("Innangard[bonds]: " + bed.PanelName + " (" + bed.Trait + "): "
+                + bed.Bonds.Held.Count + "/" + 5 + " bonds, " + "today " + SettlerSaga.Today);
             int n = 0;
             foreach (string line in bed.Bonds.Describe())
-            { Logger.LogInfo((object)("Innangard[bonds]:   " + line)); n++; }
+            { Logger.LogInfo("Innangard[bonds]:   " + line); n++; }
             Console.instance?.Print("Innangard: " + bed.PanelName + " - " + n
                 + " bond line(s) (see the log, Innangard[bonds])");
         }
@@ -218,19 +218,19 @@ namespace Innangard
                 // This is called whether or not this peer owns the stone. The log line only
                 // records which case applied.
                 SettlementTidings.Note(stone, added, subject, me);
-                Logger.LogInfo((object)("Innangard[tidings]: test " + SettlementName.Of(stone) + " add " + added
+                Logger.LogInfo("Innangard[tidings]: test " + SettlementName.Of(stone) + " add " + added
                     + " '" + subject + "' at " + me.x.ToString("0.0") + "," + me.y.ToString("0.0") + "," + me.z.ToString("0.0")
-                    + (stone.IsNetworkOwner ? "" : " (sent to the stone's peer)")));
+                    + (stone.IsNetworkOwner ? "" : " (sent to the stone's peer)"));
             }
 
             IReadOnlyList<Tiding> all = SettlementTidings.All(stone);
             // A missing ledger key prints as empty quotes.
-            Logger.LogInfo((object)("Innangard[tidings]: " + SettlementName.Of(stone) + ": " + all.Count
+            Logger.LogInfo("Innangard[tidings]: " + SettlementName.Of(stone) + ": " + all.Count
                 + "/" + 6 + ", " + "today " + Newcomers.Today
                 + ", known bosses '" + stone.LedgerZdo.GetString("inn_bosses_known", "")
-                + "', " + "waiting '" + stone.LedgerZdo.GetString("inn_bosses_pending", "") + "'"));
+                + "', " + "waiting '" + stone.LedgerZdo.GetString("inn_bosses_pending", "") + "'");
             foreach (Tiding t in all)
-                Logger.LogInfo((object)("Innangard[tidings]:   " + SettlementTidings.Describe(t)));
+                Logger.LogInfo("Innangard[tidings]:   " + SettlementTidings.Describe(t));
             Console.instance?.Print("Innangard: " + SettlementName.Of(stone) + " has " + all.Count
                 + " tidings (see the log, Innangard[tidings])");
         }
@@ -288,7 +288,7 @@ namespace Innangard
                         + "," + p.transform.position.z.ToString("0.0") + " rot " + p.transform.eulerAngles.y.ToString("0")
                         + " comps [" + string.Join(",", comps.Distinct()) + "] colliders " + string.Join(" | ", cols);
                     Console.instance?.Print(msg);
-                    Logger.LogInfo((object)("Innangard[pieces]: " + msg));
+                    Logger.LogInfo("Innangard[pieces]: " + msg);
                 }
                 return;
             }
@@ -321,7 +321,7 @@ namespace Innangard
                         + " at " + drop.transform.position.x.ToString("0.0") + ","
                         + drop.transform.position.y.ToString("0.0") + "," + drop.transform.position.z.ToString("0.0")
                         + " " + (looking != null ? looking.DescribeLooseDrop(drop) : "(no such resident)");
-                    Logger.LogInfo((object)("Innangard[loose]: " + line));
+                    Logger.LogInfo("Innangard[loose]: " + line);
                     // Every drop is logged and counted, but only the first 40 reach the console.
                     // For example, 55 drops give 40 console lines, 55 log lines, and a summary of
                     // 55.
@@ -403,13 +403,13 @@ namespace Innangard
                         string head = "pack " + c.PanelName + " (" + c.Role + ", " + c.Gear + ") " + c.GearFetchState()
                             + " farmCargo=" + c.FarmCargoCount() + " status='" + c.CurrentStatusText + "'";
                         Console.instance?.Print(head);
-                        Logger.LogInfo((object)("Innangard[pack]: " + head));
+                        Logger.LogInfo("Innangard[pack]: " + head);
                         foreach (ItemDrop.ItemData item in c.Inv.GetAllItems())
                         {
                             string line = "  carries " + DescribeGear(item) + (SettlerController.IsLoad(item) ? " [load]" : "")
                                 + (SettlerController.GivenByPlayer(item) ? " [given]" : "");
                             Console.instance?.Print(line);
-                            Logger.LogInfo((object)("Innangard[pack]: " + line));
+                            Logger.LogInfo("Innangard[pack]: " + line);
                         }
                         foreach (Container chest in SceneObjectCache.Get<Container>(1f))
                         {
@@ -437,7 +437,7 @@ namespace Innangard
                                 string line = "  chest " + p.x.ToString("0") + "," + p.y.ToString("0") + "," + p.z.ToString("0")
                                     + " holds " + DescribeGear(item) + " upgrade=" + c.GearUpgradeFor(item).ToString("0.0");
                                 Console.instance?.Print(line);
-                                Logger.LogInfo((object)("Innangard[pack]: " + line));
+                                Logger.LogInfo("Innangard[pack]: " + line);
                             }
                         }
                         return;
@@ -461,7 +461,7 @@ namespace Innangard
                 SettlerController bed = FindResident(name);
                 if (bed == null) { Console.instance?.Print("Innangard: inn.navtest emote <name|all> <resident name>"); return; }
                 if (!bed._nview.IsOwner()) { Console.instance?.Print("Innangard: " + bed.PanelName + " is owned by another peer; test it there"); return; }
-                Logger.LogInfo((object)("Innangard[emote]: test " + bed.PanelName + " begins: " + names.Count + " emote(s)"));
+                Logger.LogInfo("Innangard[emote]: test " + bed.PanelName + " begins: " + names.Count + " emote(s)");
                 // The coroutine runs on the resident's own MonoBehaviour, so Unity stops the
                 // sequence if that resident is destroyed or deactivated partway.
                 bed.StartCoroutine(bed.Emotes.Test(names));
@@ -480,7 +480,7 @@ namespace Innangard
                 // There is no ownership check here; the log records whether this peer owns the
                 // resident. A missing local player passes a null name.
                 bed.Company.PublishSocialLine(SettlerTalk.Addressed(key, Player.m_localPlayer?.GetPlayerName()));
-                Logger.LogInfo((object)("Innangard[emote]: test " + bed.PanelName + " says " + key + " (owner=" + bed._nview.IsOwner() + ")"));
+                Logger.LogInfo("Innangard[emote]: test " + bed.PanelName + " says " + key + " (owner=" + bed._nview.IsOwner() + ")");
                 return;
             }
 
@@ -542,7 +542,7 @@ namespace Innangard
                     {
                         string msg = SettlerNavMesh.Compare(new Vector3(p[0], p[1], p[2]), new Vector3(p[3], p[4], p[5]));
                         Console.instance?.Print("Nav: " + msg);
-                        Logger.LogInfo((object)("Innangard[navmesh]: compare " + msg));
+                        Logger.LogInfo("Innangard[navmesh]: compare " + msg);
                     }
                     return;
                 }
@@ -602,7 +602,7 @@ namespace Innangard
                     foreach (string line in SettlerNavMesh.DescribeLinks())
                     {
                         Console.instance?.Print("Nav: " + line);
-                        Logger.LogInfo((object)("Innangard[navmesh]: " + line));
+                        Logger.LogInfo("Innangard[navmesh]: " + line);
                     }
                     return;
                 }
@@ -631,7 +631,7 @@ namespace Innangard
                     + " pinches=" + SettlerNavMesh.PinchCount + "/" + SettlerNavMesh.PinchesNoted
                     + " doorsShut=" + SettlerAI.NavDoorsShut;
                 Console.instance?.Print("Nav: " + status);
-                Logger.LogInfo((object)("Innangard[navmesh]: status " + status));
+                Logger.LogInfo("Innangard[navmesh]: status " + status);
                 return;
             }
             if (args.Length > 0 && args[0] == "perf")

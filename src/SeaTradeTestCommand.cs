@@ -276,7 +276,7 @@ namespace Innangard
                     // trade tab.
                     if (int.TryParse(rest, out int tab)) UI.InnangardGui.ShowTabAt(myStone, tab);
                     else UI.InnangardGui.ShowTab<UI.TradeTab>(myStone);
-                    if (rest == "bottom") ((MonoBehaviour)InnangardPlugin.Instance).StartCoroutine(ScrollDown());
+                    if (rest == "bottom") InnangardPlugin.Instance.StartCoroutine(ScrollDown());
                     Say(int.TryParse(rest, out int index)
                         ? $"opened tab {index} of {SettlementName.Of(myStone)}"
                         : "opened the trade screen of " + SettlementName.Of(myStone));
@@ -993,7 +993,7 @@ namespace Innangard
             // Only one setup runs at a time. A second call while one is running does nothing and
             // says nothing.
             if (_settingUp || Player.m_localPlayer == null || InnangardPlugin.Instance == null) return;
-            ((MonoBehaviour)InnangardPlugin.Instance).StartCoroutine(SetUp());
+            InnangardPlugin.Instance.StartCoroutine(SetUp());
         }
 
         /// <summary>A coast with a meadow (not beach, not mountain, not flat ocean) 2 to 9 m above the water
@@ -1150,7 +1150,7 @@ namespace Innangard
                     if (SeaSurveyor.HarbourNear(new Vector3(x, 0f, z)) != Vector3.zero && Coastal(x, z)) continue;
                     var ashore = new Vector3(x, 0f, z);
                     Say($"inland: building at {x:0}, {z:0}, {radius:0}m from {SettlementName.Of(port)}");
-                    ((MonoBehaviour)InnangardPlugin.Instance).StartCoroutine(Build(ashore, goods: true, ship: false,
+                    InnangardPlugin.Instance.StartCoroutine(Build(ashore, goods: true, ship: false,
                         stone => Say($"inland: '{SettlementName.Of(stone)}' raised; next: inn.seatrade road {SettlementName.Of(port)}")));
                     return;
                 }
