@@ -251,7 +251,7 @@ namespace Innangard
                     space.GetEmptySlots() * item.m_shared.m_maxStackSize <= 0)
                 {
                     // Only a chest whose rule names this item counts as full for it.
-                    fullAtRule |= rank < 6;
+                    fullAtRule |= rank < ChestSortRules.ByRoom;
                     continue;
                 }
 

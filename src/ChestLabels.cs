@@ -285,7 +285,7 @@ namespace Innangard
                 // size. No stack room, 2 empty slots and a stack size of 50 give 100.
                 int room = cfg.FindFreeStackSpace(name, item.m_worldLevel);
                 if (room + cfg.GetEmptySlots() * item.m_shared.m_maxStackSize <= 0)
-                { fullAtRule |= claim < 6; continue; }
+                { fullAtRule |= claim < ChestSortRules.ByRoom; continue; }
 
                 // Room in an existing stack counts for a whole point, and distance for 0.001 per
                 // metre. A chest 300 m away with stack room (0.3) beats one 40 m away without

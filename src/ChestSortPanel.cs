@@ -336,8 +336,8 @@ namespace Innangard
             // body and the window is as tall as it needs to be.
             RectTransform body = Child("inn_chest_body", _panel.transform);
             body.offsetMin = new Vector2(Edge, Edge);
-            // 62 = Edge 14 + TitleHeight 40 + Gap 8, so the body starts below the title.
-            body.offsetMax = new Vector2(-Edge, -62f);
+            // The body starts below the title.
+            body.offsetMax = new Vector2(-Edge, -(Edge + TitleHeight + Gap));
             RectTransform column = InnangardGui.Stack(body, Gap, false, TextAnchor.UpperLeft, true);
             _column = column;
             // Called in the order the sections stand, top to bottom. BuildPicking also adds the

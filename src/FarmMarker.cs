@@ -42,11 +42,11 @@ namespace Innangard
             {
                 // Used when the view is not valid or the ZDO holds no reach of its own (0); the
                 // config value is floored at 3 m.
-                float fallback = Mathf.Max(3f, InnConfig.FarmRadius.Value);
+                float fallback = Mathf.Max(LeastReach, InnConfig.FarmRadius.Value);
                 if (!IsValid) return fallback;
                 float own = _nview.GetZDO().GetFloat(FarmReach, 0f);
                 // A stored reach is clamped to 3..100, so 150 reads as 100 and 1 reads as 3.
-                return own > 0f ? Mathf.Clamp(own, 3f, MostReach) : fallback;
+                return own > 0f ? Mathf.Clamp(own, LeastReach, MostReach) : fallback;
             }
         }
 

@@ -115,7 +115,7 @@ namespace Innangard
 
             // The listing runs after any add, so a recorded entry already shows in it.
             IReadOnlyList<SagaEntry> entries = bed.Saga.Entries;
-            Logger.LogInfo("Innangard[saga]: " + bed.PanelName + ": " + entries.Count + "/" + 12
+            Logger.LogInfo("Innangard[saga]: " + bed.PanelName + ": " + entries.Count + "/" + SettlerSaga.Capacity
                 + " entries, " + "deaths " + bed.Saga.Deaths + ", raids fought " + bed.Saga.RaidsFought
                 + ", today " + SettlerSaga.Today);
             foreach (SagaEntry e in entries)
@@ -167,7 +167,7 @@ namespace Innangard
             }
 
             Logger.LogInfo("Innangard[bonds]: " + bed.PanelName + " (" + bed.Trait + "): "
-                + bed.Bonds.Held.Count + "/" + 5 + " bonds, " + "today " + SettlerSaga.Today);
+                + bed.Bonds.Held.Count + "/" + SettlerBonds.Capacity + " bonds, " + "today " + SettlerSaga.Today);
             int n = 0;
             foreach (string line in bed.Bonds.Describe())
             { Logger.LogInfo("Innangard[bonds]:   " + line); n++; }
@@ -226,7 +226,7 @@ namespace Innangard
             IReadOnlyList<Tiding> all = SettlementTidings.All(stone);
             // A missing ledger key prints as empty quotes.
             Logger.LogInfo("Innangard[tidings]: " + SettlementName.Of(stone) + ": " + all.Count
-                + "/" + 6 + ", " + "today " + Newcomers.Today
+                + "/" + SettlementTidings.Capacity + ", " + "today " + Newcomers.Today
                 + ", known bosses '" + stone.LedgerZdo.GetString("inn_bosses_known", "")
                 + "', " + "waiting '" + stone.LedgerZdo.GetString("inn_bosses_pending", "") + "'");
             foreach (Tiding t in all)

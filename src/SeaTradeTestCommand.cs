@@ -572,7 +572,7 @@ namespace Innangard
             if (Utangard.Is(foundation.LedgerZdo))
             {
                 int rank = UtangardRank.Of(foundation.LedgerZdo);
-                Say($"tier: {SettlementName.Of(foundation)} is a Utangard of rank {rank} of {3} "
+                Say($"tier: {SettlementName.Of(foundation)} is a Utangard of rank {rank} of {UtangardRank.Highest} "
                     + $"({Localization.instance.Localize(UtangardRank.NameKey(rank))}); expedition finds "
                     + $"+{UtangardRank.HaulBonusPercent(rank)}%, trips home so far {UtangardRank.TripsOf(foundation.LedgerZdo)}");
                 // Rank 3 is the top for an outpost, so nothing further is listed there.

@@ -305,7 +305,7 @@ namespace Innangard
                     ChestSortRules.TogglePin(chest, Phantom, out var pinned);
                     yield return WaitFor(() => ChestSortRules.IsConfigured(chest) && ChestSortRules.ReadItems(chest).Contains(Phantom));
                     Check("Shift+right-click pins a thing", pinned && _came, "the list reads " + string.Join(",", ChestSortRules.ReadItems(chest)));
-                    Check("a pinned thing is held by hand", ChestSortRules.Precision(chest, Phantom) == 0, "precision " + ChestSortRules.Precision(chest, Phantom));
+                    Check("a pinned thing is held by hand", ChestSortRules.Precision(chest, Phantom) == ChestSortRules.ByHand, "precision " + ChestSortRules.Precision(chest, Phantom));
 
                     ChestSortRules.TogglePin(chest, Phantom, out var removed);
                     yield return WaitFor(() => !ChestSortRules.ReadItems(chest).Contains(Phantom));
