@@ -673,8 +673,7 @@ namespace Innangard
             var presses = new List<KeyValuePair<string, Action>>();
             foreach (StockCategories.Kind kind in StockCategories.Order)
             {
-                StockCategories.Kind toggled = kind;
-                presses.Add(new KeyValuePair<string, Action>(StockCategories.TitleKey(kind), () => Flip(toggled)));
+                presses.Add(new KeyValuePair<string, Action>(StockCategories.TitleKey(kind), () => Flip(kind)));
             }
             // _kindButtons follows StockCategories.Order; Refresh pairs them by index.
             _kindButtons.AddRange(Across(categories, 3, presses));

@@ -218,8 +218,7 @@ internal static class Perf
 
         // EndFrame runs right after this and needs the frame counters during a capture, so they
         // are only zeroed here when no capture is on.
-        bool sampleStood = !Active;
-        if (sampleStood)
+        if (!Active)
         {
             for (var i = 0; i < Order.Count; i++)
             {

@@ -131,8 +131,7 @@ namespace Innangard
                 frithstonePiece.m_groundOnly = true;
             }
 
-            Frithstone declaration = prefab.AddComponent<Frithstone>();
-            declaration.GlowName = wardEffectName;
+            prefab.AddComponent<Frithstone>().GlowName = wardEffectName;
             AddFrithstoneInteractionVolume(prefab);
             // Scaling comes after the interaction volume is added, so the child box is scaled with
             // the piece. A box sized 1.6 before scaling covers 3.2 in the world.
