@@ -124,16 +124,16 @@ namespace Innangard
                 // earlier value.
                 if (InnConfig.DebugLog != null) InnConfig.DebugLog.Value = true;
 
-                GameObject prefab2 = ZNetScene.instance.GetPrefab(creature);
-                if (prefab2 == null) { Say($"archer: no creature called '{creature}'"); yield break; }
+                GameObject creaturePrefab = ZNetScene.instance.GetPrefab(creature);
+                if (creaturePrefab == null) { Say($"archer: no creature called '{creature}'"); yield break; }
                 Vector3 archerAt = archer._body.transform.position;
                 // The creature is placed 20 m along the player's facing, measured from the archer.
                 // It is set half a metre above solid ground when ground is found, otherwise at the
                 // archer's height.
                 Vector3 spawnSpot = archerAt + player.transform.forward * 20f;
-                if (ZoneSystem.instance.GetSolidHeight(spawnSpot, out float gh)) spawnSpot.y = gh + 0.5f;
+                if (ZoneSystem.instance.GetSolidHeight(spawnSpot, out float groundY)) spawnSpot.y = groundY + 0.5f;
 
-                GameObject thing = UnityEngine.Object.Instantiate(prefab2, spawnSpot, Quaternion.identity);
+                GameObject thing = UnityEngine.Object.Instantiate(creaturePrefab, spawnSpot, Quaternion.identity);
                 Character enemy = thing.GetComponent<Character>();
                 // Alerted and set on the archer, so the fight starts at once.
                 MonsterAI brain = thing.GetComponent<MonsterAI>();

@@ -177,7 +177,7 @@ namespace Innangard
             why = null;
             // No usable pick means nothing can be mined, whatever the land holds.
             if (pick < 0) { why = "no pickaxe it can use"; return day; }
-            bool short_ = false;
+            bool needsBetterPick = false;
 
             foreach (KeyValuePair<Heightmap.Biome, double> zone in Land(stone))
             {
@@ -188,7 +188,7 @@ namespace Innangard
                     // Ore that no rock drops is passed over and does not count as needing a better
                     // pick.
                     if (tier < 0) continue;
-                    if (tier > pick) { short_ = true; continue; }
+                    if (tier > pick) { needsBetterPick = true; continue; }
                     string shared = NetNeeds.SharedOf(prefab);
                     // Items without a shared name, or barred by the materials setting, are left
                     // out.
@@ -201,7 +201,7 @@ namespace Innangard
             // The "better pick" reason is used only when some ore was out of reach and nothing
             // else was allowed.
             if (day.Count == 0)
-                why = short_ ? "the rock round about needs a better pick" : "no rock it may mine within reach";
+                why = needsBetterPick ? "the rock round about needs a better pick" : "no rock it may mine within reach";
             return day;
         }
 

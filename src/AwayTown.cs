@@ -293,15 +293,15 @@ namespace Innangard
             foreach (KeyValuePair<string, double> item in worked)
             {
                 int due = Whole(book, item.Key, item.Value);
-                string gold = Innangard.Trade.NetNeeds.SharedOf(item.Key);
+                string shared = Innangard.Trade.NetNeeds.SharedOf(item.Key);
                 // The fraction has already been banked by Whole for an item that is not a trade
                 // good.
-                if (gold == null) { stopped.Add(item.Key); continue; } // not a trade good
+                if (shared == null) { stopped.Add(item.Key); continue; } // not a trade good
                 if (due <= 0) continue;
-                if (targetOf.TryGetValue(gold, out int target) && target > 0)
+                if (targetOf.TryGetValue(shared, out int target) && target > 0)
                 {
                     // With a target of 50, 45 held and 8 due, only 5 are put.
-                    due = Math.Min(due, target - HeldNow(needStone, dockShared, gold));
+                    due = Math.Min(due, target - HeldNow(needStone, dockShared, shared));
                     // Once the target is met, the leftover fraction is dropped instead of building
                     // up while the item waits.
                     if (due <= 0) { book.Carry.Remove(item.Key); stopped.Add(item.Key); continue; }
@@ -333,23 +333,23 @@ namespace Innangard
                 // Cooks' fractions and stops are kept under "cook:"-prefixed keys, so a dish never
                 // shares a carry with the same item gathered by another hand. Learn looks them up
                 // with the same prefix.
-                string lock_ = "cook:" + item.Key;
-                int due = Whole(book, lock_, item.Value);
+                string carryKey = "cook:" + item.Key;
+                int due = Whole(book, carryKey, item.Value);
                 string source = RawFor(item.Key);
-                string gold = Innangard.Trade.NetNeeds.SharedOf(item.Key);
-                if (source == null || gold == null) { stopped.Add(lock_); continue; } // no raw food known, or not a trade good
+                string shared = Innangard.Trade.NetNeeds.SharedOf(item.Key);
+                if (source == null || shared == null) { stopped.Add(carryKey); continue; } // no raw food known, or not a trade good
                 if (due <= 0) continue;
                 // A positive target sets the limit, otherwise the configured cap does, and 0 means
                 // no limit. The check uses the dish's own prefab name across stores, crate and
                 // chests, not the shared name used for gathered goods.
-                int refuse = targetOf.TryGetValue(gold, out int t) && t > 0 ? t : cap;
+                int refuse = targetOf.TryGetValue(shared, out int t) && t > 0 ? t : cap;
                 if (refuse > 0) due = Math.Min(due, refuse - HeldEverywhere(record, stone, item.Key));
-                if (due <= 0) { book.Carry.Remove(lock_); stopped.Add(lock_); continue; }
+                if (due <= 0) { book.Carry.Remove(carryKey); stopped.Add(carryKey); continue; }
 
                 // One raw item makes one dish, so only as many are cooked as raw items could be
                 // taken.
                 int taken = TakeEverywhere(record, stone, source, due);
-                if (taken <= 0) { book.Carry.Remove(lock_); stopped.Add(lock_); continue; }
+                if (taken <= 0) { book.Carry.Remove(carryKey); stopped.Add(carryKey); continue; }
 
                 var made = new Dictionary<string, int> { { item.Key, taken } };
                 // Whatever does not fit is appended to the incoming crate. It still counts as

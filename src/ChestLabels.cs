@@ -279,12 +279,12 @@ namespace Innangard
                 // the best one found so far is skipped.
                 if (claim == int.MaxValue || claim > bestMerit) continue;
 
-                Inventory cfg = candidate.GetInventory();
-                if (cfg == null) continue;
+                Inventory inventory = candidate.GetInventory();
+                if (inventory == null) continue;
                 // Capacity is the free space in existing stacks plus empty slots times the stack
                 // size. No stack room, 2 empty slots and a stack size of 50 give 100.
-                int room = cfg.FindFreeStackSpace(name, item.m_worldLevel);
-                if (room + cfg.GetEmptySlots() * item.m_shared.m_maxStackSize <= 0)
+                int room = inventory.FindFreeStackSpace(name, item.m_worldLevel);
+                if (room + inventory.GetEmptySlots() * item.m_shared.m_maxStackSize <= 0)
                 { fullAtRule |= claim < ChestSortRules.ByRoom; continue; }
 
                 // Room in an existing stack counts for a whole point, and distance for 0.001 per

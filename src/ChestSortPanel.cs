@@ -923,10 +923,10 @@ namespace Innangard
             InnangardGui.Usable(_paste, _copied != null);
 
             bool quiet = ChestSortRules.LeftAlone(_container);
-            string pact = ChestPlan.WindowLine(_container);
+            string planLine = ChestPlan.WindowLine(_container);
             // The origin line is written in order of precedence: the plan's line replaces the
             // rule, kept-out replaces that, and left-alone, set last, wins over all.
-            if (pact.Length > 0) _origin.text = pact;
+            if (planLine.Length > 0) _origin.text = planLine;
             RefreshPlan();
             if (ChestSortRules.KeptOut(_container) && ChestPlan.OnFor(_container) && !quiet)
                 _origin.text = Localization.instance.Localize("$inn_chestplan_kept_out_line");

@@ -94,27 +94,27 @@ namespace Innangard
 
             // Only the search put down longest ago gets a turn per tick, and only if the frame
             // budget admits that mover.
-            Transform holdest = null;
-            float holdestAt = float.MaxValue;
+            Transform oldest = null;
+            float oldestAt = float.MaxValue;
             foreach (var held in PutDownSearches)
-                if (held.Key != null && held.Value.PutDownAt < holdestAt) { holdestAt = held.Value.PutDownAt; holdest = held.Key; }
-            if (holdest == null || !HasFrameBudget(holdest)) return;
+                if (held.Key != null && held.Value.PutDownAt < oldestAt) { oldestAt = held.Value.PutDownAt; oldest = held.Key; }
+            if (oldest == null || !HasFrameBudget(oldest)) return;
 
-            var search = PutDownSearches[holdest];
+            var search = PutDownSearches[oldest];
             SearchClock.Restart();
             // TakeUp can fail here only if the stored search no longer matches its own start and
             // goal, which it always does. The check mirrors the call pattern elsewhere.
-            if (!TakeUp(holdest, search.Start, search.Goal, search.AllowPartial, out search)) { SearchClock.Stop(); return; }
+            if (!TakeUp(oldest, search.Start, search.Goal, search.AllowPartial, out search)) { SearchClock.Stop(); return; }
             bool pending = false;
             try
             {
                 // Resumed searches work in a 2 ms slice against the in-turns ceiling for their
                 // distance.
-                bool found = RunTurn(search, holdest, CeilingFor(search.DirectDistance, true), TickSliceMilliseconds, out var waypoints, out pending);
+                bool found = RunTurn(search, oldest, CeilingFor(search.DirectDistance, true), TickSliceMilliseconds, out var waypoints, out pending);
                 if (!pending)
                 {
-                    Finished[holdest] = (search, waypoints, found, Time.time);
-                    Remember(holdest, search, waypoints, found);
+                    Finished[oldest] = (search, waypoints, found, Time.time);
+                    Remember(oldest, search, waypoints, found);
                 }
             }
             finally

@@ -42,9 +42,9 @@ namespace Innangard
             // Printed raw next to the verdict, which comes from RoadProgress.Surface rather than
             // from these channel values.
             Color paint = terrain.GetPaintMask(feet);
-            RoadProgress.Ground ask = RoadProgress.Surface(feet);
+            RoadProgress.Ground surface = RoadProgress.Surface(feet);
             // Every Ground value other than Dirt and Stone reads as bare ground.
-            string reads = ask switch
+            string reads = surface switch
             {
                 RoadProgress.Ground.Dirt => "dirt path - counts as road",
                 RoadProgress.Ground.Stone => "paved road - the best a caravan can ask for",
@@ -55,7 +55,7 @@ namespace Innangard
                                    "(r dirt, g cultivated, b paved)");
             // The levelling hint appears only for Bare exactly. Any other unnamed value gets the
             // bare text without the hint.
-            if (ask == RoadProgress.Ground.Bare)
+            if (surface == RoadProgress.Ground.Bare)
             {
                 Console.instance.Print("  Levelling flattens the ground and paints nothing. Use the hoe's path or paved road to make one.");
             }

@@ -210,10 +210,10 @@ namespace Innangard
                 return follower.Role == SettlerRole.Follower ? (Interactable)follower : null;
             }
 
-            FarmMarker fort = hover.GetComponentInParent<FarmMarker>();
-            if (fort != null)
+            FarmMarker marker = hover.GetComponentInParent<FarmMarker>();
+            if (marker != null)
             {
-                return fort;
+                return marker;
             }
 
             Container chest = hover.GetComponentInParent<Container>();

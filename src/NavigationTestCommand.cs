@@ -51,9 +51,9 @@ namespace Innangard
         private static void RunQuirks(string[] args)
         {
             // Run guarantees at least two words, so the joined name always has at least one.
-            SettlerController bed = FindResident(string.Join(" ", args, 1, args.Length - 1));
-            if (bed == null) { Console.instance?.Print("Innangard: inn.navtest quirks <resident name>"); return; }
-            string msg = bed.PanelName + ": " + bed.Quirks.Describe();
+            SettlerController resident = FindResident(string.Join(" ", args, 1, args.Length - 1));
+            if (resident == null) { Console.instance?.Print("Innangard: inn.navtest quirks <resident name>"); return; }
+            string msg = resident.PanelName + ": " + resident.Quirks.Describe();
             Logger.LogInfo("Innangard[quirks]: " + msg);
             Console.instance?.Print("Innangard: " + msg);
         }
@@ -62,20 +62,20 @@ namespace Innangard
             // The last word is always the pastime and is matched lowercased. The words between the
             // command and it form the name, and Run guarantees at least one.
             string which = args[args.Length - 1].ToLowerInvariant();
-            SettlerController bed = FindResident(string.Join(" ", args, 1, args.Length - 2));
-            if (bed == null || (which != "look" && which != "animals" && which != "evening"))
+            SettlerController resident = FindResident(string.Join(" ", args, 1, args.Length - 2));
+            if (resident == null || (which != "look" && which != "animals" && which != "evening"))
             {
                 Console.instance?.Print("Innangard: inn.navtest pastime <resident name> <look|animals|evening>");
                 return;
             }
             // The errand starts only on the peer that owns the resident's network view.
-            if (!bed._nview.IsOwner())
-            { Console.instance?.Print("Innangard: " + bed.PanelName + " is owned by another peer; try it there"); return; }
+            if (!resident._nview.IsOwner())
+            { Console.instance?.Print("Innangard: " + resident.PanelName + " is owned by another peer; try it there"); return; }
             string why;
             // `why` is only shown when the errand did not begin.
-            bool begun = bed.Leisure.TestErrand(which, out why);
-            string msg = begun ? bed.PanelName + " starts '" + which + "'"
-                               : bed.PanelName + " cannot start '" + which + "': " + why;
+            bool begun = resident.Leisure.TestErrand(which, out why);
+            string msg = begun ? resident.PanelName + " starts '" + which + "'"
+                               : resident.PanelName + " cannot start '" + which + "': " + why;
             Logger.LogInfo("Innangard[quirks]: test " + msg);
             Console.instance?.Print("Innangard: " + msg);
         }
@@ -89,8 +89,8 @@ namespace Innangard
             // is args[1], there is no name; it is taken as part of the name instead.
             int add = Array.IndexOf(args, "add");
             int nameEnd = add > 1 ? add : args.Length;
-            SettlerController bed = FindResident(string.Join(" ", args, 1, nameEnd - 1));
-            if (bed == null)
+            SettlerController resident = FindResident(string.Join(" ", args, 1, nameEnd - 1));
+            if (resident == null)
             { Console.instance?.Print("Innangard: inn.navtest saga <resident name> [add <kind> [subject]]"); return; }
 
             if (add > 1)
@@ -100,29 +100,29 @@ namespace Innangard
                 if (add + 1 >= args.Length || !Enum.TryParse(args[add + 1], true, out SagaKind kind)
                     || !Enum.IsDefined(typeof(SagaKind), kind))
                 { Console.instance?.Print("Innangard: kinds are " + string.Join(", ", Enum.GetNames(typeof(SagaKind)))); return; }
-                if (!bed._nview.IsOwner())
-                { Console.instance?.Print("Innangard: " + bed.PanelName + " is owned by another peer; record it there"); return; }
+                if (!resident._nview.IsOwner())
+                { Console.instance?.Print("Innangard: " + resident.PanelName + " is owned by another peer; record it there"); return; }
                 // For `saga Havard add Visitor Alfgath`, add is 2, the kind is args[3], and the
                 // subject is the one word at index 4. With no words after the kind, subject stays
                 // null rather than empty.
                 string subject = add + 2 < args.Length ? string.Join(" ", args, add + 2, args.Length - add - 2) : null;
                 // Record returns null when it declines the entry, which the log line reports as
                 // "refused".
-                SagaEntry e = bed.Saga.Record(kind, subject);
-                Logger.LogInfo("Innangard[saga]: test " + bed.PanelName + " add " + kind
+                SagaEntry e = resident.Saga.Record(kind, subject);
+                Logger.LogInfo("Innangard[saga]: test " + resident.PanelName + " add " + kind
                     + " '" + subject + "' -> " + (e != null ? "recorded" : "refused"));
             }
 
             // The listing runs after any add, so a recorded entry already shows in it.
-            IReadOnlyList<SagaEntry> entries = bed.Saga.Entries;
-            Logger.LogInfo("Innangard[saga]: " + bed.PanelName + ": " + entries.Count + "/" + SettlerSaga.Capacity
-                + " entries, " + "deaths " + bed.Saga.Deaths + ", raids fought " + bed.Saga.RaidsFought
+            IReadOnlyList<SagaEntry> entries = resident.Saga.Entries;
+            Logger.LogInfo("Innangard[saga]: " + resident.PanelName + ": " + entries.Count + "/" + SettlerSaga.Capacity
+                + " entries, " + "deaths " + resident.Saga.Deaths + ", raids fought " + resident.Saga.RaidsFought
                 + ", today " + SettlerSaga.Today);
             foreach (SagaEntry e in entries)
                 Logger.LogInfo("Innangard[saga]:   day " + e.Day + " " + e.Kind
                     + " subject='" + e.Subject + "' number=" + e.Number
                     + " told=" + e.Told + (e.Milestone ? " milestone" : "") + " | " + SettlerSaga.Describe(e));
-            Console.instance?.Print("Innangard: " + bed.PanelName + " has " + entries.Count
+            Console.instance?.Print("Innangard: " + resident.PanelName + " has " + entries.Count
                 + " saga entries (see the log, Innangard[saga])");
         }
 
@@ -137,8 +137,8 @@ namespace Innangard
             // name word before it.
             int set = Array.IndexOf(args, "set");
             int nameEnd = set > 1 ? set : args.Length;
-            SettlerController bed = FindResident(string.Join(" ", args, 1, nameEnd - 1));
-            if (bed == null)
+            SettlerController resident = FindResident(string.Join(" ", args, 1, nameEnd - 1));
+            if (resident == null)
             { Console.instance?.Print("Innangard: inn.navtest bonds <resident name> [set <other name> <score>]"); return; }
 
             if (set > 1)
@@ -155,23 +155,23 @@ namespace Innangard
                 string otherName = string.Join(" ", args, set + 1, args.Length - set - 2);
                 SettlerController other = FindResident(otherName);
                 // A resident cannot be given a bond with itself. Both cases share one message.
-                if (other == null || other == bed)
+                if (other == null || other == resident)
                 { Console.instance?.Print("Innangard: no other resident called '" + otherName + "' is loaded here"); return; }
                 // Ownership is checked last, so argument mistakes are reported even on a
                 // non-owning peer.
-                if (!bed._nview.IsOwner())
-                { Console.instance?.Print("Innangard: " + bed.PanelName + " is owned by another peer; set it there"); return; }
-                bed.Bonds.Set(other, score);
-                Logger.LogInfo("Innangard[bonds]: test " + bed.PanelName + " -> " + other.PanelName
+                if (!resident._nview.IsOwner())
+                { Console.instance?.Print("Innangard: " + resident.PanelName + " is owned by another peer; set it there"); return; }
+                resident.Bonds.Set(other, score);
+                Logger.LogInfo("Innangard[bonds]: test " + resident.PanelName + " -> " + other.PanelName
                     + " set to " + score.ToString("0.#"));
             }
 
-            Logger.LogInfo("Innangard[bonds]: " + bed.PanelName + " (" + bed.Trait + "): "
-                + bed.Bonds.Held.Count + "/" + SettlerBonds.Capacity + " bonds, " + "today " + SettlerSaga.Today);
+            Logger.LogInfo("Innangard[bonds]: " + resident.PanelName + " (" + resident.Trait + "): "
+                + resident.Bonds.Held.Count + "/" + SettlerBonds.Capacity + " bonds, " + "today " + SettlerSaga.Today);
             int n = 0;
-            foreach (string line in bed.Bonds.Describe())
+            foreach (string line in resident.Bonds.Describe())
             { Logger.LogInfo("Innangard[bonds]:   " + line); n++; }
-            Console.instance?.Print("Innangard: " + bed.PanelName + " - " + n
+            Console.instance?.Print("Innangard: " + resident.PanelName + " - " + n
                 + " bond line(s) (see the log, Innangard[bonds])");
         }
 
@@ -458,13 +458,13 @@ namespace Innangard
                 else { Console.instance?.Print("Innangard: no such emote '" + args[1] + "'"); return; }
                 // The emote name is checked before the resident. A bad emote is therefore reported
                 // even when the name is also wrong.
-                SettlerController bed = FindResident(name);
-                if (bed == null) { Console.instance?.Print("Innangard: inn.navtest emote <name|all> <resident name>"); return; }
-                if (!bed._nview.IsOwner()) { Console.instance?.Print("Innangard: " + bed.PanelName + " is owned by another peer; test it there"); return; }
-                Logger.LogInfo("Innangard[emote]: test " + bed.PanelName + " begins: " + names.Count + " emote(s)");
+                SettlerController resident = FindResident(name);
+                if (resident == null) { Console.instance?.Print("Innangard: inn.navtest emote <name|all> <resident name>"); return; }
+                if (!resident._nview.IsOwner()) { Console.instance?.Print("Innangard: " + resident.PanelName + " is owned by another peer; test it there"); return; }
+                Logger.LogInfo("Innangard[emote]: test " + resident.PanelName + " begins: " + names.Count + " emote(s)");
                 // The coroutine runs on the resident's own MonoBehaviour, so Unity stops the
                 // sequence if that resident is destroyed or deactivated partway.
-                bed.StartCoroutine(bed.Emotes.Test(names));
+                resident.StartCoroutine(resident.Emotes.Test(names));
                 return;
             }
 
@@ -472,15 +472,15 @@ namespace Innangard
             // how a named resident reads it in the greeting speech bubble.
             if (args.Length >= 3 && args[0] == "say")
             {
-                SettlerController bed = FindResident(string.Join(" ", args, 2, args.Length - 2));
-                if (bed == null) { Console.instance?.Print("Innangard: inn.navtest say <key> <resident name>"); return; }
+                SettlerController resident = FindResident(string.Join(" ", args, 2, args.Length - 2));
+                if (resident == null) { Console.instance?.Print("Innangard: inn.navtest say <key> <resident name>"); return; }
                 // A leading "$" is added when missing, so `greet` and `$greet` publish the same
                 // key.
                 string key = args[1].StartsWith("$") ? args[1] : "$" + args[1];
                 // There is no ownership check here; the log records whether this peer owns the
                 // resident. A missing local player passes a null name.
-                bed.Company.PublishSocialLine(SettlerTalk.Addressed(key, Player.m_localPlayer?.GetPlayerName()));
-                Logger.LogInfo("Innangard[emote]: test " + bed.PanelName + " says " + key + " (owner=" + bed._nview.IsOwner() + ")");
+                resident.Company.PublishSocialLine(SettlerTalk.Addressed(key, Player.m_localPlayer?.GetPlayerName()));
+                Logger.LogInfo("Innangard[emote]: test " + resident.PanelName + " says " + key + " (owner=" + resident._nview.IsOwner() + ")");
                 return;
             }
 

@@ -1133,7 +1133,7 @@ namespace Innangard
                  && !string.Equals(world, "Innangard", StringComparison.OrdinalIgnoreCase)) || port == null)
             { Say("inland: needs a test world and a settlement to stand at"); return; }
             Vector3 start = port.transform.position;
-            WorldGenerator world2 = WorldGenerator.instance;
+            WorldGenerator generator = WorldGenerator.instance;
             float water = ZoneSystem.instance.m_waterLevel;
             // There are nine rings from 160 m to 320 m, with 36 points 10° apart. The height must
             // be 4 to 20 m above the water, in meadow. The first spot that fits is built on.
@@ -1143,8 +1143,8 @@ namespace Innangard
                     float angle = step * Mathf.PI / 18f;
                     float x = start.x + Mathf.Cos(angle) * radius;
                     float z = start.z + Mathf.Sin(angle) * radius;
-                    float height = world2.GetHeight(x, z) - water;
-                    if (height < 4f || height > 20f || world2.GetBiome(x, z, 0.02f, false) != Heightmap.Biome.Meadows) continue;
+                    float height = generator.GetHeight(x, z) - water;
+                    if (height < 4f || height > 20f || generator.GetBiome(x, z, 0.02f, false) != Heightmap.Biome.Meadows) continue;
                     // A spot that is both near a harbour and coastal is skipped, so the new stone
                     // stands inland rather than on another coast.
                     if (SeaSurveyor.HarbourNear(new Vector3(x, 0f, z)) != Vector3.zero && Coastal(x, z)) continue;

@@ -477,7 +477,7 @@ namespace Innangard
                 if (seq == seen) continue;
                 Seen[zdo.m_uid] = seq;
 
-                long now0 = SettlerController.WorldTimeMilliseconds;
+                long worldNow = SettlerController.WorldTimeMilliseconds;
                 foreach (Tiding tiding in All(zdo))
                 {
                     // Only entries in the range (seen, seq] are new; with Capacity 6, a jump of
@@ -486,7 +486,7 @@ namespace Innangard
                     if (tiding.Seq <= seen || tiding.Seq > seq) continue;
                     // World time, not realtime: an entry written 120 s or more of world time ago
                     // is skipped even if it is new to this client.
-                    if (now0 - tiding.At > FreshMilliseconds) continue;
+                    if (worldNow - tiding.At > FreshMilliseconds) continue;
                     React(stone, tiding);
                 }
             }
