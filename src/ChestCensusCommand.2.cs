@@ -261,8 +261,8 @@ namespace Innangard
                 // Stacks are summed across slots by name. For example, two slots of 50 and 20 wood
                 // print as "70 wood". Non-positive stacks are ignored.
                 if (item?.m_shared == null || item.m_stack <= 0) continue;
-                held.TryGetValue(item.m_shared.m_name, out int so_far);
-                held[item.m_shared.m_name] = so_far + item.m_stack;
+                held.TryGetValue(item.m_shared.m_name, out int soFar);
+                held[item.m_shared.m_name] = soFar + item.m_stack;
             }
             if (held.Count == 0) return string.Empty;
 

@@ -279,8 +279,8 @@ namespace Innangard
             foreach (SettlerController one in SettlerController.Instances)
             {
                 if (one == null || !one.IsValidSettler || !one.InSettlementArea(here)) continue;
-                float away2 = Vector3.Distance(here, one.Position);
-                if (away2 < away) { away = away2; nearest = one; }
+                float distance = Vector3.Distance(here, one.Position);
+                if (distance < away) { away = distance; nearest = one; }
             }
             return nearest;
         }

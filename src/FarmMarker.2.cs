@@ -210,13 +210,13 @@ internal sealed class FarmMarker : MonoBehaviour, Interactable, Hoverable
         if (_boundary != null) return true;
         if (_boundaryCreationFailed) return false;
 
-        Shader shared = Shader.Find("Sprites/Default")
+        Shader shader = Shader.Find("Sprites/Default")
                         ?? Shader.Find("Particles/Standard Unlit")
                         ?? Shader.Find("Unlit/Color");
-        bool exactShader = shared != null;
+        bool exactShader = shader != null;
         if (exactShader)
         {
-            _boundaryMaterial = new Material(shared);
+            _boundaryMaterial = new Material(shader);
         }
         else
         {

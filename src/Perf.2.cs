@@ -138,7 +138,7 @@ namespace Innangard
             _lastHeap = heap;
 
             // The mod's total ticks for this frame, summing only top-level sections.
-            long innanganard = 0;
+            long frameOurs = 0;
             for (int i = 0; i < Order.Count; i++)
             {
                 Section section = Order[i];
@@ -153,7 +153,7 @@ namespace Innangard
                     }
                     if (section.Name.IndexOf('/') < 0)
                     {
-                        innanganard += section.FrameTicks;
+                        frameOurs += section.FrameTicks;
                     }
                     // FrameTicks is reset here, so any work timed after this LateUpdate is counted
                     // in the next frame.
@@ -161,7 +161,7 @@ namespace Innangard
                 }
             }
 
-            OurFrames.Add((float)(innanganard * 1000.0 / Stopwatch.Frequency));
+            OurFrames.Add((float)(frameOurs * 1000.0 / Stopwatch.Frequency));
 
             int residents = 0;
             // The highest number of valid settlers seen in any one frame, reported as the resident

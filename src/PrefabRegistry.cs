@@ -206,12 +206,12 @@ namespace Innangard
                 "$inn_piece_farm_marker", "$inn_piece_farm_marker_desc", 1f,
                 delegate(GameObject prefab)
                 {
-                    Sign posted = prefab.GetComponent<Sign>();
-                    if (posted != null)
+                    Sign sign = prefab.GetComponent<Sign>();
+                    if (sign != null)
                     {
                         // Removing Sign leaves just the post visual, so the marker offers no text
                         // editing.
-                        UnityEngine.Object.DestroyImmediate(posted);
+                        UnityEngine.Object.DestroyImmediate(sign);
                     }
                     foreach (Component text in prefab.GetComponentsInChildren<Component>(true))
                     {
@@ -328,13 +328,13 @@ namespace Innangard
             // The second argument asks for a ZNetView on the empty prefab; the flags below rely on
             // it.
             GameObject prefab = PrefabManager.Instance.CreateEmptyPrefab("Innangard_TradeRoute", true);
-            ZNetView protocol = prefab.GetComponent<ZNetView>();
-            if (protocol != null)
+            ZNetView view = prefab.GetComponent<ZNetView>();
+            if (view != null)
             {
                 // Persistent keeps the route in the world save, and distant keeps it loaded beyond
                 // normal view range.
-                protocol.m_persistent = true;
-                protocol.m_distant = true;
+                view.m_persistent = true;
+                view.m_distant = true;
             }
             foreach (MeshRenderer renderer in prefab.GetComponentsInChildren<MeshRenderer>(true))
             {
@@ -350,11 +350,11 @@ namespace Innangard
         private static void CreateSeaRoute()
         {
             GameObject prefab = PrefabManager.Instance.CreateEmptyPrefab("Innangard_SeaRoute", true);
-            ZNetView protocol = prefab.GetComponent<ZNetView>();
-            if (protocol != null)
+            ZNetView view = prefab.GetComponent<ZNetView>();
+            if (view != null)
             {
-                protocol.m_persistent = true;
-                protocol.m_distant = true;
+                view.m_persistent = true;
+                view.m_distant = true;
             }
             foreach (MeshRenderer renderer in prefab.GetComponentsInChildren<MeshRenderer>(true))
             {
@@ -519,13 +519,13 @@ namespace Innangard
             BoxCollider box = volume.AddComponent<BoxCollider>();
             box.isTrigger = true;
 
-            Renderer[] placed = prefab.GetComponentsInChildren<Renderer>(true);
-            if (placed.Length != 0)
+            Renderer[] renderers = prefab.GetComponentsInChildren<Renderer>(true);
+            if (renderers.Length != 0)
             {
-                Bounds bounds = placed[0].bounds;
-                for (int index = 1; index < placed.Length; index++)
+                Bounds bounds = renderers[0].bounds;
+                for (int index = 1; index < renderers.Length; index++)
                 {
-                    bounds.Encapsulate(placed[index].bounds);
+                    bounds.Encapsulate(renderers[index].bounds);
                 }
                 // Renderer bounds are in world space, so subtracting the prefab's position turns
                 // the centre into an offset from the piece.
@@ -656,10 +656,10 @@ namespace Innangard
     {
         private static void Prefix(Plant __instance)
         {
-            ZNetView protocol = __instance != null ? __instance.GetComponent<ZNetView>() : null;
+            ZNetView view = __instance != null ? __instance.GetComponent<ZNetView>() : null;
             // Only trees whose ZDO carries the replant flag skip the cultivated-ground rule; every
             // other plant keeps it.
-            if (protocol != null && protocol.IsValid() && protocol.GetZDO().GetBool("inn_lumber_replant"))
+            if (view != null && view.IsValid() && view.GetZDO().GetBool("inn_lumber_replant"))
             {
                 // A replacement seedling is planted in the same turn; the vanilla cultivated-ground
                 // guard would destroy that tree.

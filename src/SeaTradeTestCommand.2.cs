@@ -776,9 +776,9 @@ namespace Innangard
             // The chest goes three metres along x from the stone. It gets its own ground reading
             // so it sits on the slope rather than at the stone's height.
             var spot = at + new Vector3(3f, 0f, 0f);
-            float grade2;
-            ZoneSystem.instance.GetGroundHeight(spot, out grade2);
-            spot.y = grade2;
+            float chestGround;
+            ZoneSystem.instance.GetGroundHeight(spot, out chestGround);
+            spot.y = chestGround;
 
             var chestObject = UnityEngine.Object.Instantiate(chestPrefab, spot, Quaternion.identity);
             var chestPiece = chestObject.GetComponent<Piece>();

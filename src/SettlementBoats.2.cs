@@ -221,10 +221,10 @@ namespace Innangard
             Vector3 moor = zdo.GetVec3("inn_boat_moor", Vector3.zero);
             // With a mooring the allowance is the tight Adrift of 12m around it; without one it is
             // the whole leash around the stone, e.g. a fisher range of 40 gives 100m.
-            bool honest = moor != Vector3.zero
+            bool inPlace = moor != Vector3.zero
                 ? Utils.DistanceXZ(pos, moor) <= Adrift
                 : Utils.DistanceXZ(pos, home) <= leash;
-            if (honest)
+            if (inPlace)
             {
                 return;
             }
