@@ -639,7 +639,7 @@ internal static class ClanNetwork
             return false;
         }
         ClanRoster.Relationship relationship = ClanRoster.RelationshipOf(root, otherClanId);
-        return relationship != null && relationship.State == 2;
+        return relationship != null && relationship.State == ClanRoster.Relationship.Allied;
     }
 
     /// <summary>
@@ -812,8 +812,8 @@ internal static class ClanNetwork
         }
         // Both roots' records, where present, must show state 4 (war). Both players must also have
         // opted into war.
-        if ((firstRelationship != null && firstRelationship.State != 4) ||
-            (secondRelationship != null && secondRelationship.State != 4) ||
+        if ((firstRelationship != null && firstRelationship.State != ClanRoster.Relationship.AtWar) ||
+            (secondRelationship != null && secondRelationship.State != ClanRoster.Relationship.AtWar) ||
             !RaidWindowOpen || !ClanRoster.IsWarParticipant(first, attackerId) ||
             !ClanRoster.IsWarParticipant(second, victimId))
         {
@@ -946,8 +946,8 @@ internal static class ClanNetwork
                 clanRoot != null ? ClanRoster.RelationshipOf(clanRoot, attackerClanId) : null;
             // A missing relationship on a side is accepted here. Any relationship that does exist
             // must be war (4).
-            if ((attackerRelationship == null || attackerRelationship.State == 4) &&
-                (clanRelationship == null || clanRelationship.State == 4))
+            if ((attackerRelationship == null || attackerRelationship.State == ClanRoster.Relationship.AtWar) &&
+                (clanRelationship == null || clanRelationship.State == ClanRoster.Relationship.AtWar))
             {
                 return true;
             }
@@ -1098,8 +1098,8 @@ internal static class ClanNetwork
         ClanRoster.Relationship defenderRelationship =
             ClanRoster.RelationshipOf(defender, attackerClanId);
         if ((attackerRelationship == null && defenderRelationship == null) ||
-            (attackerRelationship != null && attackerRelationship.State != 4) ||
-            (defenderRelationship != null && defenderRelationship.State != 4))
+            (attackerRelationship != null && attackerRelationship.State != ClanRoster.Relationship.AtWar) ||
+            (defenderRelationship != null && defenderRelationship.State != ClanRoster.Relationship.AtWar))
         {
             return false;
         }
@@ -1925,11 +1925,11 @@ internal static class ClanNetwork
         // Any earlier trade sharing with the target is cleared before a new offer is made.
         ClanRoster.ClearTradeSharing(root, targetClanId);
         long expiry = DateTime.UtcNow.Ticks + ClanRoster.AllianceOfferLifetimeTicks;
-        if (ClanRoster.SetRelationship(root, targetClanId, 1, expiry, false))
+        if (ClanRoster.SetRelationship(root, targetClanId, ClanRoster.Relationship.Pending, expiry, false))
         {
             ClanRoster.AppendEvent(root, actor, ClanRoster.FounderOf(target),
                                    "alliance-offered", ClanRoster.NameOf(target));
-            NotifyAlliance(root, target, actor, 1, "alliance-offered");
+            NotifyAlliance(root, target, actor, ClanRoster.Relationship.Pending, "alliance-offered");
         }
     }
 
@@ -1954,11 +1954,11 @@ internal static class ClanNetwork
             return;
         }
         long expiry = DateTime.UtcNow.Ticks + ClanRoster.AllianceOfferLifetimeTicks;
-        if (ClanRoster.SetRelationship(root, targetClanId, 3, expiry, false))
+        if (ClanRoster.SetRelationship(root, targetClanId, ClanRoster.Relationship.WarPending, expiry, false))
         {
             ClanRoster.AppendEvent(root, actor, ClanRoster.FounderOf(target),
                                    "war-offered", ClanRoster.NameOf(target));
-            NotifyAlliance(root, target, actor, 3, "war-offered");
+            NotifyAlliance(root, target, actor, ClanRoster.Relationship.WarPending, "war-offered");
         }
     }
 
@@ -1978,7 +1978,7 @@ internal static class ClanNetwork
         ZDO target = ResolveRoot(targetClanId);
         ClanRoster.Relationship pending = ClanRoster.RelationshipOf(source, targetClanId);
         if (target == null || actor != ClanRoster.FounderOf(target) || response < 0 ||
-            response > 1 || pending == null || pending.State != 3 || pending.Incoming)
+            response > 1 || pending == null || pending.State != ClanRoster.Relationship.WarPending || pending.Incoming)
         {
             return;
         }
@@ -1987,31 +1987,31 @@ internal static class ClanNetwork
         ClanRoster.Relationship crossing = ClanRoster.RelationshipOf(target, sourceClanId);
         // An incoming offer recorded on the target is the mirror of this same offer, not a
         // crossing one, so it is ignored.
-        if (crossing != null && crossing.State == 3 && crossing.Incoming)
+        if (crossing != null && crossing.State == ClanRoster.Relationship.WarPending && crossing.Incoming)
         {
             crossing = null;
         }
         // If both clans offered war to each other, the clan with the larger id gives up its own
         // offer, so exactly one is settled.
-        if (crossing != null && crossing.State == 3 &&
+        if (crossing != null && crossing.State == ClanRoster.Relationship.WarPending &&
             string.CompareOrdinal(sourceClanId, leaderClanId) > 0)
         {
             ClanRoster.SetRelationship(source, targetClanId, 0, 0L, false);
             return;
         }
-        if (crossing != null && crossing.State != 3)
+        if (crossing != null && crossing.State != ClanRoster.Relationship.WarPending)
         {
             return;
         }
         if (response == 1)
         {
-            if (!ServerPvpEnabled || !ClanRoster.SetRelationship(source, targetClanId, 4, 0L, false))
+            if (!ServerPvpEnabled || !ClanRoster.SetRelationship(source, targetClanId, ClanRoster.Relationship.AtWar, 0L, false))
             {
                 return;
             }
             ClanRoster.AppendEvent(source, actor, ClanRoster.FounderOf(source), "war-started",
                                    ClanRoster.NameOf(target));
-            NotifyAlliance(source, target, actor, 4, "war-started");
+            NotifyAlliance(source, target, actor, ClanRoster.Relationship.AtWar, "war-started");
         }
         else if (ClanRoster.SetRelationship(source, targetClanId, 0, 0L, false))
         {
@@ -2036,20 +2036,20 @@ internal static class ClanNetwork
         // A pending offer can only be withdrawn by the offering founder. Active war can be ended
         // by either founder and becomes a ceasefire (5) that expires.
         if (target == null || relationship == null ||
-            (relationship.State != 4 && relationship.State != 3) ||
+            (relationship.State != ClanRoster.Relationship.AtWar && relationship.State != ClanRoster.Relationship.WarPending) ||
             ((!signedBySource && !signedByTarget) ||
-             (relationship.State == 3 && (!signedBySource || relationship.Incoming))))
+             (relationship.State == ClanRoster.Relationship.WarPending && (!signedBySource || relationship.Incoming))))
         {
             return;
         }
-        bool changed = relationship.State == 4
-            ? ClanRoster.SetRelationship(source, targetClanId, 5,
+        bool changed = relationship.State == ClanRoster.Relationship.AtWar
+            ? ClanRoster.SetRelationship(source, targetClanId, ClanRoster.Relationship.Ceasefire,
                                          DateTime.UtcNow.Ticks +
                                          ClanRoster.WarCeasefireLifetimeTicks, false)
             : ClanRoster.SetRelationship(source, targetClanId, 0, 0L, false);
         if (changed)
         {
-            string sourceAction = relationship.State == 3
+            string sourceAction = relationship.State == ClanRoster.Relationship.WarPending
                 ? "war-offer-cancelled"
                 : "war-ended";
             if (sourceAction == "war-ended")
@@ -2074,7 +2074,7 @@ internal static class ClanNetwork
             ClanRoster.AppendEvent(source, actor, ClanRoster.FounderOf(target),
                                    sourceAction, ClanRoster.NameOf(target));
             NotifyAlliance(source, target, actor,
-                           sourceAction == "war-ended" ? 5 : 0,
+                           sourceAction == "war-ended" ? ClanRoster.Relationship.Ceasefire : 0,
                            sourceAction);
         }
     }
@@ -2204,7 +2204,7 @@ internal static class ClanNetwork
         // The relationship may be stored on either root. A raid also needs a participant online on
         // the attacking side and no raid already running against this enemy.
         if (enemyRoot == null || enemyClanId == attackerClanId || relationship == null ||
-            relationship.State != 4 || !IsOnlineWarParticipant(attacker) ||
+            relationship.State != ClanRoster.Relationship.AtWar || !IsOnlineWarParticipant(attacker) ||
             ClanRoster.ActiveRaidAgainst(attacker, enemyClanId) != null)
         {
             return;
@@ -2327,8 +2327,8 @@ internal static class ClanNetwork
                 : null;
             if (!ServerPvpEnabled || !RaidWindowOpen || until <= now ||
                 until > now + 15L * 60L + 30L || (atWar == null && mutualWar == null) ||
-                (atWar != null && atWar.State != 4) ||
-                (mutualWar != null && mutualWar.State != 4))
+                (atWar != null && atWar.State != ClanRoster.Relationship.AtWar) ||
+                (mutualWar != null && mutualWar.State != ClanRoster.Relationship.AtWar))
             {
                 return;
             }
@@ -2515,19 +2515,19 @@ internal static class ClanNetwork
         ClanRoster.Relationship pending = ClanRoster.RelationshipOf(source, targetClanId);
         // Only the target's founder may answer, and only a pending outgoing alliance offer.
         if (target == null || actor != ClanRoster.FounderOf(target) || pending == null ||
-            pending.State != 1 || pending.Incoming || accept is not (0 or 1))
+            pending.State != ClanRoster.Relationship.Pending || pending.Incoming || accept is not (0 or 1))
         {
             return;
         }
         string sourceClanId = ClanRoster.IdOf(source);
         string leaderClanId = ClanRoster.IdOf(target);
         ClanRoster.Relationship crossing = ClanRoster.RelationshipOf(target, sourceClanId);
-        if (crossing != null && crossing.State == 1 && crossing.Incoming)
+        if (crossing != null && crossing.State == ClanRoster.Relationship.Pending && crossing.Incoming)
         {
             crossing = null;
         }
         // Duplicate outgoing proposals use a deterministic clan-ID tie-breaker.
-        if (crossing != null && crossing.State == 1 &&
+        if (crossing != null && crossing.State == ClanRoster.Relationship.Pending &&
             string.CompareOrdinal(sourceClanId, leaderClanId) > 0)
         {
             if (ClanRoster.SetRelationship(source, targetClanId, 0, 0, false))
@@ -2542,17 +2542,17 @@ internal static class ClanNetwork
         {
             // The acceptance is refused while a crossing offer is still unresolved, so both roots
             // do not end up allied through separate paths.
-            if (crossing != null && (crossing.State != 1 ||
+            if (crossing != null && (crossing.State != ClanRoster.Relationship.Pending ||
                 string.CompareOrdinal(sourceClanId, leaderClanId) > 0))
             {
                 return;
             }
-            if (ClanRoster.SetRelationship(source, targetClanId, 2, 0, false))
+            if (ClanRoster.SetRelationship(source, targetClanId, ClanRoster.Relationship.Allied, 0, false))
             {
                 ClanRoster.ClearTradeSharing(source, targetClanId);
                 ClanRoster.AppendEvent(source, actor, ClanRoster.FounderOf(source),
                                        "alliance-accepted", ClanRoster.NameOf(target));
-                NotifyAlliance(source, target, actor, 2, "alliance-accepted");
+                NotifyAlliance(source, target, actor, ClanRoster.Relationship.Allied, "alliance-accepted");
             }
         }
         else if (ClanRoster.SetRelationship(source, targetClanId, 0, 0, false))
@@ -2577,8 +2577,8 @@ internal static class ClanNetwork
         bool signedByTarget = target != null && actor == ClanRoster.FounderOf(target);
         if (target == null || relationship == null ||
             ((!signedBySource && !signedByTarget) ||
-             (relationship.State != 1 && relationship.State != 2) ||
-             (relationship.State == 1 && (!signedBySource || relationship.Incoming))))
+             (relationship.State != ClanRoster.Relationship.Pending && relationship.State != ClanRoster.Relationship.Allied) ||
+             (relationship.State == ClanRoster.Relationship.Pending && (!signedBySource || relationship.Incoming))))
         {
             return;
         }
@@ -2589,7 +2589,7 @@ internal static class ClanNetwork
                 source,
                 actor,
                 ClanRoster.FounderOf(target),
-                relationship.State == 1
+                relationship.State == ClanRoster.Relationship.Pending
                     ? "alliance-offer-cancelled"
                     : "alliance-ended",
                 ClanRoster.NameOf(target));
@@ -2598,7 +2598,7 @@ internal static class ClanNetwork
                 target,
                 actor,
                 0,
-                relationship.State == 1
+                relationship.State == ClanRoster.Relationship.Pending
                     ? "alliance-offer-cancelled"
                     : "alliance-ended");
         }
@@ -2850,9 +2850,9 @@ internal static class ClanNetwork
                     // The relationship is cleared and the withdrawal is announced in place of the
                     // expired notice.
                     ClanRoster.SetRelationship(source, notice.TargetClanId, 0, 0L, false);
-                    string action = notice.State == 1
+                    string action = notice.State == ClanRoster.Relationship.Pending
                         ? "alliance-offer-cancelled"
-                        : notice.State == 3 ? "war-offer-cancelled" : "war-ended";
+                        : notice.State == ClanRoster.Relationship.WarPending ? "war-offer-cancelled" : "war-ended";
                     long actor = ClanRoster.FounderOf(source);
                     NotifyAlliance(source, ResolveRoot(notice.TargetClanId), actor,
                                    0, action);
@@ -2888,11 +2888,11 @@ internal static class ClanNetwork
         long targetLeader = ClanRoster.FounderOf(targetRoot);
         bool validAction = state switch
         {
-            5 => action == "war-ended" && (actor == sourceLeader || actor == targetLeader),
-            4 => action == "war-started" && actor == targetLeader,
-            3 => action == "war-offered" && actor == sourceLeader,
-            2 => action == "alliance-accepted" && actor == targetLeader,
-            1 => action == "alliance-offered" && actor == sourceLeader,
+            ClanRoster.Relationship.Ceasefire => action == "war-ended" && (actor == sourceLeader || actor == targetLeader),
+            ClanRoster.Relationship.AtWar => action == "war-started" && actor == targetLeader,
+            ClanRoster.Relationship.WarPending => action == "war-offered" && actor == sourceLeader,
+            ClanRoster.Relationship.Allied => action == "alliance-accepted" && actor == targetLeader,
+            ClanRoster.Relationship.Pending => action == "alliance-offered" && actor == sourceLeader,
             0 => (action == "alliance-declined" && actor == targetLeader) ||
                  (action == "alliance-offer-cancelled" && actor == sourceLeader) ||
                  (action == "alliance-ended" && (actor == sourceLeader || actor == targetLeader)) ||
@@ -2932,23 +2932,23 @@ internal static class ClanNetwork
             return;
         }
         // Crossing outgoing proposals are resolved by clan-ID order.
-        if (state == 2 &&
+        if (state == ClanRoster.Relationship.Allied &&
             string.CompareOrdinal(ClanRoster.IdOf(sourceRoot), ClanRoster.IdOf(targetRoot)) < 0)
         {
             ClanRoster.Relationship outgoing = ClanRoster.RelationshipOf(
                 targetRoot, ClanRoster.IdOf(sourceRoot));
-            if (outgoing != null && outgoing.State == 1)
+            if (outgoing != null && outgoing.State == ClanRoster.Relationship.Pending)
             {
                 ClanRoster.SetRelationship(targetRoot, ClanRoster.IdOf(sourceRoot),
                                            0, 0L, false);
             }
         }
-        if (state == 4 &&
+        if (state == ClanRoster.Relationship.AtWar &&
             string.CompareOrdinal(ClanRoster.IdOf(sourceRoot), ClanRoster.IdOf(targetRoot)) < 0)
         {
             ClanRoster.Relationship outgoingWar = ClanRoster.RelationshipOf(
                 targetRoot, ClanRoster.IdOf(sourceRoot));
-            if (outgoingWar != null && outgoingWar.State == 3)
+            if (outgoingWar != null && outgoingWar.State == ClanRoster.Relationship.WarPending)
             {
                 ClanRoster.SetRelationship(targetRoot, ClanRoster.IdOf(sourceRoot),
                                            0, 0L, false);
@@ -2961,7 +2961,7 @@ internal static class ClanNetwork
             {
                 ClanRoster.Relationship outgoingWar = ClanRoster.RelationshipOf(
                     targetRoot, ClanRoster.IdOf(sourceRoot));
-                if (outgoingWar != null && outgoingWar.State == 3)
+                if (outgoingWar != null && outgoingWar.State == ClanRoster.Relationship.WarPending)
                 {
                     ClanRoster.SetRelationship(targetRoot, ClanRoster.IdOf(sourceRoot),
                                                0, 0L, false);
@@ -2971,12 +2971,12 @@ internal static class ClanNetwork
         // Offers are stored as incoming on the receiver, so its own responses treat them as the
         // other side's proposals.
         ClanRoster.SetRelationship(targetRoot, sourceClanId, state, expiresAt,
-                                   state == 1 || state == 3);
-        if (state == 2 || state == 5 || state == 0)
+                                   state == ClanRoster.Relationship.Pending || state == ClanRoster.Relationship.WarPending);
+        if (state == ClanRoster.Relationship.Allied || state == ClanRoster.Relationship.Ceasefire || state == 0)
         {
             ClanRoster.ClearTradeSharing(targetRoot, ClanRoster.IdOf(sourceRoot));
         }
-        if (state == 5 || (state == 0 &&
+        if (state == ClanRoster.Relationship.Ceasefire || (state == 0 &&
             (action == "war-ended" || action == "war-offer-cancelled")))
         {
             ClanRoster.RaidWindow endedRaid =
