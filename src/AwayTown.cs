@@ -135,7 +135,7 @@ namespace Innangard
             foreach (ZDO person in Utangard.PeopleOf(record))
             {
                 if (person.GetBool("inn_respawning", false)) continue;
-                if (person.GetInt("inn_role", 0) == 5) continue;
+                if (person.GetInt("inn_role", 0) == (int)SettlerRole.Follower) continue;
                 if (person.GetLong("inn_crew_voyage", 0L) != 0L) continue;
                 if (person.GetZDOID("inn_caravan_of") != ZDOID.None) continue;
                 if (person.GetLong("inn_road_crew", 0L) != 0L) continue;

@@ -1226,9 +1226,8 @@ internal static class ChestPlan {
             var line = plan.Kinds[k];
             line.Anchor = Group.Centre;
             if (line.Kind == StockCategories.Kind.Material) {
-                // Residents of role index 1 or 4 decide whether material is anchored at the gate
-                // first.
-                var gathered = roles[1] + roles[4] > 0;
+                // Lumberjacks and miners decide whether material is anchored at the gate first.
+                var gathered = roles[(int)SettlerRole.Lumberjack] + roles[(int)SettlerRole.Miner] > 0;
                 line.Anchor = gathered && plan.Anchors.ContainsKey(Group.Gate)
                     ? Group.Gate
                     : plan.Anchors.ContainsKey(Group.Smithy)
