@@ -54,12 +54,12 @@ namespace Innangard
             // "62:05".
             int remaining = (int)Math.Ceiling(Math.Max(0L, deadline - DateTime.UtcNow.Ticks) / 10000000.0);
             string clock = string.Format("{0:00}:{1:00}", remaining / 60, remaining % 60);
-            return string.Format(((Localization)(object)Localization.instance).Localize("$inn_doing_back_in"), (object)clock);
+            return string.Format(Localization.instance.Localize("$inn_doing_back_in"), clock);
         }
 
         internal static string FormatAwayStatus(ZDO zdo)
         {
-            if ((object)zdo == null)
+            if (zdo == null)
             {
                 return string.Empty;
             }
@@ -88,7 +88,7 @@ namespace Innangard
             // Uses the same rounding as FormatRespawnStatus: 0.4 s left shows "00:01", and a
             // passed deadline shows "00:00".
             int remaining = (int)Math.Ceiling(Math.Max(0L, deadline - DateTime.UtcNow.Ticks) / 10000000.0);
-            return string.Format(((Localization)(object)Localization.instance).Localize(key), (object)string.Format("{0:00}:{1:00}", remaining / 60, remaining % 60));
+            return string.Format(Localization.instance.Localize(key), string.Format("{0:00}:{1:00}", remaining / 60, remaining % 60));
         }
 
         internal void MaintainRespawn()
@@ -101,7 +101,7 @@ namespace Innangard
             // Stays away until the deadline has passed. When a container is present, it must also
             // be Bound. Dormancy and the sweep above run before this check, so the settler is kept
             // hidden on every tick of the wait.
-            if (num > uTC.Ticks || ((Object)(object)_settler._container != (Object)null && !_settler._container.Bound))
+            if (num > uTC.Ticks || (_settler._container != null && !_settler._container.Bound))
             {
                 return;
             }
@@ -109,9 +109,9 @@ namespace Innangard
             // stone and not where it fell.
             PlaceAt(_settler.Home + BesideTheFrithstone);
             Reappear();
-            if ((Object)(object)_settler._body != (Object)null)
+            if (_settler._body != null)
             {
-                ((Character)_settler._body).SetHealth(((Character)_settler._body).GetMaxHealth());
+                _settler._body.SetHealth(_settler._body.GetMaxHealth());
             }
             state = SettlerPersistence.Of(_settler._nview.GetZDO());
             state.Respawning = false;
@@ -124,15 +124,15 @@ namespace Innangard
 
         private void PlaceAt(Vector3 position)
         {
-            ((Component)(object)_settler).transform.position = position;
+            _settler.transform.position = position;
             _settler._nview.GetZDO().SetPosition(position);
             Character body = _settler._body;
-            if (!((Object)(object)body == (Object)null) && !((Object)(object)((Character)body).m_body == (Object)null))
+            if (!(body == null) && !(body.m_body == null))
             {
-                ((Character)body).m_body.position = position;
-                if (!((Character)body).m_body.isKinematic)
+                body.m_body.position = position;
+                if (!body.m_body.isKinematic)
                 {
-                    ((Character)body).m_body.linearVelocity = Vector3.zero;
+                    body.m_body.linearVelocity = Vector3.zero;
                 }
             }
         }
@@ -146,8 +146,8 @@ namespace Innangard
         {
             if (!_respawnHidden)
             {
-                _hiddenRenderers = ((Component)(object)_settler).GetComponentsInChildren<Renderer>(true).ToDictionary((Renderer renderer) => renderer, (Renderer renderer) => renderer.enabled);
-                _hiddenColliders = ((Component)(object)_settler).GetComponentsInChildren<Collider>(true).ToDictionary((Collider collider) => collider, (Collider collider) => collider.enabled);
+                _hiddenRenderers = _settler.GetComponentsInChildren<Renderer>(true).ToDictionary((Renderer renderer) => renderer, (Renderer renderer) => renderer.enabled);
+                _hiddenColliders = _settler.GetComponentsInChildren<Collider>(true).ToDictionary((Collider collider) => collider, (Collider collider) => collider.enabled);
                 foreach (Renderer key in _hiddenRenderers.Keys)
                 {
                     key.enabled = false;
@@ -156,24 +156,24 @@ namespace Innangard
                 {
                     key2.enabled = false;
                 }
-                if ((Object)(object)_settler._ai != (Object)null)
+                if (_settler._ai != null)
                 {
-                    _aiWasEnabled = ((Behaviour)(object)_settler._ai).enabled;
-                    ((Behaviour)(object)_settler._ai).enabled = false;
+                    _aiWasEnabled = _settler._ai.enabled;
+                    _settler._ai.enabled = false;
                 }
                 Character body = _settler._body;
-                if (!((Object)(object)body == (Object)null) && !((Object)(object)((Character)body).m_body == (Object)null))
+                if (!(body == null) && !(body.m_body == null))
                 {
-                    _bodyWasEnabled = ((Behaviour)(object)_settler._body).enabled;
-                    _bodyWasKinematic = ((Character)body).m_body.isKinematic;
+                    _bodyWasEnabled = _settler._body.enabled;
+                    _bodyWasKinematic = body.m_body.isKinematic;
                     // Velocity is cleared while the body is still dynamic, then the body is made
                     // kinematic and frozen where it stands.
-                    if (!((Character)body).m_body.isKinematic)
+                    if (!body.m_body.isKinematic)
                     {
-                        ((Character)body).m_body.linearVelocity = Vector3.zero;
+                        body.m_body.linearVelocity = Vector3.zero;
                     }
-                    ((Character)body).m_body.isKinematic = true;
-                    ((Behaviour)(object)_settler._body).enabled = false;
+                    body.m_body.isKinematic = true;
+                    _settler._body.enabled = false;
                 }
                 _respawnHidden = true;
             }
@@ -191,10 +191,10 @@ namespace Innangard
                 return;
             }
             _nextDormantSweep = Time.time + 0.5f;
-            Renderer[] componentsInChildren = ((Component)(object)_settler).GetComponentsInChildren<Renderer>(true);
+            Renderer[] componentsInChildren = _settler.GetComponentsInChildren<Renderer>(true);
             foreach (Renderer val in componentsInChildren)
             {
-                if (!((Object)(object)val == (Object)null) && val.enabled)
+                if (!(val == null) && val.enabled)
                 {
                     if (!_hiddenRenderers.ContainsKey(val))
                     {
@@ -215,27 +215,27 @@ namespace Innangard
             {
                 foreach (KeyValuePair<Renderer, bool> hiddenRenderer in _hiddenRenderers)
                 {
-                    if ((Object)(object)hiddenRenderer.Key != (Object)null)
+                    if (hiddenRenderer.Key != null)
                     {
                         hiddenRenderer.Key.enabled = hiddenRenderer.Value;
                     }
                 }
                 foreach (KeyValuePair<Collider, bool> hiddenCollider in _hiddenColliders)
                 {
-                    if ((Object)(object)hiddenCollider.Key != (Object)null)
+                    if (hiddenCollider.Key != null)
                     {
                         hiddenCollider.Key.enabled = hiddenCollider.Value;
                     }
                 }
-                if ((Object)(object)_settler._ai != (Object)null)
+                if (_settler._ai != null)
                 {
-                    ((Behaviour)(object)_settler._ai).enabled = _aiWasEnabled;
+                    _settler._ai.enabled = _aiWasEnabled;
                 }
                 Character body = _settler._body;
-                if (!((Object)(object)body == (Object)null) && !((Object)(object)((Character)body).m_body == (Object)null))
+                if (!(body == null) && !(body.m_body == null))
                 {
-                    ((Character)body).m_body.isKinematic = _bodyWasKinematic;
-                    ((Behaviour)(object)_settler._body).enabled = _bodyWasEnabled;
+                    body.m_body.isKinematic = _bodyWasKinematic;
+                    _settler._body.enabled = _bodyWasEnabled;
                 }
                 _respawnHidden = false;
             }
@@ -258,21 +258,21 @@ namespace Innangard
             try
             {
                 GameObject prefab = PrefabManager.Instance?.GetPrefab("Player_tombstone");
-                if ((Object)(object)prefab == (Object)null)
+                if (prefab == null)
                 {
                     return false;
                 }
                 // Uses the body's centre when there is one, otherwise a point 0.7 m above the
                 // settler's origin.
-                Vector3 position = (((Object)(object)_settler._body != (Object)null) ? ((Character)_settler._body).GetCenterPoint() : (((Component)(object)_settler).transform.position + Vector3.up * 0.7f));
-                val = Object.Instantiate<GameObject>(prefab, position, ((Component)(object)_settler).transform.rotation);
+                Vector3 position = ((_settler._body != null) ? _settler._body.GetCenterPoint() : (_settler.transform.position + Vector3.up * 0.7f));
+                val = Object.Instantiate<GameObject>(prefab, position, _settler.transform.rotation);
                 TombStone component = val?.GetComponent<TombStone>();
                 Container component2 = val?.GetComponent<Container>();
                 ZNetView component3 = val?.GetComponent<ZNetView>();
                 Inventory inventory = component2?.GetInventory();
                 // The new grave's view must be valid and owned here, or its inventory and ZDO
                 // writes would not stick.
-                if ((Object)(object)component == (Object)null || (Object)(object)component2 == (Object)null || inventory == null || (Object)(object)component3 == (Object)null || !component3.IsValid() || !component3.IsOwner())
+                if (component == null || component2 == null || inventory == null || component3 == null || !component3.IsValid() || !component3.IsOwner())
                 {
                     DestroyDeathGrave(val);
                     return false;
@@ -299,9 +299,9 @@ namespace Innangard
                 gravePosition = position;
                 return true;
             }
-            catch (Exception value)
+            catch (Exception e)
             {
-                Jotunn.Logger.LogWarning((object)("Innangard: could not create " + _settler.PanelName + "'s cargo grave: " + value.Message));
+                Jotunn.Logger.LogWarning("Innangard: could not create " + _settler.PanelName + "'s cargo grave: " + e.Message);
                 DestroyDeathGrave(val);
                 return false;
             }
@@ -313,18 +313,18 @@ namespace Innangard
         /// </summary>
         private static void DestroyDeathGrave(GameObject graveObject)
         {
-            if ((Object)(object)graveObject == (Object)null)
+            if (graveObject == null)
             {
                 return;
             }
             ZNetView component = graveObject.GetComponent<ZNetView>();
-            if ((Object)(object)component != (Object)null && component.IsValid() && component.IsOwner())
+            if (component != null && component.IsValid() && component.IsOwner())
             {
                 component.Destroy();
             }
             else
             {
-                Object.Destroy((Object)(object)graveObject);
+                Object.Destroy(graveObject);
             }
         }
 
@@ -398,20 +398,20 @@ namespace Innangard
         internal bool TryCreateRespawnReplacement(string inventoryData)
         {
             GameObject prefab = PrefabManager.Instance?.GetPrefab("Innangard_Settler");
-            if ((Object)(object)prefab == (Object)null)
+            if (prefab == null)
             {
                 return false;
             }
             Vector3 home = _settler.Home;
             Vector3 val = home + BesideTheFrithstone;
-            GameObject val2 = Object.Instantiate<GameObject>(prefab, val, ((Component)(object)_settler).transform.rotation);
+            GameObject val2 = Object.Instantiate<GameObject>(prefab, val, _settler.transform.rotation);
             ZNetView component = val2?.GetComponent<ZNetView>();
             SettlerController component2 = val2?.GetComponent<SettlerController>();
-            if ((Object)(object)component == (Object)null || !component.IsValid() || (Object)(object)component2 == (Object)null)
+            if (component == null || !component.IsValid() || component2 == null)
             {
-                if ((Object)(object)val2 != (Object)null)
+                if (val2 != null)
                 {
-                    Object.Destroy((Object)(object)val2);
+                    Object.Destroy(val2);
                 }
                 return false;
             }
@@ -538,9 +538,9 @@ namespace Innangard
                 _reportGiveUpAt = Time.time + 60f;
             }
             SettlerController settlerController = NearestGuard();
-            if ((Object)(object)settlerController == (Object)null || Time.time > _reportGiveUpAt)
+            if (settlerController == null || Time.time > _reportGiveUpAt)
             {
-                ForgetIncident(((Object)(object)settlerController == (Object)null) ? "there is no guard in the settlement to tell" : "it could not get to a guard");
+                ForgetIncident((settlerController == null) ? "there is no guard in the settlement to tell" : "it could not get to a guard");
                 return false;
             }
             if (_settler.DistanceTo(settlerController.Position) > 3f)
@@ -591,7 +591,7 @@ namespace Innangard
             float num = float.MaxValue;
             foreach (SettlerController instance in SettlerController.Instances)
             {
-                if (!((Object)(object)instance == (Object)null) && !((Object)(object)instance == (Object)(object)_settler) && instance.IsValidSettler && !instance.IsRespawning && instance.Role == SettlerRole.Guard && !(Vector3.Distance(instance.Home, _settler.Home) > 1f))
+                if (!(instance == null) && !(instance == _settler) && instance.IsValidSettler && !instance.IsRespawning && instance.Role == SettlerRole.Guard && !(Vector3.Distance(instance.Home, _settler.Home) > 1f))
                 {
                     float num2 = _settler.DistanceTo(instance.Position);
                     if (num2 < num)
@@ -629,13 +629,13 @@ namespace Innangard
                 return false;
             }
             Container val = FindGrave(grave, vector);
-            if ((Object)(object)val == (Object)null)
+            if (val == null)
             {
                 // The grave may not be loaded yet, so it is looked for again in 20 s.
                 NextGraveCheck = Time.time + 20f;
                 return false;
             }
-            if (!_settler.CanReachGrave(((Component)(object)val).gameObject))
+            if (!_settler.CanReachGrave(val.gameObject))
             {
                 return WalkToGrave(val);
             }
@@ -667,12 +667,12 @@ namespace Innangard
                 GraveWalkSince = 0f;
                 GraveGiveUpUntil = Time.time + 240f;
                 NextGraveCheck = Time.time + 20f;
-                Vector3 position = ((Component)(object)grave).transform.position;
+                Vector3 position = grave.transform.position;
                 // The "{4f:0} minutes" in the log matches the 240 s rest.
                 Diagnostics.Log($"Innangard[grave]: {_settler.PanelName} could not get within reach of its grave at {position.x:0},{position.y:0},{position.z:0} in {45f:0}s of walking ({_settler.DistanceTo(position):0.0}m off now); leaving it for {4f:0} minutes");
                 return false;
             }
-            _settler.ApproachStorage(((Component)(object)grave).gameObject, false);
+            _settler.ApproachStorage(grave.gameObject, false);
             if (_settler._ai.PathBlocked)
             {
                 GraveWalkSince = 0f;
@@ -702,7 +702,7 @@ namespace Innangard
             }
             int num = 0;
             // Iterates over a copy because items are removed from the inventory inside the loop.
-            foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)inventory.GetAllItems()))
+            foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
             {
                 if (item != null)
                 {
@@ -726,7 +726,7 @@ namespace Innangard
             // Only an emptied grave is destroyed, forgotten and recorded in the saga.
             if (inventory.NrOfItems() == 0)
             {
-                DestroyDeathGrave(((Component)(object)grave).gameObject);
+                DestroyDeathGrave(grave.gameObject);
                 ForgetGrave("emptied");
                 _settler.Saga.Record(SagaKind.RecoveredGrave, null, 0);
                 _settler.SayMoment("grave");
@@ -748,15 +748,15 @@ namespace Innangard
             float num = float.MaxValue;
             foreach (Container item in SceneObjectCache.Get<Container>(1f))
             {
-                if (excluded != null && excluded.Contains(((Object)item).GetInstanceID()))
+                if (excluded != null && excluded.Contains(item.GetInstanceID()))
                 {
                     continue;
                 }
-                if (!IsAbandonedGrave(item) || !_settler.InSettlementArea(((Component)item).transform.position))
+                if (!IsAbandonedGrave(item) || !_settler.InSettlementArea(item.transform.position))
                 {
                     continue;
                 }
-                float num2 = _settler.DistanceTo(((Component)item).transform.position);
+                float num2 = _settler.DistanceTo(item.transform.position);
                 if (!(num2 >= num))
                 {
                     num = num2;
@@ -776,22 +776,22 @@ namespace Innangard
                 return false;
             }
             ZNetView mNview = grave.m_nview;
-            if ((Object)(object)mNview == (Object)null || !((ZNetView)mNview).IsValid())
+            if (mNview == null || !mNview.IsValid())
             {
                 return false;
             }
-            if (!((ZNetView)mNview).IsOwner())
+            if (!mNview.IsOwner())
             {
-                ((ZNetView)mNview).ClaimOwnership();
+                mNview.ClaimOwnership();
             }
             Inventory inventory = grave.GetInventory();
             if (inventory == null || inventory.NrOfItems() == 0)
             {
-                DestroyDeathGrave(((Component)(object)grave).gameObject);
+                DestroyDeathGrave(grave.gameObject);
                 return true;
             }
             int num = 0;
-            foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)inventory.GetAllItems()))
+            foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
             {
                 if (item != null)
                 {
@@ -812,7 +812,7 @@ namespace Innangard
             }
             if (inventory.NrOfItems() == 0)
             {
-                DestroyDeathGrave(((Component)(object)grave).gameObject);
+                DestroyDeathGrave(grave.gameObject);
             }
             // Returns false only when nothing fitted and items remain.
             if (num <= 0)
@@ -824,7 +824,7 @@ namespace Innangard
 
         internal static void MarkSettlerGrave(ZNetView view)
         {
-            if (!((Object)(object)view == (Object)null) && view.IsValid())
+            if (!(view == null) && view.IsValid())
             {
                 view.GetZDO().Set(SettlerGraveKey, true);
             }
@@ -837,9 +837,9 @@ namespace Innangard
         /// </summary>
         internal static bool IsSettlerGrave(Container grave)
         {
-            TombStone component = ((Component)(object)grave)?.GetComponent<TombStone>();
+            TombStone component = grave?.GetComponent<TombStone>();
             ZNetView val = ((grave != null) ? grave.m_nview : null);
-            if ((Object)(object)component == (Object)null || (Object)(object)val == (Object)null || !val.IsValid())
+            if (component == null || val == null || !val.IsValid())
             {
                 return false;
             }
@@ -853,20 +853,20 @@ namespace Innangard
             {
                 return false;
             }
-            if ((Object)(object)Player.m_localPlayer != (Object)null && text == Player.m_localPlayer.GetPlayerName())
+            if (Player.m_localPlayer != null && text == Player.m_localPlayer.GetPlayerName())
             {
                 return false;
             }
             foreach (Player allPlayer in Player.GetAllPlayers())
             {
-                if ((Object)(object)allPlayer != (Object)null && text == allPlayer.GetPlayerName())
+                if (allPlayer != null && text == allPlayer.GetPlayerName())
                 {
                     return false;
                 }
             }
             foreach (SettlerController instance in SettlerController.Instances)
             {
-                if (!((Object)(object)instance == (Object)null) && (text == instance.PanelName || text == instance.DisplayName))
+                if (!(instance == null) && (text == instance.PanelName || text == instance.DisplayName))
                 {
                     return true;
                 }
@@ -880,19 +880,19 @@ namespace Innangard
         /// </summary>
         private static bool IsAbandonedGrave(Container grave)
         {
-            if ((Object)(object)grave == (Object)null || !((Component)grave).gameObject.activeInHierarchy || (Object)(object)grave.m_nview == (Object)null || !grave.m_nview.IsValid() || (Object)(object)((Component)(object)grave).GetComponent<TombStone>() == (Object)null || !IsSettlerGrave(grave))
+            if (grave == null || !grave.gameObject.activeInHierarchy || grave.m_nview == null || !grave.m_nview.IsValid() || grave.GetComponent<TombStone>() == null || !IsSettlerGrave(grave))
             {
                 return false;
             }
             ZDOID uid = grave.m_nview.GetZDO().m_uid;
             foreach (SettlerController instance in SettlerController.Instances)
             {
-                if (!((Object)(object)instance == (Object)null) && instance.IsValidSettler && !((Object)(object)instance._nview == (Object)null) && instance._nview.IsValid() && SettlerPersistence.Of(instance._nview.GetZDO()).Grave == uid)
+                if (!(instance == null) && instance.IsValidSettler && !(instance._nview == null) && instance._nview.IsValid() && SettlerPersistence.Of(instance._nview.GetZDO()).Grave == uid)
                 {
                     return false;
                 }
             }
-            if ((object)grave.GetInventory() != null)
+            if (grave.GetInventory() != null)
             {
                 return grave.GetInventory().NrOfItems() > 0;
             }
@@ -905,14 +905,14 @@ namespace Innangard
         /// </summary>
         private Container FindGrave(ZDOID graveId, Vector3 gravePosition)
         {
-            Container val = (((Object)(object)ZNetScene.instance != (Object)null) ? ZNetScene.instance.FindInstance(graveId)?.GetComponent<Container>() : null);
-            if ((Object)(object)val != (Object)null)
+            Container val = ((ZNetScene.instance != null) ? ZNetScene.instance.FindInstance(graveId)?.GetComponent<Container>() : null);
+            if (val != null)
             {
                 return val;
             }
             foreach (Container item in SceneObjectCache.Get<Container>(1f))
             {
-                if ((Object)(object)item == (Object)null || (Object)(object)item.m_nview == (Object)null || !item.m_nview.IsValid() || (Object)(object)((Component)item).GetComponent<TombStone>() == (Object)null || !IsSettlerGrave(item) || !(Utils.DistanceXZ(((Component)item).transform.position, gravePosition) <= 4f))
+                if (item == null || item.m_nview == null || !item.m_nview.IsValid() || item.GetComponent<TombStone>() == null || !IsSettlerGrave(item) || !(Utils.DistanceXZ(item.transform.position, gravePosition) <= 4f))
                 {
                     continue;
                 }
