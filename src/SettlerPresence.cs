@@ -96,12 +96,11 @@ namespace Innangard
             EnterRespawnDormancy();
             SweepDormantRenderers();
             SettlerPersistence state = SettlerPersistence.Of(_settler._nview.GetZDO());
-            long num = state.RespawnAt;
-            DateTime uTC = DateTime.UtcNow;
+            long deadline = state.RespawnAt;
             // Stays away until the deadline has passed. When a container is present, it must also
             // be Bound. Dormancy and the sweep above run before this check, so the settler is kept
             // hidden on every tick of the wait.
-            if (num > uTC.Ticks || (_settler._container != null && !_settler._container.Bound))
+            if (deadline > DateTime.UtcNow.Ticks || (_settler._container != null && !_settler._container.Bound))
             {
                 return;
             }
@@ -148,13 +147,13 @@ namespace Innangard
             {
                 _hiddenRenderers = _settler.GetComponentsInChildren<Renderer>(true).ToDictionary((Renderer renderer) => renderer, (Renderer renderer) => renderer.enabled);
                 _hiddenColliders = _settler.GetComponentsInChildren<Collider>(true).ToDictionary((Collider collider) => collider, (Collider collider) => collider.enabled);
-                foreach (Renderer key in _hiddenRenderers.Keys)
+                foreach (Renderer renderer in _hiddenRenderers.Keys)
                 {
-                    key.enabled = false;
+                    renderer.enabled = false;
                 }
-                foreach (Collider key2 in _hiddenColliders.Keys)
+                foreach (Collider collider in _hiddenColliders.Keys)
                 {
-                    key2.enabled = false;
+                    collider.enabled = false;
                 }
                 if (_settler._ai != null)
                 {
@@ -191,16 +190,15 @@ namespace Innangard
                 return;
             }
             _nextDormantSweep = Time.time + 0.5f;
-            Renderer[] componentsInChildren = _settler.GetComponentsInChildren<Renderer>(true);
-            foreach (Renderer val in componentsInChildren)
+            foreach (Renderer renderer in _settler.GetComponentsInChildren<Renderer>(true))
             {
-                if (!(val == null) && val.enabled)
+                if (!(renderer == null) && renderer.enabled)
                 {
-                    if (!_hiddenRenderers.ContainsKey(val))
+                    if (!_hiddenRenderers.ContainsKey(renderer))
                     {
-                        _hiddenRenderers[val] = true;
+                        _hiddenRenderers[renderer] = true;
                     }
-                    val.enabled = false;
+                    renderer.enabled = false;
                 }
             }
         }
@@ -254,7 +252,7 @@ namespace Innangard
             {
                 return true;
             }
-            GameObject val = null;
+            GameObject graveObject = null;
             try
             {
                 GameObject prefab = PrefabManager.Instance?.GetPrefab("Player_tombstone");
@@ -265,16 +263,16 @@ namespace Innangard
                 // Uses the body's centre when there is one, otherwise a point 0.7 m above the
                 // settler's origin.
                 Vector3 position = ((_settler._body != null) ? _settler._body.GetCenterPoint() : (_settler.transform.position + Vector3.up * 0.7f));
-                val = Object.Instantiate<GameObject>(prefab, position, _settler.transform.rotation);
-                TombStone component = val?.GetComponent<TombStone>();
-                Container component2 = val?.GetComponent<Container>();
-                ZNetView component3 = val?.GetComponent<ZNetView>();
-                Inventory inventory = component2?.GetInventory();
+                graveObject = Object.Instantiate<GameObject>(prefab, position, _settler.transform.rotation);
+                TombStone tombStone = graveObject?.GetComponent<TombStone>();
+                Container container = graveObject?.GetComponent<Container>();
+                ZNetView view = graveObject?.GetComponent<ZNetView>();
+                Inventory inventory = container?.GetInventory();
                 // The new grave's view must be valid and owned here, or its inventory and ZDO
                 // writes would not stick.
-                if (component == null || component2 == null || inventory == null || component3 == null || !component3.IsValid() || !component3.IsOwner())
+                if (tombStone == null || container == null || inventory == null || view == null || !view.IsValid() || !view.IsOwner())
                 {
-                    DestroyDeathGrave(val);
+                    DestroyDeathGrave(graveObject);
                     return false;
                 }
                 foreach (ItemDrop.ItemData cargoItem in cargoItems)
@@ -286,23 +284,23 @@ namespace Innangard
                     // the whole grave is abandoned.
                     if (!inventory.AddItem(itemData, itemData.m_gridPos) && !inventory.AddItem(itemData))
                     {
-                        DestroyDeathGrave(val);
+                        DestroyDeathGrave(graveObject);
                         return false;
                     }
                 }
-                component.Setup(_settler.PanelName, _settler.OwnerId);
+                tombStone.Setup(_settler.PanelName, _settler.OwnerId);
                 // The mark lets IsSettlerGrave recognise this grave without relying on owner-name
                 // matching.
-                MarkSettlerGrave(component3);
-                component2.Save();
-                graveId = component3.GetZDO().m_uid;
+                MarkSettlerGrave(view);
+                container.Save();
+                graveId = view.GetZDO().m_uid;
                 gravePosition = position;
                 return true;
             }
             catch (Exception e)
             {
                 Jotunn.Logger.LogWarning("Innangard: could not create " + _settler.PanelName + "'s cargo grave: " + e.Message);
-                DestroyDeathGrave(val);
+                DestroyDeathGrave(graveObject);
                 return false;
             }
         }
@@ -317,10 +315,10 @@ namespace Innangard
             {
                 return;
             }
-            ZNetView component = graveObject.GetComponent<ZNetView>();
-            if (component != null && component.IsValid() && component.IsOwner())
+            ZNetView view = graveObject.GetComponent<ZNetView>();
+            if (view != null && view.IsValid() && view.IsOwner())
             {
-                component.Destroy();
+                view.Destroy();
             }
             else
             {
@@ -384,9 +382,9 @@ namespace Innangard
                     }
                 }
             }
-            ZPackage val = new ZPackage();
-            inventory.Save(val);
-            return val.GetBase64();
+            ZPackage package = new ZPackage();
+            inventory.Save(package);
+            return package.GetBase64();
         }
 
         /// <summary>
@@ -403,46 +401,42 @@ namespace Innangard
                 return false;
             }
             Vector3 home = _settler.Home;
-            Vector3 val = home + BesideTheFrithstone;
-            GameObject val2 = Object.Instantiate<GameObject>(prefab, val, _settler.transform.rotation);
-            ZNetView component = val2?.GetComponent<ZNetView>();
-            SettlerController component2 = val2?.GetComponent<SettlerController>();
-            if (component == null || !component.IsValid() || component2 == null)
+            Vector3 spawnPosition = home + BesideTheFrithstone;
+            GameObject replacement = Object.Instantiate<GameObject>(prefab, spawnPosition, _settler.transform.rotation);
+            ZNetView view = replacement?.GetComponent<ZNetView>();
+            SettlerController replacementController = replacement?.GetComponent<SettlerController>();
+            if (view == null || !view.IsValid() || replacementController == null)
             {
-                if (val2 != null)
+                if (replacement != null)
                 {
-                    Object.Destroy(val2);
+                    Object.Destroy(replacement);
                 }
                 return false;
             }
-            ZDO zDO = _settler._nview.GetZDO();
-            ZDO zDO2 = component.GetZDO();
-            Inherit(zDO, zDO2, home);
-            zDO2.Set(ZDOVars.s_items, inventoryData);
-            SettlerPersistence state = SettlerPersistence.Of(zDO2);
-            DateTime uTC = DateTime.UtcNow;
+            ZDO oldZdo = _settler._nview.GetZDO();
+            ZDO newZdo = view.GetZDO();
+            Inherit(oldZdo, newZdo, home);
+            newZdo.Set(ZDOVars.s_items, inventoryData);
+            SettlerPersistence state = SettlerPersistence.Of(newZdo);
             // Max(1, ...) keeps a zero or negative setting at one minute at least.
-            uTC = uTC.AddMinutes((float)Mathf.Max(1, InnConfig.RespawnMinutes.Value));
-            state.RespawnAt = uTC.Ticks;
+            state.RespawnAt = DateTime.UtcNow.AddMinutes((float)Mathf.Max(1, InnConfig.RespawnMinutes.Value)).Ticks;
             state.Respawning = true;
             // For a home this check matches, the configured minutes are replaced by Utangard's own
             // death timer.
             if (Utangard.HomeIs(home))
             {
-                double num = Utangard.DeathSeconds();
-                uTC = DateTime.UtcNow;
-                uTC = uTC.AddSeconds(num);
-                state.RespawnAt = uTC.Ticks;
-                Utangard.Fell(zDO2, num);
+                double seconds = Utangard.DeathSeconds();
+                state.RespawnAt = DateTime.UtcNow.AddSeconds(seconds).Ticks;
+                Utangard.Fell(newZdo, seconds);
             }
-            zDO2.SetPosition(val);
-            if (component2._inv != null)
+            newZdo.SetPosition(spawnPosition);
+            if (replacementController._inv != null)
             {
-                component2._inv.Load(new ZPackage(inventoryData));
+                replacementController._inv.Load(new ZPackage(inventoryData));
             }
-            component2.Presence.EnterRespawnDormancy();
+            replacementController.Presence.EnterRespawnDormancy();
             // Kept so the caller can reach the replacement's ZDO.
-            PendingRespawnZdo = zDO2;
+            PendingRespawnZdo = newZdo;
             return true;
         }
 
@@ -455,28 +449,28 @@ namespace Innangard
         {
             SettlerSkills.Flush(oldZdo);
             SettlerPersistence from = SettlerPersistence.Of(oldZdo);
-            SettlerPersistence settlerPersistence = SettlerPersistence.Of(newZdo);
-            settlerPersistence.OwnerId = _settler.OwnerId;
-            settlerPersistence.Home = home;
-            settlerPersistence.Name = _settler.DisplayName;
-            settlerPersistence.Identity = _settler.StableIdentity;
-            settlerPersistence.Role = (int)_settler.Role;
-            settlerPersistence.Flags = (int)_settler.Flags;
-            settlerPersistence.CaretakerDuties = (int)_settler.EnabledCaretakerDuties;
-            settlerPersistence.LumberjackMode = (int)_settler.LumberjackMode;
-            settlerPersistence.FarmerCrops = _settler.FarmerCropPermissions;
-            settlerPersistence.FarmerMode = (int)_settler.FarmerMode;
-            settlerPersistence.FarmerMarkersConfigured = _settler.FarmerMarkersConfigured;
-            settlerPersistence.FarmerMarkers = from.FarmerMarkers;
+            SettlerPersistence to = SettlerPersistence.Of(newZdo);
+            to.OwnerId = _settler.OwnerId;
+            to.Home = home;
+            to.Name = _settler.DisplayName;
+            to.Identity = _settler.StableIdentity;
+            to.Role = (int)_settler.Role;
+            to.Flags = (int)_settler.Flags;
+            to.CaretakerDuties = (int)_settler.EnabledCaretakerDuties;
+            to.LumberjackMode = (int)_settler.LumberjackMode;
+            to.FarmerCrops = _settler.FarmerCropPermissions;
+            to.FarmerMode = (int)_settler.FarmerMode;
+            to.FarmerMarkersConfigured = _settler.FarmerMarkersConfigured;
+            to.FarmerMarkers = from.FarmerMarkers;
             newZdo.Set("inn_farmer_markers_id", oldZdo.GetString("inn_farmer_markers_id", string.Empty));
-            settlerPersistence.FarmerStockTargets = _settler.FarmerStockTargets;
-            settlerPersistence.GuardShiftStart = from.GuardShiftStart;
-            settlerPersistence.GuardShiftEnd = from.GuardShiftEnd;
-            settlerPersistence.GuardShiftSet = from.GuardShiftSet;
-            settlerPersistence.GuardRoundConfigured = from.GuardRoundConfigured;
-            settlerPersistence.GuardRound = from.GuardRound;
-            settlerPersistence.FollowerCombatMode = from.FollowerCombatMode;
-            settlerPersistence.Radius = from.Radius;
+            to.FarmerStockTargets = _settler.FarmerStockTargets;
+            to.GuardShiftStart = from.GuardShiftStart;
+            to.GuardShiftEnd = from.GuardShiftEnd;
+            to.GuardShiftSet = from.GuardShiftSet;
+            to.GuardRoundConfigured = from.GuardRoundConfigured;
+            to.GuardRound = from.GuardRound;
+            to.FollowerCombatMode = from.FollowerCombatMode;
+            to.Radius = from.Radius;
             SettlerRole[] values = (SettlerRole[])Enum.GetValues(typeof(SettlerRole));
             foreach (SettlerRole role in values)
             {
@@ -486,15 +480,15 @@ namespace Innangard
             // A zero trait is not copied, so the replacement keeps whatever trait it already has.
             if (from.Trait != 0)
             {
-                settlerPersistence.Trait = from.Trait;
+                to.Trait = from.Trait;
             }
-            settlerPersistence.WeaponMode = from.WeaponMode;
-            settlerPersistence.Workstation = ZDOID.None;
-            settlerPersistence.Bed = ZDOID.None;
-            settlerPersistence.FollowerTarget = 0L;
-            settlerPersistence.FollowerTargetName = string.Empty;
-            settlerPersistence.FollowerMode = 0;
-            settlerPersistence.FollowerWaitPosition = home;
+            to.WeaponMode = from.WeaponMode;
+            to.Workstation = ZDOID.None;
+            to.Bed = ZDOID.None;
+            to.FollowerTarget = 0L;
+            to.FollowerTargetName = string.Empty;
+            to.FollowerMode = 0;
+            to.FollowerWaitPosition = home;
             SettlerLook.CopyAppearanceState(oldZdo, newZdo);
             StorageLink.CopyAssignment(oldZdo, newZdo);
             SettlerController.CopyNeedsState(oldZdo, newZdo);
@@ -505,10 +499,10 @@ namespace Innangard
         /// </summary>
         private static void CopyFloat(ZDO from, ZDO to, string key)
         {
-            float @float = from.GetFloat(key, 0f);
-            if (@float > 0f)
+            float value = from.GetFloat(key, 0f);
+            if (value > 0f)
             {
-                to.Set(key, @float);
+                to.Set(key, value);
             }
         }
 
@@ -523,9 +517,9 @@ namespace Innangard
             {
                 return false;
             }
-            ZDO zDO = _settler._nview.GetZDO();
-            SettlerPersistence settlerPersistence = SettlerPersistence.Of(zDO);
-            Vector3 fellAt = settlerPersistence.FellAt;
+            ZDO zdo = _settler._nview.GetZDO();
+            SettlerPersistence state = SettlerPersistence.Of(zdo);
+            Vector3 fellAt = state.FellAt;
             // A fall point within 1 m of the world origin counts as nothing to report. This is why
             // a handled report is cleared to Vector3.zero.
             if (fellAt.sqrMagnitude <= 1f)
@@ -535,35 +529,35 @@ namespace Innangard
             if (_reportGiveUpAt <= 0f)
             {
                 // The 60 s budget starts on the first call and is not extended by later ones.
-                _reportGiveUpAt = Time.time + 60f;
+                _reportGiveUpAt = Time.time + ReportPatience;
             }
-            SettlerController settlerController = NearestGuard();
-            if (settlerController == null || Time.time > _reportGiveUpAt)
+            SettlerController guard = NearestGuard();
+            if (guard == null || Time.time > _reportGiveUpAt)
             {
-                ForgetIncident((settlerController == null) ? "there is no guard in the settlement to tell" : "it could not get to a guard");
+                ForgetIncident((guard == null) ? "there is no guard in the settlement to tell" : "it could not get to a guard");
                 return false;
             }
-            if (_settler.DistanceTo(settlerController.Position) > 3f)
+            if (_settler.DistanceTo(guard.Position) > WithinEarshotOfAGuard)
             {
                 _settler.SetStatus("$inn_doing_report_incident");
                 // Stops at 2.4 m, inside the 3 m talking range checked above.
-                _settler.GoTo(settlerController.Position, 2.4f, true, SettlerWork.TargetKind.WorkTarget);
+                _settler.GoTo(guard.Position, 2.4f, true, SettlerWork.TargetKind.WorkTarget);
                 // A blocked path drops the report, but this tick still returns true.
                 if (_settler._ai.PathBlocked)
                 {
-                    ForgetIncident("it could not reach " + settlerController.PanelName);
+                    ForgetIncident("it could not reach " + guard.PanelName);
                 }
                 return true;
             }
             _settler.Hold();
-            _settler.FaceTowards(settlerController.Position);
+            _settler.FaceTowards(guard.Position);
             _settler.SetStatus("$inn_doing_report_incident");
             _settler.Company.PublishSocialLine(IncidentLine());
             // The integer Random.Range excludes its upper bound, so this picks answer 1 or 2.
-            settlerController.Company.PublishSocialLine("$inn_line_watch_answer_" + UnityEngine.Random.Range(1, 3));
+            guard.Company.PublishSocialLine("$inn_line_watch_answer_" + UnityEngine.Random.Range(1, 3));
             SettlementWatchCall.Raise(_settler.Home, _settler.OwnerId, fellAt, _settler.PanelName);
-            settlerPersistence = SettlerPersistence.Of(zDO);
-            settlerPersistence.FellAt = Vector3.zero;
+            state = SettlerPersistence.Of(zdo);
+            state.FellAt = Vector3.zero;
             _reportGiveUpAt = 0f;
             return true;
         }
@@ -588,15 +582,15 @@ namespace Innangard
         private SettlerController NearestGuard()
         {
             SettlerController result = null;
-            float num = float.MaxValue;
+            float nearest = float.MaxValue;
             foreach (SettlerController instance in SettlerController.Instances)
             {
                 if (!(instance == null) && !(instance == _settler) && instance.IsValidSettler && !instance.IsRespawning && instance.Role == SettlerRole.Guard && !(Vector3.Distance(instance.Home, _settler.Home) > 1f))
                 {
-                    float num2 = _settler.DistanceTo(instance.Position);
-                    if (num2 < num)
+                    float distance = _settler.DistanceTo(instance.Position);
+                    if (distance < nearest)
                     {
-                        num = num2;
+                        nearest = distance;
                         result = instance;
                     }
                 }
@@ -614,37 +608,37 @@ namespace Innangard
             {
                 return false;
             }
-            ZDO zDO = _settler._nview.GetZDO();
-            ZDOID grave = SettlerPersistence.Of(zDO).Grave;
+            ZDO zdo = _settler._nview.GetZDO();
+            ZDOID grave = SettlerPersistence.Of(zdo).Grave;
             if (grave == ZDOID.None)
             {
                 return false;
             }
-            Vector3 vector = SettlerPersistence.Of(zDO).GravePositionOr(_settler.Home);
+            Vector3 gravePosition = SettlerPersistence.Of(zdo).GravePositionOr(_settler.Home);
             // A grave more than 64 m from home, measured horizontally, is dropped for good rather
             // than retried.
-            if (Utils.DistanceXZ(vector, _settler.Home) > 64f)
+            if (Utils.DistanceXZ(gravePosition, _settler.Home) > GraveRecoveryRange)
             {
                 ForgetGrave("too far from home");
                 return false;
             }
-            Container val = FindGrave(grave, vector);
-            if (val == null)
+            Container container = FindGrave(grave, gravePosition);
+            if (container == null)
             {
                 // The grave may not be loaded yet, so it is looked for again in 20 s.
                 NextGraveCheck = Time.time + 20f;
                 return false;
             }
-            if (!_settler.CanReachGrave(val.gameObject))
+            if (!_settler.CanReachGrave(container.gameObject))
             {
-                return WalkToGrave(val);
+                return WalkToGrave(container);
             }
             // In reach now, so the walk and rest timers reset for any later grave.
             GraveGiveUpUntil = 0f;
             GraveWalkSince = 0f;
             _settler.Hold();
             _settler.SetStatus("$inn_status_recover_grave");
-            return EmptyGrave(val);
+            return EmptyGrave(container);
         }
 
         /// <summary>
@@ -662,14 +656,14 @@ namespace Innangard
             {
                 GraveWalkSince = Time.time;
             }
-            else if (Time.time - GraveWalkSince > 45f)
+            else if (Time.time - GraveWalkSince > GraveWalkPatience)
             {
                 GraveWalkSince = 0f;
-                GraveGiveUpUntil = Time.time + 240f;
+                GraveGiveUpUntil = Time.time + GraveUnreachableRest;
                 NextGraveCheck = Time.time + 20f;
                 Vector3 position = grave.transform.position;
                 // The "{4f:0} minutes" in the log matches the 240 s rest.
-                Diagnostics.Log($"Innangard[grave]: {_settler.PanelName} could not get within reach of its grave at {position.x:0},{position.y:0},{position.z:0} in {45f:0}s of walking ({_settler.DistanceTo(position):0.0}m off now); leaving it for {4f:0} minutes");
+                Diagnostics.Log($"Innangard[grave]: {_settler.PanelName} could not get within reach of its grave at {position.x:0},{position.y:0},{position.z:0} in {GraveWalkPatience:0}s of walking ({_settler.DistanceTo(position):0.0}m off now); leaving it for {4f:0} minutes");
                 return false;
             }
             _settler.ApproachStorage(grave.gameObject, false);
@@ -700,7 +694,7 @@ namespace Innangard
                 ForgetGrave("grave has no inventory");
                 return true;
             }
-            int num = 0;
+            int recovered = 0;
             // Iterates over a copy because items are removed from the inventory inside the loop.
             foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
             {
@@ -715,13 +709,13 @@ namespace Innangard
                         break;
                     }
                     inventory.RemoveItem(item);
-                    num++;
+                    recovered++;
                 }
             }
             grave.Save();
-            if (num > 0)
+            if (recovered > 0)
             {
-                Diagnostics.Log($"Innangard[grave]: {_settler.PanelName} recovered {num} item(s) " + "from its own grave");
+                Diagnostics.Log($"Innangard[grave]: {_settler.PanelName} recovered {recovered} item(s) " + "from its own grave");
             }
             // Only an emptied grave is destroyed, forgotten and recorded in the saga.
             if (inventory.NrOfItems() == 0)
@@ -745,7 +739,7 @@ namespace Innangard
         internal Container FindNearestAbandonedGrave(HashSet<int> excluded = null)
         {
             Container result = null;
-            float num = float.MaxValue;
+            float nearest = float.MaxValue;
             foreach (Container item in SceneObjectCache.Get<Container>(1f))
             {
                 if (excluded != null && excluded.Contains(item.GetInstanceID()))
@@ -756,10 +750,10 @@ namespace Innangard
                 {
                     continue;
                 }
-                float num2 = _settler.DistanceTo(item.transform.position);
-                if (!(num2 >= num))
+                float distance = _settler.DistanceTo(item.transform.position);
+                if (!(distance >= nearest))
                 {
-                    num = num2;
+                    nearest = distance;
                     result = item;
                 }
             }
@@ -775,14 +769,14 @@ namespace Innangard
             {
                 return false;
             }
-            ZNetView mNview = grave.m_nview;
-            if (mNview == null || !mNview.IsValid())
+            ZNetView view = grave.m_nview;
+            if (view == null || !view.IsValid())
             {
                 return false;
             }
-            if (!mNview.IsOwner())
+            if (!view.IsOwner())
             {
-                mNview.ClaimOwnership();
+                view.ClaimOwnership();
             }
             Inventory inventory = grave.GetInventory();
             if (inventory == null || inventory.NrOfItems() == 0)
@@ -790,7 +784,7 @@ namespace Innangard
                 DestroyDeathGrave(grave.gameObject);
                 return true;
             }
-            int num = 0;
+            int recovered = 0;
             foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
             {
                 if (item != null)
@@ -802,20 +796,20 @@ namespace Innangard
                         break;
                     }
                     inventory.RemoveItem(item);
-                    num++;
+                    recovered++;
                 }
             }
             grave.Save();
-            if (num > 0)
+            if (recovered > 0)
             {
-                Diagnostics.Log($"Innangard[grave]: caretaker {_settler.PanelName} recovered {num} item(s) from an abandoned grave");
+                Diagnostics.Log($"Innangard[grave]: caretaker {_settler.PanelName} recovered {recovered} item(s) from an abandoned grave");
             }
             if (inventory.NrOfItems() == 0)
             {
                 DestroyDeathGrave(grave.gameObject);
             }
             // Returns false only when nothing fitted and items remain.
-            if (num <= 0)
+            if (recovered <= 0)
             {
                 return inventory.NrOfItems() == 0;
             }
@@ -837,36 +831,36 @@ namespace Innangard
         /// </summary>
         internal static bool IsSettlerGrave(Container grave)
         {
-            TombStone component = grave?.GetComponent<TombStone>();
-            ZNetView val = ((grave != null) ? grave.m_nview : null);
-            if (component == null || val == null || !val.IsValid())
+            TombStone tombStone = grave?.GetComponent<TombStone>();
+            ZNetView view = ((grave != null) ? grave.m_nview : null);
+            if (tombStone == null || view == null || !view.IsValid())
             {
                 return false;
             }
-            ZDO zDO = val.GetZDO();
-            if (zDO.GetBool(SettlerGraveKey, false))
+            ZDO zdo = view.GetZDO();
+            if (zdo.GetBool(SettlerGraveKey, false))
             {
                 return true;
             }
-            string text = zDO.GetString(ZDOVars.s_ownerName, string.Empty);
-            if (string.IsNullOrEmpty(text))
+            string ownerName = zdo.GetString(ZDOVars.s_ownerName, string.Empty);
+            if (string.IsNullOrEmpty(ownerName))
             {
                 return false;
             }
-            if (Player.m_localPlayer != null && text == Player.m_localPlayer.GetPlayerName())
+            if (Player.m_localPlayer != null && ownerName == Player.m_localPlayer.GetPlayerName())
             {
                 return false;
             }
-            foreach (Player allPlayer in Player.GetAllPlayers())
+            foreach (Player player in Player.GetAllPlayers())
             {
-                if (allPlayer != null && text == allPlayer.GetPlayerName())
+                if (player != null && ownerName == player.GetPlayerName())
                 {
                     return false;
                 }
             }
             foreach (SettlerController instance in SettlerController.Instances)
             {
-                if (!(instance == null) && (text == instance.PanelName || text == instance.DisplayName))
+                if (!(instance == null) && (ownerName == instance.PanelName || ownerName == instance.DisplayName))
                 {
                     return true;
                 }
@@ -905,14 +899,14 @@ namespace Innangard
         /// </summary>
         private Container FindGrave(ZDOID graveId, Vector3 gravePosition)
         {
-            Container val = ((ZNetScene.instance != null) ? ZNetScene.instance.FindInstance(graveId)?.GetComponent<Container>() : null);
-            if (val != null)
+            Container found = ((ZNetScene.instance != null) ? ZNetScene.instance.FindInstance(graveId)?.GetComponent<Container>() : null);
+            if (found != null)
             {
-                return val;
+                return found;
             }
             foreach (Container item in SceneObjectCache.Get<Container>(1f))
             {
-                if (item == null || item.m_nview == null || !item.m_nview.IsValid() || item.GetComponent<TombStone>() == null || !IsSettlerGrave(item) || !(Utils.DistanceXZ(item.transform.position, gravePosition) <= 4f))
+                if (item == null || item.m_nview == null || !item.m_nview.IsValid() || item.GetComponent<TombStone>() == null || !IsSettlerGrave(item) || !(Utils.DistanceXZ(item.transform.position, gravePosition) <= GraveIsHere))
                 {
                     continue;
                 }
@@ -934,9 +928,9 @@ namespace Innangard
         {
             if (_settler.Valid && _settler._nview.IsOwner())
             {
-                SettlerPersistence settlerPersistence = SettlerPersistence.Of(_settler._nview.GetZDO());
-                settlerPersistence.Grave = ZDOID.None;
-                settlerPersistence.GravePosition = Vector3.zero;
+                SettlerPersistence state = SettlerPersistence.Of(_settler._nview.GetZDO());
+                state.Grave = ZDOID.None;
+                state.GravePosition = Vector3.zero;
             }
             NextGraveCheck = Time.time + 30f;
             Diagnostics.Log($"Innangard[grave]: {_settler.PanelName} stopped looking for its grave " + $"({reason})");
