@@ -27,36 +27,36 @@ internal sealed class SettlerNeeds {
         float meal    = SettlerTraits.MealWeight(trait);
         float threat  = SettlerTraits.ThreatWeight(trait);
         switch (key) {
-            case "$inn_because_rested":        return +8f;
-            case "$inn_because_missed_sleep":  return -14f;
+            case "$inn_because_rested":        return +Rested;
+            case "$inn_because_missed_sleep":  return -ShortOfSleep;
             // This is ShortOfSleep plus NoBedBesides: 14 + 8 = 22.
-            case "$inn_because_no_bed":        return -22f;
-            case "$inn_because_had_dinner":    return +5f * meal;
-            case "$inn_because_had_breakfast": return +5f * meal;
-            case "$inn_because_missed_dinner":    return -9f * meal;
-            case "$inn_because_missed_breakfast": return -9f * meal;
-            case "$inn_because_sat_to_eat":    return +2f;
-            case "$inn_because_mixed_meal":    return +3f;
-            case "$inn_because_rich_meal":     return +5f;
-            case "$inn_because_social_meal":   return +2f * SettlerTraits.SocialWeight(trait);
-            case "$inn_reason_lost_friend":        return -14f * threat;
-            case "$inn_reason_frithstone_struck":  return -10f * threat;
-            case "$inn_reason_walls_broken":       return -6f * threat;
-            case "$inn_because_safe": return +2f;
-            case "$inn_because_comfortable": return +3f;
-            case "$inn_because_bed_in_open": return -6f;
+            case "$inn_because_no_bed":        return -(ShortOfSleep + NoBedBesides);
+            case "$inn_because_had_dinner":    return +MealEaten * meal;
+            case "$inn_because_had_breakfast": return +MealEaten * meal;
+            case "$inn_because_missed_dinner":    return -MealMissed * meal;
+            case "$inn_because_missed_breakfast": return -MealMissed * meal;
+            case "$inn_because_sat_to_eat":    return +SatToEat;
+            case "$inn_because_mixed_meal":    return +MixedMeal;
+            case "$inn_because_rich_meal":     return +RichMeal;
+            case "$inn_because_social_meal":   return +InCompany * SettlerTraits.SocialWeight(trait);
+            case "$inn_reason_lost_friend":        return -FriendLost * threat;
+            case "$inn_reason_frithstone_struck":  return -FrithstoneStruck * threat;
+            case "$inn_reason_walls_broken":       return -WallsBroken * threat;
+            case "$inn_because_safe": return +Safe;
+            case "$inn_because_comfortable": return +Comfortable;
+            case "$inn_because_bed_in_open": return -BedInTheOpen;
             case "$inn_because_crowded_house": {
                 // This recomputes the crowding that ScoreTheBed charged. For example, 6 sleepers
                 // gives crowding 2, which is -4 points, and 9 sleepers gives crowding 5, which is
                 // -10 capped to -8. Max(1, ...) keeps the shown value at least -2 even when fewer
                 // than five sleep there now or the settler is no longer valid.
                 int crowding = (_settler.Valid ? SettlerLodging.SleepingUnderOneRoof(_settler) : 0) - 4;
-                return -Mathf.Min(8f, 2f * Mathf.Max(1, crowding));
+                return -Mathf.Min(CrowdedAtMost, PerOneTooMany * Mathf.Max(1, crowding));
             }
-            case "$inn_because_good_workshop":     return +2f;
-            case "$inn_because_scattered_workshop": return -4f;
-            case "$inn_because_equipped":   return +2f;
-            case "$inn_because_unequipped": return -5f;
+            case "$inn_because_good_workshop":     return +GoodWorkshop;
+            case "$inn_because_scattered_workshop": return -ScatteredWorkshop;
+            case "$inn_because_equipped":   return +Equipped;
+            case "$inn_because_unequipped": return -Unequipped;
             case "$inn_because_socialized":  return SettlerCompany.SocialBonus(trait);
             case "$inn_because_feasted":     return SettlerFeast.PointsGiven(_settler);
             case GiftReason:    return +4f;
@@ -523,7 +523,7 @@ internal sealed class SettlerNeeds {
             }
             Vector3 seat = fire.transform.position;
             // The fire must be within 12 m across and 4 m up or down from the bed.
-            if (Utils.DistanceXZ(seat, at) > 12f || Mathf.Abs(seat.y - at.y) > 4f) {
+            if (Utils.DistanceXZ(seat, at) > HearthAcross || Mathf.Abs(seat.y - at.y) > HearthUpDown) {
                 continue;
             }
             // An unfuelled fire gives no warmth.
@@ -574,11 +574,11 @@ internal sealed class SettlerNeeds {
         // nothing.
         switch (SettlerWorkshop.Judge(_settler)) {
             case SettlerWorkshop.Verdict.OneWorkshop:
-                delta += 2f;
+                delta += GoodWorkshop;
                 reasons.Add("$inn_because_good_workshop");
                 break;
             case SettlerWorkshop.Verdict.Scattered:
-                delta -= 4f;
+                delta -= ScatteredWorkshop;
                 reasons.Add("$inn_because_scattered_workshop");
                 break;
         }
