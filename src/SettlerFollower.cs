@@ -477,7 +477,7 @@ internal sealed class SettlerFollower
         // before acting.
         if (_settler._inv == null || _settler._inv.NrOfItems() != 0)
         {
-            ((Character)localPlayer).Message((MessageHud.MessageType)2, "$inn_sendaway_still_carrying", 0, null, false);
+            localPlayer.Message(MessageHud.MessageType.Center, "$inn_sendaway_still_carrying", 0, null, false);
             return false;
         }
 
@@ -782,7 +782,7 @@ internal sealed class SettlerFollower
         if (owner != null)
         {
             string text = Localization.instance.Localize("$inn_resident_walked_out");
-            owner.Message((MessageHud.MessageType)2, string.Format(text, _settler.DisplayName), 0, null, false);
+            owner.Message(MessageHud.MessageType.Center, string.Format(text, _settler.DisplayName), 0, null, false);
         }
         // Work and sleep stop, the meal seat is freed and the inventory is set down before the
         // property is released. Vanish then destroys the object, so nothing can be released after

@@ -106,8 +106,8 @@ namespace Innangard
             }
             state.Body = settlerOpen.GetComponent<Humanoid>();
             state.WasEquipped = true;
-            // The casts use Unity's equality, so a destroyed Humanoid compares as null.
-            if ((Object)state.Body != (Object)null && state.Body.IsItemEquiped(item))
+            // The test uses Unity's equality, so a destroyed Humanoid compares as null.
+            if (state.Body != null && state.Body.IsItemEquiped(item))
             {
                 state.Body.UnequipItem(item, triggerEquipEffects: false);
             }
@@ -123,7 +123,7 @@ namespace Innangard
         /// </summary>
         internal static void After(Inventory source, ItemDrop.ItemData item, State state)
         {
-            if (state.WasEquipped && (Object)state.Body != (Object)null && source != null && source.ContainsItem(item))
+            if (state.WasEquipped && state.Body != null && source != null && source.ContainsItem(item))
             {
                 state.Body.EquipItem(item, triggerEquipEffects: false);
             }
@@ -147,7 +147,7 @@ namespace Innangard
         internal static void UnmarkPlayer()
         {
             Player player = Player.m_localPlayer;
-            Inventory inventory = (Object)player != (Object)null ? player.GetInventory() : null;
+            Inventory inventory = player != null ? player.GetInventory() : null;
             if (inventory == null)
             {
                 return;
@@ -212,7 +212,7 @@ namespace Innangard
             [HarmonyPrefix]
             private static void Prefix(InventoryGui __instance)
             {
-                if ((Object)__instance == (Object)null || (Object)__instance.m_currentContainer == (Object)null)
+                if (__instance == null || __instance.m_currentContainer == null)
                 {
                     return;
                 }

@@ -504,7 +504,7 @@ internal sealed class SettlerSeats
         }
         int hits = Physics.RaycastNonAlloc(eye, delta / distance, LowHits, distance, CivilPathPlanner.ObstacleMask, QueryTriggerInteraction.Ignore);
         Piece piece = chair != null ? chair.GetComponentInParent<Piece>() : null;
-        Transform pieceOrChair = (piece != null ? (Transform)piece.transform : (chair != null ? (Transform)chair.transform : null));
+        Transform pieceOrChair = (piece != null ? piece.transform : (chair != null ? chair.transform : null));
         for (int i = 0; i < hits; i++)
         {
             Collider hit = LowHits[i].collider;
