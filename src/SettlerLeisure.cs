@@ -509,7 +509,7 @@ namespace Innangard
             _settler.Seats.StopWaitingSit(); // up from the bench in the rain, not sat through it
             _strollTo = cover;
             _pastime = Pastime.Sheltering;
-            _pastimeUntil = Time.time + 45f; // cap: someone else may take the place on the way
+            _pastimeUntil = Time.time + ShelterSecondsMax; // cap: someone else may take the place on the way
             _ground = Emotes.None;
             Diagnostics.Log($"Innangard[leisure]: {_settler.PanelName} made for cover from the rain, {_settler.DistanceTo(cover):0}m off");
             return true;

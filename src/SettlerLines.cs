@@ -233,7 +233,7 @@ namespace Innangard
         {
             // A negative Told counts as never told. Told 2 with age 3 and fading gives 0.25 × 0.42
             // ≈ 0.105; told 5 gives 0.031, raised to 0.05.
-            float weight = Mathf.Pow(0.5f, Mathf.Max(0, entry.Told));
+            float weight = Mathf.Pow(SagaToldFade, Mathf.Max(0, entry.Told));
             if (fades)
                 weight *= Mathf.Pow(SagaDayFade, entry.Age(today));
             return Mathf.Max(SagaLeast, weight);
