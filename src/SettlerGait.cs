@@ -323,7 +323,7 @@ namespace Innangard
 
             // A settler is returned as its body so it matches _lastLooked and the Humanoid check
             // in MaybeGreet.
-            return nearest is SettlerController sis ? sis._body : nearest;
+            return nearest is SettlerController settler ? settler._body : nearest;
         }
 
         // A greeting in passing: a player is greeted once, a settler of

@@ -22,18 +22,18 @@ namespace Innangard
             // A missing or invalid view is never free, so callers will not claim it.
             if (station == null || !station.IsValid()) return false;
             if (Shared(station)) return true;
-            ZDO zDO = station.GetZDO();
-            if (zDO == null) return false;
+            ZDO zdo = station.GetZDO();
+            if (zdo == null) return false;
 
             long now = DateTime.UtcNow.Ticks;
             // A lease another claimant asked for on this peer blocks until it expires, even before
             // the owner writes it into the ZDO.
-            if (Asked.TryGetValue(zDO.m_uid, out var ask) && ask.claimant != claimant && now <= ask.until) return false;
+            if (Asked.TryGetValue(zdo.m_uid, out var ask) && ask.claimant != claimant && now <= ask.until) return false;
 
-            ZDOID holder = zDO.GetZDOID(ClaimKey);
+            ZDOID holder = zdo.GetZDOID(ClaimKey);
             // Free when nobody holds it, the caller already holds it, or the stored expiry has
             // passed. A missing expiry reads as 0, which counts as expired.
-            return holder == ZDOID.None || holder == claimant || now > zDO.GetLong(ExpiryKey, 0L);
+            return holder == ZDOID.None || holder == claimant || now > zdo.GetLong(ExpiryKey, 0L);
         }
 
         internal static bool Take(ZNetView station, ZDOID claimant, float seconds)
@@ -41,13 +41,13 @@ namespace Innangard
             if (station == null || !station.IsValid()) return false;
             if (Shared(station)) return true;
             if (!IsFree(station, claimant)) return false;
-            ZDO zDO = station.GetZDO();
-            if (zDO == null) return false;
+            ZDO zdo = station.GetZDO();
+            if (zdo == null) return false;
 
-            PendingRelease.Remove(zDO.m_uid); // taking the lease supersedes a release queued behind it
+            PendingRelease.Remove(zdo.m_uid); // taking the lease supersedes a release queued behind it
             // Re-asking for a lease with plenty of time left is a no-op; Renew() extends it.
-            if (Remaining(zDO, claimant) > RetakeWithin) return true;
-            Write(station, zDO, claimant, DateTime.UtcNow.AddSeconds(seconds).Ticks);
+            if (Remaining(zdo, claimant) > RetakeWithin) return true;
+            Write(station, zdo, claimant, DateTime.UtcNow.AddSeconds(seconds).Ticks);
             return true;
         }
 
@@ -56,11 +56,11 @@ namespace Innangard
         internal static void Renew(ZNetView station, ZDOID claimant, float seconds)
         {
             if (station == null || !station.IsValid() || Shared(station)) return;
-            ZDO zDO = station.GetZDO();
-            if (zDO == null || !Holds(station, claimant)) return;
+            ZDO zdo = station.GetZDO();
+            if (zdo == null || !Holds(station, claimant)) return;
             // Only write once the lease runs low, so frequent calls stay reads.
-            if (Remaining(zDO, claimant) > Mathf.Min(seconds * 0.5f, RetakeWithin)) return;
-            Write(station, zDO, claimant, DateTime.UtcNow.AddSeconds(seconds).Ticks);
+            if (Remaining(zdo, claimant) > Mathf.Min(seconds * 0.5f, RetakeWithin)) return;
+            Write(station, zdo, claimant, DateTime.UtcNow.AddSeconds(seconds).Ticks);
         }
 
         // Whether the claimant currently holds the lease.
@@ -68,8 +68,8 @@ namespace Innangard
         {
             if (station == null || !station.IsValid()) return false;
             if (Shared(station)) return true;
-            ZDO zDO = station.GetZDO();
-            return zDO != null && Remaining(zDO, claimant) > 0f;
+            ZDO zdo = station.GetZDO();
+            return zdo != null && Remaining(zdo, claimant) > 0f;
         }
 
         // Hand the station back after a short grace period; taking it again within that period
@@ -77,12 +77,12 @@ namespace Innangard
         internal static void Release(ZNetView station, ZDOID claimant)
         {
             if (station == null || !station.IsValid() || Shared(station)) return;
-            ZDO zDO = station.GetZDO();
+            ZDO zdo = station.GetZDO();
             // Only a claimant with time left can queue a release; other callers are ignored.
-            if (zDO == null || Remaining(zDO, claimant) <= 0f) return;
+            if (zdo == null || Remaining(zdo, claimant) <= 0f) return;
             // A second Release on the same station replaces the queued entry and restarts the 1 s
             // grace period.
-            PendingRelease[zDO.m_uid] = (station, claimant, Time.time + ReleaseGrace);
+            PendingRelease[zdo.m_uid] = (station, claimant, Time.time + ReleaseGrace);
         }
 
         // Writes through the releases whose grace period has passed.
@@ -100,71 +100,71 @@ namespace Innangard
                 var entry = PendingRelease[uid];
                 PendingRelease.Remove(uid);
                 if (entry.station == null || !entry.station.IsValid()) continue;
-                ZDO zDO = entry.station.GetZDO();
+                ZDO zdo = entry.station.GetZDO();
                 // Only the holder may write its own release through.
-                if (zDO != null && Remaining(zDO, entry.claimant) > 0f) Write(entry.station, zDO, entry.claimant, 0L);
+                if (zdo != null && Remaining(zdo, entry.claimant) > 0f) Write(entry.station, zdo, entry.claimant, 0L);
             }
             Due.Clear();
         }
 
-        static float Remaining(ZDO zDO, ZDOID claimant)
+        static float Remaining(ZDO zdo, ZDOID claimant)
         {
             long now = DateTime.UtcNow.Ticks;
-            ZDOID holder = zDO.GetZDOID(ClaimKey);
-            long until = zDO.GetLong(ExpiryKey, 0L);
+            ZDOID holder = zdo.GetZDOID(ClaimKey);
+            long until = zdo.GetLong(ExpiryKey, 0L);
             // Ticks are 100 ns units; TimeSpan turns the difference into seconds.
             if (holder == claimant && until > now) return (float)TimeSpan.FromTicks(until - now).TotalSeconds;
             // A live lease in someone else's hand governs.
             if (holder != ZDOID.None && holder != claimant && until > now) return 0f;
             // A lease this settler just asked for counts until the owner's answer lands.
-            if (Asked.TryGetValue(zDO.m_uid, out var ask) && ask.claimant == claimant && ask.until > now)
+            if (Asked.TryGetValue(zdo.m_uid, out var ask) && ask.claimant == claimant && ask.until > now)
                 return (float)TimeSpan.FromTicks(ask.until - now).TotalSeconds;
             return 0f;
         }
 
-        static void Write(ZNetView station, ZDO zDO, ZDOID claimant, long until)
+        static void Write(ZNetView station, ZDO zdo, ZDOID claimant, long until)
         {
             // Remember the write locally until the owner's echo arrives, so racing claimants see it.
-            if (until > 0) Asked[zDO.m_uid] = (claimant, until);
-            else Asked.Remove(zDO.m_uid);
+            if (until > 0) Asked[zdo.m_uid] = (claimant, until);
+            else Asked.Remove(zdo.m_uid);
             // Clearing drops every unconfirmed local ask, not only stale ones. Racing claimants
             // may then briefly see a station as free.
             if (Asked.Count > 512) Asked.Clear(); // covers a station that vanishes before its echo lands
 
             // The owner, or a peer taking over a ZDO no one simulates, writes directly; every
             // other peer routes the change to the owner.
-            if (zDO.IsOwner() || Ownership.NobodyIsSimulating(zDO))
+            if (zdo.IsOwner() || Ownership.NobodyIsSimulating(zdo))
             {
-                if (!zDO.IsOwner()) zDO.SetOwner(ZDOMan.GetSessionID()); // claim the abandoned husk
-                Apply(zDO, claimant, until);
+                if (!zdo.IsOwner()) zdo.SetOwner(ZDOMan.GetSessionID()); // claim the abandoned husk
+                Apply(zdo, claimant, until);
                 return;
             }
             // Before Register has run, a non-owner's write stays only in the local Asked entry and
             // is never sent.
             if (ZRoutedRpc.instance == null || !_registered) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(zDO.GetOwner(), LeaseRpc, zDO.m_uid, claimant, until);
+            ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), LeaseRpc, zdo.m_uid, claimant, until);
         }
 
-        static void Apply(ZDO zDO, ZDOID claimant, long until)
+        static void Apply(ZDO zdo, ZDOID claimant, long until)
         {
-            ZDOID holder = zDO.GetZDOID(ClaimKey);
+            ZDOID holder = zdo.GetZDOID(ClaimKey);
             long now = DateTime.UtcNow.Ticks;
             // Never overwrite a live lease held by another claimant.
-            bool busy = holder != ZDOID.None && holder != claimant && zDO.GetLong(ExpiryKey, 0L) > now;
+            bool busy = holder != ZDOID.None && holder != claimant && zdo.GetLong(ExpiryKey, 0L) > now;
 
             // An until of 0 or less means release, and only the current holder's release clears
             // the keys.
             if (until <= 0L)
             {
-                if (holder == claimant) { zDO.Set(ClaimKey, ZDOID.None); zDO.Set(ExpiryKey, 0L); }
+                if (holder == claimant) { zdo.Set(ClaimKey, ZDOID.None); zdo.Set(ExpiryKey, 0L); }
                 return;
             }
             // A live lease held by another claimant wins, so the later of two racing claims is
             // dropped at the owner.
             if (busy) return;
 
-            zDO.Set(ClaimKey, claimant);
-            zDO.Set(ExpiryKey, until);
+            zdo.Set(ClaimKey, claimant);
+            zdo.Set(ExpiryKey, until);
         }
 
         internal static void Register()
@@ -180,10 +180,10 @@ namespace Innangard
         // Any peer may receive this; only the station's owner applies the write.
         static void RPC_Lease(long sender, ZDOID station, ZDOID claimant, long until)
         {
-            ZDO zDO = ZDOMan.instance?.GetZDO(station);
+            ZDO zdo = ZDOMan.instance?.GetZDO(station);
             // Peers that do not own the ZDO ignore the call, so only one peer writes the lease.
-            if (zDO == null || !zDO.IsValid() || !zDO.IsOwner()) return;
-            Apply(zDO, claimant, until);
+            if (zdo == null || !zdo.IsValid() || !zdo.IsOwner()) return;
+            Apply(zdo, claimant, until);
         }
 
         static bool Shared(ZNetView station)

@@ -66,10 +66,10 @@ namespace Innangard
             foreach (GameObject piece in CropCatalog.CultivablePieces().Where(piece => piece != null).Distinct().ToList())
             {
                 Plant sapling = piece != null ? piece.GetComponent<Plant>() : null;
-                Piece pieceom = piece != null ? piece.GetComponent<Piece>() : null;
+                Piece made = piece != null ? piece.GetComponent<Piece>() : null;
                 // The first requirement with an item and a positive amount is taken as the seed;
                 // any further costs are not recorded.
-                Piece.Requirement seedCost = pieceom?.m_resources?.FirstOrDefault(r => r?.m_resItem != null && r.m_amount > 0);
+                Piece.Requirement seedCost = made?.m_resources?.FirstOrDefault(r => r?.m_resItem != null && r.m_amount > 0);
 
                 if (sapling == null || seedCost == null || sapling.m_grownPrefabs == null)
                 {
