@@ -78,7 +78,7 @@ namespace Innangard
 
             LineFact hungry = Facts.AnyReason("$inn_because_missed_dinner",
                 "$inn_because_missed_breakfast");
-            SettlerLines.Monologue("inn_line_event_hungry", 3, 45f).When(hungry);
+            SettlerLines.Monologue("inn_line_event_hungry", 3, EventWeight).When(hungry);
             LineFact fed = Facts.AnyReason("$inn_because_had_dinner", "$inn_because_had_breakfast");
             // Fed lines are suppressed while any hungry reason holds, so the two never compete.
             SettlerLines.Monologue("inn_line_event_fed", 2, 22f)
@@ -86,11 +86,11 @@ namespace Innangard
 
             // Adjacent mood bands share the endpoints 20, 40, 60 and 80. Which band takes a score
             // of exactly 60 depends on how Facts.Mood treats its bounds.
-            SettlerLines.Monologue("inn_line_mood_veryhappy", 4, 25f).When(Facts.Mood(80, int.MaxValue));
-            SettlerLines.Monologue("inn_line_mood_happy", 4, 25f).When(Facts.Mood(60, 80));
-            SettlerLines.Monologue("inn_line_mood_neutral", 4, 25f).When(Facts.Mood(40, 60));
-            SettlerLines.Monologue("inn_line_mood_unhappy", 4, 25f).When(Facts.Mood(20, 40));
-            SettlerLines.Monologue("inn_line_mood_miserable", 4, 25f).When(Facts.Mood(int.MinValue, 20));
+            SettlerLines.Monologue("inn_line_mood_veryhappy", 4, MoodWeight).When(Facts.Mood(80, int.MaxValue));
+            SettlerLines.Monologue("inn_line_mood_happy", 4, MoodWeight).When(Facts.Mood(60, 80));
+            SettlerLines.Monologue("inn_line_mood_neutral", 4, MoodWeight).When(Facts.Mood(40, 60));
+            SettlerLines.Monologue("inn_line_mood_unhappy", 4, MoodWeight).When(Facts.Mood(20, 40));
+            SettlerLines.Monologue("inn_line_mood_miserable", 4, MoodWeight).When(Facts.Mood(int.MinValue, 20));
 
             // Keys come from the lowercased enum name, so renaming a trait changes its line keys;
             // None gets no lines.
@@ -111,7 +111,7 @@ namespace Innangard
                     .When(Facts.Role(role));
             }
 
-            SettlerLines.Monologue("inn_line_veteran", 2, VeteranWeight).When(Facts.SkillAtLeast(MoodWeight));
+            SettlerLines.Monologue("inn_line_veteran", 2, VeteranWeight).When(Facts.SkillAtLeast(25));
         }
 
         internal static string Moment(string moment)

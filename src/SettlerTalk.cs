@@ -129,7 +129,7 @@ namespace Innangard
             // Hunger leads: a missed dinner is news whatever breakfast did.
             LineFact hungry = Facts.AnyReason(
                 "$inn_because_missed_dinner", "$inn_because_missed_breakfast");
-            SettlerLines.Exchange("hungry", 5, 45f).When(hungry);
+            SettlerLines.Exchange("hungry", 5, EventWeight).When(hungry);
             LineFact fed = Facts.AnyReason(
                 "$inn_because_had_dinner", "$inn_because_had_breakfast");
             // Fed is suppressed while hungry holds. A settler who missed dinner but had breakfast
@@ -141,44 +141,44 @@ namespace Innangard
                 .When(Facts.ListenerReason("$inn_because_new_home"));
             // The opener must share the listener's trade, with skill 25 or more against the
             // listener's under 10. Idle pairs never qualify.
-            SettlerLines.Exchange("veteran", 3, 25f).When(f =>
+            SettlerLines.Exchange("veteran", 3, PairWeight).When(f =>
                 f.Listener != null && f.Role != SettlerRole.Idle &&
                 f.Role == f.ListenerRole &&
                 f.SkillLevel >= 25 && f.Listener.SkillLevel(f.Role) < 10);
             // The miserable and content bands do not meet, so a mood between them raises neither.
             SettlerLines.Exchange("miserable", 3, 30f)
                 .When(Facts.Mood(int.MinValue, 20));
-            SettlerLines.Exchange("content", 3, 20f)
+            SettlerLines.Exchange("content", 3, MoodWeight)
                 .When(Facts.Mood(80, int.MaxValue));
 
             // Lesser fact: personality.
-            SettlerLines.Exchange("glutton", 3, 15f)
+            SettlerLines.Exchange("glutton", 3, TraitWeight)
                 .When(Facts.Trait(SettlerTrait.Gluttonous));
-            SettlerLines.Exchange("timid", 3, 15f)
+            SettlerLines.Exchange("timid", 3, TraitWeight)
                 .When(Facts.Trait(SettlerTrait.Timid));
-            SettlerLines.Exchange("brave", 3, 15f)
+            SettlerLines.Exchange("brave", 3, TraitWeight)
                 .When(Facts.Trait(SettlerTrait.Brave));
             // Both conditions are chained, just as friend_raid requires both friendship and a
             // shared raid.
-            SettlerLines.Exchange("idler", 3, 25f)
+            SettlerLines.Exchange("idler", 3, PairWeight)
                 .When(Facts.Trait(SettlerTrait.Diligent))
                 .When(Facts.ListenerTrait(SettlerTrait.Sluggard));
-            SettlerLines.Exchange("loner", 3, 25f)
+            SettlerLines.Exchange("loner", 3, PairWeight)
                 .When(Facts.Trait(SettlerTrait.Sociable))
                 .When(Facts.ListenerTrait(SettlerTrait.Solitary));
             // This excludes exactly the pairing idler covers, so a diligent opener facing a
             // sluggard gets idler instead. Sociable mirrors this with loner.
-            SettlerLines.Exchange("diligent", 2, 15f).When(f =>
+            SettlerLines.Exchange("diligent", 2, TraitWeight).When(f =>
                 f.Trait == SettlerTrait.Diligent &&
                 f.ListenerTrait != SettlerTrait.Sluggard);
-            SettlerLines.Exchange("sociable", 2, 15f).When(f =>
+            SettlerLines.Exchange("sociable", 2, TraitWeight).When(f =>
                 f.Trait == SettlerTrait.Sociable &&
                 f.ListenerTrait != SettlerTrait.Solitary);
-            SettlerLines.Exchange("sluggard", 2, 15f)
+            SettlerLines.Exchange("sluggard", 2, TraitWeight)
                 .When(Facts.Trait(SettlerTrait.Sluggard));
-            SettlerLines.Exchange("solitary", 2, 15f)
+            SettlerLines.Exchange("solitary", 2, TraitWeight)
                 .When(Facts.Trait(SettlerTrait.Solitary));
-            SettlerLines.Exchange("hardy", 2, 15f)
+            SettlerLines.Exchange("hardy", 2, TraitWeight)
                 .When(Facts.Trait(SettlerTrait.Hardy));
 
             // Names come from the enum member, so Fisherman gives "work_fisherman". Renaming a
