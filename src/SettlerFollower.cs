@@ -253,10 +253,9 @@ internal sealed class SettlerFollower
         }
 
         // Past the six rank slots, rows of four are 3m apart across and 2.2m apart in depth. Slot
-        // 6 gives (-4.5, -7), slot 9 gives (4.5, -7) and slot 10 gives (-4.5, -9.2). These
-        // literals match ColumnSpacing and RowSpacing, so change them together.
+        // 6 gives (-4.5, -7), slot 9 gives (4.5, -7) and slot 10 gives (-4.5, -9.2).
         int overflow = slot - Ranks.Length;
-        return new Vector2(FirstOverflowX + (overflow % 4) * 3f, FirstOverflowY - (overflow / 4) * 2.2f);
+        return new Vector2(FirstOverflowX + (overflow % RowWidth) * ColumnSpacing, FirstOverflowY - (overflow / RowWidth) * RowSpacing);
     }
 
     private const int RowWidth = 4;

@@ -1151,7 +1151,7 @@ namespace Innangard
                 Vector3 candidate = home + new Vector3(offset.x, 0f, offset.y);
                 // A candidate must be at least 7 m from home and 6 m from the settler, so a stroll
                 // always goes somewhere.
-                if (Utils.DistanceXZ(candidate, home) < 7f || _settler.DistanceTo(candidate) < 6f || !_settler.InSettlementArea(candidate))
+                if (Utils.DistanceXZ(candidate, home) < StoneCrowd || _settler.DistanceTo(candidate) < 6f || !_settler.InSettlementArea(candidate))
                     continue;
                 if (!CivilPathPlanner.TryProjectWalkPoint(candidate, _settler.transform, out Vector3 walk, true)
                     || WorkArea.Submerged(walk) || !_settler.InSettlementArea(walk) || WaterBetween(home, walk))

@@ -662,8 +662,7 @@ namespace Innangard
                 GraveGiveUpUntil = Time.time + GraveUnreachableRest;
                 NextGraveCheck = Time.time + 20f;
                 Vector3 position = grave.transform.position;
-                // The "{4f:0} minutes" in the log matches the 240 s rest.
-                Diagnostics.Log($"Innangard[grave]: {_settler.PanelName} could not get within reach of its grave at {position.x:0},{position.y:0},{position.z:0} in {GraveWalkPatience:0}s of walking ({_settler.DistanceTo(position):0.0}m off now); leaving it for {4f:0} minutes");
+                Diagnostics.Log($"Innangard[grave]: {_settler.PanelName} could not get within reach of its grave at {position.x:0},{position.y:0},{position.z:0} in {GraveWalkPatience:0}s of walking ({_settler.DistanceTo(position):0.0}m off now); leaving it for {GraveUnreachableRest / 60f:0} minutes");
                 return false;
             }
             _settler.ApproachStorage(grave.gameObject, false);
@@ -913,7 +912,7 @@ namespace Innangard
                 // The by-position log line is written at most once every 60 s.
                 if (Time.time >= _nextGraveByPositionReport)
                 {
-                    _nextGraveByPositionReport = Time.time + 60f;
+                    _nextGraveByPositionReport = Time.time + ReportPatience;
                     Diagnostics.Log("Innangard[grave]: " + _settler.PanelName + " found its grave by position rather than by id");
                 }
                 return item;

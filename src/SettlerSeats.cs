@@ -234,7 +234,7 @@ internal sealed class SettlerSeats
             return chosen;
         }
         // The favourite seat wins only if it is at most 10 m farther than the chosen one.
-        if (chosen != null && Vector3.Distance(_settler.Position, own.m_attachPoint.position) > Vector3.Distance(_settler.Position, chosen.m_attachPoint.position) + 10f)
+        if (chosen != null && Vector3.Distance(_settler.Position, own.m_attachPoint.position) > Vector3.Distance(_settler.Position, chosen.m_attachPoint.position) + OwnSeatFurther)
         {
             return chosen;
         }
@@ -357,7 +357,7 @@ internal sealed class SettlerSeats
         _waitingSitting = true;
         Transform seat = chair.m_attachPoint;
         // A player within 0.6 m of the seat ends the wait rather than sharing it.
-        if (Player.GetClosestPlayer(seat.position, 0.6f) != null)
+        if (Player.GetClosestPlayer(seat.position, SeatTakenBy) != null)
         {
             StopWaitingSit();
             return false;
@@ -572,7 +572,7 @@ internal sealed class SettlerSeats
         walkTo = seat.position;
         stop = 1f;
         // Without an approach point, walk at the seat itself and accept anything within 1.5 m.
-        return _settler.DistanceTo(seat.position) <= 1.5f;
+        return _settler.DistanceTo(seat.position) <= WithinReachOfSeat;
     }
     private bool WalkToSeat(Chair chair, Transform seat)
     {
