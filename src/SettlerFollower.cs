@@ -253,10 +253,9 @@ internal sealed class SettlerFollower
         }
 
         // Past the six rank slots, rows of four are 3m apart across and 2.2m apart in depth. Slot
-        // 6 gives (-4.5, -7), slot 9 gives (4.5, -7) and slot 10 gives (-4.5, -9.2). These
-        // literals match ColumnSpacing and RowSpacing, so change them together.
+        // 6 gives (-4.5, -7), slot 9 gives (4.5, -7) and slot 10 gives (-4.5, -9.2).
         int overflow = slot - Ranks.Length;
-        return new Vector2(FirstOverflowX + (overflow % 4) * 3f, FirstOverflowY - (overflow / 4) * 2.2f);
+        return new Vector2(FirstOverflowX + (overflow % RowWidth) * ColumnSpacing, FirstOverflowY - (overflow / RowWidth) * RowSpacing);
     }
 
     private const int RowWidth = 4;
@@ -477,7 +476,7 @@ internal sealed class SettlerFollower
         // before acting.
         if (_settler._inv == null || _settler._inv.NrOfItems() != 0)
         {
-            ((Character)localPlayer).Message((MessageHud.MessageType)2, "$inn_sendaway_still_carrying", 0, null, false);
+            localPlayer.Message(MessageHud.MessageType.Center, "$inn_sendaway_still_carrying", 0, null, false);
             return false;
         }
 
@@ -782,7 +781,7 @@ internal sealed class SettlerFollower
         if (owner != null)
         {
             string text = Localization.instance.Localize("$inn_resident_walked_out");
-            owner.Message((MessageHud.MessageType)2, string.Format(text, _settler.DisplayName), 0, null, false);
+            owner.Message(MessageHud.MessageType.Center, string.Format(text, _settler.DisplayName), 0, null, false);
         }
         // Work and sleep stop, the meal seat is freed and the inventory is set down before the
         // property is released. Vanish then destroys the object, so nothing can be released after

@@ -509,7 +509,7 @@ namespace Innangard
             _settler.Seats.StopWaitingSit(); // up from the bench in the rain, not sat through it
             _strollTo = cover;
             _pastime = Pastime.Sheltering;
-            _pastimeUntil = Time.time + 45f; // cap: someone else may take the place on the way
+            _pastimeUntil = Time.time + ShelterSecondsMax; // cap: someone else may take the place on the way
             _ground = Emotes.None;
             Diagnostics.Log($"Innangard[leisure]: {_settler.PanelName} made for cover from the rain, {_settler.DistanceTo(cover):0}m off");
             return true;
@@ -1151,7 +1151,7 @@ namespace Innangard
                 Vector3 candidate = home + new Vector3(offset.x, 0f, offset.y);
                 // A candidate must be at least 7 m from home and 6 m from the settler, so a stroll
                 // always goes somewhere.
-                if (Utils.DistanceXZ(candidate, home) < 7f || _settler.DistanceTo(candidate) < 6f || !_settler.InSettlementArea(candidate))
+                if (Utils.DistanceXZ(candidate, home) < StoneCrowd || _settler.DistanceTo(candidate) < 6f || !_settler.InSettlementArea(candidate))
                     continue;
                 if (!CivilPathPlanner.TryProjectWalkPoint(candidate, _settler.transform, out Vector3 walk, true)
                     || WorkArea.Submerged(walk) || !_settler.InSettlementArea(walk) || WaterBetween(home, walk))
