@@ -106,9 +106,9 @@ namespace Innangard
             float tgtRadiusPhys = m_targetCreature != null ? m_targetCreature.GetRadius() : 0.5f;
             // Safe distance for a bow, measured from the target's edge. For example, a 0.5 m
             // target at combat level 0 gives (4 + 1.5) × 1.15 ≈ 6.3 m. Levels above 100 clamp to
-            // MaxCrowdDeflection.
+            // 0.85.
             float noBackoffDanger = (4f + tgtRadiusPhys * 3f)
-                * Mathf.Lerp(1.15f, MaxCrowdDeflection, Mathf.Clamp01(_controller.CombatLevel / 100f));
+                * Mathf.Lerp(1.15f, 0.85f, Mathf.Clamp01(_controller.CombatLevel / 100f));
             // For 0.75 s after the last back-off tick, the band widens by 2 m. This keeps a
             // settler that has just given ground going a little further instead of stopping at the
             // edge.

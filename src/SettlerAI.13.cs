@@ -584,7 +584,7 @@ namespace Innangard
                     && distance > (alerted ? 0.9f : 1.35f);
                 // Not through yet, a friendly at the door, or a route still going through it.
                 if ((!passedThrough && !standingClear)
-                    || CharacterNearDoor(door, MaxCrowdDeflection)
+                    || CharacterNearDoor(door, 0.85f)
                     || AnyoneRoutedThrough(door))
                 {
                     continue;

@@ -345,7 +345,7 @@ namespace Innangard
 
         private static IEnumerable<LadderLeg> LadderLegs()
         {
-            foreach (Ladder ladder in SceneObjectCache.Get<Ladder>(LeavingGateRadius))
+            foreach (Ladder ladder in SceneObjectCache.Get<Ladder>(120f))
             {
                 if (ladder == null || ladder.m_targetPos == null ||
                     !ladder.gameObject.activeInHierarchy)
@@ -388,7 +388,7 @@ namespace Innangard
         {
             // The caller's list is reused and emptied first.
             into.Clear();
-            foreach (Ladder ladder in SceneObjectCache.Get<Ladder>(LeavingGateRadius))
+            foreach (Ladder ladder in SceneObjectCache.Get<Ladder>(120f))
             {
                 if (ladder != null && ladder.m_targetPos != null && ladder.gameObject.activeInHierarchy)
                 {

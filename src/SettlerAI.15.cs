@@ -310,12 +310,12 @@ namespace Innangard
 
                 if (forSettlement && settler.CrossesSettlementBoundary(frithstone, door.transform.position, finalTarget))
                 {
-                    score -= AlertedDoorCloseRange;
+                    score -= 14f;
                 }
 
                 if (IsLeavingGateNearby(door))
                 {
-                    score -= NavmeshApproachCeiling;
+                    score -= 200f;
                 }
 
                 return score;

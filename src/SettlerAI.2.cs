@@ -25,10 +25,10 @@ namespace Innangard
             if (!IsPlausibleNavigationTarget(point))
             {
                 // Rejected targets are only reported with diagnostics on, and at most once per
-                // DefensiveThreatRadius seconds.
+                // 10 seconds.
                 if (NavigationDiagnostics.Enabled && Time.time >= this._nextInvalidTargetReport)
                 {
-                    this._nextInvalidTargetReport = Time.time + DefensiveThreatRadius;
+                    this._nextInvalidTargetReport = Time.time + 10f;
                     var staticTarget = this.m_targetStatic == null
                         ? "none"
                         : NavigationDiagnostics.Q(this.m_targetStatic.name) + "@" + NavigationDiagnostics.V(this.m_targetStatic.transform.position);

@@ -693,9 +693,9 @@ namespace Innangard
                 if (SettlerNavMesh.LastRefusalIsWarmUp)
                 {
                     // A warm-up refusal starts a warm-up clock, or restarts one older than
-                    // UnreachableQuarrySetAside. For its first 20 seconds the mesh is asked again
+                    // 60 seconds. For its first 20 seconds the mesh is asked again
                     // after 1 second and answers first for 2 seconds.
-                    if (_navWarmUpSince <= 0f || Time.time - _navWarmUpSince > UnreachableQuarrySetAside)
+                    if (_navWarmUpSince <= 0f || Time.time - _navWarmUpSince > 60f)
                         _navWarmUpSince = Time.time;
                     if (Time.time - _navWarmUpSince < 20f)
                     {

@@ -101,8 +101,8 @@ namespace Innangard
             return false;
         }
         static float NavRouteLifetime(List<Vector3> waypoints, Vector3 from) {
-            // Route length times 1.2 plus DefensiveThreatRadius, clamped to 15..240.
-            return Mathf.Clamp(CivilPathPlanner.PathLength(waypoints, from) * 1.2f + DefensiveThreatRadius, 15f, 240f);
+            // Route length times 1.2 plus 10, clamped to 15..240.
+            return Mathf.Clamp(CivilPathPlanner.PathLength(waypoints, from) * 1.2f + 10f, 15f, 240f);
         }
 
         // Turns a navmesh answer whose leg crosses a door into a door route:

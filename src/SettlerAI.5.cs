@@ -112,8 +112,8 @@ namespace Innangard
             float searchSpent = CivilPathPlanner.SearchMillisecondsUsed;
             // The lower bound is 40 m when a wall blocks the target and 20 m otherwise. A target 5
             // m away through a wall still has doors judged out to 40 m.
-            float searchRadius = Mathf.Clamp(finalDist + SettlementSelfAcquireRadius,
-                HasStructuralObstructionTowards(finalTarget) ? 40f : 20f, UnreachableQuarrySetAside);
+            float searchRadius = Mathf.Clamp(finalDist + 18f,
+                HasStructuralObstructionTowards(finalTarget) ? 40f : 20f, 60f);
             // A target on another level widens the band of doors worth judging.
             float doorBand =
                 Mathf.Abs(finalTarget.y - transform.position.y) > 5f ? 16f : 10f;

@@ -634,7 +634,7 @@ internal sealed partial class SettlerAI : MonsterAI
         }
         if (route.Index != index)
         {
-            route.ExpiresAt = Mathf.Max(route.ExpiresAt, Time.time + DefensiveThreatRadius);
+            route.ExpiresAt = Mathf.Max(route.ExpiresAt, Time.time + 10f);
             _lastRouteProgress = Time.time;
             if (!route.FromNavmesh)
             {

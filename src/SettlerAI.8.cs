@@ -65,7 +65,7 @@ internal sealed partial class SettlerAI : MonsterAI
             Vector3 from = origin + Vector3.up * heights[i];
             Vector3 ahead = target + Vector3.up * heights[i] - from;
             float direct = ahead.magnitude;
-            if (direct <= MaxCrowdDeflection) continue;
+            if (direct <= 0.85f) continue;
             // The last 0.75 m before the target is never swept, and the sweep is capped at reach.
             // For example, direct 5 and reach 3 sweep 3 m, while direct 2 and reach 3 sweep 1.25
             // m.
@@ -151,7 +151,7 @@ internal sealed partial class SettlerAI : MonsterAI
         Vector3 from = base.transform.position + Vector3.up * probeHeight;
         Vector3 ahead = target + Vector3.up * probeHeight - from;
         float direct = ahead.magnitude;
-        if (direct <= MaxCrowdDeflection) return false;
+        if (direct <= 0.85f) return false;
         float distance = direct - 0.75f;
         int n = Physics.SphereCastNonAlloc(
             from, ObstructionProbeRadius, ahead.normalized,
@@ -386,7 +386,7 @@ internal sealed partial class SettlerAI : MonsterAI
         }
 
         route.Crossing = true;
-        route.ExpiresAt = Mathf.Max(route.ExpiresAt, Time.time + DefensiveThreatRadius);
+        route.ExpiresAt = Mathf.Max(route.ExpiresAt, Time.time + 10f);
         _run = _requestedRun;
         TraceNavigation("crossing-start",
             "entry=" + NavigationDiagnostics.V(route.Entry) + " exit=" + NavigationDiagnostics.V(route.Exit) + " waited=" + NavigationDiagnostics.F(Time.time - route.OpenedAt) + " " + NavigationDiagnostics.DoorInfo(door), 0f);
@@ -449,8 +449,8 @@ internal sealed partial class SettlerAI : MonsterAI
         route.ApproachIndex = 0;
         route.OpenedAt = Time.time;
         route.ExpiresAt = Time.time + Mathf.Clamp(
-            CivilPathPlanner.PathLength(bestApproach, base.transform.position) * 1.5f + DefensiveThreatRadius,
-            AlertedDoorCloseRange, UnreachableQuarrySetAside);
+            CivilPathPlanner.PathLength(bestApproach, base.transform.position) * 1.5f + 10f,
+            14f, 60f);
         // With an empty approach the body heads straight for the entry.
         _moveTarget = bestApproach.Count > 0 ? bestApproach[0] : bestEntry;
         _stopDistance = 0.05f;

@@ -63,7 +63,7 @@ namespace Innangard
             if (periodic)
             {
                 _nextNavRouteAsk = Time.time + 2.5f;
-                _navFirstUntil = Time.time + LeafClearanceMaxDepth;
+                _navFirstUntil = Time.time + 3.5f;
             }
             // Restore the requested errand, stop distance and run flag, so the next plan starts
             // from the real goal rather than the door waypoint.

@@ -514,19 +514,19 @@ internal sealed partial class SettlerController : MonoBehaviour, Interactable, H
         if (shared.m_damages.m_pickaxe > 0f && (Role == SettlerRole.Miner || RoadCrewOf != 0L))
             return ToolUpgrade(candidate, FindPickaxe());
         if (shared.m_name == "$item_hammer")
-            return Role == SettlerRole.Builder && FindHammer() == null ? StoragePostMaxHold : 0f;
+            return Role == SettlerRole.Builder && FindHammer() == null ? 25f : 0f;
         if (CropCatalog.IsCultivatingTool(candidate))
-            return Role == SettlerRole.Farmer && FindCultivator() == null ? StoragePostMaxHold : 0f;
+            return Role == SettlerRole.Farmer && FindCultivator() == null ? 25f : 0f;
         if (IsRod(candidate))
-            return Role == SettlerRole.Fisherman && FindRod() == null ? StoragePostMaxHold : 0f;
+            return Role == SettlerRole.Fisherman && FindRod() == null ? 25f : 0f;
         if (!IsWeaponType(candidate) || !IsUsableWeapon(candidate)) return 0f;
 
         if (IsBow(candidate) && Role == SettlerRole.Hunter)
         {
             ItemDrop.ItemData heldBow = FindBow();
-            // A hunter without a bow values any usable bow at StationsOfTheSettlement, not by its
+            // A hunter without a bow values any usable bow at 40, not by its
             // damage.
-            if (heldBow == null) return StationsOfTheSettlement;
+            if (heldBow == null) return 40f;
             return Mathf.Max(0f, CombatDamage(candidate) - CombatDamage(heldBow));
         }
         if ((IsBow(candidate) || IsWorkTool(candidate)) && ToolWantedByItsTrade(candidate)) return 0f;

@@ -708,9 +708,9 @@ namespace Innangard
         private void MaintainTraitHealth()
         {
             if (_body == null || !Valid || !_nview.IsOwner()) return;
-            // Maximum health is the larger of 10 and the configured value (GameDropReach when none
+            // Maximum health is the larger of 10 and the configured value (100 when none
             // is set), multiplied by the trait factor.
-            float maximumHealth = Mathf.Max(10f, InnConfig.SettlerHealth?.Value ?? GameDropReach) * SettlerTraits.MaxHealth(Trait);
+            float maximumHealth = Mathf.Max(10f, InnConfig.SettlerHealth?.Value ?? 100f) * SettlerTraits.MaxHealth(Trait);
             // A half-point tolerance keeps float noise from rewriting health every time this runs.
             if (Mathf.Abs(_body.GetMaxHealth() - maximumHealth) >= 0.5f)
             {

@@ -667,7 +667,7 @@ namespace Innangard
                 if (max <= 0f) return false;
                 // The Clamp01 below keeps the threshold in 0..1 whatever the trait multiplies it
                 // by.
-                var assignment = (percent / GameDropReach)
+                var assignment = (percent / 100f)
                     * SettlerTraits.RetreatThreshold(Trait);
                 float threshold = Mathf.Clamp01(assignment);
                 float fraction = _body.GetHealth() / max;
@@ -685,7 +685,7 @@ namespace Innangard
                 {
                     _woundedRetreat = true;
                     Diagnostics.Log($"Innangard[combat]: {PanelName} broke off wounded at " +
-                        $"{fraction * GameDropReach:0}% health");
+                        $"{fraction * 100f:0}% health");
                     // Called once per break-off, on the edge into retreat, not on every read.
                     Battle.NoteWounded();
                 }

@@ -575,7 +575,7 @@ namespace Innangard
             // A scatter around the stone, not a drop on its exact point, so
             // residents do not all land on one spot.
             Vector3 scatter = destination + (Vector3.up * 0.5f)
-                + new Vector3(Random.Range(-1.6f, DefaultSwingInterval), 0f, Random.Range(-1.6f, DefaultSwingInterval));
+                + new Vector3(Random.Range(-1.6f, 1.6f), 0f, Random.Range(-1.6f, 1.6f));
             // The patrol point is the stone itself, while the body lands on the scattered spot.
             Hold();
             _ai?.SetPatrolPoint(destination);

@@ -516,7 +516,7 @@ namespace Innangard
 
             // A post that exists can still prove a dead end: once there (or out of time) and still out
             // of reach, remember it as unreached and search again.
-            if (_storagePostValid && _storagePostTarget == storage && (AtPost(_storagePost, DefaultSwingInterval) || Time.time >= _storagePostDeadline)
+            if (_storagePostValid && _storagePostTarget == storage && (AtPost(_storagePost, 1.6f) || Time.time >= _storagePostDeadline)
                 && !CanReachFrom(storage, reach, verticalReach, ignoreContainers))
             {
                 // At most 16 posts are remembered. The oldest goes first, and each is forgotten

@@ -80,7 +80,7 @@ namespace Innangard
             }
             // A new escape point is also searched once the old one is reached, because the settler
             // may still be burning there.
-            if (!_hasFireEscapePoint || DistanceTo(_fireEscapePoint) < MinimumVisualScale)
+            if (!_hasFireEscapePoint || DistanceTo(_fireEscapePoint) < 0.75f)
             {
                 // If no point is found, nothing is proposed this tick and the search is tried
                 // again on the next call.
@@ -100,7 +100,7 @@ namespace Innangard
             // Rings grow by 2.25m and stop at 7m. Each ring is tested at 12 bearings, 30 degrees
             // apart. The first walkable spot that is not under water wins, so nearer rings always
             // take precedence.
-            for (float distance = HungUpClearance;
+            for (float distance = 2.5f;
                  distance <= 7f;
                  distance += 2.25f)
             {
@@ -372,7 +372,7 @@ namespace Innangard
             }
             // Reaches are tried in the order listed. Each reach is capped at the full distance to
             // the target, so a probe never overshoots it.
-            float[] reaches = { 5f, 10f, StoragePostMaxHold, 50f };
+            float[] reaches = { 5f, 10f, 25f, 50f };
             Vector3 start = base.transform.position;
             Vector3 toward = towards - start;
             toward.y = 0f;

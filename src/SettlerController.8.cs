@@ -706,7 +706,7 @@ namespace Innangard
             int inArea = 0, withinTier = 0, loadedRock = 0, outOfArea = 0, setAside = 0, spent = 0, disallowed = 0;
             var strayDistance = float.MaxValue;
             // Veins are looked at first; loose rocks only when no vein qualifies.
-            foreach (var rock5 in SceneObjectCache.Get<MineRock5>(MinimumVisualScale))
+            foreach (var rock5 in SceneObjectCache.Get<MineRock5>(0.75f))
             {
                 if (rock5 == null || !rock5.gameObject.activeInHierarchy)
                 {
@@ -756,7 +756,7 @@ namespace Innangard
             // nearer boulder.
             if (target == null)
             {
-                foreach (var rock in SceneObjectCache.Get<Destructible>(MinimumVisualScale))
+                foreach (var rock in SceneObjectCache.Get<Destructible>(0.75f))
                 {
                     if (rock == null || !rock.gameObject.activeInHierarchy || !MineTarget.IsMineableRock(rock))
                     {

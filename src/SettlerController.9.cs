@@ -510,7 +510,7 @@ namespace Innangard
             ChopTarget best = null;
             float bestD = float.MaxValue;
 
-            foreach (TreeLog log in SceneObjectCache.Get<TreeLog>(MinimumVisualScale))
+            foreach (TreeLog log in SceneObjectCache.Get<TreeLog>(0.75f))
             {
                 if (log == null || !Choppable(log.gameObject, log.m_minToolTier, tier)
                     || !WithinWorkArea(log.transform.position, anchors, 12f)) continue;
@@ -543,7 +543,7 @@ namespace Innangard
             bool listed = InnConfig.ExtraTreeList.Any;
             bool brush = InnConfig.LumberjackClearBrush != null && InnConfig.LumberjackClearBrush.Value;
 
-            foreach (Destructible d in SceneObjectCache.Get<Destructible>(MinimumVisualScale))
+            foreach (Destructible d in SceneObjectCache.Get<Destructible>(0.75f))
             {
                 if (d == null) continue;
                 bool inMyWood;
@@ -585,7 +585,7 @@ namespace Innangard
             ChopTarget best = null;
             float bestD = float.MaxValue;
 
-            foreach (TreeBase tree in SceneObjectCache.Get<TreeBase>(MinimumVisualScale))
+            foreach (TreeBase tree in SceneObjectCache.Get<TreeBase>(0.75f))
             {
                 if (tree == null || !tree.gameObject.activeInHierarchy) continue;
                 // Each counter below counts only candidates that passed every earlier test.

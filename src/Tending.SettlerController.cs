@@ -16,7 +16,7 @@ namespace Innangard
             // A false return leaves post at the chest itself.
             post = storage.transform.position;
             var candidates = StoragePostCandidates(storage.transform.position,
-                Mathf.Max(1.2f, reach * MinimumVisualScale));
+                Mathf.Max(1.2f, reach * 0.75f));
             candidates.Sort((left, right) => Utils.DistanceXZ(transform.position, left)
                 .CompareTo(Utils.DistanceXZ(transform.position, right)));
             // Further out is tried too - a room can be too small in one spot and
@@ -24,7 +24,7 @@ namespace Innangard
             var further = reach * 0.9f;
             // The further ring is added only when it is clearly wider than the first. With a first
             // radius of 1.2 and a reach of 2, further is 1.8, above 1.4, so it is added.
-            if (further > Mathf.Max(1.2f, reach * MinimumVisualScale) + 0.2f)
+            if (further > Mathf.Max(1.2f, reach * 0.75f) + 0.2f)
             {
                 // Each direction is listed as full, 0.6 and 0.35 radius in turn, so keeping every
                 // third index keeps only the outer point. That adds 12 places, appended unsorted
@@ -211,7 +211,7 @@ namespace Innangard
             // a ledge can have every one of its 36 places refused, and "blocked"
             // with nothing said about them is no answer at all.
             var candidates = StoragePostCandidates(box,
-                Mathf.Max(1.2f, StorageReach * MinimumVisualScale));
+                Mathf.Max(1.2f, StorageReach * 0.75f));
             candidates.Sort((left, right) => Utils.DistanceXZ(here, left)
                 .CompareTo(Utils.DistanceXZ(here, right)));
             var noFloor = 0;
