@@ -448,7 +448,7 @@ namespace Innangard
             if (Time.time < _skirmishSortieUntil && !FleeingThroughDoors
                 && _controller != null
                 && SettlementAlarm.HostilesNear(
-                    _controller.HomePosition, where, Mathf.Max(radius, 12f)) <= 2)
+                    _controller.HomePosition, where, Mathf.Max(radius, SettlerController.SkirmishRadius)) <= SettlerController.SkirmishMost)
             {
                 return false;
             }

@@ -59,12 +59,12 @@ namespace Innangard
                 // walked.
                 if (tableShort
                     && pickable.m_itemPrefab?.GetComponent<ItemDrop>()?.m_itemData is { } ingredient
-                    && SettlerMeals.IsNutritiousFood(ingredient)) distance *= 0.35f;
+                    && SettlerMeals.IsNutritiousFood(ingredient)) distance *= ForageFoodFirst;
                 // Inside the drawn area counts as closer.
-                if (petitInHand) distance *= 0.35f;
+                if (petitInHand) distance *= ForageDrawnFirst;
                 // Prefer ground near the last pick.
                 if (_lastForagePick.HasValue
-                    && Utils.DistanceXZ(_lastForagePick.Value, pickable.transform.position) <= 8f) distance *= 0.6f;
+                    && Utils.DistanceXZ(_lastForagePick.Value, pickable.transform.position) <= SamePatch) distance *= SamePatchFirst;
                 // The room check runs only for a candidate that would win, so losing candidates
                 // cost no storage lookup. A tie keeps the one found first.
                 if (distance >= bestDistance) continue;
@@ -388,7 +388,7 @@ namespace Innangard
                 || !candidate.gameObject.activeInHierarchy
                 || candidate.IsPlayer() || candidate.IsTamed() || candidate.m_boss
                 || IsSetAside(candidate.gameObject.GetInstanceID())
-                || !WithinWorkArea(candidate.transform.position, anchors, 15f)) return false;
+                || !WithinWorkArea(candidate.transform.position, anchors, GameStrayMargin)) return false;
             if (TamingSanctuary.ProtectedAt(candidate, Home)) return false;
             SettlerFlags flag = MaterialFilters.PreyFlag(candidate.gameObject);
             if (flag == SettlerFlags.None || (Flags & flag) == 0) return false;
@@ -406,7 +406,7 @@ namespace Innangard
 
         private void SetAside(GameObject what)
         {
-            if (what != null) SetAside(what.GetInstanceID(), 30f, LongestSetAside);
+            if (what != null) SetAside(what.GetInstanceID(), SetAsideSeconds, LongestSetAside);
         }
 
         /// <summary>
@@ -480,7 +480,7 @@ namespace Innangard
             // could take the item.
             if (_inv == null || accept == null || !HasSpaceForWood()) return;
             int mask = LayerMask.GetMask("item");
-            foreach (Collider hit in Physics.OverlapSphere(transform.position, 4f, mask))
+            foreach (Collider hit in Physics.OverlapSphere(transform.position, UnderfootRadius, mask))
             {
                 Rigidbody rb = hit.attachedRigidbody;
                 // The collider may sit on a child object, so the ItemDrop is looked up on the
@@ -544,11 +544,11 @@ namespace Innangard
         internal void TellNearbyPlayer(string lineKey, int variants)
         {
             if (!Valid || !_nview.IsOwner() || Time.time < _nextTellAt) return;
-            Player nearby = Player.GetClosestPlayer(transform.position, 8f);
+            Player nearby = Player.GetClosestPlayer(transform.position, TellRange);
             if (nearby == null) return;
             // The minute's cooldown starts only when a player was found, so an empty check does
             // not delay the next line.
-            _nextTellAt = Time.time + 60f;
+            _nextTellAt = Time.time + TellEvery;
             FaceTowards(nearby.transform.position);
             // The integer Random.Range excludes its upper bound, so the suffix runs from 1 to
             // variants.
@@ -577,7 +577,7 @@ namespace Innangard
             if (Time.time >= _roomCheckedAt)
             {
                 _roomFor.Clear();
-                _roomCheckedAt = Time.time + 10f;
+                _roomCheckedAt = Time.time + RoomCheckEvery;
             }
             // A null name is cached under the empty key. For it only empty slots count, and chest
             // sort rules are not consulted.
@@ -685,7 +685,7 @@ namespace Innangard
             }
             // All three limits must hold: worked within 90 seconds, the drop spawned within 90
             // seconds, and it lies within the role's range of the last work spot.
-            if (Time.time - _lastWorkAt > 90f || drop.GetTimeSinceSpawned() > 90 || Utils.DistanceXZ(drop.transform.position, _lastWorkWhere) > near) return 0;
+            if (Time.time - _lastWorkAt > OwnWorkSeconds || drop.GetTimeSinceSpawned() > 90 || Utils.DistanceXZ(drop.transform.position, _lastWorkWhere) > near) return 0;
             return YieldExtra(trade, count);
         }
 

@@ -215,7 +215,7 @@ private readonly Dictionary<string, bool> _roomFor = new(StringComparer.Ordinal)
             : ItemDrawerBridge.Withdraw(_inv,drawer,ammoName,supply-AmmoCount(bow));
         // The 60 s wait applies whether or not anything was taken, so an empty source is not
         // polled every tick.
-        _nextAmmoRestock=Time.time+60f;
+        _nextAmmoRestock=Time.time+AmmoRestockInterval;
         if(taken>0)
             Diagnostics.Log($"Innangard[guard]: {PanelName} took {taken} x {ammoName}");
         SetStatus("$inn_doing_fetch_arrows");
@@ -223,7 +223,7 @@ private readonly Dictionary<string, bool> _roomFor = new(StringComparer.Ordinal)
     }
 
     private bool NothingToRestock() {
-        _nextAmmoRestock=Time.time+60f;
+        _nextAmmoRestock=Time.time+AmmoRestockInterval;
         return false;
     }
 
@@ -239,7 +239,7 @@ private readonly Dictionary<string, bool> _roomFor = new(StringComparer.Ordinal)
         // A blocked path pauses walking to ammo for 15 s and the next restock check for 60 s.
         if(_ai.PathBlocked) {
             _ammoStorageGiveUpUntil=Time.time+15f;
-            _nextAmmoRestock=Time.time+60f;
+            _nextAmmoRestock=Time.time+AmmoRestockInterval;
             Hold();
             return false;
         }

@@ -149,7 +149,7 @@ namespace Innangard
         {
             // A jog outlasts its deadline only while the settler is still more than 8 units from
             // the errand target.
-            get { return Time.time < _errandJogUntil && Utils.DistanceXZ(transform.position, _errandJogTo) > 8f; }
+            get { return Time.time < _errandJogUntil && Utils.DistanceXZ(transform.position, _errandJogTo) > ErrandJogUntilWithin; }
         }
 
         internal bool SettlementAlertActive
@@ -731,9 +731,9 @@ namespace Innangard
             // 1). A fraction of 0.5 delays the first think by 0.15 s, the first equip by 1 s and
             // the first Frithstone check by 2.5 s.
             float fraction = (Valid ? (uint)_nview.GetZDO().m_uid.GetHashCode() : (uint)GetInstanceID()) % 997u / 997f;
-            _nextThink = Time.time + fraction * 0.3f;
-            _nextEquip = Time.time + fraction * 2f;
-            _nextFrithstoneCheck = Time.time + fraction * 5f;
+            _nextThink = Time.time + fraction * ThinkInterval;
+            _nextEquip = Time.time + fraction * EquipInterval;
+            _nextFrithstoneCheck = Time.time + fraction * FrithstoneCheckInterval;
             if (_ai != null) _ai.StaggerTargetScan(fraction);
         }
 

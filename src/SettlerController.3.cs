@@ -107,13 +107,13 @@ namespace Innangard
             }
             if (Time.time >= _nextEquip)
             {
-                _nextEquip = Time.time + 2.0f;
+                _nextEquip = Time.time + EquipInterval;
                 using (Perf.Measure("settler.update/equip")) SyncEquipment();
             }
             if (Time.time >= _nextThink)
             {
                 // Jobs are thought about at most every 0.3 s; equipment is synced every 2 s.
-                _nextThink = Time.time + 0.3f;
+                _nextThink = Time.time + ThinkInterval;
                 // Runs inside the same throttle, so the blacklist is pruned no more than once per
                 // think.
                 PruneBlacklist();
@@ -297,7 +297,7 @@ namespace Innangard
         {
             if (!Valid || !_nview.IsOwner() || Time.time < _nextFrithstoneCheck) return;
             // The check runs at most every 5 s, even when it ends without finding a candidate.
-            _nextFrithstoneCheck = Time.time + 5f;
+            _nextFrithstoneCheck = Time.time + FrithstoneCheckInterval;
 
             Vector3 home = Home;
             // A home that already belongs to a Frithstone is left alone.
@@ -359,7 +359,7 @@ namespace Innangard
         }
 
         /// Rooted in place for 20 seconds or more.
-        private bool RootedTooLong => _rootedSince > 0f && Time.time - _rootedSince >= 20f;
+        private bool RootedTooLong => _rootedSince > 0f && Time.time - _rootedSince >= RootedIsStuck;
 
         /// <summary>
         /// Make a stuck body move again, trying the cheapest cause first: one of his own
@@ -389,7 +389,7 @@ namespace Innangard
             else if (CivilPathPlanner.IsWedged(transform.position, transform, out Vector3 clear, out float push))
             {
                 // Step him off whatever he is wedged against, onto a walkable point if one is found.
-                Vector3 target = transform.position + clear.normalized * Mathf.Max(2f, push);
+                Vector3 target = transform.position + clear.normalized * Mathf.Max(WedgeShove, push);
                 if (CivilPathPlanner.TryProjectWalkPoint(target, transform, out var stepped, false))
                     target = stepped;
                 Diagnostics.Log($"Innangard[rooted]: {PanelName} was wedged; moved it " +
@@ -520,7 +520,7 @@ namespace Innangard
             // The first held tick only stamps the time; the animator is rebound only once the same
             // state has persisted for 3 s.
             if (_animatorHeldSince <= 0f) { _animatorHeldSince = Time.time; return; }
-            if (Time.time - _animatorHeldSince < 3f || zanim2 == null || zanim2.m_animator == null)
+            if (Time.time - _animatorHeldSince < AnimatorHoldIsStale || zanim2 == null || zanim2.m_animator == null)
                 return;
 
             Diagnostics.Log($"Innangard[pose]: {PanelName} was held by an animator state tagged " +
@@ -739,10 +739,10 @@ namespace Innangard
             var p = target.transform.position;
             // A target is in reach if it is inside the settlement area or within 60 m on the
             // ground plane of home.
-            if (!InSettlementArea(p) && Utils.DistanceXZ(p, HomePosition) > 60f) return false;
+            if (!InSettlementArea(p) && Utils.DistanceXZ(p, HomePosition) > SettlementSkirmishReach) return false;
             // Refused when three or more hostiles are within 12 m, so a settler does not leave for
             // a crowd.
-            return SettlementAlarm.HostilesNear(HomePosition, p, 12f) <= 2;
+            return SettlementAlarm.HostilesNear(HomePosition, p, SkirmishRadius) <= SkirmishMost;
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Innangard
                 // The 40m radius is measured from home, but the winner is picked by distance from
                 // where the resident stands now. Stations that are switched off or currently set
                 // aside are skipped.
-                if (station == null || Vector3.Distance(station.transform.position, home) > 40f
+                if (station == null || Vector3.Distance(station.transform.position, home) > StationsOfTheSettlement
                     || SettlementMarks.StationOff(station) || IsSetAside(station.gameObject.GetInstanceID()))
                 {
                     continue;
@@ -93,7 +93,7 @@ namespace Innangard
                 return;
             }
             // The log line below hard-codes the same 60 seconds. Keep the two in step.
-            SetAside(station.gameObject.GetInstanceID(), 60f, LongestSetAside);
+            SetAside(station.gameObject.GetInstanceID(), StationSetAsideSeconds, LongestSetAside);
             Diagnostics.Log($"Innangard[repair]: {PanelName} could not reach {station.m_name} "
                 + $"({DistanceTo(station.transform.position):0.0}m off); "
                 + $"trying another station for {60f:0}s");
@@ -641,7 +641,7 @@ namespace Innangard
             // earlier guard stint survives role changes.
             if ((SettlerRole)requestedRole == SettlerRole.Guard && !SettlerPersistence.Of(zdo).GuardShiftSet)
             {
-                SettlerPersistence.Of(zdo).GuardShiftStart = 6;
+                SettlerPersistence.Of(zdo).GuardShiftStart = DefaultWatchStart;
                 SettlerPersistence.Of(zdo).GuardShiftEnd = DefaultWatchEnd;
                 SettlerPersistence.Of(zdo).GuardShiftSet = true;
             }

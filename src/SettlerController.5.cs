@@ -372,7 +372,7 @@ namespace Innangard
         internal void UseToolNow(ItemDrop.ItemData item)
         {
             if (item == null) return;
-            _toolInUseUntil = Time.time + 6f;
+            _toolInUseUntil = Time.time + ToolInUseSeconds;
             EquipTool(item);
         }
 
@@ -395,7 +395,7 @@ namespace Innangard
             if (_inv == null || _body == null) return;
             SyncEquipment();
             // Pushes the next regular sync 2 seconds ahead, since this one has just run.
-            _nextEquip = Time.time + 2f;
+            _nextEquip = Time.time + EquipInterval;
         }
 
         /// <summary>

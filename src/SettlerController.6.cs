@@ -185,7 +185,7 @@ namespace Innangard
                     _nextKeepClearReport = Time.time + 5f;
                     // The seconds since fleeing assume a 60 s keep-clear window: with 42 s left it
                     // logs 18 s.
-                    Diagnostics.Log($"Innangard[flee]: {PanelName} will not go back to {callerMember}'s errand {Utils.DistanceXZ(point, _fledFrom.transform.position):0.0}m from {_fledFrom.name}, which it ran from {60f - (_keepClearUntil - Time.time):0}s ago; setting it aside");
+                    Diagnostics.Log($"Innangard[flee]: {PanelName} will not go back to {callerMember}'s errand {Utils.DistanceXZ(point, _fledFrom.transform.position):0.0}m from {_fledFrom.name}, which it ran from {KeepClearSeconds - (_keepClearUntil - Time.time):0}s ago; setting it aside");
                 }
                 // The errand is dropped, not queued. Callers see it through LastErrandRefused.
                 Hold();
@@ -217,7 +217,7 @@ namespace Innangard
             if (caller == "WalkToPost") return;
 
             // A run starts over once 10 s pass without a hop.
-            if (_ditherRun == 0 || Time.time - _lastHopAt > 10f)
+            if (_ditherRun == 0 || Time.time - _lastHopAt > DitherQuietGap)
             {
                 _ditherRun = 0;
                 _ditherFrom = string.Empty;
@@ -325,7 +325,7 @@ namespace Innangard
             // again while already aside.
             if (searched && !IsSetAside(storageKey))
             {
-                var setAside = SetAside(storageKey, 60f, LongestSetAside);
+                var setAside = SetAside(storageKey, UnreachableStorageSeconds, LongestSetAside);
                 Diagnostics.Log($"Innangard[storage]: {PanelName} found nowhere to stand at {storage.name}; setting it aside for {setAside:0}s rather than walking into it");
             }
             // No search ran this frame, so wait for one.
@@ -358,13 +358,13 @@ namespace Innangard
             failures++;
             // The fourth strike gives the storage up and clears its strikes, so a later try starts
             // fresh.
-            if (failures < 4)
+            if (failures < StoragePostFailuresBeforeGivingUp)
             {
                 _storagePostFailures[storageKey] = new SetAsideStrikes { Count = failures, Last = Time.time };
                 return false;
             }
             _storagePostFailures.Remove(storageKey);
-            var setAside = SetAside(storageKey, 60f, LongestSetAside);
+            var setAside = SetAside(storageKey, UnreachableStorageSeconds, LongestSetAside);
             Diagnostics.Log($"Innangard[storage]: {PanelName} walked to {failures} standing places at {storage.name} and could use it from none; giving it up for {setAside:0}s");
             return true;
         }
@@ -380,7 +380,7 @@ namespace Innangard
             for (var j = _unreachedPosts.Count - 1; j >= 0; j--)
             {
                 if (Time.time > _unreachedPosts[j].Item2) _unreachedPosts.RemoveAt(j);
-                else if (Utils.DistanceXZ(_unreachedPosts[j].Item1, point) < 0.6f &&
+                else if (Utils.DistanceXZ(_unreachedPosts[j].Item1, point) < UnreachedPostRadius &&
                     Mathf.Abs(_unreachedPosts[j].Item1.y - point.y) < 1f)
                 {
                     return true;
@@ -400,7 +400,7 @@ namespace Innangard
         /// </summary>
         private bool AtPost(Vector3 post, float across) =>
             Utils.DistanceXZ(transform.position, post) <= across &&
-            Mathf.Abs(transform.position.y - post.y) <= 1.2f;
+            Mathf.Abs(transform.position.y - post.y) <= SameFloor;
 
         private bool CanReachFrom(GameObject target, float reach, float verticalReach, bool ignoreContainers)
         {
@@ -470,7 +470,7 @@ namespace Innangard
             searched = true;
             // A fresh request for the same storage after a gap of more than 3 s gets a full hold
             // time again. Steady calls in between keep the running deadline.
-            if (_storagePostTarget == storage && Time.time - _storagePostAskedAt > 3f) _storagePostDeadline = Time.time + StoragePostMaxHold;
+            if (_storagePostTarget == storage && Time.time - _storagePostAskedAt > StoragePostResumedAfter) _storagePostDeadline = Time.time + StoragePostMaxHold;
             _storagePostAskedAt = Time.time;
             // While the path to a valid post is still being worked out, the deadline stays at
             // least 5 s ahead. This lasts only until the grace time set at the last search runs
@@ -491,7 +491,7 @@ namespace Innangard
                 // deadline each time it gets half a metre closer than it has been.
                 if (_storagePostValid && Time.time < _storagePostDeadline && !AtPost(_storagePost, PostHeadroom))
                 {
-                    _storagePostExpires = Time.time + 4f;
+                    _storagePostExpires = Time.time + StoragePostHold;
                     var left = Utils.DistanceXZ(transform.position, _storagePost);
                     // Only real progress renews the deadline. With the best at 6.0 m, standing 5.4
                     // m off renews it and 5.6 m does not. The best starts at float.MaxValue after
@@ -522,7 +522,7 @@ namespace Innangard
                 // At most 16 posts are remembered. The oldest goes first, and each is forgotten
                 // after 90 s.
                 if (_unreachedPosts.Count >= 16) _unreachedPosts.RemoveAt(0);
-                _unreachedPosts.Add((_storagePost, Time.time + 90f));
+                _unreachedPosts.Add((_storagePost, Time.time + UnreachedPostMemory));
                 Diagnostics.Navigation($"Innangard[ai]: {PanelName} could not use {storage.name} from the place it was sent to " +
                     $"(stood {Utils.DistanceXZ(transform.position, _storagePost):0.00}m from it); trying another");
                 // On giving up, an invalid result is cached for 4 s, so the next calls return
@@ -531,7 +531,7 @@ namespace Innangard
                 {
                     _storagePostTarget = storage;
                     _storagePostTargetPosition = storage.transform.position;
-                    _storagePostExpires = Time.time + 4f;
+                    _storagePostExpires = Time.time + StoragePostHold;
                     _storagePostValid = false;
                     post = _storagePost;
                     return false;
@@ -540,11 +540,11 @@ namespace Innangard
 
             _storagePostTarget = storage;
             _storagePostTargetPosition = storage.transform.position;
-            _storagePostExpires = Time.time + 4f;
+            _storagePostExpires = Time.time + StoragePostHold;
             _storagePostDeadline = Time.time + StoragePostMaxHold;
             // The grace time outlasts the deadline by 60 s and caps how long path finding can keep
             // extending it.
-            _storagePostGraceEnds = Time.time + StoragePostMaxHold + 60f;
+            _storagePostGraceEnds = Time.time + StoragePostMaxHold + StoragePostHuntGrace;
             _storagePostBestLeft = float.MaxValue;
             _storagePostValid = SearchPost(storage, reach, verticalReach, ignoreContainers, out _storagePost);
             post = _storagePost;

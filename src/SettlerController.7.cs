@@ -59,14 +59,14 @@ namespace Innangard
                 return candidate;
             Vector3 threatPosition = threat.transform.position;
             float current = Utils.DistanceXZ(candidate, threatPosition);
-            if (current >= 18f)
+            if (current >= RetreatStandoff)
                 return candidate;
             Vector3 outward = candidate - threatPosition;
             outward.y = 0f;
             // A candidate sitting on the threat has no outward line, so the caller's away
             // direction is used instead.
             Vector3 direction = outward.sqrMagnitude > 0.01f ? outward.normalized : away;
-            return candidate + direction * (18f - current);
+            return candidate + direction * (RetreatStandoff - current);
         }
 
         private void ProposeFireEscapeIntent()
@@ -101,7 +101,7 @@ namespace Innangard
             // apart. The first walkable spot that is not under water wins, so nearer rings always
             // take precedence.
             for (float distance = 2.5f;
-                 distance <= 7f;
+                 distance <= FireEscapeSearchRadius;
                  distance += 2.25f)
             {
                 for (int bearing = 0; bearing < 12; bearing++)
@@ -164,7 +164,7 @@ namespace Innangard
             if (_intents.HasProposal(active.Kind))
                 return true;
             // An intent that is no longer proposed survives for at most 8s after it was applied.
-            if (_intents.ActiveAge > 8f)
+            if (_intents.ActiveAge > AbandonedIntentSeconds)
                 return false;
             // A target intent stays only while that target is alive and is still the AI's current
             // hostile target.
@@ -329,7 +329,7 @@ namespace Innangard
                 Hold();
                 return;
             }
-            if (DistanceTo(Home) > 4f)
+            if (DistanceTo(Home) > AtTheFrithstone)
             {
                 // The walk home stops at 2m, inside the 4m band that counts as being home. This
                 // keeps the settler from walking home again straight after it arrives.
@@ -358,7 +358,7 @@ namespace Innangard
         private Vector3 NearestWayOut(Vector3 towards)
         {
             // The rescue time is stamped on every call, so each rescue starts a fresh 120s window.
-            bool again = Time.time - _rescuedAt <= 120f;
+            bool again = Time.time - _rescuedAt <= RescuedAgainWithin;
             _rescuedAt = Time.time;
             if (again)
             {
@@ -460,7 +460,7 @@ namespace Innangard
                 _stuckTravelGoal = intent.Destination;
                 // The last destination is still watched for 10s after the intent stops carrying
                 // it. This covers brief gaps between intents.
-                _stuckTravelUntil = Time.time + 10f;
+                _stuckTravelUntil = Time.time + StuckTravelGrace;
             }
             bool recentTravel = _stuckTravelGoal.HasValue && Time.time <= _stuckTravelUntil;
             Player leader = ActiveFollowTarget ?? Innangard.Trade.RoadCrew.LeaderOf(this);
@@ -556,7 +556,7 @@ namespace Innangard
             }
             // Settlers that may swim are never judged shut in. For the rest, 12s of enclosed route
             // searches triggers a rescue without waiting out the patience.
-            bool shutIn = !MaySwim && CivilPathPlanner.EnclosedFor(base.transform) >= 12f;
+            bool shutIn = !MaySwim && CivilPathPlanner.EnclosedFor(base.transform) >= EnclosedRescueSeconds;
             bool wedged = Time.time - _stillSince >= patience || shutIn;
             // A route that is still moving defers the rescue and restarts every timer. Being shut
             // in overrides this grace.
@@ -692,7 +692,7 @@ namespace Innangard
             Vector3 half = collider.size * 0.5f;
             return Mathf.Abs(local.x) <= half.x - margin &&
                    Mathf.Abs(local.z) <= half.z - margin &&
-                   local.y > -half.y - 1f && local.y < half.y + 3f;
+                   local.y > -half.y - BelowTheHull && local.y < half.y + AboveTheHull;
         }
 
         internal void BoardCrew(Ship ship, Vector3 local)

@@ -324,7 +324,7 @@ namespace Innangard
             // one-second window FaceTowards sets.
             base.transform.rotation = Quaternion.RotateTowards(
                 base.transform.rotation, Quaternion.LookRotation(dir),
-                120f * Time.deltaTime);
+                TurnDegreesPerSecond * Time.deltaTime);
         }
 
         internal bool CanSwing()
@@ -880,7 +880,7 @@ namespace Innangard
             if (target != null && target.IsValid())
             {
                 // Trees and rocks are set aside for 20s, ground drops for 15s.
-                SetAside(target.InstanceId, 20f, LongestSetAside);
+                SetAside(target.InstanceId, TreeSetAsideSeconds, LongestSetAside);
             }
         }
 
@@ -899,7 +899,7 @@ namespace Innangard
         {
             if (drop != null)
             {
-                SetAside(drop.gameObject.GetInstanceID(), 15f, LongestSetAside);
+                SetAside(drop.gameObject.GetInstanceID(), DropSetAsideSeconds, LongestSetAside);
             }
         }
 
@@ -942,7 +942,7 @@ namespace Innangard
         {
             return FindNearestDropWhere(
                 drop => IsWoodcutterDrop(drop) || (additionalYield != null && additionalYield(drop)),
-                false, 30f, false);
+                false, LooseWoodReach, false);
         }
 
         /// <summary>

@@ -152,7 +152,7 @@ namespace Innangard
                 if (s == null || !s.IsValidSettler || s.IsRespawning) continue;
                 if (s.EffectiveRole != SettlerRole.Hunter) continue;
                 // Distance is measured horizontally only. Any hunter within 40 m counts.
-                if (Utils.DistanceXZ(s.transform.position, point) <= 40f) return true;
+                if (Utils.DistanceXZ(s.transform.position, point) <= HunterSeesToItWithin) return true;
             }
             return false;
         }
@@ -513,7 +513,7 @@ namespace Innangard
             foreach (TreeLog log in SceneObjectCache.Get<TreeLog>(0.75f))
             {
                 if (log == null || !Choppable(log.gameObject, log.m_minToolTier, tier)
-                    || !WithinWorkArea(log.transform.position, anchors, 12f)) continue;
+                    || !WithinWorkArea(log.transform.position, anchors, FelledTimberMargin)) continue;
                 // This is counted before the hung-up check, so hung logs count toward Timber and
                 // logsOK even though they are never chosen.
                 counted.Timber++;

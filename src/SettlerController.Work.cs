@@ -298,7 +298,7 @@ internal sealed partial class SettlerController
     /// target.
     /// </summary>
     private bool CanHealNow() => _body != null && !IsRespawning && !_body.IsDead() &&
-                                 Time.time - _lastDamageTime >= 8f &&
+                                 Time.time - _lastDamageTime >= NoHealingForSeconds &&
                                  !SettlementAlertActive &&
                                  (_ai == null || !_ai.HasHostileTarget());
 

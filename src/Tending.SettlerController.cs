@@ -320,7 +320,7 @@ namespace Innangard
                 return true;
             // A field worker runs only when its target is more than 12 m off.
             if (FieldWorkerRunning)
-                return Utils.DistanceXZ(transform.position, toward) > 12f;
+                return Utils.DistanceXZ(transform.position, toward) > FieldWorkerRunsFrom;
             // Where walking pace applies, a settler walks.
             var walking = WalkingPaceRules;
             // A requested run far enough off keeps a short jog window open
@@ -333,9 +333,9 @@ namespace Innangard
                 var jogging = Time.time < _errandJogUntil &&
                     Utils.DistanceXZ(toward, _errandJogTo) < 2f;
                 if (requestedRun && Utils.DistanceXZ(transform.position, toward) >
-                    (jogging ? 8f : 20f))
+                    (jogging ? ErrandJogUntilWithin : ErrandJogFrom))
                 {
-                    _errandJogUntil = Time.time + 1.2f;
+                    _errandJogUntil = Time.time + ErrandJogLease;
                     _errandJogTo = toward;
                 }
                 else
@@ -693,7 +693,7 @@ namespace Innangard
             _fledFrom = threat;
             // This is refreshed on every fleeing tick, so the 60 s keep-clear time runs from the
             // last tick of the flight, not the first.
-            _keepClearUntil = Time.time + 60f;
+            _keepClearUntil = Time.time + KeepClearSeconds;
             // Only the start of a flight is logged; later ticks only move the threat and the
             // deadline.
             if (_fleeing) return;
@@ -738,7 +738,7 @@ namespace Innangard
             if (threat == null || Time.time >= _keepClearUntil) return false;
             // A dead threat is forgotten at once rather than waiting out the keep-clear time.
             if (threat.IsDead()) { _fledFrom = null; return false; }
-            return Utils.DistanceXZ(point, threat.transform.position) < 20f;
+            return Utils.DistanceXZ(point, threat.transform.position) < KeepClearRadius;
         }
     }
 }
