@@ -107,13 +107,13 @@ namespace Innangard
             // Safe distance for a bow, measured from the target's edge. For example, a 0.5 m
             // target at combat level 0 gives (4 + 1.5) × 1.15 ≈ 6.3 m. Levels above 100 clamp to
             // 0.85.
-            float noBackoffDanger = (4f + tgtRadiusPhys * 3f)
+            float noBackoffDanger = (RangedDanger + tgtRadiusPhys * 3f)
                 * Mathf.Lerp(1.15f, 0.85f, Mathf.Clamp01(_controller.CombatLevel / 100f));
             // For 0.75 s after the last back-off tick, the band widens by 2 m. This keeps a
             // settler that has just given ground going a little further instead of stopping at the
             // edge.
             float backoffBoostedDanger = _backOffSince > 0.0f
-                && Time.time - _backOffLastTick < 0.75f
+                && Time.time - _backOffLastTick < BackOffResumeGap
                 ? noBackoffDanger + 2f
                 : noBackoffDanger;
             // This applies only to blades: more than 2.5 m of height difference forces movement
@@ -132,15 +132,15 @@ namespace Innangard
                     // The first no-lane tick starts the clock. After 3 s the clock resets whether
                     // or not the swap succeeds, so a failed swap waits another 3 s.
                     if (_mixedNoLaneSince <= 0.0f) _mixedNoLaneSince = Time.time;
-                    else if (Time.time - _mixedNoLaneSince > 3f)
+                    else if (Time.time - _mixedNoLaneSince > MixedNoLaneSeconds)
                     {
                         _mixedNoLaneSince = 0.0f;
                         // Keep the blade for twenty seconds so the bow is not drawn again at once.
-                        _controller.LatchBlade(20f);
+                        _controller.LatchBlade(MixedBladeLatchSeconds);
                         if (_controller.SwapToMeleeNow())
                         {
                             Diagnostics.Log(
-                                $"Innangard[combat]: {_controller.PanelName} has had no shot at {m_targetCreature.name} for {3f:0}s; drew a blade instead of holding for a lane");
+                                $"Innangard[combat]: {_controller.PanelName} has had no shot at {m_targetCreature.name} for {MixedNoLaneSeconds:0}s; drew a blade instead of holding for a lane");
                             NoteCombatBranch("swapping to melee");
                             ClearBackOff();
                             StopMoving();
@@ -176,7 +176,7 @@ namespace Innangard
                     // ring of at least 8.8 m.
                     float startFloor = noBackoffDanger + 2f;
                     float gateTarget = startFloor + 0.5f;
-                    if (!wallOccludedBow && dist >= noBackoffDanger && dist <= gateTarget + 4f)
+                    if (!wallOccludedBow && dist >= noBackoffDanger && dist <= gateTarget + LaneSeekBand)
                     {
                         // When this returns true the target has been cleared, so nothing below may
                         // run this tick.
@@ -244,7 +244,7 @@ namespace Innangard
                         {
                             _routingFailingSince = Time.time;
                         }
-                        if (Time.time - _routingFailingSince < 3f)
+                        if (Time.time - _routingFailingSince < RoutingFailsAfter)
                         {
                             StopMoving();
                             FaceTowards(dt, tpos);
@@ -315,7 +315,7 @@ namespace Innangard
             }
             else if (Time.time < _corneredUntil)
             { ClearBackOff(); }
-            else if (dist <= 5f && _controller.CurrentWeaponMode == WeaponMode.Mixed && _controller.FindMeleeWeapon() != null)
+            else if (dist <= MeleeSwapRange && _controller.CurrentWeaponMode == WeaponMode.Mixed && _controller.FindMeleeWeapon() != null)
             {
                 NoteCombatBranch("swapping to melee");
                 ClearBackOff();
@@ -345,7 +345,7 @@ namespace Innangard
                     ClearBackOff();
                     // Until this time the cornered branch above clears the back-off and shoots
                     // instead of retrying it.
-                    _corneredUntil = Time.time + 4f;
+                    _corneredUntil = Time.time + CorneredLatchSeconds;
                     Diagnostics.Log(
                         $"Innangard[combat]: {_controller.PanelName} is cornered with a bow at {dist:0.0}m and stands to shoot");
                 }
@@ -486,11 +486,11 @@ namespace Innangard
             // The first call only starts the clock. The target is given up after more than 20 s
             // without a lane from close by.
             if (_noLaneSince <= 0f) { _noLaneSince = Time.time; return false; }
-            if (Time.time - _noLaneSince <= 20f || m_targetCreature == null)
+            if (Time.time - _noLaneSince <= NoLanePatience || m_targetCreature == null)
             { return false; }
 
             Diagnostics.Log(
-                $"Innangard[chase]: {_controller.PanelName} found no shot at {m_targetCreature.name} from close by in {20f:0}s; leaving it for a minute");
+                $"Innangard[chase]: {_controller.PanelName} found no shot at {m_targetCreature.name} from close by in {NoLanePatience:0}s; leaving it for a minute");
             // This also drops any pending lane point, so the next target does not reuse it.
             _controller.SetAsideFor(m_targetCreature.gameObject, UnreachableQuarrySetAside, 900f); IgnoreForNow(m_targetCreature); _noLaneSince = 0f; _hasLaneSeekPoint = false; _combatCommand = null; ClearHostileTarget();
             return true;
@@ -511,7 +511,7 @@ namespace Innangard
             // A fresh search happens at most once a second. In between, false makes the caller
             // hold ground.
             if (Time.time < _nextLaneSeek || ZoneSystem.instance == null || m_targetCreature == null) { return false; }
-            _nextLaneSeek = Time.time + 1f;
+            _nextLaneSeek = Time.time + LaneSeekRetry;
 
             Vector3 away = transform.position - threat; away.y = 0f;
             // If the settler stands on the threat, the direction behind it stands in for "away".
@@ -530,7 +530,7 @@ namespace Innangard
                 candidate.y = h;
                 if (!HasClearBallisticShot(ArrowOrigin(candidate, m_targetCreature.GetCenterPoint()), m_targetCreature, out _, out _)) continue;
                 _laneSeekPoint = candidate; _hasLaneSeekPoint = true;
-                _laneSeekUntil = Time.time + 4f;
+                _laneSeekUntil = Time.time + LaneSeekKeep;
                 if (angle < 0) _laneSeekSide = -_laneSeekSide;
                 if (Diagnostics.Enabled)
                 {
@@ -557,7 +557,7 @@ namespace Innangard
                     candidate.y = h;
                     if (!HasClearBallisticShot(ArrowOrigin(candidate, m_targetCreature.GetCenterPoint()), m_targetCreature, out _, out _)) continue;
                     _laneSeekPoint = candidate; _hasLaneSeekPoint = true;
-                    _laneSeekUntil = Time.time + 4f;
+                    _laneSeekUntil = Time.time + LaneSeekKeep;
                     _laneSeekArrive = 0.45f;
                     _laneSeekIsStep = true;
                     if (angle < 0) { _laneSeekSide = -_laneSeekSide; }

@@ -10,7 +10,7 @@ namespace Innangard
         {
             // A gap of 0.75 s or more since the last call means the settler did something else in
             // between, so this call starts a fresh retreat with new timers and a new point.
-            bool firstTick = Time.time - this._backOffLastTick >= 0.75f;
+            bool firstTick = Time.time - this._backOffLastTick >= BackOffResumeGap;
             this._backOffLastTick = Time.time;
 
             if (this._backOffSince <= 0f || firstTick)
@@ -25,7 +25,7 @@ namespace Innangard
                 this._backOffStartDistance = distance;
                 this._backOffSince = Time.time;
             }
-            else if (Time.time - this._backOffBegan > 5f)
+            else if (Time.time - this._backOffBegan > BackOffGiveUpSeconds)
             {
                 return false;
             }
@@ -49,7 +49,7 @@ namespace Innangard
             {
                 this._backOffSince = Time.time;
             }
-            else if (Time.time - this._backOffSince > 1.6f)
+            else if (Time.time - this._backOffSince > BackOffStallSeconds)
             {
                 return false;
             }
@@ -137,7 +137,7 @@ namespace Innangard
             float distance = Utils.DistanceXZ(this.transform.position, threat);
             // Beyond 16 m the threat is dropped, so fleeing stops here rather than going on
             // forever.
-            if (distance > 16f)
+            if (distance > UnarmedBreakOffRadius)
             {
                 ClearPhysicalRoute();
                 ClearHostileTarget();
@@ -274,7 +274,7 @@ namespace Innangard
                     return;
                 }
 
-                if (Time.time - this._unreachableSince > 6f)
+                if (Time.time - this._unreachableSince > UnreachableGiveUpSeconds)
                 {
                     float setAside = this._controller.SetAsideFor(
                         this.m_targetCreature.gameObject,
@@ -311,12 +311,12 @@ namespace Innangard
                     this._unreachableSince = Time.time;
                     return;
                 }
-                if (Time.time - this._unreachableSince > 6f)
+                if (Time.time - this._unreachableSince > UnreachableGiveUpSeconds)
                 {
                     Diagnostics.Navigation($"Innangard[ai]: {this.NavigationActor} holds the wall: " +
                         $"{m_targetCreature?.name} is beyond it and the gate stays shut; " +
-                        $"leaving it for {45f}s");
-                    this.IgnoreForNow(this.m_targetCreature, 45f);
+                        $"leaving it for {WalledOffIgnoreSeconds}s");
+                    this.IgnoreForNow(this.m_targetCreature, WalledOffIgnoreSeconds);
                     this._unreachableSince = 0f;
                     this._combatCommand = null;
                     this._walledOffGateShut = false;
@@ -342,7 +342,7 @@ namespace Innangard
                 return;
             }
 
-            if (Time.time - this._unreachableSince > 6f)
+            if (Time.time - this._unreachableSince > UnreachableGiveUpSeconds)
             {
                 Diagnostics.Navigation($"Innangard[ai]: {this.NavigationActor} gave up on a target it cannot reach without opening the gate");
                 this.IgnoreForNow(this.m_targetCreature);
@@ -358,9 +358,9 @@ namespace Innangard
         /// </summary>
         internal bool RouteMovingAlong =>
             (this._doorRoute != null || this._recoveryRoute != null) &&
-            Time.time - this._lastRouteProgress < 8f;
+            Time.time - this._lastRouteProgress < RouteProgressCounts;
 
-        internal bool RouteHeadwayLately => Time.time - this._lastRouteProgress < 8f;
+        internal bool RouteHeadwayLately => Time.time - this._lastRouteProgress < RouteProgressCounts;
 
         private void LetGoOfStaleTargets()
         {
@@ -447,7 +447,7 @@ namespace Innangard
             }
 
             // Only 20 s with no progress of any kind drops the target.
-            if (Time.time - this._stallSince < 20f)
+            if (Time.time - this._stallSince < StallGiveUpSeconds)
             {
                 return;
             }
@@ -539,7 +539,7 @@ namespace Innangard
 
             Vector3 spot = watch.WatchPostSpot;
             // On the spot means within 3 m horizontally and 2.4 m vertically.
-            return Utils.DistanceXZ(transform.position, spot) <= 3f &&
+            return Utils.DistanceXZ(transform.position, spot) <= WatchPostLeash &&
                    Mathf.Abs(spot.y - transform.position.y) <= 2.4f;
         }
 
@@ -553,7 +553,7 @@ namespace Innangard
 
             // Up on the post means within 4 m of the target's edge and within 1.5 m of height.
             return Vector3.Distance(transform.position, target.transform.position) - target.GetRadius() < 4f &&
-                   Mathf.Abs(target.transform.position.y - transform.position.y) <= 1.5f;
+                   Mathf.Abs(target.transform.position.y - transform.position.y) <= WatchPostLevel;
         }
 
         private bool DriveFromWatchPost(float dt, Vector3 position, bool usingBow, float reach)
@@ -627,12 +627,12 @@ namespace Innangard
             {
                 this._watchNoShotSince = Time.time;
             }
-            else if (Time.time - this._watchNoShotSince > 4f)
+            else if (Time.time - this._watchNoShotSince > WatchPostNoShotSeconds)
             {
                 Diagnostics.Log(
                     $"Innangard[combat]: {this._controller.PanelName} has no shot at {target.name} from its watch post " +
                     $"({distance:0.0}m, reach {reach:0.0}); watching for it instead");
-                this.IgnoreForNow(target, 6f);
+                this.IgnoreForNow(target, WatchPostIgnoreSeconds);
                 this._watchNoShotSince = 0f;
                 this._combatCommand = null;
                 this.ClearHostileTarget();
@@ -687,19 +687,19 @@ namespace Innangard
                               this._controller.IsPreyKind(this.m_targetCreature) &&
                               this._controller.IsInWorkArea(this.m_targetCreature.transform.position);
             bool enemyClose = isEnemy &&
-                              Utils.DistanceXZ(transform.position, this.m_targetCreature.transform.position) <= 15f;
+                              Utils.DistanceXZ(transform.position, this.m_targetCreature.transform.position) <= HunterStandsAndFightsWithin;
 
             // Let go when pulled more than 25 m from where the chase began, unless the prey is
             // inside the work area or an enemy is within 15 m; also when straying, or when a
             // non-enemy is not prey. Example: prey leads 26 m away outside the area, so it is
             // dropped.
-            if ((dragged > 25f && !preyInArea && !enemyClose) || strayed ||
+            if ((dragged > HunterChaseLeash && !preyInArea && !enemyClose) || strayed ||
                 (!isEnemy && this._controller != null && !this._controller.IsPreyKind(this.m_targetCreature)))
             {
                 bool isPrey = this._controller != null && this._controller.IsPreyKind(this.m_targetCreature);
                 Diagnostics.Log(
                     $"Innangard[chase]: {this._controller?.PanelName} let go of {this.m_targetCreature?.name}" +
-                    $" (dragged {dragged:0.0}m of {25f:0}, enemy {isEnemy}, prey {isPrey})");
+                    $" (dragged {dragged:0.0}m of {HunterChaseLeash:0}, enemy {isEnemy}, prey {isPrey})");
                 this.ClearHostileTarget();
             }
         }

@@ -231,7 +231,7 @@ namespace Innangard
             float stated = weapon.m_shared.m_aiAttackRange;
             // 70% of the stated AI range, clamped between the floor and 40m. For example, 50 gives
             // 35, 80 gives 56 and is capped at 40, and 0 falls back to the floor.
-            return Mathf.Clamp(stated > 0.1f ? stated * 0.7f : RangedReachFloor, RangedReachFloor, 40f);
+            return Mathf.Clamp(stated > 0.1f ? stated * 0.7f : RangedReachFloor, RangedReachFloor, RangedReachCeiling);
         }
 
         private void ApplyFollowerCombatPolicy()
@@ -263,7 +263,7 @@ namespace Innangard
             {
                 return;
             }
-            _nextTargetScan = Time.time + 0.45f;
+            _nextTargetScan = Time.time + FollowerTargetScanInterval;
 
             Character ambusher = null;
             float nearest = float.MaxValue;
@@ -286,7 +286,7 @@ namespace Innangard
                 // Aggressive takes any hostile quarry within 30m of the settler. Other stances
                 // take only alerted creatures already going for the settler or the player.
                 bool eligible = followerCombatMode == FollowerCombatMode.Aggressive
-                    ? distance <= 30f && IsHostileQuarry(c, player)
+                    ? distance <= AggressiveAcquireRadius && IsHostileQuarry(c, player)
                     : IsCommittedThreat(c, player, distance, playerDistance);
                 if (!eligible)
                 {
@@ -310,7 +310,7 @@ namespace Innangard
         }
 
         private static float SettlementDefenseRadius =>
-            InnConfig.DefenseRadius == null ? 32f : InnConfig.DefenseRadius.Value;
+            InnConfig.DefenseRadius == null ? SettlementAcquireRadius : InnConfig.DefenseRadius.Value;
 
         private void ApplySettlementDefensePolicy()
         {
@@ -522,12 +522,12 @@ namespace Innangard
             {
                 // Aggressive followers keep a target within 45m of themselves and, with a player
                 // followed, within 45m of that player as well.
-                if (distance > 45f)
+                if (distance > AggressiveRetainRadius)
                 {
                     return false;
                 }
                 Player player = _controller.FollowedPlayer;
-                return player == null || Vector3.Distance(player.transform.position, target.transform.position) <= 45f;
+                return player == null || Vector3.Distance(player.transform.position, target.transform.position) <= AggressiveRetainRadius;
             }
 
             Player followedPlayer = _controller.FollowedPlayer;
@@ -536,11 +536,11 @@ namespace Innangard
                 : float.MaxValue;
             bool threatensOwner = Threatens(target, followedPlayer);
             // A target not going for the settler or the player is kept only while it is within 4m.
-            if (!threatensOwner && distance > 4f)
+            if (!threatensOwner && distance > DefensiveReleaseRadius)
             {
                 return false;
             }
-            return distance <= 20f || playerDistance <= 20f;
+            return distance <= DefensiveRetainRadius || playerDistance <= DefensiveRetainRadius;
         }
 
         private void TrackProgress(Vector3 target)
@@ -594,11 +594,11 @@ namespace Innangard
             }
             // Movement is measured from the last recorded position, not the last frame, so slow
             // creep still registers once it adds up to 0.3m.
-            bool moved = Utils.DistanceXZ(base.transform.position, _lastBodyPosition) > 0.3f;
+            bool moved = Utils.DistanceXZ(base.transform.position, _lastBodyPosition) > BodyMotionEpsilon;
             // The anchor follows the body whenever it is off route, at a stall target, or more
             // than 1m away. _routeAnchorAt therefore marks when the body last left a 1m circle
             // while on route.
-            if (!OnRoute || StandingAtStallTarget() || Utils.DistanceXZ(base.transform.position, _routeAnchor) > 1f)
+            if (!OnRoute || StandingAtStallTarget() || Utils.DistanceXZ(base.transform.position, _routeAnchor) > RouteJitterRadius)
             {
                 _routeAnchor = base.transform.position;
                 _routeAnchorAt = Time.time;
@@ -643,7 +643,7 @@ namespace Innangard
             // A hop needs a goal, at least 1s without movement, ground under the feet, no water,
             // and a 2s cooldown since the last hop.
             if (!_moveTarget.HasValue || !_bodyTracked || Time.time < _nextHop
-                || m_character == null || Time.time - _bodyMovedAt < 1f
+                || m_character == null || Time.time - _bodyMovedAt < HopAfterStill
                 || !m_character.IsOnGround() || m_character.InWater())
             {
                 return;
@@ -660,7 +660,7 @@ namespace Innangard
             if (!LowStepAhead(feet, pressing, out float rise, out string what))
             {
                 // Aside, only after a longer stall.
-                if (Time.time - _bodyMovedAt < 3f
+                if (Time.time - _bodyMovedAt < HopAsideAfterStill
                     || !LowStepToOneSide(pressing, out rise, out what))
                 {
                     return;
@@ -668,7 +668,7 @@ namespace Innangard
             }
             // The cooldown is set before jumping, so a failed hop still waits 2s before the next
             // one.
-            _nextHop = Time.time + 2f;
+            _nextHop = Time.time + HopEvery;
             m_character.Jump(false);
             Diagnostics.Navigation($"Innangard[ai]: {NavigationActor} hopped a "
                 + $"{rise:0.00}m step it had caught on ({what})");

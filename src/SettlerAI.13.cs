@@ -364,7 +364,7 @@ namespace Innangard
                 {
                     // A door this settler shut moments ago and now opens again is held open
                     // a little longer.
-                    bool backtracking = door == _lastClosed && Time.time - _lastClosedAt < 4f;
+                    bool backtracking = door == _lastClosed && Time.time - _lastClosedAt < DoorChurnWindow;
                     if (backtracking)
                     {
                         Diagnostics.Navigation($"Innangard[ai]: {NavigationActor} has opened that door again within " +
@@ -375,7 +375,7 @@ namespace Innangard
                         Door = door,
                         OpenedAt = Time.time,
                         StartingSide = startingSide,
-                        HoldUntil = backtracking ? Time.time + 3f : 0f,
+                        HoldUntil = backtracking ? Time.time + DoorHeldOpen : 0f,
                     });
                 }
                 return true;
@@ -429,7 +429,7 @@ namespace Innangard
                 // Outside an override or a flight, an enemy within 8m keeps a door shut.
                 if (!_navigationOverride && !FleeingThroughDoors)
                 {
-                    return 8f;
+                    return HostileDoorBlockRadius;
                 }
 
                 // With no config entry, 4m is used.

@@ -424,10 +424,10 @@ namespace Innangard
             float bestScore = float.MaxValue;
             foreach (LadderLeg candidate in LadderLegs())
             {
-                if (Mathf.Abs(candidate.Enter.y - here.y) > 2.5f ||
+                if (Mathf.Abs(candidate.Enter.y - here.y) > LadderLevelGap ||
                     Mathf.Abs(candidate.Leave.y - goal.y) > levelDifference - 1.5f ||
-                    Utils.DistanceXZ(here, candidate.Enter) > 40f ||
-                    (candidate.Step != null && Utils.DistanceXZ(here, candidate.Enter) > 12f))
+                    Utils.DistanceXZ(here, candidate.Enter) > LadderSearchRadius ||
+                    (candidate.Step != null && Utils.DistanceXZ(here, candidate.Enter) > StepLadderReach))
                 {
                     continue;
                 }
@@ -477,7 +477,7 @@ namespace Innangard
             _ladderLeg = best;
             _onLadderLeg = true;
             // The settler has 45 s to reach the ladder before MaintainLadderLeg abandons the leg.
-            _ladderLegUntil = Time.time + 45f;
+            _ladderLegUntil = Time.time + LadderWalkSeconds;
             Diagnostics.Log($"Innangard[ai]: {NavigationActor} takes the ladder {(best.Up ? "up" : "down")} at {best.Enter.x:0.0},{best.Enter.y:0.0},{best.Enter.z:0.0} to {best.Leave.y:0.0} for an errand at {goal.y:0.0} " +
                 $"({Utils.DistanceXZ(here, best.Enter):0.0}m to its foot)");
 
@@ -488,7 +488,7 @@ namespace Innangard
             if (TryRouteTo(footTarget, " (ladder)", out List<Vector3> ladderRoute, out _)
                 && ladderRoute != null && ladderRoute.Count > 0)
             {
-                _recoveryRoute = new WaypointRoute { Points = ladderRoute, ExpiresAt = Time.time + 45f };
+                _recoveryRoute = new WaypointRoute { Points = ladderRoute, ExpiresAt = Time.time + LadderWalkSeconds };
                 _moveTarget = ladderRoute[0];
             }
             else
@@ -541,7 +541,7 @@ namespace Innangard
             _onLadderLeg = true;
             // The leg and its route both live at least 45 s, longer if the route's own lifetime is
             // longer.
-            _ladderLegUntil = Time.time + Mathf.Max(45f, NavRouteLifetime(legPoints, here));
+            _ladderLegUntil = Time.time + Mathf.Max(LadderWalkSeconds, NavRouteLifetime(legPoints, here));
             if (legPoints.Count > 0)
             {
                 _recoveryRoute = new WaypointRoute { Points = legPoints, ExpiresAt = _ladderLegUntil, FromNavmesh = true };

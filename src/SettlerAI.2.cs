@@ -110,7 +110,7 @@ namespace Innangard
             // new point is within 4 m across and ArrivalHeight vertically of the point it was
             // dropped for.
             if (route == null || route.Door == null
-                || Time.time - this._droppedDoorRouteAt > 4f || Time.time > route.ExpiresAt
+                || Time.time - this._droppedDoorRouteAt > DroppedDoorRouteSeconds || Time.time > route.ExpiresAt
                 || route.Approach == null
                 || Utils.DistanceXZ(point, this._droppedDoorRouteFor) > 4f
                 || Mathf.Abs(point.y - this._droppedDoorRouteFor.y) > ArrivalHeight) return false;
@@ -298,15 +298,15 @@ namespace Innangard
                 || !this._requestedTarget.HasValue) return;
             float away = Utils.DistanceXZ(this.transform.position, this._requestedTarget.Value);
             // Running is dropped within 8 m of the request.
-            if (this.m_character.IsRunning() && away < 8f) this.m_character.SetRun(false);
+            if (this.m_character.IsRunning() && away < RunsUntil) this.m_character.SetRun(false);
             float scale = 1f;
             // Speed scales from 0.55 at the target up to full at 2.5 m. At 1.25 m away, scale is
             // 0.775.
-            if (away < 2.5f) scale = Mathf.Min(scale, Mathf.Lerp(0.55f, 1f, away / 2.5f));
+            if (away < EasesOffWithin) scale = Mathf.Min(scale, Mathf.Lerp(MinimumPace, 1f, away / EasesOffWithin));
             float since = Time.time - this._movingSince;
-            if (since < 0.4f) scale = Mathf.Min(scale, Mathf.Lerp(0.55f, 1f, since / 0.4f));
+            if (since < GetsGoingOver) scale = Mathf.Min(scale, Mathf.Lerp(MinimumPace, 1f, since / GetsGoingOver));
             if (scale < 0.999f)
-                this.m_character.SetMoveDir(move.normalized * Mathf.Max(Mathf.Min(len, 0.55f), len * scale));
+                this.m_character.SetMoveDir(move.normalized * Mathf.Max(Mathf.Min(len, MinimumPace), len * scale));
         }
 
         // Stops a body that is failing its path at a drop it has no route
@@ -361,7 +361,7 @@ namespace Innangard
             // off them.
             if (this._doorRoute != null) return;
             // Falls back to 1.5 m when the config entry is absent.
-            float spacing = InnConfig.CrowdSpacing != null ? InnConfig.CrowdSpacing.Value : 1.5f;
+            float spacing = InnConfig.CrowdSpacing != null ? InnConfig.CrowdSpacing.Value : DefaultCrowdSpacing;
             if (spacing <= 0.05f || this.m_character.InAttack()) return;
             var heading = this.m_character.GetMoveDir();
             float intent = heading.magnitude;
@@ -391,7 +391,7 @@ namespace Innangard
             {
                 if (player == null || player.IsDead()) continue;
                 // Players get 0.6 m more room and 1.6 times the weight of a settler.
-                AddCrowdPush(ref push, here, player.transform.position, spacing + 0.6f, 1.6f);
+                AddCrowdPush(ref push, here, player.transform.position, spacing + PlayerSpacingBonus, PlayerPushWeight);
             }
             if (push.sqrMagnitude < 0.0001f) return;
 
@@ -421,17 +421,17 @@ namespace Innangard
         {
             // The chosen side is forgotten after 1.5 s without contact, so a later encounter picks
             // afresh.
-            if (Time.time - this._playerPassContactAt > 1.5f) this._playerPassSide = 0f;
+            if (Time.time - this._playerPassContactAt > PlayerPassSideLapse) this._playerPassSide = 0f;
             Player player = null;
             // Only the nearest player within 1.3 m across and 1.6 m vertically is considered.
             // Despite its name, awayDir points toward that player.
-            float away = 1.3f;
+            float away = PlayerContactReach;
             var awayDir = Vector3.zero;
             foreach (var candidate in Player.GetAllPlayers())
             {
                 if (candidate == null || candidate.IsDead()) continue;
                 var to = candidate.transform.position - here;
-                if (Mathf.Abs(to.y) > 1.6f) continue;
+                if (Mathf.Abs(to.y) > CrowdVerticalReach) continue;
                 to.y = 0f;
                 float distance = to.magnitude;
                 if (distance >= away || distance < 0.01f) continue;
@@ -445,7 +445,7 @@ namespace Innangard
             // With heading a unit vector, this is the player's sideways distance from the line of
             // travel. Only a player ahead and under 1 m off the line is passed.
             float bearing = Mathf.Abs(heading.x * offset.z - heading.z * offset.x);
-            if (ahead <= 0f || bearing >= 1f) return false;
+            if (ahead <= 0f || bearing >= PlayerContactWidth) return false;
 
             this._playerPassContactAt = Time.time;
             var side = Vector3.Cross(Vector3.up, awayDir);
@@ -458,7 +458,7 @@ namespace Innangard
             }
             // The small backward term keeps the settler easing away from the player while it
             // sidesteps.
-            var push = side * this._playerPassSide - awayDir * 0.3f;
+            var push = side * this._playerPassSide - awayDir * PlayerPassOutward;
             this.m_character.SetMoveDir(push.normalized * intent);
 
             if (Diagnostics.Enabled && (fresh || Time.time >= this._nextPlayerPassReport))
@@ -477,9 +477,8 @@ namespace Innangard
         // fixed diagonal.
         private static void AddCrowdPush(ref Vector3 push, Vector3 here, Vector3 other, float spacing, float weight)
         {
-            const float verticalLimit = 1.6f;
             var away = here - other;
-            if (Mathf.Abs(away.y) > verticalLimit) return;
+            if (Mathf.Abs(away.y) > CrowdVerticalReach) return;
             away.y = 0f;
             float distance = away.magnitude;
             if (distance >= spacing) return;
@@ -560,10 +559,10 @@ namespace Innangard
             float drift = Utils.DistanceXZ(here, nearest);
             // Drift under 0.3 m, or being within 1.2 m of the leg's end, heads straight for the
             // waypoint.
-            if (drift < 0.3f || progress >= length - 1.2f) return waypoint;
+            if (drift < LegAstray || progress >= length - LegLookAhead) return waypoint;
             // Aims max(1.2, 2×drift) beyond the nearest point on the leg. On a 10 m leg, 3 m along
             // and 1 m off, the aim is 5 m along.
-            var target = from + along * Mathf.Min(length, progress + Mathf.Max(1.2f, drift * 2f));
+            var target = from + along * Mathf.Min(length, progress + Mathf.Max(LegLookAhead, drift * 2f));
             target.y = waypoint.y;
             return target;
         }

@@ -95,7 +95,7 @@ namespace Innangard
             if (StandingAtTarget()) return false;
             // Two readings - the feet hold the same place, or the body has - because the feet can
             // wander round a block that stops the body walking.
-            return Time.time - _progressTime > 1.1f || StalledAgainstStructure(_requestedTarget ?? goingTo);
+            return Time.time - _progressTime > StuckForSeconds || StalledAgainstStructure(_requestedTarget ?? goingTo);
         }
 
         private void ApplyCombatPolicy()
@@ -307,7 +307,7 @@ namespace Innangard
 
                 // More than 1.5m above the goal counts as above it.
                 if (_doorRoute == null && _recoveryRoute == null
-                    && transform.position.y > goal.y + 1.5f && !CanGetToErrandBelow(goal))
+                    && transform.position.y > goal.y + ClimbAboveErrand && !CanGetToErrandBelow(goal))
                 {
                     if (ShouldSearchVerticalRecovery(false, WorkArea.Submerged(goal)) &&
                         TryBeginRecoveryRoute(false, true)) return true;
@@ -571,7 +571,7 @@ namespace Innangard
             // A short step out of the place, in a direction with room for a body, then on from there.
             _recoveryRoute = new WaypointRoute
             {
-                Points = new List<Vector3> { transform.position + escape * Mathf.Max(1.6f, room) },
+                Points = new List<Vector3> { transform.position + escape * Mathf.Max(WedgeStepDistance, room) },
                 ExpiresAt = Time.time + 4f,
             };
             // The step is at least 1.6m along the escape direction, longer when the room is
@@ -803,7 +803,7 @@ namespace Innangard
         {
             doorInTheWay = null;
 
-            if (SettlerNavMesh.SweepFits(here, _navPoints, legs, transform, 40f, out pinchAt, out blocker, out blockedLeg))
+            if (SettlerNavMesh.SweepFits(here, _navPoints, legs, transform, NavSweepReach, out pinchAt, out blocker, out blockedLeg))
             {
                 // -1 marks a route with no blocked leg.
                 blockedLeg = -1;

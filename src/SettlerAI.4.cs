@@ -132,12 +132,12 @@ namespace Innangard
             }
             // One errand is sent through at most eight doors; past that the
             // old planners take it over.
-            if (_navDoorsThisErrand >= 8) {
+            if (_navDoorsThisErrand >= NavDoorsPerErrand) {
                 // The goal and starting point are remembered so the navmesh is refused for this
                 // errand for 12s.
                 _navRefusedGoal = wanted;
                 _navRefusedFrom = pos;
-                _navRefusedUntil = Time.time + 12f;
+                _navRefusedUntil = Time.time + NavGivenUpSeconds;
                 NavRoutesGivenUp++;
                 Diagnostics.Log($"Innangard[nav]: {NavigationActor} has been sent through {_navDoorsThisErrand} doors on one errand; " +
                     "the old planners take it from here");
@@ -277,7 +277,7 @@ namespace Innangard
             // With no requested target, the corner stands in as the refused goal.
             _navRefusedGoal = _requestedTarget ?? corner;
             _navRefusedFrom = pos;
-            _navRefusedUntil = Time.time + 12f;
+            _navRefusedUntil = Time.time + NavGivenUpSeconds;
             // The old planners get the next chance before the mesh is asked
             // again from this corner.
             _nextRecoveryRouteSearch = 0f;
@@ -327,14 +327,14 @@ namespace Innangard
         // Six failed searches within twenty seconds rest the planner for six.
         void NotePlannerFailure() {
             // The twenty-second window starts at the first failure after a quiet spell.
-            if (Time.time - _plannerFailuresSince > 20f) {
+            if (Time.time - _plannerFailuresSince > PlannerFailureWindow) {
                 _plannerFailuresSince = Time.time;
                 _plannerFailures = 0;
             }
-            if (++_plannerFailures < 6) return;
+            if (++_plannerFailures < PlannerFailuresBeforeRest) return;
             _plannerFailures = 0;
             _plannerFailuresSince = Time.time;
-            _plannerRestUntil = Time.time + 6f;
+            _plannerRestUntil = Time.time + PlannerRestSeconds;
             Diagnostics.Navigation("Innangard[ai]: " + NavigationActor + " has had 6 searches fail in a row; leaving the planner alone for a few seconds");
         }
         void NotePlannerSuccess() {

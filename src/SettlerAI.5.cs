@@ -33,7 +33,7 @@ namespace Innangard
             // The 1.5 s is counted from the first pending frame, because _doorApproachPendingSince
             // is only set when a search first goes pending.
             if (_doorApproachSearchPending
-                && Time.time - _doorApproachPendingSince > 1.5f)
+                && Time.time - _doorApproachPendingSince > DoorApproachPendingPatience)
             {
                 // Still nothing usable after the one reconsideration it gets per stop.
                 _doorApproachSearchPending = false;
@@ -116,7 +116,7 @@ namespace Innangard
                 HasStructuralObstructionTowards(finalTarget) ? 40f : 20f, 60f);
             // A target on another level widens the band of doors worth judging.
             float doorBand =
-                Mathf.Abs(finalTarget.y - transform.position.y) > 5f ? 16f : 10f;
+                Mathf.Abs(finalTarget.y - transform.position.y) > 5f ? WideDoorBand : 10f;
             // Read once, where the resident already knows which stone is his.
             Frithstone frithstone = _controller != null
                 ? Frithstone.FindFor(_controller.HomePosition, _controller.SettlementOwnerId) : null;
@@ -156,20 +156,19 @@ namespace Innangard
                     transform.position.y) <= doorBand)
                 .ToList();
             // Widening only happens when no door was required and the narrow band found nothing.
-            if (searchDoors.Count == 0 && requiredDoor == null && doorBand < 16f)
+            if (searchDoors.Count == 0 && requiredDoor == null && doorBand < WideDoorBand)
             {
                 // A gateway on another floor is usually the whole answer to "there is no usable
                 // door here".
-                float wideBand = 16f;
                 searchDoors = candidates.Where(UsableGateway)
                     .Where(candidate => Utils.DistanceXZ(transform.position,
                         candidate.transform.position) <= searchRadius)
                     .Where(candidate => Mathf.Abs(candidate.transform.position.y -
-                        transform.position.y) <= wideBand)
+                        transform.position.y) <= WideDoorBand)
                     .ToList();
                 if (searchDoors.Count > 0)
                 {
-                    doorBand = wideBand;
+                    doorBand = WideDoorBand;
                     Diagnostics.Navigation($"Innangard[ai]: {NavigationActor} found no doors on" +
                         $" its own level; judging {searchDoors.Count} on the terraces above" +
                         " and below");
@@ -216,8 +215,8 @@ namespace Innangard
                 // Between candidates, stop once the search has used more than its share and take
                 // the best already found. Never before the first door has been judged.
                 if (recoveryEvaluated > 0 && ((Time.realtimeSinceStartupAsDouble - searchStarted)
-                    * 1000.0 >= 12.0
-                    || CivilPathPlanner.BudgetUsedMilliseconds - planningSpent >= 12f
+                    * 1000.0 >= HuntBudgetMilliseconds
+                    || CivilPathPlanner.BudgetUsedMilliseconds - planningSpent >= HuntBudgetMilliseconds
                     || CivilPathPlanner.BudgetUsedMilliseconds >= FrameBudgetMilliseconds))
                 {
                     recoveryPlanningExceeded = true;
@@ -296,7 +295,7 @@ namespace Innangard
                     // Only finished measurements are remembered. One that is still under way
                     // (retry) is measured again on a later call.
                     checkedOut = TryBuildDoorPortal(door, normal, trySide, finalTarget,
-                        doorPlanningStarted + 16f, out entry, out exit, out path, out spent,
+                        doorPlanningStarted + DoorJudgementBudgetMilliseconds, out entry, out exit, out path, out spent,
                         out retry, out portalIsLocal, true);
                     if (!retry) RememberPortal(door, trySide, checkedOut, entry, exit, path, spent, portalIsLocal);
                     }
@@ -406,7 +405,7 @@ namespace Innangard
                         recoveryPlanningExceeded = true;
                         break;
                     }
-                    if (CivilPathPlanner.BudgetUsedMilliseconds - doorPlanningStarted >= 16f)
+                    if (CivilPathPlanner.BudgetUsedMilliseconds - doorPlanningStarted >= DoorJudgementBudgetMilliseconds)
                     {
                         doorWallTimedOut = true;
                         break;
@@ -418,7 +417,7 @@ namespace Innangard
                         recoveryPlanningExceeded = true;
                         break;
                     }
-                    if (CivilPathPlanner.BudgetUsedMilliseconds - doorPlanningStarted >= 16f)
+                    if (CivilPathPlanner.BudgetUsedMilliseconds - doorPlanningStarted >= DoorJudgementBudgetMilliseconds)
                     {
                         doorWallTimedOut = true;
                         break;
@@ -479,9 +478,9 @@ namespace Innangard
             // door aside for 20 s.
             if (bestDoor == null && _partialDoor != null
                 && _partialDoor.gameObject.GetInstanceID() == _lastPartialDoorId
-                && Time.time - _lastPartialAt < 40f)
+                && Time.time - _lastPartialAt < PartialRepeatWindow)
             {
-                _doorRetryAfter[_lastPartialDoorId] = Time.time + 20f;
+                _doorRetryAfter[_lastPartialDoorId] = Time.time + PartialRepeatSetAside;
                 Diagnostics.Navigation($"Innangard[ai]: {NavigationActor} already walked a partial route " +
                     $"toward {_partialDoor.gameObject.name} and is no nearer its entry " +
                     $"({_partialRemaining:0.0}m left); setting it aside");

@@ -110,14 +110,14 @@ namespace Innangard
                     {
                         // A side is remembered as unreachable for 30 s when the search proved it,
                         // otherwise for 8 s.
-                        RememberPortalSideUnreachable(door, orientation, CivilPathPlanner.LastSearchProvedUnreachable ? 30f : 8f);
+                        RememberPortalSideUnreachable(door, orientation, CivilPathPlanner.LastSearchProvedUnreachable ? ProvenUnreachableSeconds : SearchTimedOutSeconds);
 
                         // The assignment inside this condition always yields a positive time, so
                         // it only stamps the 4 s throttle, and only once the earlier tests pass. A
                         // navmesh route is kept only if no longer than the larger of
                         // NavmeshApproachCeiling and 8× the straight distance: 3 m away allows 24
                         // m unless the ceiling is higher.
-                        if ((IsOuterGate(door) && PalisadeBetween(transform.position, finalTarget) || Utils.DistanceXZ(candidate.Exit, finalTarget) <= Utils.DistanceXZ(transform.position, finalTarget) - 1.5f) && Time.time >= _nextNavmeshApproachAsk && (_nextNavmeshApproachAsk = Time.time + 4f) > 0f && CivilPathPlanner.TryNavmeshRoute(transform.position, candidate.Entry, m_pathAgentType, out List<Vector3> navmeshRoute) && CivilPathPlanner.PathLength(navmeshRoute, transform.position) <= Mathf.Max(NavmeshApproachCeiling, Utils.DistanceXZ(transform.position, candidate.Entry) * 8f))
+                        if ((IsOuterGate(door) && PalisadeBetween(transform.position, finalTarget) || Utils.DistanceXZ(candidate.Exit, finalTarget) <= Utils.DistanceXZ(transform.position, finalTarget) - 1.5f) && Time.time >= _nextNavmeshApproachAsk && (_nextNavmeshApproachAsk = Time.time + NavmeshApproachAskEvery) > 0f && CivilPathPlanner.TryNavmeshRoute(transform.position, candidate.Entry, m_pathAgentType, out List<Vector3> navmeshRoute) && CivilPathPlanner.PathLength(navmeshRoute, transform.position) <= Mathf.Max(NavmeshApproachCeiling, Utils.DistanceXZ(transform.position, candidate.Entry) * 8f))
                         {
                             toEntry = navmeshRoute;
                             approachReady = true;
@@ -137,7 +137,7 @@ namespace Innangard
                     if (!viaNavmesh && !RouteTurn.IsPathClear(m_character, transform.position, toEntry, out routeObstacle))
                     {
                         TraceNavigation("door-approach-rejected", NavigationDiagnostics.DoorInfo(door) + " blocker=" + DoorPassage.Describe(routeObstacle) + " entry=" + NavigationDiagnostics.V(candidate.Entry) + " points=" + NavigationDiagnostics.Route(toEntry), 1f);
-                        RememberPortalSideUnreachable(door, orientation, 12f);
+                        RememberPortalSideUnreachable(door, orientation, ApproachRejectedSeconds);
                         // An approach rejected here does not count toward the two-built limit, but
                         // searched stays raised, so at most four path searches run per call.
                         built--;
@@ -163,7 +163,7 @@ namespace Innangard
                         if (shortBy > Mathf.Max(4f, closerBefore * 0.4f))
                         {
                             TraceNavigation("door-approach-partial-poor", NavigationDiagnostics.DoorInfo(door) + " remaining=" + NavigationDiagnostics.F(shortBy) + " of=" + NavigationDiagnostics.F(closerBefore), 1f);
-                            RememberPortalSideUnreachable(door, orientation, 12f);
+                            RememberPortalSideUnreachable(door, orientation, ApproachRejectedSeconds);
                             return false;
                         }
 
@@ -215,7 +215,7 @@ namespace Innangard
             if (!_portalMemo.TryGetValue(key, out memo)) return false;
             // A memo is valid for 3 s and only while the settler stays within 2 m of where it was
             // computed. A stale memo is removed.
-            if (Time.time - memo.At > 3f || Utils.DistanceXZ(memo.From, transform.position) > 2f) { _portalMemo.Remove(key); return false; }
+            if (Time.time - memo.At > PortalMemoSeconds || Utils.DistanceXZ(memo.From, transform.position) > PortalMemoMove) { _portalMemo.Remove(key); return false; }
             entry = memo.Entry; exit = memo.Exit; approach = memo.Approach; score = memo.Score; viaNavmesh = memo.ViaNavmesh; built = memo.Built;
             return true;
         }
@@ -228,7 +228,7 @@ namespace Innangard
             float last;
             // Navmesh queries are limited to one per gate per 2 s. Past 32 gates the whole table
             // is cleared, which keeps it bounded at the cost of the throttles.
-            if (_gateNavmeshAskedAt.TryGetValue(id, out last) && Time.time - last < 2f) return false;
+            if (_gateNavmeshAskedAt.TryGetValue(id, out last) && Time.time - last < GateNavmeshAskEvery) return false;
             if (_gateNavmeshAskedAt.Count > 32) _gateNavmeshAskedAt.Clear();
             _gateNavmeshAskedAt[id] = Time.time;
 
@@ -243,7 +243,7 @@ namespace Innangard
             return true;
         }
 
-        private void RememberPortalSideUnreachable(Door door, float orientation, float seconds = 30f)
+        private void RememberPortalSideUnreachable(Door door, float orientation, float seconds = ProvenUnreachableSeconds)
         {
             if (door == null) return;
 
@@ -260,7 +260,7 @@ namespace Innangard
             if (!_portalSideUnreachable.TryGetValue(key, out memory)) return false;
             // The memory lapses at its expiry time, or once the settler has moved more than 2.5 m
             // from where it was recorded.
-            if (Time.time >= memory.Item2 || Utils.DistanceXZ(memory.Item1, transform.position) > 2.5f)
+            if (Time.time >= memory.Item2 || Utils.DistanceXZ(memory.Item1, transform.position) > ProvenUnreachableMove)
             {
                 _portalSideUnreachable.Remove(key);
                 return false;
@@ -359,7 +359,7 @@ namespace Innangard
         private bool JustCrossedBack(Door door, float entrySide)
         {
             // A crossing is remembered for 6 s.
-            if (door == null || _lastCrossedDoorId == 0 || Time.time - _lastCrossedAt > 6f) return false;
+            if (door == null || _lastCrossedDoorId == 0 || Time.time - _lastCrossedAt > ReverseCrossingGuardSeconds) return false;
             if (door.gameObject.GetInstanceID() != _lastCrossedDoorId) return false;
 
             // A committed leg is built to cross one physical doorway from both sides.
@@ -471,7 +471,7 @@ namespace Innangard
                 {
                     // Backoff grows with repeated failures at one point: the 2nd adds 2 s, the 3rd
                     // 4 s, and the 4th and later 6 s. It never shortens a cooldown already set.
-                    float backoff = Mathf.Min(2f * Mathf.Min(_recoveryFailures - 1, 3), 6f);
+                    float backoff = Mathf.Min(2f * Mathf.Min(_recoveryFailures - 1, 3), RecoveryBackoffCeiling);
                     _nextRecoveryRouteSearch = Mathf.Max(_nextRecoveryRouteSearch, Time.time + backoff);
                 }
             }
@@ -570,7 +570,7 @@ namespace Innangard
                 // m minimum), within 6 m and 1.5 m of height of the goal, with a structure in
                 // between.
                 if (remaining > Mathf.Max(_requestedStopDistance, 0.9f) + 1f
-                    && remaining <= 6f
+                    && remaining <= DeadEndShortOf
                     && Mathf.Abs(terminal.y - wanted.y) <= 1.5f
                     && ProbeStructuralObstructionFrom(terminal, wanted, remaining, true, out string ahead))
                 {

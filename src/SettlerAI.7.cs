@@ -23,7 +23,7 @@ internal sealed partial class SettlerAI : MonsterAI
 
         var from = transform.position;
         var samples = Mathf.Min(
-            Mathf.CeilToInt(Utils.DistanceXZ(from, target) / 1f),
+            Mathf.CeilToInt(Utils.DistanceXZ(from, target) / RoofSampleSpacing),
             RoofMostSamples);
         for (var i = 1; i < samples; i++)
         {
@@ -66,7 +66,7 @@ internal sealed partial class SettlerAI : MonsterAI
         var distance = Utils.DistanceXZ(from, target);
         if (distance < 4f)
             return false;
-        var samples = Mathf.CeilToInt(distance / 2f);
+        var samples = Mathf.CeilToInt(distance / WaterSampleSpacing);
         for (var i = 1; i < samples; i++)
         {
             var sample = Vector3.Lerp(from, target, i / (float)samples);
@@ -235,7 +235,7 @@ internal sealed partial class SettlerAI : MonsterAI
                 var fraction = along.sqrMagnitude < 0.0001f
                     ? 0f
                     : Mathf.Clamp01(Vector2.Dot(point - from, along) / along.sqrMagnitude);
-                if (Vector2.Distance(from + along * fraction, point) >= 1.1f)
+                if (Vector2.Distance(from + along * fraction, point) >= PortalMouth)
                     continue;
                 _portalCached = true;
                 _portalCachedAt = mouth;
@@ -354,7 +354,7 @@ internal sealed partial class SettlerAI : MonsterAI
             if (Vector3.Dot(other.normal, Vector3.up) <= 0.97f
                 && otherPiece != null)
                 continue;
-            if (roof.point.y - other.point.y <= 0.4f)
+            if (roof.point.y - other.point.y <= RoofLipHeight)
                 return false;
         }
         return true;
@@ -543,7 +543,7 @@ internal sealed partial class SettlerAI : MonsterAI
 
         if (Vector3.Angle(incoming, outgoing) <= 35f)
             return ReachedWaypoint;
-        return 0.55f;
+        return ReachedCorner;
     }
 
     private bool CanTurnAtWaypoint(Vector3 corner, Vector3 next)
@@ -557,7 +557,7 @@ internal sealed partial class SettlerAI : MonsterAI
             _aligningCorner = corner;
             _aligningSince = Time.time;
         }
-        else if (Time.time - _aligningSince > 2.5f)
+        else if (Time.time - _aligningSince > CornerAlignPatience)
         {
             // A blocker that never clears would hold the turn forever; after a
             // while the settler takes the turn anyway.
@@ -603,7 +603,7 @@ internal sealed partial class SettlerAI : MonsterAI
 
         // A NavMesh route that has made no progress for a while is stalled
         if (route.FromNavmesh && _bodyTracked
-            && Time.time - _routeAnchorAt > 4f && !StandingAtStallTarget())
+            && Time.time - _routeAnchorAt > NavStallSeconds && !StandingAtStallTarget())
         {
             // Beside a door in use the wait is part of the route
             if (BusyDoorBeside())

@@ -213,7 +213,7 @@ internal sealed partial class SettlerAI : MonsterAI
 
         // A stall near a doorway another body holds counts as queueing. The progress clock is
         // reset instead of failing, as long as the body is within 6 m of the door.
-        if (Time.time - _lastRouteProgress > 6f
+        if (Time.time - _lastRouteProgress > PhysicalStallSeconds
             && PhysicallyStalled)
         {
             if (DoorwayTaken(door) && Utils.DistanceXZ(base.transform.position, door.transform.position) < 6f)
@@ -309,17 +309,17 @@ internal sealed partial class SettlerAI : MonsterAI
             // s apart, at most 3 per route.
             float waited = Time.time - route.OpenedAt;
             // After a short wait, try another lane through the open door.
-            if (waited >= 1.25f
+            if (waited >= LeafWaitSeconds
                 && Time.time >= route.NextLaneReplanAt
-                && route.LaneReplans < 3)
+                && route.LaneReplans < LeafReplanAttempts)
             {
-                route.NextLaneReplanAt = Time.time + 0.75f;
+                route.NextLaneReplanAt = Time.time + LeafReplanIntervalSeconds;
                 if (TryReplanOpenDoorLane(route, door)) return;
                 TraceNavigation("door-lane-retry-wait",
                     NavigationDiagnostics.DoorInfo(door)
                     + " elapsed=" + NavigationDiagnostics.F(waited) + " attempts=" + route.LaneReplans.ToString(), 1f);
             }
-            if (waited >= 5f)
+            if (waited >= LeafWaitLimitSeconds)
                 FailDoorRoute(door, "open leaf blocks passage");
             return;
         }
@@ -405,7 +405,7 @@ internal sealed partial class SettlerAI : MonsterAI
     /// </summary>
     private bool TryReplanOpenDoorLane(DoorRoute route, Door door)
     {
-        if (route == null || door == null || route.LaneReplans >= 3 || DoorIsShut(door))
+        if (route == null || door == null || route.LaneReplans >= LeafReplanAttempts || DoorIsShut(door))
             return false;
         // The attempt is counted before planning, so a replan that finds no portal still uses up
         // one of the three.
@@ -478,7 +478,7 @@ internal sealed partial class SettlerAI : MonsterAI
 
         bool reached =
             Utils.DistanceXZ(base.transform.position, waypoint)
-                <= (last ? 0.30f : ReachedWaypoint)
+                <= (last ? DoorEntryArrivalTolerance : ReachedWaypoint)
             && Mathf.Abs(base.transform.position.y - waypoint.y) <= ArrivalHeight
             && !squareUp;
 
@@ -522,7 +522,7 @@ internal sealed partial class SettlerAI : MonsterAI
 
         // The body is wanting to move but has not moved for 2.5 s.
         if (_bodyTracked
-            && Time.time - _bodyMovedAt > 2.5f
+            && Time.time - _bodyMovedAt > CrossingStallSeconds
             && m_character != null
             && m_character.GetMoveDir().sqrMagnitude > 0.01f)
         {
@@ -634,7 +634,7 @@ internal sealed partial class SettlerAI : MonsterAI
                 DoorCrossingReservations[key] = new DoorCrossingReservation
                 {
                     OwnerInstanceId = owner,
-                    ExpiresAt = Time.time + 8f,
+                    ExpiresAt = Time.time + DoorCrossingReservationSeconds,
                     LastPosition = base.transform.position,
                 };
                 return true;
@@ -645,14 +645,14 @@ internal sealed partial class SettlerAI : MonsterAI
                 || Mathf.Abs(base.transform.position.y - reservation.LastPosition.y) >= 0.35f)
             {
                 reservation.LastPosition = base.transform.position;
-                reservation.ExpiresAt = Time.time + 8f;
+                reservation.ExpiresAt = Time.time + DoorCrossingReservationSeconds;
             }
             return true;
         }
         DoorCrossingReservations[key] = new DoorCrossingReservation
         {
             OwnerInstanceId = owner,
-            ExpiresAt = Time.time + 8f,
+            ExpiresAt = Time.time + DoorCrossingReservationSeconds,
             LastPosition = base.transform.position,
         };
         return true;
@@ -682,7 +682,7 @@ internal sealed partial class SettlerAI : MonsterAI
 
         // The wait beyond the leaf is capped at 3 s from the first call.
         if (route.PastPlaneAt <= 0f) route.PastPlaneAt = Time.time;
-        if (Time.time - route.PastPlaneAt > 3f)
+        if (Time.time - route.PastPlaneAt > LeafClearanceSeconds)
             return true;
 
         Vector3 centre = door.transform.position;
@@ -691,7 +691,7 @@ internal sealed partial class SettlerAI : MonsterAI
         // Nothing of the door reaches out on this side.
         if (reach <= 0.3f) return true;
         // For example, a reach of 1.2 m wants a depth of 1.7 m, capped at LeafClearanceMaxDepth.
-        float wantedDepth = Mathf.Min(reach + 0.5f, LeafClearanceMaxDepth);
+        float wantedDepth = Mathf.Min(reach + LeafClearanceMargin, LeafClearanceMaxDepth);
 
         Vector3 rel = base.transform.position - centre;
         rel.y = 0f;
@@ -812,13 +812,13 @@ internal sealed partial class SettlerAI : MonsterAI
         // target more than 3 m away, or 40 s since the last crossing, starts a new count.
         Vector3 finalTarget = _requestedTarget ?? base.transform.position;
         if (Time.time >= _crossingBudgetUntil
-            || Utils.DistanceXZ(finalTarget, _crossingErrand) > 3f)
+            || Utils.DistanceXZ(finalTarget, _crossingErrand) > CrossingErrandTolerance)
         {
             _crossingErrand = finalTarget;
             _crossingsSpent = 0;
         }
         _crossingsSpent++;
-        _crossingBudgetUntil = Time.time + 40f;
+        _crossingBudgetUntil = Time.time + CrossingBudgetSeconds;
     }
 
     /// <summary>
@@ -828,9 +828,9 @@ internal sealed partial class SettlerAI : MonsterAI
     {
         // For example, two crossings within 40 s toward the same target, give or take 3 m, spend
         // the budget.
-        if (Time.time >= _crossingBudgetUntil || _crossingsSpent < 2)
+        if (Time.time >= _crossingBudgetUntil || _crossingsSpent < CrossingBudget)
             return false;
-        if (Utils.DistanceXZ(finalTarget, _crossingErrand) > 3f)
+        if (Utils.DistanceXZ(finalTarget, _crossingErrand) > CrossingErrandTolerance)
             return false;
 
         // The report is printed at most once every 6 s.

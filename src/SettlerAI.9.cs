@@ -140,12 +140,12 @@ namespace Innangard
             {
                 _playerYieldSince = Time.time;
             }
-            else if (Time.time - _playerYieldSince >= 2f)
+            else if (Time.time - _playerYieldSince >= PlayerYieldSeconds)
             {
                 // They have been in the way long enough - stop waiting and let the
                 // normal stuck handling run.
                 _playerYieldSince = 0f;
-                _playerYieldCooldownUntil = Time.time + 2.5f;
+                _playerYieldCooldownUntil = Time.time + PlayerYieldCooldownSeconds;
                 return false;
             }
 
@@ -178,7 +178,7 @@ namespace Innangard
                 float distance = offset.magnitude;
                 // Only players within 1.3m count. The 0.01m floor also keeps the division below
                 // from going to zero.
-                if (distance > 1.3f || distance <= 0.01f) continue;
+                if (distance > PlayerYieldRadius || distance <= 0.01f) continue;
                 // A dot of 0.2 or more puts the player within about 78 degrees of the heading.
                 if (Vector3.Dot(toTarget, offset / distance) >= 0.2f) return true;
             }
@@ -212,7 +212,7 @@ namespace Innangard
             }
 
             // Only a settler that has been held up for a while steps aside.
-            if (Time.time - _progressTime < 1.1f) return false;
+            if (Time.time - _progressTime < StuckForSeconds) return false;
 
             // Holding at the end of the road is not standing in anyone else's way.
             if (StandingAtTarget()) return false;
@@ -296,10 +296,10 @@ namespace Innangard
             // The yield spot is StepAsideDistance sideways and 0.25m back from the current
             // position.
             _yieldPoint = transform.position + side * StepAsideDistance - forward * 0.25f;
-            _yieldUntil = Time.time + 0.75f;
+            _yieldUntil = Time.time + YieldSeconds;
             // The cooldown outlasts the 0.75s yield by 1.05s, so a settler cannot chain
             // step-asides back to back.
-            _yieldCooldownUntil = Time.time + 1.8f;
+            _yieldCooldownUntil = Time.time + YieldCooldownSeconds;
         }
 
         // --- Combat policy ---------------------------------------------------
@@ -314,7 +314,7 @@ namespace Innangard
                 float fromYou = Utils.DistanceXZ(transform.position, m_targetCreature.transform.position);
 
                 // A guard dragged too far from where it engaged gives up the chase.
-                bool garrison = dragged > 15f && !FleesRatherThanFights;
+                bool garrison = dragged > ResidentChaseLeash && !FleesRatherThanFights;
                 if (m_targetCreature.IsDead() || !IsCombatEnemy(m_targetCreature) || garrison || fromYou > ResidentRetainRadius)
                 {
                     Diagnostics.Navigation(
@@ -358,7 +358,7 @@ namespace Innangard
             // Too far off for the navmesh to judge; keep walking.
             float distance = Utils.DistanceXZ(transform.position, errand);
             // Beyond 32m the navmesh is never asked, and the climb is allowed.
-            if (distance > 32f)
+            if (distance > NavmeshAnswersWithin)
             {
                 if (Diagnostics.Enabled && Time.time >= _nextFarClimbReport)
                 {
@@ -433,7 +433,7 @@ namespace Innangard
                 _noseTarget = probeTarget;
                 _noseOrigin = origin;
                 // The probe reaches 3m ahead.
-                _noseCached = ProbeStructuralObstructionFrom(origin, probeTarget, 3f, false, out _noseBlocker);
+                _noseCached = ProbeStructuralObstructionFrom(origin, probeTarget, NoseReach, false, out _noseBlocker);
             }
 
             if (_noseCached)
@@ -501,9 +501,9 @@ namespace Innangard
             // A navmesh route whose end has fallen well behind the quarry is asked for again.
             if (_recoveryRoute != null && _recoveryRoute.FromNavmesh && _recoveryRoute.Points != null
                 && _recoveryRoute.Points.Count > 0 && Time.time >= _nextChaseRouteRefresh
-                && Utils.DistanceXZ(_recoveryRoute.Points[_recoveryRoute.Points.Count - 1], target) > 8f)
+                && Utils.DistanceXZ(_recoveryRoute.Points[_recoveryRoute.Points.Count - 1], target) > ChaseRouteDriftLimit)
             {
-                _nextChaseRouteRefresh = Time.time + 3f;
+                _nextChaseRouteRefresh = Time.time + ChaseRouteRefreshSeconds;
                 Diagnostics.Navigation(
                     $"Innangard[chase]: {NavigationActor}'s quarry has moved " +
                     $"{Utils.DistanceXZ(_recoveryRoute.Points[_recoveryRoute.Points.Count - 1], target):0.0}m from the end of its navmesh route; asking again");
