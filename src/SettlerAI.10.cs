@@ -126,8 +126,8 @@ namespace Innangard
             if (!noLaneShooterClose) _mixedNoLaneSince = 0.0f;
             else if (_controller.CurrentWeaponMode == WeaponMode.Mixed)
             {
-                ItemDrop.ItemData fb = _controller.FindMeleeWeapon();
-                if (fb != null)
+                ItemDrop.ItemData blade = _controller.FindMeleeWeapon();
+                if (blade != null)
                 {
                     // The first no-lane tick starts the clock. After 3 s the clock resets whether
                     // or not the swap succeeds, so a failed swap waits another 3 s.

@@ -121,8 +121,8 @@ internal sealed partial class SettlerAI : MonsterAI
                 // obstructing hit.
                 if (blocker == null && Diagnostics.Enabled)
                 {
-                    Piece what2 = what.GetComponentInParent<Piece>();
-                    blocker = (what2 != null ? what2.gameObject.name
+                    Piece piece = what.GetComponentInParent<Piece>();
+                    blocker = (piece != null ? piece.gameObject.name
                         : what.root != null ? what.root.name : hit.collider.name)
                         + string.Format(" {0:0.00}m ahead", hit.distance);
                 }

@@ -45,9 +45,9 @@ namespace Innangard
             foreach (Pickable pickable in pickables)
             {
                 if (!IsForageTarget(pickable, anchors)) continue;
-                bool petitInHand = haveDrawnArea && InDrawnArea(pickable.transform.position, anchors);
+                bool inDrawnArea = haveDrawnArea && InDrawnArea(pickable.transform.position, anchors);
                 // With a drawn area, sundries outside it are left alone.
-                if (haveDrawnArea && !petitInHand
+                if (haveDrawnArea && !inDrawnArea
                     && MaterialFilters.ForageFlag(pickable.gameObject) == SettlerFlags.Sundries) continue;
                 // A target counts as ready once it passes the filters, even if it loses on
                 // distance or the stores are full.
@@ -61,7 +61,7 @@ namespace Innangard
                     && pickable.m_itemPrefab?.GetComponent<ItemDrop>()?.m_itemData is { } ingredient
                     && SettlerMeals.IsNutritiousFood(ingredient)) distance *= ForageFoodFirst;
                 // Inside the drawn area counts as closer.
-                if (petitInHand) distance *= ForageDrawnFirst;
+                if (inDrawnArea) distance *= ForageDrawnFirst;
                 // Prefer ground near the last pick.
                 if (_lastForagePick.HasValue
                     && Utils.DistanceXZ(_lastForagePick.Value, pickable.transform.position) <= SamePatch) distance *= SamePatchFirst;

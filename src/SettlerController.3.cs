@@ -476,16 +476,16 @@ namespace Innangard
         {
             var body = _body;
             if (body == null) return;
-            var zanim2 = body.m_zanim;
-            if (zanim2 != null && zanim2.m_animator != null)
+            var zanim = body.m_zanim;
+            if (zanim != null && zanim.m_animator != null)
             {
                 // The `attach*` bools are read from the animator itself (cached per animator).
-                if (!ReferenceEquals(_attachBoolsOf, zanim2.m_animator))
+                if (!ReferenceEquals(_attachBoolsOf, zanim.m_animator))
                 {
-                    _attachBoolsOf = zanim2.m_animator;
+                    _attachBoolsOf = zanim.m_animator;
                     var hashes = new List<int>();
                     var names = new List<string>();
-                    foreach (var p in zanim2.m_animator.parameters)
+                    foreach (var p in zanim.m_animator.parameters)
                     {
                         if (p.type == AnimatorControllerParameterType.Bool
                             && p.name.StartsWith("attach", StringComparison.OrdinalIgnoreCase))
@@ -496,9 +496,9 @@ namespace Innangard
                 }
                 for (int i = 0; i < _attachBoolHashes.Length; i++)
                 {
-                    if (zanim2.m_animator.GetBool(_attachBoolHashes[i]))
+                    if (zanim.m_animator.GetBool(_attachBoolHashes[i]))
                     {
-                        zanim2.SetBool(_attachBoolNames[i], false);
+                        zanim.SetBool(_attachBoolNames[i], false);
                         Diagnostics.Log($"Innangard[bed]: {PanelName} was still posed as " +
                             $"\"{_attachBoolNames[i]}\" with nobody sitting or sleeping behind it; " +
                             $"put it back on its feet");
@@ -520,7 +520,7 @@ namespace Innangard
             // The first held tick only stamps the time; the animator is rebound only once the same
             // state has persisted for 3 s.
             if (_animatorHeldSince <= 0f) { _animatorHeldSince = Time.time; return; }
-            if (Time.time - _animatorHeldSince < AnimatorHoldIsStale || zanim2 == null || zanim2.m_animator == null)
+            if (Time.time - _animatorHeldSince < AnimatorHoldIsStale || zanim == null || zanim.m_animator == null)
                 return;
 
             Diagnostics.Log($"Innangard[pose]: {PanelName} was held by an animator state tagged " +
@@ -528,7 +528,7 @@ namespace Innangard
                 $"{Time.time - _animatorHeldSince:0.0}s with nothing asking it to be; reset the animator " +
                 $"(status \"{CurrentStatusText}\")");
             _animatorHeldSince = 0f;
-            zanim2.m_animator.Rebind();
+            zanim.m_animator.Rebind();
         }
 
         /// <summary>
