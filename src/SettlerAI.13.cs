@@ -275,7 +275,7 @@ namespace Innangard
                     : Mathf.Clamp01(Vector2.Dot(doorXZ - from, along) / along.sqrMagnitude);
                 // On the leg, and at its level - a door across the rail from someone on the
                 // quay has stair corners either side of it but is no route across.
-                if (Vector2.Distance(from + along * t, doorXZ) <= 1.2f
+                if (Vector2.Distance(from + along * t, doorXZ) <= DoorOnLegWithin
                     && Mathf.Abs(at.y - m_path[i].y) <= 2.5f)
                 {
                     return true;
@@ -474,7 +474,7 @@ namespace Innangard
                 // door than this body. For example, with the body 3m from the door, an enemy at
                 // 3.8m keeps it shut and one at 4.2m does not. The radius test above still applies
                 // first.
-                if (Utils.DistanceXZ(candidate.transform.position, where) >= sure + 1f)
+                if (Utils.DistanceXZ(candidate.transform.position, where) >= sure + FleeLeadAtDoor)
                 {
                     continue;
                 }
@@ -668,7 +668,7 @@ namespace Innangard
                 {
                     continue; // MaintainOpenedDoorsCore tracks this one
                 }
-                if (CharacterNearDoor(door, 1.2f))
+                if (CharacterNearDoor(door, AlertedDoorHeldRadius))
                 {
                     continue;
                 }

@@ -325,7 +325,7 @@ namespace Innangard
                 BoxCollider box = boxes[index];
                 // Triggers and boxes under 0.75 m tall are skipped. On equal area the first box
                 // found is kept.
-                if (box == null || box.isTrigger || WorldExtent(box, Vector3.up, box.size.y) < 0.75f) continue;
+                if (box == null || box.isTrigger || WorldExtent(box, Vector3.up, box.size.y) < DoorLeafMinimumHeight) continue;
 
                 float area = WorldExtent(box, Vector3.right, box.size.x) * WorldExtent(box, Vector3.forward, box.size.z);
                 if (area <= largestArea) continue;
@@ -399,7 +399,7 @@ namespace Innangard
 
             _recoveryWaitedForSlot = true;
             // After waiting for a search slot, retry in 0.5 s.
-            _nextRecoveryRouteSearch = Time.time + 0.5f;
+            _nextRecoveryRouteSearch = Time.time + SlotWaitSeconds;
             return true;
         }
 

@@ -69,7 +69,7 @@ internal sealed partial class SettlerAI : MonsterAI
             // The last 0.75 m before the target is never swept, and the sweep is capped at reach.
             // For example, direct 5 and reach 3 sweep 3 m, while direct 2 and reach 3 sweep 1.25
             // m.
-            float distance = Mathf.Min(direct - 0.75f, reach);
+            float distance = Mathf.Min(direct - ObstructionTargetMargin, reach);
             int n = Physics.SphereCastNonAlloc(
                 from, ObstructionProbeRadius, ahead / direct,
                 ObstructionHits, distance,
@@ -152,7 +152,7 @@ internal sealed partial class SettlerAI : MonsterAI
         Vector3 ahead = target + Vector3.up * probeHeight - from;
         float direct = ahead.magnitude;
         if (direct <= 0.85f) return false;
-        float distance = direct - 0.75f;
+        float distance = direct - ObstructionTargetMargin;
         int n = Physics.SphereCastNonAlloc(
             from, ObstructionProbeRadius, ahead.normalized,
             ObstructionHits, distance,

@@ -118,7 +118,7 @@ namespace Innangard
 
                 // At most six places get a route check. The first usable place is already kept as
                 // the fallback, so the seventh ends the search.
-                if (attempts >= 6)
+                if (attempts >= StoragePostRouteQueries)
                     break;
 
                 attempts++;
