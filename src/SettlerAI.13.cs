@@ -275,7 +275,7 @@ namespace Innangard
                     : Mathf.Clamp01(Vector2.Dot(doorXZ - from, along) / along.sqrMagnitude);
                 // On the leg, and at its level - a door across the rail from someone on the
                 // quay has stair corners either side of it but is no route across.
-                if (Vector2.Distance(from + along * t, doorXZ) <= 1.2f
+                if (Vector2.Distance(from + along * t, doorXZ) <= DoorOnLegWithin
                     && Mathf.Abs(at.y - m_path[i].y) <= 2.5f)
                 {
                     return true;
@@ -364,7 +364,7 @@ namespace Innangard
                 {
                     // A door this settler shut moments ago and now opens again is held open
                     // a little longer.
-                    bool backtracking = door == _lastClosed && Time.time - _lastClosedAt < 4f;
+                    bool backtracking = door == _lastClosed && Time.time - _lastClosedAt < DoorChurnWindow;
                     if (backtracking)
                     {
                         Diagnostics.Navigation($"Innangard[ai]: {NavigationActor} has opened that door again within " +
@@ -375,7 +375,7 @@ namespace Innangard
                         Door = door,
                         OpenedAt = Time.time,
                         StartingSide = startingSide,
-                        HoldUntil = backtracking ? Time.time + 3f : 0f,
+                        HoldUntil = backtracking ? Time.time + DoorHeldOpen : 0f,
                     });
                 }
                 return true;
@@ -429,7 +429,7 @@ namespace Innangard
                 // Outside an override or a flight, an enemy within 8m keeps a door shut.
                 if (!_navigationOverride && !FleeingThroughDoors)
                 {
-                    return 8f;
+                    return HostileDoorBlockRadius;
                 }
 
                 // With no config entry, 4m is used.
@@ -448,7 +448,7 @@ namespace Innangard
             if (Time.time < _skirmishSortieUntil && !FleeingThroughDoors
                 && _controller != null
                 && SettlementAlarm.HostilesNear(
-                    _controller.HomePosition, where, Mathf.Max(radius, 12f)) <= 2)
+                    _controller.HomePosition, where, Mathf.Max(radius, SettlerController.SkirmishRadius)) <= SettlerController.SkirmishMost)
             {
                 return false;
             }
@@ -474,7 +474,7 @@ namespace Innangard
                 // door than this body. For example, with the body 3m from the door, an enemy at
                 // 3.8m keeps it shut and one at 4.2m does not. The radius test above still applies
                 // first.
-                if (Utils.DistanceXZ(candidate.transform.position, where) >= sure + 1f)
+                if (Utils.DistanceXZ(candidate.transform.position, where) >= sure + FleeLeadAtDoor)
                 {
                     continue;
                 }
@@ -584,7 +584,7 @@ namespace Innangard
                     && distance > (alerted ? 0.9f : 1.35f);
                 // Not through yet, a friendly at the door, or a route still going through it.
                 if ((!passedThrough && !standingClear)
-                    || CharacterNearDoor(door, MaxCrowdDeflection)
+                    || CharacterNearDoor(door, 0.85f)
                     || AnyoneRoutedThrough(door))
                 {
                     continue;
@@ -668,7 +668,7 @@ namespace Innangard
                 {
                     continue; // MaintainOpenedDoorsCore tracks this one
                 }
-                if (CharacterNearDoor(door, 1.2f))
+                if (CharacterNearDoor(door, AlertedDoorHeldRadius))
                 {
                     continue;
                 }

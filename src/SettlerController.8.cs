@@ -324,7 +324,7 @@ namespace Innangard
             // one-second window FaceTowards sets.
             base.transform.rotation = Quaternion.RotateTowards(
                 base.transform.rotation, Quaternion.LookRotation(dir),
-                120f * Time.deltaTime);
+                TurnDegreesPerSecond * Time.deltaTime);
         }
 
         internal bool CanSwing()
@@ -706,7 +706,7 @@ namespace Innangard
             int inArea = 0, withinTier = 0, loadedRock = 0, outOfArea = 0, setAside = 0, spent = 0, disallowed = 0;
             var strayDistance = float.MaxValue;
             // Veins are looked at first; loose rocks only when no vein qualifies.
-            foreach (var rock5 in SceneObjectCache.Get<MineRock5>(MinimumVisualScale))
+            foreach (var rock5 in SceneObjectCache.Get<MineRock5>(0.75f))
             {
                 if (rock5 == null || !rock5.gameObject.activeInHierarchy)
                 {
@@ -756,7 +756,7 @@ namespace Innangard
             // nearer boulder.
             if (target == null)
             {
-                foreach (var rock in SceneObjectCache.Get<Destructible>(MinimumVisualScale))
+                foreach (var rock in SceneObjectCache.Get<Destructible>(0.75f))
                 {
                     if (rock == null || !rock.gameObject.activeInHierarchy || !MineTarget.IsMineableRock(rock))
                     {
@@ -880,7 +880,7 @@ namespace Innangard
             if (target != null && target.IsValid())
             {
                 // Trees and rocks are set aside for 20s, ground drops for 15s.
-                SetAside(target.InstanceId, 20f, LongestSetAside);
+                SetAside(target.InstanceId, TreeSetAsideSeconds, LongestSetAside);
             }
         }
 
@@ -899,7 +899,7 @@ namespace Innangard
         {
             if (drop != null)
             {
-                SetAside(drop.gameObject.GetInstanceID(), 15f, LongestSetAside);
+                SetAside(drop.gameObject.GetInstanceID(), DropSetAsideSeconds, LongestSetAside);
             }
         }
 
@@ -942,7 +942,7 @@ namespace Innangard
         {
             return FindNearestDropWhere(
                 drop => IsWoodcutterDrop(drop) || (additionalYield != null && additionalYield(drop)),
-                false, 30f, false);
+                false, LooseWoodReach, false);
         }
 
         /// <summary>

@@ -152,7 +152,7 @@ namespace Innangard
                 if (s == null || !s.IsValidSettler || s.IsRespawning) continue;
                 if (s.EffectiveRole != SettlerRole.Hunter) continue;
                 // Distance is measured horizontally only. Any hunter within 40 m counts.
-                if (Utils.DistanceXZ(s.transform.position, point) <= 40f) return true;
+                if (Utils.DistanceXZ(s.transform.position, point) <= HunterSeesToItWithin) return true;
             }
             return false;
         }
@@ -510,10 +510,10 @@ namespace Innangard
             ChopTarget best = null;
             float bestD = float.MaxValue;
 
-            foreach (TreeLog log in SceneObjectCache.Get<TreeLog>(MinimumVisualScale))
+            foreach (TreeLog log in SceneObjectCache.Get<TreeLog>(0.75f))
             {
                 if (log == null || !Choppable(log.gameObject, log.m_minToolTier, tier)
-                    || !WithinWorkArea(log.transform.position, anchors, 12f)) continue;
+                    || !WithinWorkArea(log.transform.position, anchors, FelledTimberMargin)) continue;
                 // This is counted before the hung-up check, so hung logs count toward Timber and
                 // logsOK even though they are never chosen.
                 counted.Timber++;
@@ -543,7 +543,7 @@ namespace Innangard
             bool listed = InnConfig.ExtraTreeList.Any;
             bool brush = InnConfig.LumberjackClearBrush != null && InnConfig.LumberjackClearBrush.Value;
 
-            foreach (Destructible d in SceneObjectCache.Get<Destructible>(MinimumVisualScale))
+            foreach (Destructible d in SceneObjectCache.Get<Destructible>(0.75f))
             {
                 if (d == null) continue;
                 bool inMyWood;
@@ -585,7 +585,7 @@ namespace Innangard
             ChopTarget best = null;
             float bestD = float.MaxValue;
 
-            foreach (TreeBase tree in SceneObjectCache.Get<TreeBase>(MinimumVisualScale))
+            foreach (TreeBase tree in SceneObjectCache.Get<TreeBase>(0.75f))
             {
                 if (tree == null || !tree.gameObject.activeInHierarchy) continue;
                 // Each counter below counts only candidates that passed every earlier test.

@@ -16,7 +16,7 @@ namespace Innangard
             // A false return leaves post at the chest itself.
             post = storage.transform.position;
             var candidates = StoragePostCandidates(storage.transform.position,
-                Mathf.Max(1.2f, reach * MinimumVisualScale));
+                Mathf.Max(1.2f, reach * 0.75f));
             candidates.Sort((left, right) => Utils.DistanceXZ(transform.position, left)
                 .CompareTo(Utils.DistanceXZ(transform.position, right)));
             // Further out is tried too - a room can be too small in one spot and
@@ -24,7 +24,7 @@ namespace Innangard
             var further = reach * 0.9f;
             // The further ring is added only when it is clearly wider than the first. With a first
             // radius of 1.2 and a reach of 2, further is 1.8, above 1.4, so it is added.
-            if (further > Mathf.Max(1.2f, reach * MinimumVisualScale) + 0.2f)
+            if (further > Mathf.Max(1.2f, reach * 0.75f) + 0.2f)
             {
                 // Each direction is listed as full, 0.6 and 0.35 radius in turn, so keeping every
                 // third index keeps only the outer point. That adds 12 places, appended unsorted
@@ -118,7 +118,7 @@ namespace Innangard
 
                 // At most six places get a route check. The first usable place is already kept as
                 // the fallback, so the seventh ends the search.
-                if (attempts >= 6)
+                if (attempts >= StoragePostRouteQueries)
                     break;
 
                 attempts++;
@@ -211,7 +211,7 @@ namespace Innangard
             // a ledge can have every one of its 36 places refused, and "blocked"
             // with nothing said about them is no answer at all.
             var candidates = StoragePostCandidates(box,
-                Mathf.Max(1.2f, StorageReach * MinimumVisualScale));
+                Mathf.Max(1.2f, StorageReach * 0.75f));
             candidates.Sort((left, right) => Utils.DistanceXZ(here, left)
                 .CompareTo(Utils.DistanceXZ(here, right)));
             var noFloor = 0;
@@ -320,7 +320,7 @@ namespace Innangard
                 return true;
             // A field worker runs only when its target is more than 12 m off.
             if (FieldWorkerRunning)
-                return Utils.DistanceXZ(transform.position, toward) > 12f;
+                return Utils.DistanceXZ(transform.position, toward) > FieldWorkerRunsFrom;
             // Where walking pace applies, a settler walks.
             var walking = WalkingPaceRules;
             // A requested run far enough off keeps a short jog window open
@@ -333,9 +333,9 @@ namespace Innangard
                 var jogging = Time.time < _errandJogUntil &&
                     Utils.DistanceXZ(toward, _errandJogTo) < 2f;
                 if (requestedRun && Utils.DistanceXZ(transform.position, toward) >
-                    (jogging ? 8f : 20f))
+                    (jogging ? ErrandJogUntilWithin : ErrandJogFrom))
                 {
-                    _errandJogUntil = Time.time + 1.2f;
+                    _errandJogUntil = Time.time + ErrandJogLease;
                     _errandJogTo = toward;
                 }
                 else
@@ -693,7 +693,7 @@ namespace Innangard
             _fledFrom = threat;
             // This is refreshed on every fleeing tick, so the 60 s keep-clear time runs from the
             // last tick of the flight, not the first.
-            _keepClearUntil = Time.time + 60f;
+            _keepClearUntil = Time.time + KeepClearSeconds;
             // Only the start of a flight is logged; later ticks only move the threat and the
             // deadline.
             if (_fleeing) return;
@@ -738,7 +738,7 @@ namespace Innangard
             if (threat == null || Time.time >= _keepClearUntil) return false;
             // A dead threat is forgotten at once rather than waiting out the keep-clear time.
             if (threat.IsDead()) { _fledFrom = null; return false; }
-            return Utils.DistanceXZ(point, threat.transform.position) < 20f;
+            return Utils.DistanceXZ(point, threat.transform.position) < KeepClearRadius;
         }
     }
 }
