@@ -93,7 +93,7 @@ namespace Innangard.Blueprints
             stakeView.GetZDO().Set("inn_site_file", reading.Blueprint.SourceFile ?? reading.Blueprint.Name);
             stakeView.GetZDO().Set("inn_site_origin", origin);
             stakeView.GetZDO().Set("inn_site_rot", rotation);
-            stakeView.GetZDO().Set("inn_site_state", (int)SiteStake.States.Planned);
+            stakeView.GetZDO().Set("inn_site_state", SiteStake.States.Planned);
             result.Stake = stake;
 
             ZDOID stakeId = stakeView.GetZDO().m_uid;
@@ -353,7 +353,7 @@ namespace Innangard.Blueprints
             // Only the name and state are set here; unlike Place, no blueprint file, origin or
             // rotation is recorded.
             view.GetZDO().Set("inn_site_bp", name);
-            view.GetZDO().Set("inn_site_state", (int)SiteStake.States.Planned);
+            view.GetZDO().Set("inn_site_state", SiteStake.States.Planned);
             // Identity goes in before any piece is rebound to it, so none of them is ever pointing at a key
             // that does not exist yet.
             stake.EnsureKey();
