@@ -304,7 +304,7 @@ namespace Innangard.Blueprints
             {
                 return $"{orphaned} have no stake; a builder plants one the next time it looks for work";
             }
-            if (stake.State == 1)
+            if (stake.State == SiteStake.StateBlocked)
             {
                 string reason = stake.Reason;
                 return "its stake is stopped: " + (string.IsNullOrEmpty(reason) ? "no reason recorded" : Localization.instance.Localize(reason));
@@ -330,8 +330,8 @@ namespace Innangard.Blueprints
             float bestDistance = StakeReach;
             foreach (SiteStake stake in SiteStake.Instances)
             {
-                // Stakes in state 2 are never chosen.
-                if (stake == null || !stake.Valid || stake.State == 2
+                // Done stakes are never chosen.
+                if (stake == null || !stake.Valid || stake.State == SiteStake.StateDone
                     || stake.BlueprintName != RepairsName) continue;
                 float d = Vector3.Distance(stake.transform.position, point);
                 if (d > bestDistance) continue;

@@ -63,9 +63,9 @@ namespace Innangard.Jobs
             _changes++;
             foreach (SiteStake stake in SiteStake.Instances)
             {
-                if (stake == null || !stake.Valid || stake.State != 1
+                if (stake == null || !stake.Valid || stake.State != SiteStake.StateBlocked
                     || Vector3.Distance(stake.transform.position, where) > SiteRange) continue;
-                stake.State = 0;
+                stake.State = SiteStake.StateActive;
                 stake.Reason = string.Empty;
             }
         }
@@ -152,13 +152,13 @@ namespace Innangard.Jobs
             for (int i = 0; i < SiteStake.Instances.Count; i++)
             {
                 SiteStake stake = SiteStake.Instances[i];
-                // Sites in State 2 are skipped here and in Claim, Assist and Held.
-                if (stake == null || !stake.Valid || stake.State == 2) continue;
+                // Done sites are skipped here and in Claim, Assist and Held.
+                if (stake == null || !stake.Valid || stake.State == SiteStake.StateDone) continue;
                 if (Vector3.Distance(stake.transform.position, s.HomePosition) > SiteRange) continue;
                 if (stake.Ghosts().Count == 0) continue;
                 // An open site also cancels any pending review, so the 20 s count starts again the
                 // next time only blocked sites are left.
-                if (stake.State == 0) { _reviewBlockedAt = 0f; return true; }
+                if (stake.State == SiteStake.StateActive) { _reviewBlockedAt = 0f; return true; }
                 waiting = true;
             }
             if (!waiting)
@@ -178,10 +178,10 @@ namespace Innangard.Jobs
             {
                 SiteStake stake = SiteStake.Instances[i];
                 if (stake == null || !stake.Valid
-                    || stake.State != 1
+                    || stake.State != SiteStake.StateBlocked
                     || Vector3.Distance(stake.transform.position, s.HomePosition) > SiteRange
                     || stake.Ghosts().Count == 0) continue;
-                stake.State = 0;
+                stake.State = SiteStake.StateActive;
                 stake.Reason = string.Empty;
             }
             Diagnostics.Log(
@@ -462,7 +462,7 @@ namespace Innangard.Jobs
             if (taken == 0) { _source = null; return; }
             _source.Save();
             // Fresh materials make a blocked site open again.
-            _site.State = 0;
+            _site.State = SiteStake.StateActive;
             _site.Reason = string.Empty;
         }
 
@@ -550,7 +550,7 @@ namespace Innangard.Jobs
         private bool Held()
         {
             if (_site == null || !_site.Valid) return false;
-            if (_helping) return _site.State != 2;
+            if (_helping) return _site.State != SiteStake.StateDone;
             return _claimed != null && _claimed.IsValid();
         }
 
@@ -677,7 +677,7 @@ namespace Innangard.Jobs
             }
 
             bool onMaterials = held > 0 && airborne == 0 && reached == 0;
-            _site.State = 1;
+            _site.State = SiteStake.StateBlocked;
             _site.Reason = onMaterials
                 ? "$inn_site_reason_materials" + (string.IsNullOrEmpty(_shortOf) ? string.Empty : " (" + _shortOf + ")")
                 : airborne > 0 ? "$inn_site_reason_airborne"
