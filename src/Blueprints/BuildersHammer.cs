@@ -215,16 +215,16 @@ namespace Innangard.Blueprints
         {
             try
             {
-                Blueprint params_ = Blueprint.FromFile(file);
+                Blueprint blueprint = Blueprint.FromFile(file);
                 // A blueprint with no pieces gets no entry.
-                if (params_ == null || params_.Pieces.Count == 0) return false;
+                if (blueprint == null || blueprint.Pieces.Count == 0) return false;
 
                 string entryName = "Innangard_Blueprint_" + Sanitise(System.IO.Path.GetFileNameWithoutExtension(file));
 
                 GameObject existing = PrefabManager.Instance.GetPrefab(entryName);
                 if (existing != null)
                 {
-                    Refresh(existing, params_, file);
+                    Refresh(existing, blueprint, file);
                     return false;
                 }
 
@@ -250,8 +250,8 @@ namespace Innangard.Blueprints
                 Piece piece = prefab.GetComponent<Piece>();
                 if (piece != null)
                 {
-                    piece.m_name = Readable(params_.Name);
-                    piece.m_description = Describe(params_);
+                    piece.m_name = Readable(blueprint.Name);
+                    piece.m_description = Describe(blueprint);
                     // No cost of its own.
                     piece.m_resources = new Piece.Requirement[0];
                     piece.m_craftingStation = null;

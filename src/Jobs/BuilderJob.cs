@@ -285,10 +285,10 @@ namespace Innangard.Jobs
             }
 
             // Hand over what is carried before fetching anything more.
-            PlanPiece short_ = NextToStock(s);
-            if (short_ != null)
+            PlanPiece toStock = NextToStock(s);
+            if (toStock != null)
             {
-                Stock(s, short_);
+                Stock(s, toStock);
                 return;
             }
             // A helper fetches whatever the whole site is still owed.

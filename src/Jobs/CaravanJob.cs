@@ -260,11 +260,11 @@ internal sealed class CaravanJob : ISettlerJob
             float best = float.MaxValue;
             foreach (var c in Innangard.Trade.TradeChest.Of(f))
             {
-                float dd = Utils.DistanceXZ(c.transform.position, s.Position);  // the chest nearest this settler
+                float distance = Utils.DistanceXZ(c.transform.position, s.Position);  // the chest nearest this settler
                 // On equal distance the chest found first is kept.
-                if (dd < best)
+                if (distance < best)
                 {
-                    best = dd;
+                    best = distance;
                     _dock = c;
                 }
             }

@@ -125,8 +125,8 @@ namespace Innangard.Jobs
             // The halves of a cycle share one stock line.
             string family = CropCatalog.PermissionKey(chosen);
             if (_stockAnsweredAt.TryGetValue(family, out float answered) &&
-                UnityEngine.Time.time < answered && _stockAnswer.TryGetValue(family, out bool held2))
-                return held2;
+                UnityEngine.Time.time < answered && _stockAnswer.TryGetValue(family, out bool answer))
+                return answer;
 
             int ceiling = s.FarmerStockCeiling(chosen);
             if (ceiling <= 0)

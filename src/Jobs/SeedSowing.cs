@@ -256,7 +256,7 @@ namespace Innangard.Jobs
         private bool StartCopse(SettlerController s, TreeKind kind, List<WorkAnchor> grounds)
         {
             Vector3 near = s.transform.position;
-            Vector3? best = null; float bestd = float.MaxValue;
+            Vector3? best = null; float bestDistance = float.MaxValue;
             for (int i = 0; i < CandidatesPerTick; i++) {
                 int step = _cursor++;
                 // Candidates rotate through the grounds one per step, so several grounds share
@@ -272,7 +272,7 @@ namespace Innangard.Jobs
                 // Of the candidates that fit, the one nearest the settler becomes both the grove's
                 // centre and its first spot.
                 float d = Utils.DistanceXZ(spot, near);
-                if (d < bestd) { bestd = d; best = spot; }
+                if (d < bestDistance) { bestDistance = d; best = spot; }
             }
             if (best == null) return false;
 
@@ -408,17 +408,17 @@ namespace Innangard.Jobs
                 string mouth = null; 
                 Container source = null; 
                 ItemDrawerBridge.Target drawer = null;
-                bool in_one = true;
+                bool allFound = true;
                 // Only the first short cost sets the source; later short costs just have to exist
                 // somewhere. If nothing is short, mouth stays null and the kind is skipped.
                 foreach (var cost in kind.Costs) {
                     if (s.InventoryItemCount(cost.Key) >= cost.Value) continue;
                     var withIt = SettlementStorage.FindSupply(s, from, cost.Key);
                     var withItInDrawer = ItemDrawerBridge.FindSupply(s, cost.Key);
-                    if (!withIt && withItInDrawer == null) { in_one = false; break; }
+                    if (!withIt && withItInDrawer == null) { allFound = false; break; }
                     if (mouth == null) { mouth = cost.Key; source = withIt; drawer = withItInDrawer; }
                 }
-                if (!in_one || mouth == null) continue;
+                if (!allFound || mouth == null) continue;
 
                 int perPlanting = kind.Costs.First(cost => cost.Key == mouth).Value;
                 // Eight plantings' worth: a cost of 2 per planting asks for 16.

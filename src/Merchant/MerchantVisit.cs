@@ -266,8 +266,8 @@ namespace Innangard.Merchant
         /// otherwise, with the visit number and a salt mixed in.
         private static int Seed(Frithstone stone, ZDO zdo, int salt)
         {
-            string cri = SettlementCode.Of(zdo) ?? stone.transform.position.ToString();
-            return StringExtensionMethods.GetStableHashCode(cri) ^ (zdo.GetInt("inn_merchant_visit") * 7919) ^ (salt * 104729);
+            string code = SettlementCode.Of(zdo) ?? stone.transform.position.ToString();
+            return StringExtensionMethods.GetStableHashCode(code) ^ (zdo.GetInt("inn_merchant_visit") * 7919) ^ (salt * 104729);
         }
 
         /// Set the visit in motion: name the day he will arrive, and where he comes from and goes to.
