@@ -456,7 +456,7 @@ namespace Innangard.Blueprints
             Vector3 floor = new Vector3(sum.x / pieces.Count, BaseHeight(pieces), sum.z / pieces.Count);
             // For example, a facing of 100 degrees gives 100 / 22.5 = 4.44, which rounds to 4, so
             // 90 degrees. The inverse turn makes that snapped facing the blueprint's forward.
-            float yaw = Mathf.Round(player.transform.rotation.eulerAngles.y / 22.5f) * 22.5f;
+            float yaw = Mathf.Round(player.transform.rotation.eulerAngles.y / BuildSite.RotationStep) * BuildSite.RotationStep;
             Quaternion turn = Quaternion.Inverse(Quaternion.Euler(0f, yaw, 0f));
 
             StringBuilder body = new StringBuilder();

@@ -37,7 +37,7 @@ namespace Innangard.Blueprints
         /// Snapped to the 22.5 degrees the hammer itself turns by, so a building laid here fits the ones
         /// laid by hand.
         /// </summary>
-        private const float RotationStep = 22.5f;
+        internal const float RotationStep = 22.5f;
 
         /// <summary>
         /// Only the yaw survives, rounded to the nearest 22.5 degree step; pitch and roll are

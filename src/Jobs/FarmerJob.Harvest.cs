@@ -130,7 +130,7 @@ namespace Innangard.Jobs
                 if (field?.Crop == null) continue;
                 // The 4 m margin matches IsFieldProduce, so produce that rolled just past the edge
                 // still counts.
-                Column(field, 4f, out var bottom, out var top, out float reach);
+                Column(field, BouncedOverTheEdge, out var bottom, out var top, out float reach);
                 int hits = Physics.OverlapCapsuleNonAlloc(bottom, top, reach, DropHits, ItemLayer);
                 for (int i = 0; i < hits; i++)
                 {
@@ -162,7 +162,7 @@ namespace Innangard.Jobs
             for (int i = 0; i < harvestable.Count; i++)
             {
                 var f = harvestable[i];
-                if (f?.Crop == null || !InField(f, drop.transform.position, 4f)) continue;
+                if (f?.Crop == null || !InField(f, drop.transform.position, BouncedOverTheEdge)) continue;
                 name ??= CropCatalog.CleanPrefabName(
                     drop.m_itemData.m_dropPrefab != null
                         ? drop.m_itemData.m_dropPrefab.name

@@ -377,7 +377,7 @@ namespace Innangard.Jobs
                 // Standing watch is still service: one skill point every 15s.
                 if (Time.time >= _nextWatchSkill)
                 {
-                    _nextWatchSkill = Time.time + 15f;
+                    _nextWatchSkill = Time.time + WatchPostSkillEvery;
                     s.GainWorkSkill(1f);
                 }
 
@@ -659,7 +659,7 @@ namespace Innangard.Jobs
             // A new closest distance is recorded only when it beats the old one by more than 0.5
             // m. From 10 m, reaching 9.6 m keeps the old time and 9.4 m starts a new one. Zero
             // means there is no record yet since the last invalidation.
-            if (_closestToPostAt <= 0f || distance < _closestToPost - 0.5f)
+            if (_closestToPostAt <= 0f || distance < _closestToPost - PostProgressStep)
             {
                 _closestToPost = distance;
                 _closestToPostAt = Time.time;

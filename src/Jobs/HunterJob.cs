@@ -190,7 +190,7 @@ namespace Innangard.Jobs
                     // The 3 s wait starts only once per lost quarry.
                     if (float.IsPositiveInfinity(_quarryGoneAt)) _quarryGoneAt = Time.time;
                     // Give the ragdoll a moment to appear before giving up on it.
-                    if (Time.time - _quarryGoneAt < 3f) return;
+                    if (Time.time - _quarryGoneAt < CarcassLookSeconds) return;
                     Diagnostics.Log($"Innangard[hunt]: {s.PanelName} lost its quarry at {at.x:0}/{at.z:0} "
                                   + "without a kill - nothing fell there; letting it go");
                     // Reset so the next quarry gets a fresh wait.
