@@ -742,7 +742,6 @@ internal sealed class LumberjackJob : ISettlerJob
         {
             return false;
         }
-        Vector3 stationAt = station.transform.position;
         if (!s.CanReachStation(station.gameObject, StationReach))
         {
             s.ApproachStation(station.gameObject, StationReach, run: true);
