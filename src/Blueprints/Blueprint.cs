@@ -268,8 +268,8 @@ namespace Innangard.Blueprints
         {
             // This is the squared length. Under 0.0001, which means a length under 0.01, the
             // result is the identity.
-            float length = rotation.x * rotation.x + rotation.y * rotation.y + rotation.z * rotation.z + rotation.w * rotation.w;
-            return length < 0.0001f ? Quaternion.identity : Quaternion.Normalize(rotation);
+            float squaredLength = rotation.x * rotation.x + rotation.y * rotation.y + rotation.z * rotation.z + rotation.w * rotation.w;
+            return squaredLength < 0.0001f ? Quaternion.identity : Quaternion.Normalize(rotation);
         }
     }
 }
