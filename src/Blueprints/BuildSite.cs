@@ -568,7 +568,7 @@ namespace Innangard.Blueprints
                 return old;
             }
 
-            return Adopt(building, repair ? "$inn_site_repairs" : "$inn_site_orphaned");
+            return Adopt(building, repair ? RebuildLost.RepairsName : "$inn_site_orphaned");
         }
 
         /// <summary>
@@ -619,7 +619,7 @@ namespace Innangard.Blueprints
         private static bool StakeKeyInWorld(long key)
         {
             foreach (ZDO zdo in ZdoScan.All("Innangard_SiteStake", 5f))
-                if (zdo != null && zdo.IsValid() && zdo.GetLong("inn_site_key", 0L) == key) return true;
+                if (zdo != null && zdo.IsValid() && zdo.GetLong(SiteStake.KeyName, 0L) == key) return true;
             return false;
         }
 

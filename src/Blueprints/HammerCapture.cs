@@ -74,11 +74,11 @@ namespace Innangard.Blueprints
             if (right == null) return false;
 
             GameObject prefab = right.m_dropPrefab;
-            if (prefab != null && prefab.name == "Innangard_BuildersHammer") return true;
+            if (prefab != null && prefab.name == BuildersHammer.HammerName) return true;
             return right.m_shared != null &&
                    (right.m_shared.m_name == "$inn_item_builders_hammer" ||
                     (right.m_shared.m_buildPieces != null &&
-                     right.m_shared.m_buildPieces.name == "Innangard_BlueprintTable"));
+                     right.m_shared.m_buildPieces.name == BuildersHammer.PieceTableName));
         }
     }
 }

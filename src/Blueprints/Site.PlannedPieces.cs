@@ -164,7 +164,7 @@ internal sealed class PlanPiece : MonoBehaviour, Hoverable
     // Stable identity across the stake's packed and awake states, so that
     // ownership encountered while packed doesn't look like a transfer once
     // the stake wakes and switches to a new ZDO with a different id.
-    internal long SiteKey => Valid ? _nview.GetZDO().GetLong("inn_plan_sitekey") : 0;
+    internal long SiteKey => Valid ? _nview.GetZDO().GetLong(SiteKeyName) : 0;
 
     private const string SiteKeyName = "inn_plan_sitekey";
     private const string RebuildName = "inn_plan_rebuild";

@@ -81,7 +81,7 @@ namespace Innangard.Blueprints
 
         // Repairs is a pointer into a place that already stands, with nothing
         // of its own to build.
-        internal bool IsRepairs => BlueprintName == "$inn_site_repairs";
+        internal bool IsRepairs => BlueprintName == RebuildLost.RepairsName;
 
         // Taking a site up needs the same right as building there: outside
         // no-build zones and wards, and with leave from the nearest stone's
@@ -226,7 +226,7 @@ namespace Innangard.Blueprints
         private void HideIfRepairs()
         {
             _lookChecked = true;
-            if (BlueprintName != "$inn_site_repairs")
+            if (BlueprintName != RebuildLost.RepairsName)
             {
                 return;
             }

@@ -315,7 +315,7 @@ internal sealed class MerchantPanel : MonoBehaviour
         MerchantVisit.Snapshot visit = MerchantVisit.Read(_stone.Net.GetZDO());
         _title.text = MerchantBody.Title((int)visit.Kind);
         int coins = player != null
-            ? player.GetInventory().CountItems("$item_coins", -1) : 0;
+            ? player.GetInventory().CountItems(MerchantVisit.CoinName, -1) : 0;
 
         _theirPurse.text = visit.Purse.ToString();
         _yourPurse.text = coins.ToString();
@@ -600,7 +600,7 @@ internal sealed class MerchantPanel : MonoBehaviour
         // next call.
         if (_coin == null && ObjectDB.instance != null)
         {
-            ItemDrop.ItemData.SharedData shared = MerchantGoods.Shared("Coins");
+            ItemDrop.ItemData.SharedData shared = MerchantGoods.Shared(MerchantVisit.CoinPrefab);
             _coin = (shared?.m_icons != null && shared.m_icons.Length > 0)
                 ? shared.m_icons[0] : null;
         }
