@@ -60,12 +60,12 @@ namespace Innangard.Jobs
             foreach (var rec in FrithstoneRegistry.All())
             {
                 if (rec.OwnerId != town.OwnerId || !Utangard.Is(rec.Id)) continue;
-                var oz = ZDOMan.instance.GetZDO(rec.Id);
-                var one = OutpostShip.HubOf(rec, oz, out var l, out var hub);
+                var stone = ZDOMan.instance.GetZDO(rec.Id);
+                var hub = OutpostShip.HubOf(rec, stone, out var link, out var unlinked);
                 // Only outposts whose hub is this Frithstone count.
-                if (one == null || one.Id != town.PersistentId) continue;
+                if (hub == null || hub.Id != town.PersistentId) continue;
                 // Clamped per outpost, so one outpost's surplus never cancels another's shortfall.
-                n += Mathf.Max(0, OutpostShip.WeekNeeded(rec) - Utangard.FoodHeld(rec, oz));
+                n += Mathf.Max(0, OutpostShip.WeekNeeded(rec) - Utangard.FoodHeld(rec, stone));
             }
             return n;
         }
