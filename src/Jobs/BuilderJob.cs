@@ -564,7 +564,7 @@ namespace Innangard.Jobs
             float nearest = SiteRange;
             foreach (SiteStake candidate in SiteStake.Instances)
             {
-                if (candidate == null || !candidate.Valid || candidate.State == 2) continue;
+                if (candidate == null || !candidate.Valid || candidate.State == SiteStake.StateDone) continue;
                 if (candidate.Ghosts().Count == 0) continue;
                 float from = Vector3.Distance(candidate.transform.position, s.HomePosition);
                 if (from > nearest) continue;
@@ -585,7 +585,7 @@ namespace Innangard.Jobs
             float nearest = SiteRange;
             foreach (SiteStake candidate in SiteStake.Instances)
             {
-                if (candidate == null || !candidate.Valid || candidate.State == 2) continue;
+                if (candidate == null || !candidate.Valid || candidate.State == SiteStake.StateDone) continue;
                 float from = Vector3.Distance(candidate.transform.position, s.HomePosition);
                 ZNetView claim = candidate.GetComponent<ZNetView>();
                 // Only sites whose claim is free to this settler qualify. A site at exactly
