@@ -71,7 +71,7 @@ internal sealed class MerchantNpc : MonoBehaviour, Interactable
         // the stall.
         _nview.GetZDO().Set("inn_merchant_kind", (int)visit.Kind);
 
-        if (visit.State == 2)
+        if (visit.State == MerchantVisit.StateHere)
         {
             // The visit is under way: hold the stall's spot and face the stall.
             _leavingSince = -1f;
@@ -153,7 +153,7 @@ internal sealed class MerchantNpc : MonoBehaviour, Interactable
     /// no player is near enough to see it.</summary>
     internal static void EnsureFor(Frithstone stone, MerchantVisit.Snapshot visit)
     {
-        if (visit.State != 2 || ZNetScene.instance == null)
+        if (visit.State != MerchantVisit.StateHere || ZNetScene.instance == null)
         {
             return;
         }

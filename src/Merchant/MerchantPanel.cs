@@ -321,8 +321,8 @@ internal sealed class MerchantPanel : MonoBehaviour
         _yourPurse.text = coins.ToString();
         _state.text = MerchantVisit.Describe(visit);
 
-        // Any visit state other than 2 closes the window. The header is filled in first.
-        if (visit.State != 2)
+        // Any visit state other than StateHere closes the window. The header is filled in first.
+        if (visit.State != MerchantVisit.StateHere)
         {
             Close();
             return;
