@@ -37,7 +37,7 @@ namespace Innangard.Blueprints
         /// Snapped to the 22.5 degrees the hammer itself turns by, so a building laid here fits the ones
         /// laid by hand.
         /// </summary>
-        private const float RotationStep = 22.5f;
+        internal const float RotationStep = 22.5f;
 
         /// <summary>
         /// Only the yaw survives, rounded to the nearest 22.5 degree step; pitch and roll are
@@ -93,7 +93,7 @@ namespace Innangard.Blueprints
             stakeView.GetZDO().Set("inn_site_file", reading.Blueprint.SourceFile ?? reading.Blueprint.Name);
             stakeView.GetZDO().Set("inn_site_origin", origin);
             stakeView.GetZDO().Set("inn_site_rot", rotation);
-            stakeView.GetZDO().Set("inn_site_state", (int)SiteStake.States.Planned);
+            stakeView.GetZDO().Set("inn_site_state", SiteStake.States.Planned);
             result.Stake = stake;
 
             ZDOID stakeId = stakeView.GetZDO().m_uid;
@@ -353,7 +353,7 @@ namespace Innangard.Blueprints
             // Only the name and state are set here; unlike Place, no blueprint file, origin or
             // rotation is recorded.
             view.GetZDO().Set("inn_site_bp", name);
-            view.GetZDO().Set("inn_site_state", (int)SiteStake.States.Planned);
+            view.GetZDO().Set("inn_site_state", SiteStake.States.Planned);
             // Identity goes in before any piece is rebound to it, so none of them is ever pointing at a key
             // that does not exist yet.
             stake.EnsureKey();
@@ -568,7 +568,7 @@ namespace Innangard.Blueprints
                 return old;
             }
 
-            return Adopt(building, repair ? "$inn_site_repairs" : "$inn_site_orphaned");
+            return Adopt(building, repair ? RebuildLost.RepairsName : "$inn_site_orphaned");
         }
 
         /// <summary>
@@ -619,7 +619,7 @@ namespace Innangard.Blueprints
         private static bool StakeKeyInWorld(long key)
         {
             foreach (ZDO zdo in ZdoScan.All("Innangard_SiteStake", 5f))
-                if (zdo != null && zdo.IsValid() && zdo.GetLong("inn_site_key", 0L) == key) return true;
+                if (zdo != null && zdo.IsValid() && zdo.GetLong(SiteStake.KeyName, 0L) == key) return true;
             return false;
         }
 
