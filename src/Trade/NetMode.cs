@@ -1,6 +1,6 @@
 namespace Innangard.Trade
 {
-    /// <summary>Preference #69: what each Frithstone does with the goods it has taken, carried on the
+    /// <summary>What each Frithstone does with the goods it has taken, carried on the
     /// settlement (inn_net_mode_{kind}) so every member of the kin sees the same thing.</summary>
     internal static class NetMode
     {

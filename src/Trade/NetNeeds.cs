@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Innangard.Trade
 {
-    /// <summary>Preference #69: the settlement carries its own account of its needs, ITEM by ITEM, plus
+    /// <summary>The settlement carries its own account of its needs, ITEM by ITEM, plus
     /// the kinds — what is pooled for it (food, meat, seed, ammunition) and what it holds. A Frithstone
     /// advertises from that. The values are ON THE STONE, so the same read is wanted on every machine.</summary>
     internal static class NetNeeds
@@ -96,7 +96,7 @@ namespace Innangard.Trade
             // Example: 5 settlers × 2 meals × 7 days = 70 food pooled. No settlers, no food pool.
             if (pop > 0)
                 pool[StockCategories.Kind.Food] = pop * MealsPerDay * FoodDays;
-            // Preference #69: meat is a need only while there is a cooking place within the borders and a
+            // Meat is a need only while there is a cooking place within the borders and a
             // cook to use it.
             int stations = 0;
             // Only active stations inside the borders, widened by Reach, count.
@@ -119,7 +119,7 @@ namespace Innangard.Trade
             if (archers > 0 && arrowsEach > 0)
                 pool[StockCategories.Kind.Ammunition] = archers * arrowsEach;
 
-            // Preference #69: where miners or smiths live, each smelter within the borders asks for a
+            // Where miners or smiths live, each smelter within the borders asks for a
             // full load of every ore it takes and of its fuel.
             if (Count(roles, SettlerRole.Miner) + Count(roles, SettlerRole.Smith) > 0)
                 foreach (Smelter smelter in SceneObjectCache.Get<Smelter>(0.5f))
@@ -247,7 +247,7 @@ namespace Innangard.Trade
                 held = new Dictionary<string, int>(StringComparer.Ordinal);
                 shrines.AddRange(StorageChests(stone));
             }
-            // Preference #69: the shrines' own stock books just the same — what the kin sent should
+            // The shrines' own stock books just the same — what the kin sent should
             // not read as an empty store.
             foreach (Container shrine in shrines)
             {
@@ -283,7 +283,7 @@ namespace Innangard.Trade
             return list;
         }
 
-        /// <summary>Preference #69: a draw from or a delivery to a settlement moves its written held
+        /// <summary>A draw from or a delivery to a settlement moves its written held
         /// counts straight away (sign -1 or +1), item by item and kind by kind, so the advertised stock
         /// does not wait for the next count. Only settlements that have been counted are adjusted.</summary>
         internal static void AdjustHeld(ZDO stone, Dictionary<string, int> byPrefab, int sign)
