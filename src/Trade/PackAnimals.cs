@@ -440,7 +440,7 @@ internal static class PackAnimals {
         List<ZDO> beside = Of(route, routeZdo, lane, false);
         // One list of the roads for the whole pass.
         Dictionary<string, ZDO> roads = RoadObjects();
-        Vector3 at = ((Component)stone).transform.position;
+        Vector3 at = stone.transform.position;
         var crew = new List<ZDO>();
         foreach (Character character in Character.GetAllCharacters()) {
             ZNetView cview = character != null ? character.GetComponent<ZNetView>() : null;

@@ -266,7 +266,7 @@ namespace Innangard.Trade
             float spacing = Mathf.Max(1f, metresPerPixel * 0.5f);
 
             float travelled = 0f;
-            Color32 paint = (Color32) Colour(only);
+            Color32 paint = Colour(only);
 
             for (int i = 1; i < route.Points.Count; i++)
             {
