@@ -107,8 +107,7 @@ namespace Innangard.UI
                 _heading.text = Localization.instance.Localize("$inn_clan_villages_linked_heading");
                 _linkedClanName = ClanRoster.NameOf(root);
                 string text = string.Format(Localization.instance.Localize("$inn_clan_villages_linked_desc"), _linkedClanName);
-                bool leavable = owner && !founder;
-                unlinkShown = leavable;
+                unlinkShown = owner && !founder;
                 if (unlinkShown) { text += " " + Localization.instance.Localize("$inn_clan_villages_leave_desc"); }
                 _note.text = text;
             }

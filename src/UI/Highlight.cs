@@ -194,8 +194,7 @@ namespace Innangard.UI
             // A tab gets a bar along its bottom edge; a card gets a strip down its left.
             if (mark == Mark.Tab)
             {
-                var toward = new Vector2(0f, 0f);
-                Bar(rule, "inn_mark", toward, new Vector2(1f, 0f), new Vector2(0f, TabBar));
+                Bar(rule, "inn_mark", new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0f, TabBar));
             }
             else if (mark == Mark.Card)
             {

@@ -272,8 +272,7 @@ namespace Innangard.UI
             List<Button> buttons = new();
             foreach ((SettlerFlags flag, string nameKey) in filters)
             {
-                SettlerFlags held = flag;
-                InnangardGui.Switch(list, nameKey, () => _settler?.RequestToggleFlag(held), out Button button);
+                InnangardGui.Switch(list, nameKey, () => _settler?.RequestToggleFlag(flag), out Button button);
                 buttons.Add(button);
             }
             return buttons;

@@ -1327,8 +1327,7 @@ namespace Innangard.UI
                 _pressed = pressed;
                 Draggable = false;
                 Mood(null);
-                string state = record.StateKey;
-                Say("<b>" + record.Name + "</b>  ·  " + Localization.instance.Localize(state), record.StatusText);
+                Say("<b>" + record.Name + "</b>  ·  " + Localization.instance.Localize(record.StateKey), record.StatusText);
             }
 
             // Whose name, and what they are doing — on a line each, the
