@@ -98,10 +98,10 @@ namespace Innangard.Trade
             List<Ship> free = new List<Ship>();
             List<Ship> all = ShipsOf(stone);
 
-            ZDO stonezdo = stone != null && stone.Net != null && stone.Net.IsValid()
+            ZDO stoneZdo = stone != null && stone.Net != null && stone.Net.IsValid()
                 ? stone.Net.GetZDO()
                 : null;
-            int preferred = PreferredHull(stonezdo);
+            int preferred = PreferredHull(stoneZdo);
             bool present = false;
             // If the remembered hull is not among this stone's ships, present stays false and
             // every kind is considered.

@@ -1740,18 +1740,18 @@ namespace Innangard.UI
             // A row label may shrink to 12, not 11, before it is cut.
             label.resizeTextMinSize = 12;
             label.resizeTextMaxSize = FontBody;
-            var lspec = label.gameObject.AddComponent<LayoutElement>();
-            lspec.minWidth = 0f;
-            lspec.flexibleWidth = 1f;
+            var labelSize = label.gameObject.AddComponent<LayoutElement>();
+            labelSize.minWidth = 0f;
+            labelSize.flexibleWidth = 1f;
 
             RectTransform controls = Child("inn_row_controls", rect);
-            var ctl = controls.gameObject.AddComponent<HorizontalLayoutGroup>();
-            ctl.childAlignment = TextAnchor.MiddleRight;
-            ctl.childControlWidth = true;
-            ctl.childControlHeight = true;
-            ctl.childForceExpandWidth = false;
-            ctl.childForceExpandHeight = false;
-            ctl.spacing = 6f;
+            var controlsStack = controls.gameObject.AddComponent<HorizontalLayoutGroup>();
+            controlsStack.childAlignment = TextAnchor.MiddleRight;
+            controlsStack.childControlWidth = true;
+            controlsStack.childControlHeight = true;
+            controlsStack.childForceExpandWidth = false;
+            controlsStack.childForceExpandHeight = false;
+            controlsStack.spacing = 6f;
             return new RowWidget(rect, label, controls);
         }
 
