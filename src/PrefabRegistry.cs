@@ -1,27 +1,223 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
-using Jotunn.Utils;
-using UnityEngine;
-
 namespace Innangard
 {
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using HarmonyLib;
+    using Innangard.Blueprints;
+    using Innangard.Merchant;
+    using Jotunn.Configs;
+    using Jotunn.Entities;
+    using Jotunn.Managers;
+    using UnityEngine;
+
+    [HarmonyPatch(typeof(Character), "Damage")]
+    internal static class PlayerDamagedDefensePatch
+    {
+        private static void Postfix(Character __instance, HitData hit)
+        {
+            Player player = __instance as Player;
+            // As a postfix this runs after the damage is applied, and a hit that killed the player
+            // is not reported.
+            if (player != null && hit != null && !__instance.IsDead())
+            {
+                SettlerController.ReportFollowedPlayerAttacked(player, hit.GetAttacker());
+            }
+        }
+    }
+
+    [HarmonyPatch(typeof(EnvMan), "SkipToMorning")]
+    internal static class PlayerSleepSkipPatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix()
+        {
+            SettlerController.CreditSkippedNight();
+        }
+    }
+
     /// <summary>
-    /// Registers every Innangard prefab once, when the game's vanilla prefabs become available to
-    /// clone.
+    /// Sleeping reaches CreditSkippedNight from two hooks, this one and SkipToMorning.
     /// </summary>
+    [HarmonyPatch(typeof(Game), "SleepStart")]
+    internal static class PlayerSleepStartPatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix()
+        {
+            SettlerController.CreditSkippedNight();
+        }
+    }
+
+    /// <summary>
+    /// Polls the players for a new emote and lets up to three settlers in
+    /// earshot answer it with a matching one.
+    /// </summary>
+    internal static class PlayerEmoteWatch
+    {
+        private const float PollEvery = 0.25f;
+
+        private static float _nextPoll;
+        private static float _nextPrune;
+
+        private static readonly Dictionary<ZDOID, int> Seen = new Dictionary<ZDOID, int>();
+
+        private static readonly List<SettlerController> Near = new List<SettlerController>(8);
+
+        private const int MostAnswering = 3;
+
+        internal static void Tick()
+        {
+            float now = Time.time;
+            // Polls at most four times a second. Several changes between two polls are seen as
+            // one.
+            if (now < _nextPoll)
+            {
+                return;
+            }
+            _nextPoll = now + PollEvery;
+            // Clearing Seen every 120 seconds drops the ids of players who have left. Right after
+            // a clear every player is a first sighting again, so an emote changed during that one
+            // poll is recorded, not answered.
+            if (now >= _nextPrune)
+            {
+                _nextPrune = now + 120f;
+                Seen.Clear();
+            }
+            List<Player> players = Player.GetAllPlayers();
+            if (players == null)
+            {
+                return;
+            }
+            foreach (Player player in players)
+            {
+                ZNetView nview = player != null ? player.m_nview : null;
+                if (nview == null || !nview.IsValid())
+                {
+                    continue;
+                }
+                ZDO zdo = nview.GetZDO();
+                int id = zdo.GetInt(ZDOVars.s_emoteID, 0);
+                int previous;
+                if (!Seen.TryGetValue(zdo.m_uid, out previous))
+                {
+                    Seen[zdo.m_uid] = id;
+                    continue; // first sighting; never answer someone already emoting
+                }
+                // Only a change in the id counts as a new emote, even when the emote name stays
+                // the same.
+                if (id == previous)
+                {
+                    continue;
+                }
+                // A changed id is recorded even when answers are off or the name does not parse,
+                // so turning answers on later does not replay old emotes.
+                Seen[zdo.m_uid] = id;
+                Emotes type;
+                if (SettlerEmotes.AnswersOn && SettlerEmotes.TryParse(zdo.GetString(ZDOVars.s_emote, string.Empty), out type))
+                {
+                    Hand(player, type, id);
+                }
+            }
+        }
+
+        private static void Hand(Player player, Emotes emote, int id)
+        {
+            Vector3 from = player.transform.position;
+            Vector3 aim = player.GetLookYaw() * Vector3.forward;
+            aim.y = 0f;
+            Near.Clear();
+            foreach (SettlerController settler in SettlerController.Instances)
+            {
+                // Only the peer owning a settler's view queues its answer, so each settler answers
+                // once however many peers see the emote.
+                if (settler == null || !settler.Valid || !settler._nview.IsOwner())
+                {
+                    continue;
+                }
+                Vector3 toward = settler.Position - from;
+                toward.y = 0f;
+                // Settlers must be within 8 m on the ground plane and within 60° either side of
+                // the player's aim, a 120° cone. The angle test is skipped when the settler is
+                // within 0.1 m or the aim has no length, since no direction can be taken there.
+                if (toward.magnitude > 8f)
+                {
+                    continue;
+                }
+                // Someone the player is not facing does not get waved at.
+                if (toward.sqrMagnitude > 0.01f && aim.sqrMagnitude > 0.01f && Vector3.Angle(aim, toward) > 60f)
+                {
+                    continue;
+                }
+                if (SettlerSimulation.Watched(settler))
+                {
+                    Near.Add(settler);
+                }
+            }
+            // A crowd answering in unison reads as a script, so only the nearest
+            // few answer.
+            Near.Sort((SettlerController a, SettlerController b) =>
+                Utils.DistanceXZ(a.Position, from).CompareTo(Utils.DistanceXZ(b.Position, from)));
+            // The list is sorted nearest first by XZ distance, so with five candidates only the
+            // three closest answer.
+            for (int i = 0; i < Near.Count && i < MostAnswering; i++)
+            {
+                Near[i].Emotes.QueueAnswer(player, emote, id);
+            }
+            // Cleared again so the shared list holds no settlers between calls.
+            Near.Clear();
+        }
+    }
+
+    [HarmonyPatch(typeof(ZNetScene), "CreateObject")]
+    internal static class PlanPieceRenamePatch
+    {
+        private static int _moved;
+
+        [HarmonyPrefix]
+        private static bool Prefix(ZDO zdo, ref GameObject __result)
+        {
+            int realHash;
+            if (!PlanPieceDB.IsLegacyPlan(zdo, out realHash))
+            {
+                return true;
+            }
+            bool serverWorld = ZNet.instance != null && ZNet.instance.IsServer();
+            // Only a non-server peer facing a zdo that someone else owns backs off. Returning
+            // false with a null result skips the game's CreateObject, so no instance appears here
+            // and the stored prefab hash is left for the owner to rewrite.
+            if (!zdo.IsOwner() && !serverWorld && zdo.HasOwner())
+            {
+                // Another peer owns this zdo: leave it alone and create nothing.
+                __result = null;
+                return false;
+            }
+            // An unowned zdo is claimed by this session before its prefab is changed, so the
+            // rewrite is made by an owner.
+            if (!zdo.HasOwner())
+            {
+                zdo.SetOwner(ZDOMan.GetSessionID());
+            }
+            // The hash is swapped before the game's CreateObject runs, so the object is
+            // instantiated from the renamed prefab and the zdo keeps that hash from then on.
+            zdo.SetPrefab(realHash);
+            // Logs on the first move and then every hundredth, at counts 1, 100, 200 and so on.
+            if (_moved++ == 0 || _moved % 100 == 0)
+            {
+                Diagnostics.Log($"Innangard[plan]: moved {_moved} plan piece(s) saved under the old \"_planned\" name " +
+                          $"to \"_innplan\", so they are not taken for PlanBuild's");
+            }
+            return true;
+        }
+    }
+
     internal static class PrefabRegistry
     {
-        private const float FrithstoneScale = 2f;
+        // How much bigger the Frithstone is drawn than the guard stone it is made from.
+        private const float FrithstoneScale = 2.0f;
+
         private const int IconEdge = 256;
-        /// <summary>
-        /// Four bytes per pixel for RGBA32, so 256 × 256 × 4 = 262144 bytes; the embedded icon must
-        /// be exactly that long.
-        /// </summary>
         private const int IconBytes = IconEdge * IconEdge * 4;
 
         internal static void Register()
@@ -31,6 +227,9 @@ namespace Innangard
 
         private static void CreatePrefabs()
         {
+            // All builders share one try, so a throw in any of them skips every one after it, and
+            // the order decides what survives a failure. The handler is removed in finally, so
+            // registration runs once either way.
             try
             {
                 CreateSettler();
@@ -41,19 +240,19 @@ namespace Innangard
                 CreateFarmMarker();
                 CreateTradeRoute();
                 CreateSeaRoute();
+                CreateVacancy();
                 CreateTradeChest();
+                MerchantNpc.CreatePrefab();
+                CreateMarketStall();
                 RegisterRetiredShelters();
                 RegisterRetiredBuildings();
             }
-            catch (Exception error)
+            catch (Exception e)
             {
-                Jotunn.Logger.LogError($"Innangard: prefab registration failed: {error}");
+                Jotunn.Logger.LogError($"Innangard: prefab registration failed: {e}");
             }
             finally
             {
-                // Unsubscribing in finally means prefab creation runs at most once, even if the
-                // event is raised again later. Because of that, a registration that throws partway
-                // is not retried, and anything after the failing step stays unregistered.
                 PrefabManager.OnVanillaPrefabsAvailable -= CreatePrefabs;
             }
         }
@@ -66,25 +265,21 @@ namespace Innangard
                 Jotunn.Logger.LogError("Innangard: could not clone the settler base prefab; settlers are disabled.");
                 return;
             }
-
+            // A settler whose conversion fails is destroyed rather than registered half-made.
             if (SettlerConversion.Convert(prefab) == null)
             {
-                // Destroying the clone when conversion fails means no half-converted settler is
-                // ever registered. Without it, the settler components would also be added to an
-                // unusable prefab.
                 UnityEngine.Object.DestroyImmediate(prefab);
                 return;
             }
-
             prefab.AddComponent<SettlerController>();
             prefab.AddComponent<SettlerInventory>();
             PrefabManager.Instance.AddPrefab(prefab);
-            Jotunn.Logger.LogInfo("Innangard: settler prefab registered.");
+            Diagnostics.Log("Innangard: settler prefab registered.");
         }
 
         private static void CreateFrithstone()
         {
-            PieceConfig config = new PieceConfig
+            var config = new PieceConfig
             {
                 Name = "$inn_piece_frithstone",
                 Description = "$inn_piece_frithstone_desc",
@@ -93,87 +288,79 @@ namespace Innangard
                 Icon = LoadFrithstoneIcon(),
                 Requirements = FrithstoneRequirements()
             };
-            // The Frithstone is cloned from the vanilla guard stone, whose own ward is stripped
-            // below.
-            CustomPiece piece = new CustomPiece("Innangard_Frithstone", "guard_stone", config);
-
-            GameObject prefab = piece.PiecePrefab;
-            if (prefab == null)
+            var custom = new CustomPiece("Innangard_Frithstone", "guard_stone", config);
+            GameObject go = custom.PiecePrefab;
+            if (go == null)
             {
                 Jotunn.Logger.LogError("Innangard: could not build the Frithstone piece.");
                 return;
             }
-            BuildMenuCategory.Claim(prefab);
+            BuildMenuCategory.Claim(go);
 
-            // The base piece's private area is the small vanilla hammer ward. Remove it in full: no
-            // hidden child trigger may keep granting build or interaction rights at that radius.
-            string wardEffectName = null;
-            // Only the first ward that has an enabled effect supplies the glow name. The name is
-            // read before the component is destroyed, because it cannot be read afterwards.
-            foreach (PrivateArea area in prefab.GetComponentsInChildren<PrivateArea>(true))
+            // Strip the vanilla guard stone's PrivateArea and circle, keeping the
+            // name of its enabled effect, then add ours.
+            string glow = null;
+            // Only the first enabled-effect name found is kept, and Frithstone is given it after
+            // the vanilla areas are destroyed.
+            foreach (PrivateArea area in go.GetComponentsInChildren<PrivateArea>(true))
             {
-                if (wardEffectName == null && area.m_enabledEffect != null)
+                if (glow == null && area.m_enabledEffect != null)
                 {
-                    wardEffectName = area.m_enabledEffect.name;
+                    glow = area.m_enabledEffect.name;
                 }
                 UnityEngine.Object.DestroyImmediate(area);
             }
-            foreach (CircleProjector projector in prefab.GetComponentsInChildren<CircleProjector>(true))
+            foreach (CircleProjector cp in go.GetComponentsInChildren<CircleProjector>(true))
             {
-                UnityEngine.Object.DestroyImmediate(projector);
+                UnityEngine.Object.DestroyImmediate(cp);
             }
-
-            Piece frithstonePiece = prefab.GetComponent<Piece>();
-            if (frithstonePiece != null)
+            Piece piece = go.GetComponent<Piece>();
+            if (piece != null)
             {
-                // Clip-everything and ground-only apply to the scaled stone as a whole.
-                frithstonePiece.m_clipEverything = true;
-                frithstonePiece.m_groundOnly = true;
+                piece.m_clipEverything = true;
+                piece.m_groundOnly = true;
             }
-
-            prefab.AddComponent<Frithstone>().GlowName = wardEffectName;
-            AddFrithstoneInteractionVolume(prefab);
-            // Scaling comes after the interaction volume is added, so the child box is scaled with
-            // the piece. A box sized 1.6 before scaling covers 3.2 in the world.
-            prefab.transform.localScale = Vector3.one * FrithstoneScale;
-
-            PieceManager.Instance.AddPiece(piece);
+            go.AddComponent<Frithstone>().GlowName = glow;
+            // The volume is sized before the prefab is scaled, so its box is measured at scale 1
+            // and then doubled along with the stone.
+            AddFrithstoneInteractionVolume(go);
+            go.transform.localScale = Vector3.one * FrithstoneScale;
+            PieceManager.Instance.AddPiece(custom);
         }
 
         private static RequirementConfig[] FrithstoneRequirements()
         {
-            List<RequirementConfig> requirements = new List<RequirementConfig>();
-            foreach (KeyValuePair<string, int> wanted in InnConfig.FrithstoneRequirements())
+            var list = new List<RequirementConfig>();
+            foreach (KeyValuePair<string, int> entry in InnConfig.FrithstoneRequirements())
             {
-                ItemDrop prefab = PrefabManager.Instance.GetPrefab(wanted.Key)?.GetComponent<ItemDrop>();
-                if (prefab != null)
+                // Costs come from config as prefab names. An entry is kept only when its name
+                // resolves to an item, so the list can come back shorter or empty.
+                if (PrefabManager.Instance.GetPrefab(entry.Key)?.GetComponent<ItemDrop>() != null)
                 {
-                    // Only items this world actually has become ingredients. If every configured
-                    // name is unknown, the returned array is empty.
-                    requirements.Add(new RequirementConfig(wanted.Key, wanted.Value, 0, true));
+                    // The arguments are the amount, nothing extra per upgrade level, and refunded
+                    // on removal.
+                    list.Add(new RequirementConfig(entry.Key, entry.Value, 0, true));
                 }
                 else
                 {
-                    Jotunn.Logger.LogWarning($"Innangard: the Frithstone cost names {wanted.Key}, which this world has no item for; that ingredient is dropped. Costs are written as prefab names, not as the words shown in game.");
+                    Jotunn.Logger.LogWarning($"Innangard: the Frithstone cost names {entry.Key}, which this world has no item for; " +
+                              "that ingredient is dropped. Costs are written as prefab names, not as the words shown in game.");
                 }
             }
-            return requirements.ToArray();
+            return list.ToArray();
         }
 
         private static void CreatePatrolPoint()
         {
-            CreateMarkerPiece<PatrolPoint>(
-                "Innangard_PatrolPoint", "piece_groundtorch_wood",
-                "the patrol point",
+            CreateMarkerPiece<PatrolPoint>("Innangard_PatrolPoint", "piece_groundtorch_wood", "the patrol point",
                 "$inn_piece_patrol_point", "$inn_piece_patrol_point_desc", 1f,
-                delegate(GameObject prefab)
+                prefab =>
                 {
-                    // A loose fire nobody is allowed to touch would take itself down within the hour.
                     Fireplace fire = prefab.GetComponent<Fireplace>();
                     if (fire != null)
                     {
-                        // Infinite fuel keeps the marker lit without upkeep.
                         fire.m_infiniteFuel = true;
+                        fire.m_name = "$inn_piece_patrol_point";
                     }
                 },
                 new RequirementConfig("Wood", 2, 0, true),
@@ -182,16 +369,15 @@ namespace Innangard
 
         private static void CreateWatchPost()
         {
-            CreateMarkerPiece<WatchPost>(
-                "Innangard_WatchPost", "piece_groundtorch",
-                "the watch post",
+            CreateMarkerPiece<WatchPost>("Innangard_WatchPost", "piece_groundtorch", "the watch post",
                 "$inn_piece_watch_post", "$inn_piece_watch_post_desc", 1f,
-                delegate(GameObject prefab)
+                prefab =>
                 {
                     Fireplace fire = prefab.GetComponent<Fireplace>();
                     if (fire != null)
                     {
                         fire.m_infiniteFuel = true;
+                        fire.m_name = "$inn_piece_watch_post";
                     }
                 },
                 new RequirementConfig("Wood", 3, 0, true),
@@ -200,26 +386,24 @@ namespace Innangard
 
         private static void CreateFarmMarker()
         {
-            CreateMarkerPiece<FarmMarker>(
-                "Innangard_FarmMarker", FirstOf("piece_sign", "sign", "sign_notext"),
-                "the farm marker",
-                "$inn_piece_farm_marker", "$inn_piece_farm_marker_desc", 1f,
-                delegate(GameObject prefab)
+            CreateMarkerPiece<FarmMarker>("Innangard_FarmMarker", FirstOf("piece_sign", "sign", "sign_notext"),
+                "the farm marker", "$inn_piece_farm_marker", "$inn_piece_farm_marker_desc", 1f,
+                prefab =>
                 {
+                    // The sign and every text mesh under it go; the marker is
+                    // what is left.
                     Sign sign = prefab.GetComponent<Sign>();
                     if (sign != null)
                     {
-                        // Removing Sign leaves just the post visual, so the marker offers no text
-                        // editing.
                         UnityEngine.Object.DestroyImmediate(sign);
                     }
-                    foreach (Component text in prefab.GetComponentsInChildren<Component>(true))
+                    foreach (Component component in prefab.GetComponentsInChildren<Component>(true))
                     {
-                        // Matching on the type name catches every TextMesh-family component
-                        // without referencing their assemblies, so the sign shows no text.
-                        if (text != null && text.GetType().Name.StartsWith("TextMesh", StringComparison.Ordinal))
+                        // Matching on the type name catches TextMesh and types named from it, such
+                        // as TextMeshPro, without referencing their assemblies.
+                        if (component != null && component.GetType().Name.StartsWith("TextMesh", StringComparison.Ordinal))
                         {
-                            UnityEngine.Object.DestroyImmediate(text);
+                            UnityEngine.Object.DestroyImmediate(component);
                         }
                     }
                 },
@@ -227,6 +411,10 @@ namespace Innangard
                 new RequirementConfig("Resin", 1, 0, true));
         }
 
+        /// <summary>
+        /// The first of the names the game has a prefab for; if it has none,
+        /// a warning is logged and the first name is returned.
+        /// </summary>
         private static string FirstOf(params string[] names)
         {
             foreach (string name in names)
@@ -236,70 +424,65 @@ namespace Innangard
                     return name;
                 }
             }
-            // Returning the first name means the later build error names a prefab instead of an
-            // empty string.
-            Jotunn.Logger.LogWarning("Innangard: this game has none of " + string.Join(", ", names) + "; trying the first anyway so the failure names something.");
+            Jotunn.Logger.LogWarning($"Innangard: this game has none of {string.Join(", ", names)}; " +
+                             "trying the first anyway so the failure names something.");
+            // With none found, the first name is still returned so CreateMarkerPiece's error names
+            // a prefab. names must not be empty.
             return names[0];
         }
 
-        private static void CreateMarkerPiece<T>(
-            string prefabName, string basePrefab, string whatItIs,
-            string name, string description, float scale,
-            Action<GameObject> prepare, params RequirementConfig[] requirements)
-            where T : Component
+        private static void CreateMarkerPiece<T>(string prefabName, string basePrefab, string whatItIs,
+            string name, string description, float scale, Action<GameObject> prepare,
+            params RequirementConfig[] requirements) where T : Component
         {
-            CustomPiece piece = new CustomPiece(prefabName, basePrefab, new PieceConfig
+            var config = new PieceConfig
             {
                 Name = name,
                 Description = description,
                 PieceTable = PieceTables.Hammer,
                 Category = PieceCategories.Misc,
                 Requirements = requirements
-            });
-            if (piece.PiecePrefab == null)
+            };
+            var custom = new CustomPiece(prefabName, basePrefab, config);
+            if (custom.PiecePrefab == null)
             {
-                Jotunn.Logger.LogError($"Innangard: could not build {whatItIs}; the game has no prefab called '{basePrefab}' to make it from.");
+                Jotunn.Logger.LogError($"Innangard: could not build {whatItIs}; the game has no prefab called " +
+                         $"'{basePrefab}' to make it from.");
                 return;
             }
-            BuildMenuCategory.Claim(piece.PiecePrefab);
-            // Scale is set before prepare, so prepare sees the final size.
-            piece.PiecePrefab.transform.localScale = Vector3.one * scale;
+            // The order is scale, then prepare on the base prefab's own components, then T added
+            // last, so prepare never sees it.
+            BuildMenuCategory.Claim(custom.PiecePrefab);
+            custom.PiecePrefab.transform.localScale = Vector3.one * scale;
             if (prepare != null)
             {
-                prepare(piece.PiecePrefab);
+                prepare(custom.PiecePrefab);
             }
-            // The marker component is added after prepare runs, so prepare only ever works on the
-            // base piece's own components.
-            piece.PiecePrefab.AddComponent<T>();
-            PieceManager.Instance.AddPiece(piece);
+            custom.PiecePrefab.AddComponent<T>();
+            PieceManager.Instance.AddPiece(custom);
         }
 
         private static void CreatePlanPieces()
         {
             CreateSiteStake();
-            Blueprints.BuildersHammer.CreateTable();
-            Blueprints.BuildersHammer.CreateHammer();
+            BuildersHammer.CreateTable();
+            BuildersHammer.CreateHammer();
         }
 
         private static void CreateSiteStake()
         {
-            // Cloning the shipped banner keeps the stock object, its flag visual, tooltip shape and
-            // hammer flow intact.
-            GameObject prefab = PrefabManager.Instance.CreateClonedPrefab(
-                "Innangard_SiteStake", "piece_banner01");
+            GameObject prefab = PrefabManager.Instance.CreateClonedPrefab("Innangard_SiteStake", "piece_banner01");
             if (prefab == null)
             {
                 Jotunn.Logger.LogError("Innangard: could not build the site stake.");
                 return;
             }
-            // The stake is shown at 0.7 of the banner's size.
             prefab.transform.localScale = Vector3.one * 0.7f;
-
             Piece piece = prefab.GetComponent<Piece>();
             if (piece != null)
             {
                 piece.m_name = "$inn_site_name";
-                // No materials and no workbench.
+                // With an empty resource list the stake costs nothing and refunds nothing.
                 piece.m_resources = new Piece.Requirement[0];
                 piece.m_canBeRemoved = true;
                 piece.m_craftingStation = null;
@@ -310,29 +493,26 @@ namespace Innangard
                 piece.m_allowedInDungeons = true;
                 piece.m_spaceRequirement = 0f;
             }
-
-            // Without WearNTear the stake takes no damage or support checks, and it does not count
-            // as a structural piece.
+            // Nothing on a site stake is meant to weather or break.
             foreach (WearNTear wear in prefab.GetComponentsInChildren<WearNTear>(true))
             {
                 UnityEngine.Object.DestroyImmediate(wear);
             }
-
-            prefab.AddComponent<Blueprints.SiteStake>();
+            prefab.AddComponent<SiteStake>();
+            // AddPrefab, not a PieceManager piece: the stake is not offered in the
+            // build menu.
             PrefabManager.Instance.AddPrefab(prefab);
         }
 
-        // Route prefabs are persistent, distant ZNetViews; they have no renderer or collider.
         private static void CreateTradeRoute()
         {
-            // The second argument asks for a ZNetView on the empty prefab; the flags below rely on
-            // it.
+            // Each route and vacancy is a networked prefab with its renderers and colliders
+            // stripped, so it carries saved data but is neither seen nor hit.
             GameObject prefab = PrefabManager.Instance.CreateEmptyPrefab("Innangard_TradeRoute", true);
             ZNetView view = prefab.GetComponent<ZNetView>();
             if (view != null)
             {
-                // Persistent keeps the route in the world save, and distant keeps it loaded beyond
-                // normal view range.
+                // A route is saved with the world and kept loaded from afar.
                 view.m_persistent = true;
                 view.m_distant = true;
             }
@@ -367,16 +547,40 @@ namespace Innangard
             PrefabManager.Instance.AddPrefab(prefab);
         }
 
-        // Retired layouts must remain understandable in an old world. They are never added to the
-        // build menu; their form only carries the metadata needed to convert an already placed
-        // instance into refunded rubble.
-        private static void RegisterRetiredShelters()
+        private static void CreateVacancy()
         {
-            RegisterRetiredShelter("Innangard_Shelter", new RequirementConfig("Wood", 22, 0, true), new RequirementConfig("DeerHide", 8, 0, true), new RequirementConfig("Resin", 6, 0, true));
-            RegisterRetiredShelter("Innangard_Lodge", new RequirementConfig("Wood", 70, 0, true), new RequirementConfig("FineWood", 25, 0, true), new RequirementConfig("Stone", 20, 0, true), new RequirementConfig("DeerHide", 12, 0, true), new RequirementConfig("Resin", 14, 0, true));
+            GameObject prefab = PrefabManager.Instance.CreateEmptyPrefab("Innangard_Vacancy", true);
+            ZNetView view = prefab.GetComponent<ZNetView>();
+            if (view != null)
+            {
+                view.m_persistent = true;
+                view.m_distant = true;
+            }
+            foreach (MeshRenderer renderer in prefab.GetComponentsInChildren<MeshRenderer>(true))
+            {
+                UnityEngine.Object.DestroyImmediate(renderer);
+            }
+            foreach (Collider collider in prefab.GetComponentsInChildren<Collider>(true))
+            {
+                UnityEngine.Object.DestroyImmediate(collider);
+            }
+            PrefabManager.Instance.AddPrefab(prefab);
         }
 
-        // The legacy types share one lifecycle path despite their different layouts.
+        private static void RegisterRetiredShelters()
+        {
+            RegisterRetiredShelter("Innangard_Shelter",
+                new RequirementConfig("Wood", 22, 0, true),
+                new RequirementConfig("DeerHide", 8, 0, true),
+                new RequirementConfig("Resin", 6, 0, true));
+            RegisterRetiredShelter("Innangard_Lodge",
+                new RequirementConfig("Wood", 70, 0, true),
+                new RequirementConfig("FineWood", 25, 0, true),
+                new RequirementConfig("Stone", 20, 0, true),
+                new RequirementConfig("DeerHide", 12, 0, true),
+                new RequirementConfig("Resin", 14, 0, true));
+        }
+
         private static void RegisterRetiredBuildings()
         {
             RegisterRetiredBuilding("inn_piece_sawmill", "piece_workbench");
@@ -386,55 +590,56 @@ namespace Innangard
 
         private static void RegisterRetiredShelter(string prefabName, params RequirementConfig[] refund)
         {
-            GameObject retired = CloneRetired(prefabName, "bed", out Piece footprint);
-            if (retired == null)
+            GameObject prefab = CloneRetired(prefabName, "bed", out Piece piece);
+            if (prefab == null)
             {
                 return;
             }
-            if (footprint != null)
+            if (piece != null)
             {
-                // Refund entries whose item this world lacks are dropped rather than kept with a
-                // null item.
-                footprint.m_resources = refund.Select(wanted => new Piece.Requirement
-                {
-                    m_resItem = PrefabManager.Instance.GetPrefab(wanted.Item)?.GetComponent<ItemDrop>(),
-                    m_amount = wanted.Amount,
-                    m_recover = true
-                }).Where(requirement => requirement.m_resItem != null).ToArray();
+                // Refund entries whose item has no prefab are dropped rather than left with a null
+                // item.
+                piece.m_resources = refund
+                    .Select(wanted => new Piece.Requirement
+                    {
+                        m_resItem = PrefabManager.Instance.GetPrefab(wanted.Item)?.GetComponent<ItemDrop>(),
+                        m_amount = wanted.Amount,
+                        m_recover = true
+                    })
+                    .Where(requirement => requirement.m_resItem != null)
+                    .ToArray();
             }
-            // Only shelters refund on removal. Retired buildings keep their stores in a container
-            // instead.
-            retired.AddComponent<LegacyBuildingCleanup>().RefundOnRemoval = true;
-            PrefabManager.Instance.AddPrefab(retired);
+            // Only shelters set RefundOnRemoval; retired buildings keep the default.
+            prefab.AddComponent<LegacyBuildingCleanup>().RefundOnRemoval = true;
+            PrefabManager.Instance.AddPrefab(prefab);
         }
 
         private static void RegisterRetiredBuilding(string prefabName, string basePrefab)
         {
-            GameObject retired = CloneRetired(prefabName, basePrefab, out _);
-            if (retired == null)
+            GameObject prefab = CloneRetired(prefabName, basePrefab, out _);
+            if (prefab == null)
             {
                 return;
             }
-            // The container lets stores held by an old instance still be opened and emptied.
-            Container container = retired.AddComponent<Container>();
+            Container container = prefab.AddComponent<Container>();
             container.m_name = "$inn_retired_building_stores";
+            // This gives 6 × 4 = 24 slots.
             container.m_width = 6;
             container.m_height = 4;
             container.m_privacy = Container.PrivacySetting.Private;
-            // Guard-stone checks are turned off, so a ward does not block access to these stores.
             container.m_checkGuardStone = false;
-            Container source = PrefabManager.Instance.GetPrefab("piece_chest_wood")?.GetComponent<Container>();
-            if (source != null)
+            // Only the look, sounds and destroyed-loot prefab are borrowed from the wood chest;
+            // without it the container keeps its defaults.
+            Container appearance = PrefabManager.Instance.GetPrefab("piece_chest_wood")?.GetComponent<Container>();
+            if (appearance != null)
             {
-                // Visuals and loot are copied from the wooden chest when it exists. Otherwise the
-                // container keeps its defaults.
-                container.m_bkg = source.m_bkg;
-                container.m_destroyedLootPrefab = source.m_destroyedLootPrefab;
-                container.m_openEffects = source.m_openEffects;
-                container.m_closeEffects = source.m_closeEffects;
+                container.m_bkg = appearance.m_bkg;
+                container.m_destroyedLootPrefab = appearance.m_destroyedLootPrefab;
+                container.m_openEffects = appearance.m_openEffects;
+                container.m_closeEffects = appearance.m_closeEffects;
             }
-            retired.AddComponent<LegacyBuildingCleanup>();
-            PrefabManager.Instance.AddPrefab(retired);
+            prefab.AddComponent<LegacyBuildingCleanup>();
+            PrefabManager.Instance.AddPrefab(prefab);
         }
 
         private static void CreateTradeChest()
@@ -445,72 +650,93 @@ namespace Innangard
                 Jotunn.Logger.LogError("Innangard: could not build the trade chest; the game has no prefab called 'piece_chest' to make it from.");
                 return;
             }
-
             Container container = prefab.GetComponent<Container>();
             if (container != null)
             {
                 container.m_name = "$inn_piece_trade_chest";
-                // One extra column beyond the base chest's width.
-                container.m_width++;
+                container.m_width++; // one column wider than the chest it is cloned from
             }
-
             Piece piece = prefab.GetComponent<Piece>();
             if (piece != null)
             {
                 piece.m_name = "$inn_piece_trade_chest";
                 piece.m_description = "$inn_piece_trade_chest_desc";
-                // Coins, because a toll is coins, and because a settlement with no ore in it still
-                // has those.
-                ItemDrop coin = PrefabManager.Instance.GetPrefab("Coins")?.GetComponent<ItemDrop>();
-                // The coin cost is appended only when both the coin item and a cost list exist, so
-                // the base chest's own costs are kept.
-                if (coin != null && piece.m_resources != null)
+                // On top of the chest's own cost, 30 coins.
+                ItemDrop coins = PrefabManager.Instance.GetPrefab("Coins")?.GetComponent<ItemDrop>();
+                // Coins are appended only when both the coin item and a cost list exist; otherwise
+                // the chest keeps the cloned cost.
+                if (coins != null && piece.m_resources != null)
                 {
-                    List<Piece.Requirement> toll = new List<Piece.Requirement>(piece.m_resources);
-                    toll.Add(new Piece.Requirement
+                    var requirements = new System.Collections.Generic.List<Piece.Requirement>(piece.m_resources)
                     {
-                        m_resItem = coin,
-                        m_amount = 30,
-                        m_recover = true
-                    });
-                    piece.m_resources = toll.ToArray();
+                        new Piece.Requirement { m_resItem = coins, m_amount = 30, m_recover = true }
+                    };
+                    piece.m_resources = requirements.ToArray();
                 }
             }
-
             BuildMenuCategory.Claim(prefab);
-            // The prefab is already cloned and registered by this code, so the piece is built from
-            // the object itself.
             PieceManager.Instance.AddPiece(new CustomPiece(prefab, PieceTables.Hammer, false)
             {
                 Category = PieceCategories.Misc
             });
         }
 
-        // A retired building is no longer PRODUCED, but one built before that still has to
-        // TEAR DOWN cleanly: the game finds its prefab by NAME. So the prefab stays, built from the
-        // vanilla footprint it reuses. The caller says what getting it back costs, so the two
-        // retired shelters really do refund different amounts.
+        private static void CreateMarketStall()
+        {
+            GameObject prefab = PrefabManager.Instance.CreateClonedPrefab("Innangard_MarketStall", "piece_table");
+            if (prefab == null)
+            {
+                Jotunn.Logger.LogWarning("Innangard: could not build the market stall; merchants stand by the stone instead.");
+                return;
+            }
+            Piece piece = prefab.GetComponent<Piece>();
+            if (piece != null)
+            {
+                piece.m_name = "$inn_piece_market";
+                piece.m_description = "$inn_piece_market_desc";
+                var requirements = new System.Collections.Generic.List<Piece.Requirement>();
+                foreach (var part in new[] { ("FineWood", 6), ("Ruby", 5), ("Coins", 100) })
+                {
+                    ItemDrop item = PrefabManager.Instance.GetPrefab(part.Item1)?.GetComponent<ItemDrop>();
+                    if (item != null)
+                    {
+                        requirements.Add(new Piece.Requirement { m_resItem = item, m_amount = part.Item2, m_recover = true });
+                    }
+                }
+                // If none of the three items resolve, the table's own cost is kept instead of an
+                // empty one.
+                if (requirements.Count > 0)
+                {
+                    piece.m_resources = requirements.ToArray();
+                }
+            }
+            prefab.AddComponent<MarketStall>();
+            MarketStallDecor.Apply(prefab.transform);
+            BuildMenuCategory.Claim(prefab);
+            PieceManager.Instance.AddPiece(new CustomPiece(prefab, PieceTables.Hammer, false)
+            {
+                Category = PieceCategories.Misc
+            });
+        }
+
         private static GameObject CloneRetired(string prefabName, string basePrefab, out Piece piece)
         {
             piece = null;
-            GameObject retired = PrefabManager.Instance.CreateClonedPrefab(prefabName, basePrefab);
-            if (retired == null)
+            GameObject prefab = PrefabManager.Instance.CreateClonedPrefab(prefabName, basePrefab);
+            if (prefab == null)
             {
-                Jotunn.Logger.LogWarning($"Innangard: could not register cleanup for {prefabName}.");
+                Jotunn.Logger.LogWarning("Innangard: could not register cleanup for " + prefabName + ".");
                 return null;
             }
-
-            piece = retired.GetComponent<Piece>();
+            // The Piece component is disabled on every retired clone.
+            piece = prefab.GetComponent<Piece>();
             if (piece != null)
             {
-                // The vanilla footprint would put it back on the build menu; it must not.
                 piece.enabled = false;
             }
-
-            return retired;
+            return prefab;
         }
 
-        // A second, trigger-only volume on the PIECE PREFAB.
         private static void AddFrithstoneInteractionVolume(GameObject prefab)
         {
             GameObject volume = new GameObject("inn_frithstone_interaction");
@@ -518,20 +744,19 @@ namespace Innangard
             volume.transform.SetParent(prefab.transform, false);
             BoxCollider box = volume.AddComponent<BoxCollider>();
             box.isTrigger = true;
-
             Renderer[] renderers = prefab.GetComponentsInChildren<Renderer>(true);
-            if (renderers.Length != 0)
+            if (renderers.Length > 0)
             {
                 Bounds bounds = renderers[0].bounds;
-                for (int index = 1; index < renderers.Length; index++)
+                for (int i = 1; i < renderers.Length; i++)
                 {
-                    bounds.Encapsulate(renderers[index].bounds);
+                    bounds.Encapsulate(renderers[i].bounds);
                 }
-                // Renderer bounds are in world space, so subtracting the prefab's position turns
-                // the centre into an offset from the piece.
+                // The merged world bounds become a local offset by subtracting the prefab
+                // position. FrithstoneScale is applied only after this.
                 volume.transform.localPosition = bounds.center - prefab.transform.position;
-                // Each side gets 0.4 of margin and is never below 1. For example, a 0.3 wide mesh
-                // gives 1, and a 2 wide mesh gives 2.4.
+                // Each side is padded by 0.4 and kept at 1 or more. Bounds of 0.8 × 2.5 × 0.8 give
+                // a box of 1.2 × 2.9 × 1.2.
                 box.size = new Vector3(
                     Mathf.Max(1f, bounds.size.x + 0.4f),
                     Mathf.Max(1f, bounds.size.y + 0.4f),
@@ -539,157 +764,60 @@ namespace Innangard
             }
             else
             {
-                // Fallback box used when the prefab has no renderer at all.
+                // With no renderers, a 1.6 × 1.8 × 1.6 box is centred 0.9 up, so its base sits at
+                // the pivot.
                 volume.transform.localPosition = new Vector3(0f, 0.9f, 0f);
                 box.size = new Vector3(1.6f, 1.8f, 1.6f);
             }
             volume.AddComponent<FrithstoneProxy>();
         }
 
-        // The Frithstone icon, loaded from RAW RGBA bytes the mod embeds in its DLL
-        // (`Innangard.FrithstoneIcon.rgba`) rather than from a PNG. A missing or wrong-sized
-        // embedded file logs once and returns no icon rather than failing the piece.
         private static Sprite LoadFrithstoneIcon()
         {
-            byte[] bytes;
-            using (System.IO.Stream stream = typeof(PrefabRegistry).Assembly.GetManifestResourceStream("Innangard.FrithstoneIcon.rgba"))
+            byte[] data;
+            using (Stream stream = typeof(PrefabRegistry).Assembly.GetManifestResourceStream("Innangard.FrithstoneIcon.rgba"))
             {
                 if (stream == null)
                 {
                     Jotunn.Logger.LogWarning("Innangard: embedded icon Innangard.FrithstoneIcon.rgba not found.");
                     return null;
                 }
-                bytes = new byte[stream.Length];
-                int offset = 0;
-                // A stream may return fewer bytes than asked for, so reading loops until the array
-                // is full or nothing more comes.
-                while (offset < bytes.Length)
+                // checked makes a stream longer than int.MaxValue throw instead of wrapping to a
+                // wrong length.
+                data = new byte[checked((int)stream.Length)];
+                // Stream.Read may return fewer bytes than asked, so it loops until the array is
+                // full or the stream ends.
+                for (int read, offset = 0; offset < data.Length; offset += read)
                 {
-                    int read = stream.Read(bytes, offset, bytes.Length - offset);
+                    read = stream.Read(data, offset, data.Length - offset);
                     if (read <= 0)
                     {
                         break;
                     }
-                    offset += read;
+                }
+                // Raw RGBA32 at 256 × 256 is 256 × 256 × 4 = 262,144 bytes; any other length is
+                // rejected.
+                if (data.Length != IconBytes)
+                {
+                    Jotunn.Logger.LogWarning($"Innangard: embedded Frithstone icon has an invalid size ({data.Length}).");
+                    return null;
                 }
             }
-
-            // LoadRawTextureData needs exactly width × height × 4 bytes for this format.
-            if (bytes.Length != IconBytes)
+            var texture = new Texture2D(IconEdge, IconEdge, TextureFormat.RGBA32, false)
             {
-                Jotunn.Logger.LogWarning($"Innangard: embedded Frithstone icon has an invalid size ({bytes.Length}).");
-                return null;
-            }
-
-            Texture2D texture = new Texture2D(IconEdge, IconEdge, TextureFormat.RGBA32, false)
-            {
-                name = "inn_frithstone_icon"
+                name = "inn_frithstone_icon",
+                wrapMode = TextureWrapMode.Clamp,
+                filterMode = FilterMode.Bilinear,
             };
-            texture.wrapMode = TextureWrapMode.Clamp;
-            texture.filterMode = FilterMode.Bilinear;
-            texture.LoadRawTextureData(bytes);
-            // The second argument makes the texture unreadable and frees its CPU copy once it is
-            // uploaded.
+            texture.LoadRawTextureData(data);
+            // No mipmaps, and the CPU-side copy is released once uploaded.
             texture.Apply(false, true);
-            // A pivot at the centre, with 100 pixels per unit.
-            return Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f), 100f);
-        }
-    }
-
-    /// <summary>What residents say about reaching one chest.</summary>
-    internal sealed class ReachCommand : ConsoleCommand
-    {
-        public override string Name => "inn.reach";
-        public override string Help => "[resident] - look at a chest: says whether residents can stand somewhere and use it, and why not";
-        public override bool IsCheat => false;
-
-        public override void Run(string[] args)
-        {
-            // Exits when DebugCommand.Allowed refuses this command, before anything is looked up
-            // or printed.
-            if (!DebugCommand.Allowed(Name))
-            {
-                return;
-            }
-            Player player = Player.m_localPlayer;
-            // The lookup searches parents, so hovering a child collider of a chest still finds its
-            // Container.
-            Container chest = player?.GetHoverObject()?.GetComponentInParent<Container>();
-            if (chest == null)
-            {
-                Say("Look at a chest first, then run inn.reach.");
-                return;
-            }
-            Vector3 here = player.transform.position;
-            // Joining the arguments lets a resident name contain spaces. The match below ignores
-            // case.
-            string named = args.Length > 0 ? string.Join(" ", args) : null;
-            // Among the valid residents that match, the one closest to the player is explained.
-            SettlerController resident = SettlerController.Instances
-                .Where(s => s != null && s.IsValidSettler
-                            && (named == null || string.Equals(s.PanelName, named, StringComparison.OrdinalIgnoreCase)))
-                .OrderBy(s => Vector3.Distance(s.Position, here))
-                .FirstOrDefault();
-            if (resident == null)
-            {
-                Say(named == null ? "No resident nearby." : "No resident called " + named + ".");
-                return;
-            }
-            Say("---- inn.reach: " + ChestLabels.AsDestination(chest) + " ----");
-            // ExplainReach is measured from the player's own position, not from the resident's.
-            foreach (string reason in resident.ExplainReach(chest.gameObject, here))
-            {
-                Say(reason);
-            }
-        }
-
-        private static void Say(string text)
-        {
-            // Output goes to the console when it exists and is always logged.
-            Console.instance?.Print(text);
-            Jotunn.Logger.LogInfo("Innangard[reach]: " + text);
-        }
-    }
-
-    [HarmonyPatch(typeof(Plant), "UpdateHealth")]
-    internal static class ReplantedTreeHealthPatch
-    {
-        private static void Prefix(Plant __instance)
-        {
-            ZNetView view = __instance != null ? __instance.GetComponent<ZNetView>() : null;
-            // Only trees whose ZDO carries the replant flag skip the cultivated-ground rule; every
-            // other plant keeps it.
-            if (view != null && view.IsValid() && view.GetZDO().GetBool("inn_lumber_replant"))
-            {
-                // A replacement seedling is planted in the same turn; the vanilla cultivated-ground
-                // guard would destroy that tree.
-                __instance.m_needCultivatedGround = false;
-            }
-        }
-    }
-
-    [HarmonyPatch(typeof(Chair), nameof(Chair.Interact))]
-    internal static class ReservedSeatPatch
-    {
-        [HarmonyPrefix]
-        private static bool Prefix(Chair __instance, Humanoid human, bool hold, ref bool __result)
-        {
-            // Hold interactions and unreserved seats fall through to the game's own
-            // Chair.Interact.
-            if (hold || !SettlerSeats.IsSeatReserved(__instance))
-            {
-                return true;
-            }
-            // Only the local player sees the blocked message, so other humans are refused
-            // silently.
-            if (human is Player player && player == Player.m_localPlayer)
-            {
-                player.Message(MessageHud.MessageType.Center, "$msg_blocked");
-            }
-            // Setting __result to false and returning false skips the original method and reports
-            // the interaction as failed.
-            __result = false;
-            return false;
+            // The pivot is at the centre, with 100 pixels per unit.
+            return Sprite.Create(
+                texture,
+                new Rect(0, 0, texture.width, texture.height),
+                new Vector2(0.5f, 0.5f),
+                100f);
         }
     }
 }
