@@ -1565,7 +1565,7 @@ namespace Innangard
                 return false;
             Merchant.MerchantVisit.Snapshot visit = Merchant.MerchantVisit.Read(stone.Net.GetZDO());
             // LookBuiltReach (70 m) is used as the reach for the market too.
-            if (visit.State != 2 || _settler.DistanceTo(visit.Spot) > LookBuiltReach)
+            if (visit.State != Merchant.MerchantVisit.StateHere || _settler.DistanceTo(visit.Spot) > LookBuiltReach)
                 return false;
             string target = "market:" + HomeTag;
             // At most two at the market at once.

@@ -240,7 +240,7 @@ namespace Innangard.UI
                 _remaining.text = string.Format(Localization.instance.Localize("$inn_site_remaining"), site.Ghosts().Count);
 
                 // With no builder, the missing builder warning stands in for the blocked reason.
-                bool blocked = site.State == 1 && !noBuilder;
+                bool blocked = site.State == SiteStake.StateBlocked && !noBuilder;
                 _blocked.gameObject.SetActive(blocked);
                 if (blocked)
                 {
