@@ -353,7 +353,11 @@ namespace Innangard.Blueprints
                 }
                 else if (shown < 200)
                 {
-                    var copy = UnityEngine.Object.Instantiate(plan, root.transform);
+                    bool initWasOff = ZNetView.m_forceDisableInit;
+                    ZNetView.m_forceDisableInit = true;
+                    GameObject copy;
+                    try { copy = UnityEngine.Object.Instantiate(plan, root.transform); }
+                    finally { ZNetView.m_forceDisableInit = initWasOff; }
                     copy.transform.localPosition = part.Position;
                     copy.transform.localRotation = part.Rotation;
                     // A scale of near zero (squared length under 0.0001) is treated as unset and
