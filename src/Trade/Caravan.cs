@@ -563,9 +563,7 @@ namespace Innangard.Trade
             ZDO from = sender == ZDOID.None ? null : ZDOMan.instance.GetZDO(sender);
             // The cargo is read before Clear empties it, and it goes into the sender's returned
             // goods, not its incoming goods. A sender held by another peer keeps the caravan out.
-            string cargo = zdo.GetString(CargoKey[(int)lane]);
-            if (!string.IsNullOrEmpty(cargo) && from != null && from.IsValid() && !Ownership.TakeAbandoned(from)) return;
-            HandBack(from, cargo);
+            if (!HandBack(from, zdo.GetString(CargoKey[(int)lane]))) return;
             // When the sender's ZDO is not loaded, the crew and animals are placed at the position
             // stored on the route.
             CaravanCrew.Disband(route.Id, lane, from != null ? from.GetPosition() : SentFrom(route, lane));
@@ -867,13 +865,15 @@ namespace Innangard.Trade
 
         /// <summary>
         /// Hand goods back to a settlement - appended to what it already has returned to it.
+        /// False only when there are goods and the settlement is held by another peer.
         /// </summary>
-        internal static void HandBack(ZDO home, string cargo)
+        internal static bool HandBack(ZDO home, string cargo)
         {
-            if (home == null || !home.IsValid() || string.IsNullOrEmpty(cargo)) return;
-            if (!Ownership.TakeAbandoned(home)) return;
+            if (home == null || !home.IsValid() || string.IsNullOrEmpty(cargo)) return true;
+            if (!Ownership.TakeAbandoned(home)) return false;
             string existing = home.GetString("inn_settlement_returned");
             home.Set("inn_settlement_returned", string.IsNullOrEmpty(existing) ? cargo : existing + ";" + cargo);
+            return true;
         }
 
         private static void Clear(ZDO zdo, Lane lane)
