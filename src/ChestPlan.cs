@@ -2730,9 +2730,9 @@ internal static class ChestPlan {
                 }
 
                 ReachKnown[key] = (Time.time, routable);
-                _asked++;
             }
 
+            _asked++;
             chest.Reach = routable ? 1 : -1;
             if (!routable) {
                 _no++;

@@ -403,6 +403,27 @@ namespace Innangard.Tests
         }
 
         [Fact]
+        public void ChestplanSetsAsideAReachTestThatSaysNoToEveryChestAgain()
+        {
+            Settle(out _);
+            for (int i = 0; i < 6; i++)
+                Build("piece_chest_wood", new Vector3(-5f + 2f * i, 0f, 8f));
+            // A navmesh with no tiles built yet: every route the reach test asks for is refused.
+            GameObject navmesh = new GameObject("pathfinding", typeof(Pathfinding));
+            try
+            {
+                Assert.Contains("the reach test was set aside", Type("inn.seatrade chestplan"));
+                // The second report, well inside the route cache's time, reads its no's from the cache.
+                Assert.Contains("the reach test was set aside", Type("inn.seatrade chestplan"));
+            }
+            finally
+            {
+                Object.DestroyImmediate(navmesh);
+                Pathfinding.instance = null;
+            }
+        }
+
+        [Fact]
         public void SelftestPassesInASettlement()
         {
             Settle(out _);
