@@ -496,8 +496,8 @@ namespace Innangard
         {
             if (_body == null || !Watch.HasGuard || Time.time < Watch._guardBrokenUntil
                 || _body.InAttack() || Time.time < _nextParryAttempt) return;
-            _nextParryAttempt = Time.time + UnreachedPostRadius;
-            _blockUntil = Time.time + UnreachedPostRadius;
+            _nextParryAttempt = Time.time + 0.6f;
+            _blockUntil = Time.time + 0.6f;
             if (UnityEngine.Random.value > SettlerSkills.ParryChance(CombatLevel)) return;
             _parryUntil = Time.time + 0.35f;
             Diagnostics.Log("Innangard[block]: " + PanelName + " timed its guard against an incoming blow");
