@@ -107,7 +107,7 @@ internal static class SettlerTalk
         if (reasons == null) return;
         bool hungry = false;
         bool fed = false;
-        // A reason that shows up twice, or both meal reasons leading to "favourite", adds its
+        // A reason that shows up twice, or both meal reasons leading to "good_meal", adds its
         // topic again and so raises that topic's weight.
         foreach (string reason in reasons)
         {
@@ -168,7 +168,7 @@ internal static class SettlerTalk
                     break;
                 case "$inn_because_mixed_meal":
                 case "$inn_because_rich_meal":
-                    Candidates.Add(new Topic("favourite", 2, 22));
+                    Candidates.Add(new Topic("good_meal", 2, 22));
                     break;
             }
         }
