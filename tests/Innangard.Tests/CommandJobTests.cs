@@ -365,6 +365,8 @@ namespace Innangard.Tests
         {
             Settle(out _);
             Vector3 table = Build("piece_table", new Vector3(10f, 0f, 4f)).transform.position;
+            // A settlement's footprint is measured again only after 5 s, so one measured before the table went up is let go stale.
+            GameStart.Step(260);
             string printed = Type("inn.footprint on", 60);
             Assert.Contains("reaches ", printed);
             Assert.Contains("the furthest thing built is a ", printed);
