@@ -62,7 +62,9 @@ namespace Innangard.UI
             _saved = commands.Value(90f, align: TextAnchor.MiddleRight);
             _save = commands.Button("$inn_round_save", 140f, () =>
             {
-                // Only the draft is sent; it stays in the editor after saving.
+                // Only the draft is sent; it stays in the editor after saving. An empty draft has
+                // nothing to send, and the guard's round is left as it was.
+                if (_draft.Count == 0) return;
                 _guard?.Watch.RequestSetGuardPatrolRoute(_draft);
                 _savedUntil = Time.realtimeSinceStartup + SaidFor;
             });
@@ -154,6 +156,7 @@ namespace Innangard.UI
             _saved.text = Time.realtimeSinceStartup < _savedUntil ? Localization.instance.Localize("$inn_round_saved") : string.Empty;
             _undo.interactable = _draft.Count > 0;
             _clear.interactable = _draft.Count > 0;
+            _save.interactable = _draft.Count > 0;
             Draw(frithstone);
         }
 

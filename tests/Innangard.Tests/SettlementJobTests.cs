@@ -296,6 +296,29 @@ namespace Innangard.Tests
         }
 
         [Fact]
+        public void SavingAClearedRoundSaysNoSaveAndKeepsTheRound()
+        {
+            Frithstone stone = Found();
+            SettlerController settler = Recruit(stone);
+            settler.RequestRole(SettlerRole.Guard);
+            PatrolPoint post = Place("Innangard_PatrolPoint", new Vector3(6f, 0f, 8f)).GetComponent<PatrolPoint>();
+            settler.Watch.RequestSetGuardPatrolRoute(new List<ZDOID> { post.PersistentId });
+            GameStart.Step(25);
+            Labelled("<b>" + settler.PanelName + "</b>").onClick.Invoke();
+            Labelled(Localization.instance.Localize("$inn_resident_page_work")).onClick.Invoke();
+            Labelled(Localization.instance.Localize("$inn_round_editor_open_guard")).onClick.Invoke();
+            GameStart.Step(5);
+
+            // Cleared, the round has nothing to save: Save neither sends it nor says it was saved.
+            Labelled(Localization.instance.Localize("$inn_round_clear")).onClick.Invoke();
+            Labelled(Localization.instance.Localize("$inn_round_save")).onClick.Invoke();
+            GameStart.Step(5);
+            Assert.DoesNotContain(GUIManager.CustomGUIFront.GetComponentsInChildren<Text>(), t => t.text == Localization.instance.Localize("$inn_round_saved"));
+            Assert.Equal(new[] { post.PersistentId }, settler.Watch.GuardPatrolRouteIds);
+            Clean();
+        }
+
+        [Fact]
         public void ADismissedResidentLeavesTheSettlement()
         {
             SettlerController settler = Recruit(Found());
